@@ -1,0 +1,5 @@
+using ZalraRia.Wildblood.Transfers;
+
+namespace ZalraRia.Wildblood.Config
+{
+}

@@ -1,0 +1,3 @@
+namespace ZalraRia.Wildblood.Raids
+{
+}

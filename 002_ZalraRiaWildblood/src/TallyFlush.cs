@@ -1,0 +1,1 @@
+using ZalraRia.Wildblood.AdoptedLibs.PatchGuard; using UnityEngine; namespace ZalraRia.Wildblood.Adopted.Tally { internal sealed class TallyFlush : MonoBehaviour { private void Update() => Guard.Run("DamageTally.Flush", now => DamageTally.FlushDue(now), Time.time); } }
