@@ -105,8 +105,6 @@ public sealed class BossProgressMessage
         && owner != 0 && owner.ToString(CultureInfo.InvariantCulture) == sender;
 }
 
-public enum BossProgressFlightStart { Existing, Full, Started }
-
 public sealed class BossProgressFlightGate
 {
     public const int Capacity = 32;

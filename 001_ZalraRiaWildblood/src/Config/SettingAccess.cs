@@ -11,7 +11,7 @@ public static class SettingAccess
     {
         // The host itself, or a setting that only affects this client, is never blocked, whatever
         // the server is.
-        if (facts.IsAuthority || scope == SettingScope.Client)
+        if (facts.IsAuthority || scope == SettingScope.Local)
             return BlockReason.None;
 
         switch (facts.Server)

@@ -1,7 +1,5 @@
 using System;
 using System.Text;
-using WildbloodCore;
-using WildbloodCore.Settings;
 
 namespace ZalraRia.Wildblood.Config;
 

@@ -53,19 +53,19 @@ namespace ZalraRia.Wildblood.Integration
             // takes them.
             Provided(EliteCreaturesReborn, WildbloodModule.Traits, true);
             Provided(EliteCreaturesReborn, WildbloodModule.Bosses, true);
-            Provided(EliteCreaturesReborn, WildbloodModule.LootCfg, s.EcrLootVanilla != true);
+            Provided(EliteCreaturesReborn, WildbloodModule.Loot, s.EcrLootVanilla != true);
             Provided(EliteCreaturesReborn, WildbloodModule.Recap, true);
             Provided(EliteCreaturesReborn, WildbloodModule.Horde, s.EcrHorde != false);
 
             // 2. CreatureManager: each module unless the matching system is Off (loot: Vanilla).
             Provided(CreatureManager, WildbloodModule.Stars, s.CmLevelSystemOff != true);
-            Provided(CreatureManager, WildbloodModule.Modifiers, s.CmAllModifiersOff != true);
-            Provided(CreatureManager, WildbloodModule.KarmaWindow, s.CmKarmaOff != true);
-            Provided(CreatureManager, WildbloodModule.LootCfg, s.CmLootVanilla != true);
-            Provided(CreatureManager, WildbloodModule.TargetPolicy, s.CmTargetSwitchOff != true);
+            Provided(CreatureManager, WildbloodModule.Traits, s.CmAllModifiersOff != true);
+            Provided(CreatureManager, WildbloodModule.Pressure, s.CmKarmaOff != true);
+            Provided(CreatureManager, WildbloodModule.Loot, s.CmLootVanilla != true);
+            Provided(CreatureManager, WildbloodModule.AI, s.CmTargetSwitchOff != true);
 
             // 3. SaveYourLuckBruh, unless it is disabled.
-            Provided(SaveYourLuckBruh, WildbloodModule.Max, s.SylbEnabled != false);
+            Provided(SaveYourLuckBruh, WildbloodModule.Luck, s.SylbEnabled != false);
 
             // 4. DropNSpawn, when it claims creature ability-drops.
             Provided(DropNSpawn, WildbloodModule.Loot, deferToDropNSpawn);

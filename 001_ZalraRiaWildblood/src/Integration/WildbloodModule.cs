@@ -15,5 +15,7 @@ namespace ZalraRia.Wildblood.Integration
         Recap,
         Horde,
         AI,
+        StarBadge,
+        StarDsp,
     }
 }

@@ -254,7 +254,7 @@ namespace ZalraRia.Wildblood.Luck
                 return false;
             }
 
-            foreach ((_, float storedChance, int counter) in legacy.Entries.Where(row => row.prefab == prefab))
+            foreach ((_, float storedChance, int counter) in legacy.Entries.Where(row => row.Prefab == prefab))
             {
                 int weight = 0;
                 foreach (PitySource candidate in source.Where(source =>
@@ -336,16 +336,16 @@ namespace ZalraRia.Wildblood.Luck
             }
             bool weighted = source.Any(source => source.Prefab == prefab && source.Chance == baseChance &&
                                                  source.Eligible && source.LevelMultiplier);
-            foreach (var old in table.Entries.Where(row => row.prefab == prefab).ToList())
+            foreach (var old in table.Entries.Where(row => row.Prefab == prefab).ToList())
             {
                 for (int level = 1; level <= (weighted ? 256 : 1); level *= 2)
                 {
-                    if (old.chance > 0f && old.chance <= .3f && old.chance == baseChance * level)
+                    if (old.Chance > 0f && old.Chance <= .3f && old.Chance == baseChance * level)
                     {
                         // Rounds up so a scaled row never reaches its guarantee sooner. For
                         // example, remaining 10 at level 4 stores 3.
                         int value = (int)((remaining + (long)level - 1) / level);
-                        table.Set(prefab, old.chance, value);
+                        table.Set(prefab, old.Chance, value);
                         break;
                     }
                 }

@@ -553,7 +553,7 @@ public sealed class LuckDecisionLedger : IDisposable
         else if (entry.ResultRecord?.State == InventoryDecision.Committed) state = LuckDecisionState.Applied;
         else if (entry.ResultRecord?.State == InventoryDecision.Decided) state = LuckDecisionState.Granted;
         else state = entry.GrantRecord.State == InventoryDecision.Decided && entry.ResultRecord is null
-            ? LuckDecisionState.Held : LuckDecisionState.Busy;
+            ? LuckDecisionState.Prepared : LuckDecisionState.Busy;
         return new(state, entry.Grant, entry.Result);
     }
 

@@ -167,20 +167,20 @@ namespace ZalraRia.Wildblood.Luck
             ResultDigest = resultBytes == null ? null : LuckDecisionCodec.Hash(resultBytes);
             // A restarted drain settles its reflection first, so the grant is decided while the
             // durable result already records the applied world.
-            if (recoveredTerminal && GrantState == InventoryDecision.Decided && ResultState == InventoryDecision.Committed) State = LuckRecoveryState.Committed;
-            else if (GrantState == InventoryDecision.Committed && ResultState == InventoryDecision.Committed) State = LuckRecoveryState.Committed;
-            else if (GrantState == InventoryDecision.Prepared || ResultState == InventoryDecision.Prepared) State = LuckRecoveryState.PreparedUndecided;
+            if (recoveredTerminal && GrantState == InventoryDecision.Decided && ResultState == InventoryDecision.Committed) State = LuckRecoveryState.RecoveredTerminal;
+            else if (GrantState == InventoryDecision.Committed && ResultState == InventoryDecision.Committed) State = LuckRecoveryState.Acknowledged;
+            else if (GrantState == InventoryDecision.Prepared || ResultState == InventoryDecision.Prepared) State = LuckRecoveryState.Prepared;
             else if (GrantState == InventoryDecision.Decided)
             {
                 // With the grant decided, the result's state picks the step: no result means
                 // closed, decided means waiting for the world, committed means applied; any other
                 // mix is recreated.
-                State = result == null && resultRecord == null ? LuckRecoveryState.ClosedWithoutWorld
-                    : result != null && ResultState == InventoryDecision.Decided ? LuckRecoveryState.AwaitingWorldAck
-                    : result != null && ResultState == InventoryDecision.Committed ? LuckRecoveryState.WorldApplied
-                    : LuckRecoveryState.Recreate;
+                State = result == null && resultRecord == null ? LuckRecoveryState.UnresolvedNoResult
+                    : result != null && ResultState == InventoryDecision.Decided ? LuckRecoveryState.DurableResultPendingApply
+                    : result != null && ResultState == InventoryDecision.Committed ? LuckRecoveryState.AppliedAwaitingReceipt
+                    : LuckRecoveryState.Unsupported;
             }
-            else State = LuckRecoveryState.Recreate;
+            else State = LuckRecoveryState.Unsupported;
         }
     }
 }

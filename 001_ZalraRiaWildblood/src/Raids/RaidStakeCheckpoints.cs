@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using ZalraRia.Wildblood.Transfers;
 
 namespace ZalraRia.Wildblood.Raids;

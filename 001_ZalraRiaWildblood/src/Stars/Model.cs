@@ -8,7 +8,7 @@
     /// <summary>
     /// Where a creature came from; Unknown covers anything not recognised.
     /// </summary>
-    public enum SpawnSource { Natural, Spawner, SpawnArea, Ability, BossAltar, Command, PlayerSummon, Breeding, Egg, Growup, TamedRestore, Unknown }
+    public enum SpawnSource { Natural, Spawner, SpawnArea, Ability, BossAltar, Command, PlayerSummon, Breeding, Egg, Growup, TamedRestore, Unknown, RiftContinuation, RiftPortal, RiftPack, Guardian, ChestGuardian, ChestPack }
     public enum Biome { Meadows, BlackForest, Swamp, Mountain, Plains, Mistlands, AshLands, DeepNorth, Ocean, Other }
     /// <summary>
     /// Whether stars are assigned here, kept from another source, or disabled.

@@ -5,7 +5,7 @@ using ZalraRia.Wildblood.Config;
 namespace ZalraRia.Wildblood.Stars;
 
 /// <summary>How a preset's caps are computed for one tier; the extreme numbers live in PresetTables.</summary>
-internal static class PresetCaps
+public static class PresetCaps
 {
     /// <summary>
     /// b == -1 marks "no bosses"; otherwise progress counts the tiers past b. For example, Medium
