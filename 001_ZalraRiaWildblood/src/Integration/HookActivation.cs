@@ -244,6 +244,7 @@ public static class HookActivation
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerUndodgeableDamageScopePatch",
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerUndodgeableDodgeQueryPatch",
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerUndodgeableProjectileScopePatch",
+        "ZalraRia.Wildblood.AdoptedCm.CreatureManagerVortexProjectileImpactScopePatch",
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerVortexDirectProjectileDamagePatch",
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerVortexRpcDamageMarkerPatch",
     ];
