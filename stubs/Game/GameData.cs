@@ -185,7 +185,8 @@ public static class GameData
         StartLocations.Add(("Beech_Stub", new Vector3(4f, 0f, 12f)));
         StartLocations.Add(("Spawner_GreydwarfNest", new Vector3(1500f, 0f, 0f)));
 
-        foreach (var (key, text) in new[] { ("$msg_added", "Added"), ("$msg_youdied", "You died"), ("$msg_offerwrong", "This offering is not accepted"),
+        foreach (var (key, text) in new[] { ("$item_stack", "Stack"), ("$item_weight", "Weight"), ("$item_quality", "Quality"), ("$item_armor", "Armor"),
+                     ("$item_blockpower", "Block power"), ("$item_damage", "Damage"), ("$item_newgameplusitem", "World level"), ("$inventory_pickup", "Pick up"), ("$msg_added", "Added"), ("$msg_youdied", "You died"), ("$msg_offerwrong", "This offering is not accepted"),
                      ("$msg_incompleteoffering", "The offering is not complete"), ("$msg_offerdone", "The altar stirs; something is coming") })
             Word(key, text);
     }

@@ -89,6 +89,24 @@ public class ItemDrop : MonoBehaviour
             m_pickedUp = pkg.ReadBool();
         }
 
+        /// <summary>The tooltip text of an item: name, description and its numbers.</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
+        {
+            SharedData shared = item.m_shared;
+            var text = new System.Text.StringBuilder(shared.m_name + "\n" + shared.m_description);
+            int stack = stackOverride >= 0 ? stackOverride : item.m_stack;
+            if (shared.m_maxStackSize > 1) text.Append("\n$item_stack: " + stack + "/" + shared.m_maxStackSize);
+            text.Append("\n$item_weight: " + (shared.m_weight * stack).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture));
+            if (shared.m_maxQuality > 1) text.Append("\n$item_quality: " + qualityLevel);
+            if (shared.m_armor > 0f) text.Append("\n$item_armor: " + shared.m_armor);
+            if (shared.m_blockPower > 0f) text.Append("\n$item_blockpower: " + shared.m_blockPower);
+            if (shared.m_damages.GetTotalDamage() + shared.m_damages.m_chop > 0f) text.Append("\n$item_damage: " + (shared.m_damages.GetTotalDamage() + shared.m_damages.m_chop));
+            if (worldLevel > 0f) text.Append("\n$item_newgameplusitem " + worldLevel);
+            return Localization.instance.Localize(text.ToString());
+        }
+
+        public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
+
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeaponLeft;
         public bool IsEquipable() => IsWeapon() || m_shared.m_itemType is ItemType.Shield or ItemType.Helmet or ItemType.Chest or ItemType.Legs or ItemType.Tool;
         public string PrefabName() => m_dropPrefab != null ? m_dropPrefab.name : m_shared.m_name;
@@ -169,6 +187,9 @@ public class ItemDrop : MonoBehaviour
     }
 
     public string GetHoverName() => m_itemData.m_shared.m_name;
+
+    public string GetHoverText()
+        => Localization.instance.Localize(m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "") + "\n[E] $inventory_pickup");
 
     public void Save()
     {

@@ -2,8 +2,8 @@
 // constructor fills, InitTerminal with the game's own dev commands, a line runner and AddString
 // output kept in m_chatBuffer), ConsoleCommand, ConsoleEventArgs and Console (the F5 console).
 // The dev commands let a player's actions be made from typed lines: spawn, hit, attack, kill,
-// pick up, give, equip, block, use/offer, interact, look, build, store/take, tame, go to, keys, time,
-// environment, natural spawns, test flags and save.
+// pick up, give, equip, tooltip, block, use/offer, interact, look, build, store/take, tame, go to,
+// keys, time, environment, natural spawns, test flags and save.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -224,6 +224,13 @@ public class Terminal : MonoBehaviour
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
                 args.Context?.AddString(string.Format("{0} x{1} q{2} at {3}{4}", item.PrefabName(), item.m_stack, item.m_quality, item.m_gridPos, item.m_equipped ? " (equipped)" : ""));
         });
+        new ConsoleCommand("tooltip", "[item] - shows an inventory item's tooltip", args =>
+        {
+            Player player = Me(args);
+            ItemDrop.ItemData item = player != null && args.Length > 1 ? FindItem(player, args[1]) : null;
+            if (item == null) { args.Context?.AddString("You have no " + (args.Length > 1 ? args[1] : "item")); return; }
+            foreach (string line in item.GetTooltip().Split('\n')) args.Context?.AddString(line);
+        });
         new ConsoleCommand("equip", "[item] - equips an item from your inventory", args =>
         {
             Player player = Me(args);
@@ -291,7 +298,7 @@ public class Terminal : MonoBehaviour
                 OfferingBowl b => b.GetHoverText(),
                 ItemStand s => s.m_name + (s.HaveAttachment() ? " (" + s.GetAttachedItem() + ")" : ""),
                 Container c => Localization.instance.Localize(c.GetHoverName()) + " (" + c.GetInventory().NrOfItems() + " items)",
-                ItemDrop d => Localization.instance.Localize(d.GetHoverName()) + " x" + d.m_itemData.m_stack,
+                ItemDrop d => d.GetHoverText(),
                 Character c => c.GetHoverName(),
                 _ => "Nothing near."
             };

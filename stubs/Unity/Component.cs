@@ -110,6 +110,9 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
+    /// <summary>Resumes with the next frame's step, as nothing is drawn in between.</summary>
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
     /// <summary>A running IEnumerator; each Step resumes it once its current yield is satisfied.</summary>
     public sealed class Coroutine : YieldInstruction
     {

@@ -120,6 +120,12 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
+    /// <summary>No renderer: a capture is a blank texture of the screen's size.</summary>
+    public static class ScreenCapture
+    {
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
+    }
+
     public enum CursorLockMode { None, Locked, Confined }
 
     public static class Cursor

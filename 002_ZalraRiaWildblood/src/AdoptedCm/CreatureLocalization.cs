@@ -30,7 +30,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
             bool lookupBareKey = key.StartsWith("$", StringComparison.Ordinal);
             string valheimKey = lookupBareKey ? key : "$" + key;
 
-            var localization = Localization.instance;
+            var localization = global::Localization.instance;
             if (localization is null) return fallback;
 
             try
@@ -66,8 +66,8 @@ namespace ZalraRia.Wildblood.AdoptedCm
 
         internal static string LocalizeText(string text)
         {
-            if (string.IsNullOrEmpty(text) || Localization.instance is null) return text;
-            try { return Localization.instance.Localize(text); } catch { return text; }
+            if (string.IsNullOrEmpty(text) || global::Localization.instance is null) return text;
+            try { return global::Localization.instance.Localize(text); } catch { return text; }
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
         internal static readonly Setting<Toggle> ShowSneakHoverResistances =
             OwnedFlag(
                 WildbloodSettings.Display.SneakInspect,
-                WildbloodModule.CreatureDisplay);
+                WildbloodModule.Display);
 
         /// <summary>
         /// The stored value is cast straight to the enum, so its numeric order must stay
@@ -114,7 +114,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
         // ---------- Karma, enforcers and rewards ----------
 
         internal static readonly Setting<KarmaSystemMode> KarmaMode =
-            new(() => Active(WildbloodModule.KarmaEnforcers)
+            new(() => Active(WildbloodModule.Pressure)
                 ? (KarmaSystemMode)Read(WildbloodSettings.Pressure.KarmaMode)
                 : KarmaSystemMode.Off);
 
@@ -140,12 +140,12 @@ namespace ZalraRia.Wildblood.AdoptedCm
             Flag(WildbloodSettings.Pressure.BlockOmenDuringCooldown);
 
         internal static readonly Setting<Toggle> BlockNearbySpawnsWhileBossActive =
-            OwnedFlag(WildbloodSettings.Bosses.BlockSpawnsNearBoss, WildbloodModule.BossCoordination);
+            OwnedFlag(WildbloodSettings.Bosses.BlockSpawnsNearBoss, WildbloodModule.Bosses);
 
         internal static readonly Setting<Toggle> BlockNearbySpawnsWhileEnforcerActive =
-            OwnedFlag(WildbloodSettings.Pressure.BlockSpawnsNearEnforcer, WildbloodModule.KarmaEnforcers);
+            OwnedFlag(WildbloodSettings.Pressure.BlockSpawnsNearEnforcer, WildbloodModule.Pressure);
 
         internal static readonly Setting<Toggle> ShowKarmaValueOnMinimap =
-            OwnedFlag(WildbloodSettings.Display.ShowKarmaUnderMinimap, WildbloodModule.CreatureDisplay);
+            OwnedFlag(WildbloodSettings.Display.ShowKarmaUnderMinimap, WildbloodModule.Display);
     }
 }

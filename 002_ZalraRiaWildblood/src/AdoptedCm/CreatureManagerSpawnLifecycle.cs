@@ -261,7 +261,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
                 SpawnSource.PlayerSummon => CreatureSpawnSourceKind.PlayerSummon,
                 SpawnSource.Breeding => CreatureSpawnSourceKind.Breeding,
                 SpawnSource.Egg => CreatureSpawnSourceKind.Egg,
-                SpawnSource.GrowUp => CreatureSpawnSourceKind.Growup,
+                SpawnSource.Growup => CreatureSpawnSourceKind.Growup,
                 SpawnSource.TamedRestore => CreatureSpawnSourceKind.TamedRestore,
                 SpawnSource.Unknown => CreatureSpawnSourceKind.Unknown,
                 _ => CreatureSpawnSourceKind.Managed
@@ -276,9 +276,9 @@ namespace ZalraRia.Wildblood.AdoptedCm
                 CreatureSpawnSourceKind.PlayerSummon => SpawnSource.PlayerSummon,
                 CreatureSpawnSourceKind.Breeding => SpawnSource.Breeding,
                 CreatureSpawnSourceKind.Egg => SpawnSource.Egg,
-                CreatureSpawnSourceKind.Growup => SpawnSource.GrowUp,
+                CreatureSpawnSourceKind.Growup => SpawnSource.Growup,
                 CreatureSpawnSourceKind.TamedRestore => SpawnSource.TamedRestore,
-                CreatureSpawnSourceKind.Managed => SpawnSource.Managed,
+                CreatureSpawnSourceKind.Managed => SpawnSource.Unknown,
                 _ => SpawnSource.Unknown
             };
         }

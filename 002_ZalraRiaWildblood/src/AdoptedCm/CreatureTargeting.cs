@@ -1,11 +1,87 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.AdoptedCm
 {
+    /// <summary>
+    /// Player target switching: now and then a creature that found a player turns to another
+    /// hostile player it can sense and reach, and keeps that one for the hold time. Hunting or
+    /// provoked creatures keep their own choice; only the creature's owner decides.
+    /// </summary>
+    internal static class CreatureTargeting
+    {
+        private sealed class State
+        {
+            internal long Generation;
+            internal float NextAttempt;
+            internal Player Held;
+            internal float HoldUntil;
+        }
+
+        private static readonly Dictionary<int, State> states = new Dictionary<int, State>();
+        private static float interval = float.NaN;
+
+        internal static Character SelectTarget(Character found, MonsterAI self, Character character, ZNetView nview)
+        {
+            if (!TargetingSettings.Enabled || self == null || character == null || nview == null ||
+                !nview.IsValid() || !nview.IsOwner() || TargetingSettings.Priority(self, character))
+                return found;
+            float now = Time.time;
+            float every = TargetingSettings.Interval;
+            // A changed interval restarts every pending attempt.
+            if (every != interval)
+            {
+                interval = every;
+                states.Clear();
+            }
+            long generation = TargetingSettings.Generation;
+            int id = character.GetInstanceID();
+            if (!states.TryGetValue(id, out State state) || state.Generation != generation)
+                states[id] = state = new State { Generation = generation, NextAttempt = now + every };
+            if (state.Held != null)
+            {
+                // The game dropping its target ends the hold too.
+                if (found != null && now < state.HoldUntil && !state.Held.IsDead() && Senses(self, character, state.Held))
+                    return state.Held;
+                state.Held = null;
+            }
+            if (!(found is Player current) || now < state.NextAttempt) return found;
+            // Failed and unreachable selections still wait the whole interval.
+            state.NextAttempt = now + every;
+            if (UnityEngine.Random.Range(0, 100) >= TargetingSettings.Chance) return found;
+            List<Player> others = Player.GetAllPlayers()
+                .Where(player => player != current && !player.IsDead() && Senses(self, character, player)).ToList();
+            if (others.Count == 0) return found;
+            Player chosen = others[UnityEngine.Random.Range(0, others.Count)];
+            if (!TargetingSettings.HasPath(self, chosen)) return found;
+            if (TargetingSettings.Hold > 0f)
+            {
+                state.Held = chosen;
+                state.HoldUntil = now + TargetingSettings.Hold;
+            }
+            return chosen;
+        }
+
+        private static bool Senses(MonsterAI self, Character character, Player player) =>
+            BaseAI.IsEnemy(character, player) &&
+            Vector3.Distance(player.transform.position, character.transform.position) <= self.m_viewRange;
+
+        internal static void ForgetCharacter(Character character)
+        {
+            if (character != null) states.Remove(character.GetInstanceID());
+        }
+
+        internal static void ResetRuntimeState()
+        {
+            states.Clear();
+            interval = float.NaN;
+        }
+    }
+
     [HarmonyPatch]
     static class CreatureTargetingPatch
     {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible.Plugin;
+using static ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Wildblood.AdoptedCm;
 

@@ -5,8 +5,8 @@ using System.Text;
 using HarmonyLib;
 using ZalraRia.Wildblood.Integration;
 using ZalraRia.Wildblood.Runtime;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
-using SessionSnapshot = ZalraRia.Meadworks.Crucible.SessionSnapshot;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
+using SessionSnapshot = ZalraRia.Cyribex.Crucible.SessionSnapshot;
 
 namespace ZalraRia.Wildblood.AdoptedCm {
     internal static class NativePressurePersistence {
@@ -30,7 +30,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
 
         private static bool Authority =>
             StorageAuthority && Plugin.NativeRulesReady &&
-            WildbloodModules.Active(WildbloodModule.ModifierSet);
+            WildbloodModules.Active(WildbloodModule.Pressure);
 
         private static string PathFor(long id) {
             return Path.Combine(

@@ -18,7 +18,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                 ) && chance > 0f &&
                 chance <= 0.3f &&
                 Runtime.WildbloodModules.Active(
-                    Integration.WildbloodModule.Scaling
+                    Integration.WildbloodModule.Loot
                 ) &&
                 ZoneSystem.instance != null &&
                 !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap) &&

@@ -8,7 +8,7 @@ internal static class TargetingSettings
 {
     /// <summary>Non-backfilled optional module defaults to Off when this process has no Native settings.</summary>
     internal static bool Enabled => ZalraRia.Wildblood.Runtime.Plugin.NativeRulesReady &&
-        ZalraRia.Wildblood.Runtime.WildbloodModules.Active(ZalraRia.Wildblood.Integration.WildbloodModule.Retargeting);
+        ZalraRia.Wildblood.Runtime.WildbloodModules.Active(ZalraRia.Wildblood.Integration.WildbloodModule.AI);
     /// <summary>
     /// These fallbacks apply only when no settings object exists.
     /// </summary>
@@ -16,7 +16,7 @@ internal static class TargetingSettings
     internal static int Chance => ZalraRia.Wildblood.Runtime.Plugin.Settings?.Get(ZalraRia.Wildblood.Config.WildbloodSettings.AI.Chance) ?? 25;
     internal static float Hold => ZalraRia.Wildblood.Runtime.Plugin.Settings?.Get(ZalraRia.Wildblood.Config.WildbloodSettings.AI.Hold) ?? 5f;
     /// <summary>Changes with every world session so instance marks never cross a reconnect or world change.</summary>
-    internal static long Generation => ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
+    internal static long Generation => ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
 
     /// <summary>
     /// A creature counts as prioritised when it is hunting or provoked. A missing Devourers

@@ -155,7 +155,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                 // time.
                 foreach (var entry in table.Entries.Where(entry => entry.Prefab == prefab))
                     working[NativeLuckCounters.Bucket(
-                        entry.Prefab.GetStableHashCode(), entry.Chance)] = entry.Total;
+                        entry.Prefab.GetStableHashCode(), entry.Chance)] = entry.Counter;
                 weightedRows.Add(row);
                 if (credit != null)
                 {
@@ -444,7 +444,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             bool lucky = credit == null &&
                 Plugin.Settings?.Get<bool>(WildbloodSettings.Cheats.LuckyKills) == true;
             if (__instance == null ||
-                (credit == null && (StorageManager.CurrentMode == LuckMode.Disabled ||
+                (credit == null && (StorageManager.CurrentMode == LuckMode.Off ||
                     (!lucky && !StorageManager.IsPersistenceEnabled)))) return;
             var c = __instance.m_character;
             // Only the owner of the character's network view rolls drops, so only it tracks pity.
@@ -452,11 +452,11 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             if (Player.m_localPlayer != null && ZNet.instance != null && ZNet.m_world != null)
                 StorageManager.EnsureLoaded(Player.m_localPlayer, ZNet.instance.GetWorldUID());
             var lead = credit;
-            // With no credit, no cheat and no enclosing scope, only Bottle mode needs a scope.
+            // With no credit, no cheat and no enclosing scope, only LocalPersisted mode needs a scope.
             if (lead == null && !lucky && current == null &&
-                StorageManager.CurrentMode != LuckMode.Bottle) return;
+                StorageManager.CurrentMode != LuckMode.LocalPersisted) return;
             __state = new CounterScope(__instance, lead, lucky,
-                StorageManager.CurrentMode == LuckMode.Bottle);
+                StorageManager.CurrentMode == LuckMode.LocalPersisted);
             // A partial Enter is undone before the exception propagates.
             try { __state.Enter(); } catch { __state.Restore(); throw; }
         }

@@ -24,10 +24,10 @@ namespace ZalraRia.Wildblood.AdoptedLuck
         private static long generation=-1L;
         private static bool Session(out long world,out long currentGeneration){
             world=0L;
-            currentGeneration=ZalraRia.Meadworks.Crucible.Plugin.Session.Generation;
-            if(!global::ZNet.instance||global::ZNet.m_world==null||!ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady||StorageManager.CurrentMode != ZalraRia.Wildblood.Luck.LuckMode.Adopted)return false;
+            currentGeneration=ZalraRia.Cyribex.Crucible.Plugin.Session.Generation;
+            if(!global::ZNet.instance||global::ZNet.m_world==null||!ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady||StorageManager.CurrentMode != ZalraRia.Wildblood.Luck.LuckMode.Attributed)return false;
             world=global::ZNet.instance.GetWorldUID();
-            return world!=0L&&ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId==world;
+            return world!=0L&&ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId==world;
         }
         internal static void Tick(){
             if(!Session(out long world,out long currentGeneration))return;
@@ -116,7 +116,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             };return true;
         }
         internal static void Send(Credit credit,List<LuckDelta> deltas){
-            if(StorageManager.CurrentMode==LuckMode.Adopted)return;
+            if(StorageManager.CurrentMode==LuckMode.Attributed)return;
             if(!Session(out var world,out var generation)||world!=credit.World||generation!=credit.Generation||(Plugin.Settings?.Get(WildbloodSettings.Cheats.LuckyKills)??false)||!NativeRpcOwnership.OwnsView(credit.View,NativeRpcOwner.LuckPlayer)||deltas.Count>MaximumRows)return;
             var weighted=deltas.Exists(delta=>delta.Weighted);
             // Weighted rows are sent only when the attacker advertised protocol 1 both at capture
@@ -138,7 +138,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
         }
         private static bool OwnedLocal(Player player,ZNetView view,long world,long capturedGeneration){return player&&player==global::Player.m_localPlayer&&player.m_nview==view&&view.IsValid()&&view.IsOwner()&&NativeRpcOwnership.OwnsView(view,NativeRpcOwner.LuckPlayer)&&Session(out var currentWorld,out var currentGeneration)&&world==currentWorld&&capturedGeneration==currentGeneration&&Plugin.Settings?.Get(WildbloodSettings.Cheats.LuckyKills)!=true;}
         private static void Receive(Player player,ZNetView view,long world,long capturedGeneration,long sender,ZPackage package){
-            if(StorageManager.CurrentMode==LuckMode.Adopted||LuckDeathAdmission.Holds(player,world))return;
+            if(StorageManager.CurrentMode==LuckMode.Attributed||LuckDeathAdmission.Holds(player,world))return;
             if(!OwnedLocal(player,view,world,capturedGeneration)||package is null||package.Size()>MaximumPacketBytes||ZDOMan.instance is null||!ZNetScene.instance||!ZNet.instance)return;
             var deadId=ZDOID.None;var reserved=false;
             try{

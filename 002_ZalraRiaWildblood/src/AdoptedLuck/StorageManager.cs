@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Integration;
 using ZalraRia.Wildblood.Luck;
@@ -57,11 +56,11 @@ internal static class StorageManager
         get
         {
             var settings = Plugin.Settings;
-            if (settings is null || ZoneSystem.instance == null) return LuckMode.Disabled;
+            if (settings is null || ZoneSystem.instance == null) return LuckMode.Off;
             return LuckPolicy.Mode(WildbloodModules.Active(WildbloodModule.Luck),
                 settings.Get(WildbloodSettings.Luck.PersistCounters),
                 settings.Get(WildbloodSettings.Luck.AttributeToKiller),
-                ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap),
+                ZoneSystem.instance.GetGlobalKey(GlobalKeys.PseudoCounterOff),
                 WildbloodModules.ProductActive(out _));
         }
     }
@@ -70,7 +69,7 @@ internal static class StorageManager
         get
         {
             var mode = CurrentMode;
-            return mode == LuckMode.CustomData || mode == LuckMode.Machine;
+            return mode == LuckMode.Attributed || mode == LuckMode.LocalPersisted;
         }
     }
 
@@ -119,7 +118,7 @@ internal static class StorageManager
         writable = formatWritable;
         if (!writable)
             Plugin.NativeLogger?.LogWarning("Luck data contains unsupported or malformed entries; original character data is retained and writes are refused.");
-        if (loadedMode == LuckMode.Machine) LoadMachineCounters(player);
+        if (loadedMode == LuckMode.LocalPersisted) LoadMachineCounters(player);
         Publish(player);
     }
 
@@ -149,7 +148,7 @@ internal static class StorageManager
                 ReleaseMachineCounters();
             }
             loadedMode = CurrentMode;
-            if (loadedMode == LuckMode.Machine) LoadMachineCounters(player);
+            if (loadedMode == LuckMode.LocalPersisted) LoadMachineCounters(player);
         }
         Publish(player);
     }
@@ -204,7 +203,7 @@ internal static class StorageManager
     internal static void StoreNativeNames(LuckTable table)
     {
         if (!ownsMachineCounters || !nativeNamesWritable) return;
-        foreach (var entry in table.Entries) nativeNames.Set(entry.Prefab, entry.Chance, entry.Count);
+        foreach (var entry in table.Entries) nativeNames.Set(entry.Prefab, entry.Chance, entry.Counter);
     }
 
     private static void ReleaseMachineCounters()
@@ -251,7 +250,7 @@ internal static class StorageManager
         if (!LocalWorld(player, worldUid) || !IsPersistenceEnabled) return;
         EnsureLoaded(player, worldUid);
         if (!ReferenceEquals(loadedPlayer, player) || loadedWorld != worldUid) return;
-        if (loadedMode == LuckMode.Machine) WriteMachineCounters(player);
+        if (loadedMode == LuckMode.LocalPersisted) WriteMachineCounters(player);
         else WriteCustomData(player);
         Publish(player);
     }
@@ -287,7 +286,7 @@ internal static class StorageManager
             !player.m_nview.IsOwner() || player.m_customData is null || Game.instance == null ||
             Game.instance.GetPlayerProfile()?.GetPlayerID() != player.GetPlayerID() ||
             player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out var sessionCharacter) ||
-            sessionWorld != worldUid || CurrentMode != LuckMode.CustomData || ownsMachineCounters ||
+            sessionWorld != worldUid || CurrentMode != LuckMode.Attributed || ownsMachineCounters ||
             !ledger.MatchesStore(worldUid, player.GetPlayerID()) ||
             ledger.OwnerEpoch != LuckDeathAdmission.CurrentOwnerEpoch ||
             retained.Grant.OwnerEpoch == ledger.OwnerEpoch ||
@@ -300,7 +299,7 @@ internal static class StorageManager
         if (retained.Result is null || (legacy != retained.Grant.BaseImage && legacy != retained.Result.FinalImage)) return false;
         if (loadedPlayer is not null)
         {
-            if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.CustomData) return false;
+            if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.Attributed) return false;
         }
         if (!ReferenceEquals(loadedPlayer, player) || loadedWorld != worldUid)
         {
@@ -320,7 +319,7 @@ internal static class StorageManager
             !player.m_nview.IsOwner() || player.m_customData is null || Game.instance == null ||
             Game.instance.GetPlayerProfile()?.GetPlayerID() != player.GetPlayerID() ||
             player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out var sessionCharacter) ||
-            sessionWorld != worldUid || CurrentMode != LuckMode.CustomData || ownsMachineCounters ||
+            sessionWorld != worldUid || CurrentMode != LuckMode.Attributed || ownsMachineCounters ||
             !ledger.MatchesStore(worldUid, player.GetPlayerID()) ||
             ledger.OwnerEpoch != LuckDeathAdmission.CurrentOwnerEpoch ||
             plan.World != worldUid || plan.Player != player.GetPlayerID()) return false;
@@ -330,7 +329,7 @@ internal static class StorageManager
         if (!ledger.ValidateCounterPlan(plan, legacy) || !CanPreserveFormat(legacy)) return false;
         if (loadedPlayer is not null)
         {
-            if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.CustomData) return false;
+            if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.Attributed) return false;
             if (!writable || !ledger.ValidateCounterPlan(plan, LuckCodec.Write(counters))) return false;
         }
         if (!ReferenceEquals(loadedPlayer, player) || loadedWorld != worldUid) LoadPlayerData(player, worldUid, importLegacy: false);
@@ -357,7 +356,7 @@ internal static class StorageManager
     {
         // Decision commits publish even outside custom-data mode; other publishes need both loaded
         // and current mode to be custom data.
-        if ((!decision && (loadedMode != LuckMode.CustomData || CurrentMode != LuckMode.CustomData)) || !writable)
+        if ((!decision && (loadedMode != LuckMode.Attributed || CurrentMode != LuckMode.Attributed)) || !writable)
             return;
         var nview = player.m_nview;
         if (nview == null || !nview.IsValid() || !nview.IsOwner())
@@ -383,7 +382,7 @@ internal static class StorageManager
         Revision++;
         loadedPlayer = null;
         loadedWorld = loadedPlayerId = 0L;
-        loadedMode = LuckMode.Disabled;
+        loadedMode = LuckMode.Off;
         counters = new();
         writable = false;
         ownsMachineCounters = false;

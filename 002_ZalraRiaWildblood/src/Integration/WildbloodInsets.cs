@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible.UI;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;

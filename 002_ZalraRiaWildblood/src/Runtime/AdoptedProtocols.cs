@@ -1,20 +1,13 @@
 using BepInEx;
 using BepInEx.Bootstrap;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.AdoptedCm;
 using ZalraRia.Wildblood.Adopted;
-using ZalraRia.Wildblood.Adopted.Boss;
-using ZalraRia.Wildblood.Adopted.Fishing;
-using ZalraRia.Wildblood.Adopted.Lava;
 using ZalraRia.Wildblood.Adopted.Patches;
-using ZalraRia.Wildblood.Adopted.State;
 using ZalraRia.Wildblood.Adopted.Transfers;
 using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Config;
-using ZalraRia.Wildblood.Fishing;
 using ZalraRia.Wildblood.Integration;
-using ZalraRia.Wildblood.Lava;
-using ZalraRia.Wildblood.Persistence;
 using ZalraRia.Wildblood.Transfers;
 using HarmonyLib;
 using System;
@@ -53,18 +46,18 @@ namespace ZalraRia.Wildblood.Runtime
             {
                 return Plugin.NativeRulesReady && ZalraRia.Wildblood.AdoptedCm.NativeModifierRules.Ready && WildbloodModules.Active(WildbloodModule.Bosses) && Plugin.Settings is { } settings
                     && settings.Get(WildbloodSettings.Bosses.TamedPressure) && !Chainloader.PluginInfos.ContainsKey("sighsorry.BossRules")
-                    && ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId != 0 && !string.IsNullOrEmpty(ZalraRia.Meadworks.Crucible.Plugin.Session.SessionId) && ZNet.instance != null && ZNet.m_world != null
-                    && ZNet.instance.GetWorldUID() == ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId && ZNetScene.instance != null && ZDOMan.instance != null;
+                    && ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId != 0 && !string.IsNullOrEmpty(ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId) && ZNet.instance != null && ZNet.m_world != null
+                    && ZNet.instance.GetWorldUID() == ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId && ZNetScene.instance != null && ZDOMan.instance != null;
             }
         }
-        private static bool Authority => Active && ZNet.instance.IsServer() && ZalraRia.Meadworks.Crucible.Plugin.Session.IsAuthority;
+        private static bool Authority => Active && ZNet.instance.IsServer() && ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority;
         private static double Now => ZNet.instance.GetTimeSeconds();
         /// <summary>
         /// While a tick is running the discovery cursor is left alone, because Tick's finally block
         /// clears it once it sees the revision has moved.
         /// </summary>
         internal static void Reset() { revision++; clock.Reset(); if (!running) ClearDiscovery(); }
-        private static bool Current(long stamp, long expectedWorld, string expectedEpoch) => revision == stamp && Authority && ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId == expectedWorld && string.Equals(ZalraRia.Meadworks.Crucible.Plugin.Session.SessionId, expectedEpoch, StringComparison.Ordinal);
+        private static bool Current(long stamp, long expectedWorld, string expectedEpoch) => revision == stamp && Authority && ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId == expectedWorld && string.Equals(ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId, expectedEpoch, StringComparison.Ordinal);
         internal static void Tick()
         {
             if (!Authority) { Reset(); return; }
@@ -74,7 +67,7 @@ namespace ZalraRia.Wildblood.Runtime
             // World, session and revision are captured once so every later Current check can
             // detect a reset, world change or session change that happened while this tick was
             // running.
-            long stamp = revision; long expectedWorld = ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId; string expectedEpoch = ZalraRia.Meadworks.Crucible.Plugin.Session.SessionId;
+            long stamp = revision; long expectedWorld = ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId; string expectedEpoch = ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId;
             running = true;
             try
             {
@@ -219,7 +212,7 @@ namespace ZalraRia.Wildblood.Runtime
             // component and the tamed flag.
             return character != null && TamedPressure.Eligible(true, Alive(zdo), character.IsPlayer(), zdo.GetBool(ZDOVars.s_tamed, false), prefab!.GetComponent<MonsterAI>() != null);
         }
-        private static bool Lease(ZDO zdo, double now) => zdo.IsValid() && TamedPressure.ActiveLease(zdo.GetLong(UntilKey, 0) / 1000d, now, zdo.GetLong(WorldKey, 0), ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId, zdo.GetString(EpochKey, ""), ZalraRia.Meadworks.Crucible.Plugin.Session.SessionId);
+        private static bool Lease(ZDO zdo, double now) => zdo.IsValid() && TamedPressure.ActiveLease(zdo.GetLong(UntilKey, 0) / 1000d, now, zdo.GetLong(WorldKey, 0), ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId, zdo.GetString(EpochKey, ""), ZalraRia.Cyribex.Crucible.Plugin.Session.SessionId);
         private static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         internal static void Apply(Struck struck)
         {
@@ -254,9 +247,9 @@ namespace ZalraRia.Wildblood.Runtime
         {
             foreach (InventoryDecisionRecord record in journal.Snapshot())
                 if (!bindings.ContainsKey(record.Source))
-                { _ = Read(record.Before); _ = Read(record.After); bindings.Add(record.Source, record); if (record.State == InventoryDecision.Unsaved) unsaved.Add(record.Source); }
+                { _ = Read(record.Before); _ = Read(record.After); bindings.Add(record.Source, record); if (record.State == InventoryDecision.Decided) unsaved.Add(record.Source); }
         }
-        private bool Current => player && !TheftInventoryGuards.Loading(player) && ReferenceEquals(Player.m_localPlayer, player) && player.GetPlayerID().ToString(CultureInfo.InvariantCulture) == actor && ZalraRia.Meadworks.Crucible.Plugin.IsReady && ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId == world && player.m_nview && player.m_nview.IsValid() && player.m_nview.IsOwner() && ZNet.instance && ZNet.instance.GetWorldUID() == world;
+        private bool Current => player && !TheftInventoryGuards.Loading(player) && ReferenceEquals(Player.m_localPlayer, player) && player.GetPlayerID().ToString(CultureInfo.InvariantCulture) == actor && ZalraRia.Cyribex.Crucible.Plugin.IsReady && ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId == world && player.m_nview && player.m_nview.IsValid() && player.m_nview.IsOwner() && ZNet.instance && ZNet.instance.GetWorldUID() == world;
         public bool IsBound(string source) => Current && bindings.ContainsKey(source) && SameShape(Read(bindings[source].Before), player.GetInventory());
         internal static byte[] Bytes(Inventory inventory)
         {
@@ -368,7 +361,7 @@ namespace ZalraRia.Wildblood.Runtime
         {
             long current = ZNet.instance != null && ZNet.m_world != null ? ZNet.instance.GetWorldUID() : 0;
             // There is no ledger without a loaded world whose id matches the session's world.
-            if (current == 0 || current != ZalraRia.Meadworks.Crucible.Plugin.Session.WorldId) return null;
+            if (current == 0 || current != ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId) return null;
             // Changing worlds disposes the previous ledger before a new one is opened.
             if (ledger != null && world == current) return ledger; Reset(); world = current;
             try

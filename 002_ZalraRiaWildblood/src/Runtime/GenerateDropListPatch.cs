@@ -28,7 +28,7 @@ static class GenerateDropListPatch {
     try {
       var settings = Plugin.Settings;
       if (settings == null || __instance == null || __result == null ||
-          !WildbloodModules.Active(WildbloodModule.LootRedistribution)) return;
+          !WildbloodModules.Active(WildbloodModule.Loot)) return;
 
       DropMultipliers multipliers = settings.Multipliers;
       // With no multipliers set, the native list is left untouched.

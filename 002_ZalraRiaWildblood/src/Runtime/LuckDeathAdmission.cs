@@ -134,7 +134,7 @@ internal static class LuckDeathAdmission
         internal EpochValue(long generation, string text) { Generation = generation; Text = text; }
     }
     private static bool Active => !stopped && !faulted && Plugin.Ready && ZalraRia.Cyribex.Crucible.Plugin.IsReady && CapabilityReady &&
-        StorageManager.CurrentMode == LuckMode.Pity && Plugin.Settings?.Get(WildbloodSettings.Cheats.LuckyKills) != true &&
+        StorageManager.CurrentMode == LuckMode.Attributed && Plugin.Settings?.Get(WildbloodSettings.Cheats.LuckyKills) != true &&
         CharacterDropPatch.WeightedDecisionApplied;
     internal static bool ReadyForDeath(Character source)
     {
@@ -304,9 +304,9 @@ internal static class LuckDeathAdmission
             if (flight.Phase == "Result" && flight.Result != null)
                 Send(flight, LuckDecisionCodec.EncodeResult(flight.Result));
             else if (flight.Phase == "Ack" && flight.Grant != null)
-                Send(flight, LuckDecisionCodec.EncodeGrant(flight.Grant, LuckDecisionMessageKind.Ack));
+                Send(flight, LuckDecisionCodec.EncodeGrant(flight.Grant, LuckDecisionMessageKind.Acknowledge));
             else if (flight.Phase is "Waiting" or "Uncertain")
-                Send(flight, LuckDecisionCodec.EncodeRequest(flight.Request, LuckDecisionMessageKind.Retry));
+                Send(flight, LuckDecisionCodec.EncodeRequest(flight.Request, LuckDecisionMessageKind.Status));
         }
     }
 
@@ -338,7 +338,7 @@ internal static class LuckDeathAdmission
             // Only operations not yet Acknowledged or Terminal need recovery. More than one of
             // these is refused rather than guessed at.
             var operations = owner.Ledger.RetainedOperations()
-                .Where(o => o.State is not LuckRecoveryState.Acknowledged and not LuckRecoveryState.Terminal)
+                .Where(o => o.State is not LuckRecoveryState.Acknowledged and not LuckRecoveryState.RecoveredTerminal)
                 .ToArray();
             var zdo = player.m_nview!.GetZDO();
             string pending = zdo.GetString(PendingKey, "");
@@ -373,14 +373,14 @@ internal static class LuckDeathAdmission
                 zdo.GetString(EpochKey, "") != owner.Epoch)
             { recoveryReason = "PublicationReadbackFailed"; return; }
             if (!epochMismatch) { recoveryReason = "CurrentEpochProtocol"; return; }
-            if (operation.State == LuckRecoveryState.Granted) { recoveryReason = "UnresolvedNoResult"; return; }
-            if (result == null || (operation.State != LuckRecoveryState.ResultReceipted &&
-                operation.State != LuckRecoveryState.Applied)) { recoveryReason = "UnsupportedRetainedState"; return; }
-            // An Applied operation has already advanced the ledger one step past the result's
-            // revision, so it expects result.Revision + 1. A ResultReceipted one still sits at
+            if (operation.State == LuckRecoveryState.UnresolvedNoResult) { recoveryReason = "UnresolvedNoResult"; return; }
+            if (result == null || (operation.State != LuckRecoveryState.DurableResultPendingApply &&
+                operation.State != LuckRecoveryState.AppliedAwaitingReceipt)) { recoveryReason = "UnsupportedRetainedState"; return; }
+            // An AppliedAwaitingReceipt operation has already advanced the ledger one step past the result's
+            // revision, so it expects result.Revision + 1. A DurableResultPendingApply one still sits at
             // result.Revision. checked makes a revision at long.MaxValue throw instead of
             // wrapping.
-            long expectedRevision = operation.State == LuckRecoveryState.Applied ? checked(result.Revision + 1) : result.Revision;
+            long expectedRevision = operation.State == LuckRecoveryState.AppliedAwaitingReceipt ? checked(result.Revision + 1) : result.Revision;
             if (owner.Ledger.Revision(owner.World, owner.Player) != expectedRevision)
             { recoveryReason = "RevisionConflict"; return; }
             string stored = player.m_customData!.TryGetValue(StorageManager.GetStorageKey(owner.World), out string current) ? current : "";
@@ -405,7 +405,7 @@ internal static class LuckDeathAdmission
                 (player.m_customData!.TryGetValue(StorageManager.GetStorageKey(owner.World), out string observed)
                     ? observed : "") != result.FinalImage)
             { recoveryReason = "CommitReadbackFailed"; return; }
-            bool applyTransition = operation.State == LuckRecoveryState.ResultReceipted;
+            bool applyTransition = operation.State == LuckRecoveryState.DurableResultPendingApply;
             if (applyTransition && !owner.Ledger.RecoverApplied(owner.World, owner.Player, operation, finalImage))
             { recoveryReason = "LedgerTransitionRefused"; return; }
             if (commitWrite || applyTransition) recoveredCount++;
@@ -429,7 +429,7 @@ internal static class LuckDeathAdmission
 
     internal static bool MayLoadCounter(Player player, long world)
     {
-        if (StorageManager.CurrentMode != LuckMode.Pity)
+        if (StorageManager.CurrentMode != LuckMode.Attributed)
             return true;
         if (!Session(out long liveWorld, out long generation) || liveWorld != world ||
             player != Player.m_localPlayer || player.GetPlayerID() == 0 || player.m_nview == null ||
@@ -534,7 +534,7 @@ internal static class LuckDeathAdmission
         try
         {
             var kind = LuckDecisionCodec.PeekKind(bytes);
-            if (kind == LuckDecisionMessageKind.Probe)
+            if (kind == LuckDecisionMessageKind.Stale)
             {
                 var probe = LuckDecisionCodec.DecodeRequest(bytes);
                 if (!requests.TryGetValue(probe.Id, out var known) || sender != known.Request.RecipientOwner ||
@@ -572,7 +572,7 @@ internal static class LuckDeathAdmission
                 Send(retry, LuckDecisionCodec.EncodeRequest(replacement, LuckDecisionMessageKind.Request));
                 return;
             }
-            if (kind is LuckDecisionMessageKind.Granted or LuckDecisionMessageKind.Applied or LuckDecisionMessageKind.Acknowledged)
+            if (kind is LuckDecisionMessageKind.Grant or LuckDecisionMessageKind.Applied or LuckDecisionMessageKind.Acknowledged)
             {
                 var grant = LuckDecisionCodec.DecodeGrant(bytes);
                 if (!requests.TryGetValue(grant.Request.Id, out var flight) || sender != flight.Request.RecipientOwner ||
@@ -583,8 +583,8 @@ internal static class LuckDeathAdmission
                     return;
                 // A second grant for the same request must be byte-identical to the first, so a
                 // grant can never be swapped once accepted.
-                if (flight.Grant != null && !LuckDecisionCodec.EncodeGrant(flight.Grant, LuckDecisionMessageKind.Granted)
-                        .SequenceEqual(LuckDecisionCodec.EncodeGrant(grant, LuckDecisionMessageKind.Granted)))
+                if (flight.Grant != null && !LuckDecisionCodec.EncodeGrant(flight.Grant, LuckDecisionMessageKind.Grant)
+                        .SequenceEqual(LuckDecisionCodec.EncodeGrant(grant, LuckDecisionMessageKind.Grant)))
                     return;
                 if (flight.Grant == null)
                 {
@@ -604,7 +604,7 @@ internal static class LuckDeathAdmission
                     if (flight.Result == null)
                         return;
                     flight.Phase = "Ack"; flight.Next = 0;
-                    Send(flight, LuckDecisionCodec.EncodeGrant(grant, LuckDecisionMessageKind.Ack));
+                    Send(flight, LuckDecisionCodec.EncodeGrant(grant, LuckDecisionMessageKind.Acknowledge));
                     return;
                 }
                 if (flight.Phase == "Waiting")
@@ -620,11 +620,11 @@ internal static class LuckDeathAdmission
             {
                 incoming = LuckDecisionCodec.DecodeResult(bytes); request = incoming.Request;
             }
-            else if (kind == LuckDecisionMessageKind.Ack)
+            else if (kind == LuckDecisionMessageKind.Acknowledge)
             {
                 ack = LuckDecisionCodec.DecodeGrant(bytes); request = ack.Request;
             }
-            else if (kind == LuckDecisionMessageKind.Request || kind == LuckDecisionMessageKind.Retry)
+            else if (kind == LuckDecisionMessageKind.Request || kind == LuckDecisionMessageKind.Status)
             {
                 request = LuckDecisionCodec.DecodeRequest(bytes);
             }
@@ -646,15 +646,15 @@ internal static class LuckDeathAdmission
             if (view.GetZDO().GetString(PendingKey, "").Length != 0 && !owner.Held)
                 return;
             // A request built against a stale epoch or revision is not granted. The ledger decides
-            // whether the requester should rebase (Probe) or whether the decision is already
+            // whether the requester should rebase (Stale) or whether the decision is already
             // settled (Acknowledged).
             if (!owner.Facts.ContainsKey(request.Id) &&
                 (request.ExpectedOwnerEpoch != owner.Ledger.OwnerEpoch ||
                  request.ExpectedRevision != owner.Ledger.Revision(world, player.GetPlayerID())))
             {
                 var stale = owner.Ledger.Ask(request, "");
-                if (stale.State == LuckDecisionState.Replaced)
-                    LuckAttributionRuntime.SendDecision(player, sender, LuckDecisionCodec.EncodeRequest(request, LuckDecisionMessageKind.Probe));
+                if (stale.State == LuckDecisionState.Stale)
+                    LuckAttributionRuntime.SendDecision(player, sender, LuckDecisionCodec.EncodeRequest(request, LuckDecisionMessageKind.Stale));
                 else if (stale.State == LuckDecisionState.Acknowledged && stale.Grant != null)
                     LuckAttributionRuntime.SendDecision(player, sender, LuckDecisionCodec.EncodeGrant(stale.Grant, LuckDecisionMessageKind.Acknowledged));
                 return;
@@ -681,10 +681,10 @@ internal static class LuckDeathAdmission
                 if (offered.Grant == null || !Replay(facts, offered.Grant, incoming, out string final))
                     return;
                 reply = owner.Ledger.Submit(incoming, final);
-                if (reply.State == LuckDecisionState.Ready)
+                if (reply.State == LuckDecisionState.Granted)
                 {
                     // The counters are written before the ledger marks Applied. A crash between
-                    // the two leaves a ResultReceipted entry that Recover completes.
+                    // the two leaves a DurableResultPendingApply entry that Recover completes.
                     if (!StorageManager.CommitDecision(player, world, offered.Grant.BaseImage, final))
                         return;
                     reply = owner.Ledger.MarkApplied(incoming);
@@ -713,20 +713,20 @@ internal static class LuckDeathAdmission
                     owner.Facts.Remove(owner.Terminals.Dequeue());
             }
             Publish(player, owner, reply.Grant);
-            if (reply.State == LuckDecisionState.Replaced)
+            if (reply.State == LuckDecisionState.Stale)
             {
                 // Unused facts are dropped so that a rebased request can authenticate again from
                 // scratch.
                 if (!facts.Granted && owner.Facts.TryGetValue(request.Id, out var current) && ReferenceEquals(facts, current))
                     owner.Facts.Remove(request.Id);
                 LuckAttributionRuntime.SendDecision(player, sender,
-                    LuckDecisionCodec.EncodeRequest(request, LuckDecisionMessageKind.Probe));
+                    LuckDecisionCodec.EncodeRequest(request, LuckDecisionMessageKind.Stale));
                 return;
             }
-            if (reply.Grant == null || reply.State is not (LuckDecisionState.Granted or LuckDecisionState.Applied or LuckDecisionState.Acknowledged))
+            if (reply.Grant == null || reply.State is not (LuckDecisionState.Prepared or LuckDecisionState.Applied or LuckDecisionState.Acknowledged))
                 return;
             var response = reply.State == LuckDecisionState.Acknowledged ? LuckDecisionMessageKind.Acknowledged :
-                reply.State == LuckDecisionState.Applied ? LuckDecisionMessageKind.Applied : LuckDecisionMessageKind.Granted;
+                reply.State == LuckDecisionState.Applied ? LuckDecisionMessageKind.Applied : LuckDecisionMessageKind.Grant;
             LuckAttributionRuntime.SendDecision(player, sender, LuckDecisionCodec.EncodeGrant(reply.Grant, response));
         }
         catch (Exception error)
@@ -766,7 +766,7 @@ internal static class LuckDeathAdmission
             // While nothing is held, pending is cleared only for the request it names, and only
             // once the journal shows that request settled.
             if (grant != null && pending == grant.Request.Id && owner.Ledger.RetainedOperations()
-                .Any(o => o.Grant.Request.Id == pending && o.State is LuckRecoveryState.Acknowledged or LuckRecoveryState.Terminal))
+                .Any(o => o.Grant.Request.Id == pending && o.State is LuckRecoveryState.Acknowledged or LuckRecoveryState.RecoveredTerminal))
                 zdo.Set(PendingKey, "");
         }
         else if (grant != null && (pending.Length == 0 || pending == grant.Request.Id))
@@ -843,7 +843,7 @@ internal static class LuckDeathAdmission
                     same++;
             }
             double maximumReset = 0;
-            if (same == 0 || !NativeLuckCounters.TryMaximumReset(delta.Chance, totals, ref maximumReset))
+            if (same == 0 || !NativeLuckCounters.TryMaximumReset(delta.Chance, totals, out maximumReset))
                 return false;
             // A native consumption may use at most one unit per matching row. For example, two
             // rows of the same prefab in the same bucket allow Consumed of 1 or 2.
@@ -939,7 +939,7 @@ internal static class LuckDeathAdmission
         int candidateStars = zdo != null ? TraitStore.Load(zdo).Stars : Math.Max(0, level - 1);
         // Every setting or module flag that can change drop rolls goes into the hash. A mismatch
         // between request time and death time, or between machines, invalidates the decision.
-        string text = $"{level}:{NativePseudoChancePatch.Applied}:{CharacterDropPatch.WeightedDecisionApplied}:{WildbloodModules.Active(WildbloodModule.Adopted)}:" +
+        string text = $"{level}:{NativePseudoChancePatch.Applied}:{CharacterDropPatch.WeightedDecisionApplied}:{WildbloodModules.Active(WildbloodModule.Loot)}:" +
             $"{controller != null}:{controller?.Ready}:{controller?.KeepsNativeLevel}:{controller?.LootOnly}:{controller?.HordeOnly}:" +
             $"{RuleState.Active.KeepsLevel(candidateStars, character != null && character.IsBoss())}:{RuleState.Active.Loot.Mode}:" +
             $"{Plugin.Settings?.Get(WildbloodSettings.Luck.TameCreditRange).ToString("R", CultureInfo.InvariantCulture)}:" +
@@ -957,7 +957,7 @@ internal static class LuckDeathAdmission
         (float, int) entry = default;
         foreach (var text in result.Decisions)
         {
-            if (!LuckDelta.TryParse(text, ref delta) || !facts.Valid(delta))
+            if (!LuckDelta.TryParse(text, out delta) || !facts.Valid(delta))
                 return false;
             if (delta.Weighted)
             {
@@ -972,7 +972,7 @@ internal static class LuckDeathAdmission
             }
             else
             {
-                if (delta.NewCounter == -1 && (!table.TryGet(delta.Prefab, delta.Chance, ref entry) || entry.Item2 <= delta.Consumed))
+                if (delta.NewCounter == -1 && (!table.TryGet(delta.Prefab, delta.Chance, out entry) || entry.Item2 <= delta.Consumed))
                     return false;
                 table.Apply(delta);
             }

@@ -11,7 +11,7 @@ using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Integration;
 using HarmonyLib;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Runtime
@@ -54,7 +54,7 @@ namespace ZalraRia.Wildblood.Runtime
 
         internal static bool Authority =>
             Plugin.Ready && ZNet.instance && ZNet.instance.IsServer() && ZNet.m_world != null &&
-            ZalraRia.Meadworks.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Meadworks.Crucible.Plugin.Session.IsAuthority;
+            ZalraRia.Cyribex.Crucible.Plugin.Session.AuthorityReady && ZalraRia.Cyribex.Crucible.Plugin.Session.IsAuthority;
         private static bool Active => WildbloodModules.Active(WildbloodModule.Bosses);
         internal static long World => ZNet.instance.GetWorldUID();
         internal static double Now => ZNet.instance.GetTimeSeconds();
@@ -275,7 +275,7 @@ namespace ZalraRia.Wildblood.Runtime
                 NativeSummonStore ledger = Store(altar);
                 if (!ledger.Ready || ledger.State?.BlocksSummon == true)
                 {
-                    Notice(sender, ledger.Ready && ledger.State?.Stage == SummonStage.Active ?
+                    Notice(sender, ledger.Ready && ledger.State?.Stage == SummonStage.Alive ?
                         "boss_summon_blocked" : "boss_summon_recovery_pending");
                     return true;
                 }
@@ -821,7 +821,7 @@ namespace ZalraRia.Wildblood.Runtime
                 FinalizePending(store);
             }
             SummonLedgerSnapshot state = store.State;
-            if (state?.Stage != SummonStage.Active || !state.BossIds.Contains(Id(boss.m_uid)))
+            if (state?.Stage != SummonStage.Alive || !state.BossIds.Contains(Id(boss.m_uid)))
             {
                 return;
             }
@@ -901,7 +901,7 @@ namespace ZalraRia.Wildblood.Runtime
                     }
                     // A refund already made durable is delivered and nothing else is checked on
                     // that tick.
-                    if (before.Stage == SummonStage.RefundDurable)
+                    if (before.Stage == SummonStage.RefundDecided)
                     {
                         store.Change(before.DeliverRefund(), false);
                         continue;
@@ -928,7 +928,7 @@ namespace ZalraRia.Wildblood.Runtime
                             }
                         }
                     }
-                    if (before.Stage != SummonStage.Active)
+                    if (before.Stage != SummonStage.Alive)
                     {
                         continue;
                     }
@@ -936,7 +936,7 @@ namespace ZalraRia.Wildblood.Runtime
                     foreach (string bossId in before.BossIds.Where(id => Find(id) == null && NativeSummonIdentity.Destroyed(id)))
                     {
                         SummonLedgerSnapshot current = store.State;
-                        if (current?.Stage == SummonStage.Active &&
+                        if (current?.Stage == SummonStage.Alive &&
                             !current.KilledBossIds.Contains(bossId))
                         {
                             store.Change(current.MarkKilled(bossId), true);

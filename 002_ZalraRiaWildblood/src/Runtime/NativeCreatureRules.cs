@@ -77,7 +77,7 @@ internal sealed class NativeCreatureRules : IDisposable
             Reset();
         }
         ConfigBlockReason reason = default;
-        if (!Plugin.Ready || session.Role == SessionRole.None || !session.AuthorityReady || !CyribexAuthority.ProductActive("com.cyribex.wildblood", ref reason))
+        if (!Plugin.Ready || session.Role == SessionRole.None || !session.AuthorityReady || !CyribexAuthority.ProductActive("com.cyribex.wildblood", out reason))
         {
             Reset();
             return;
@@ -157,7 +157,7 @@ internal sealed class NativeCreatureRules : IDisposable
                 && generation == CruciblePlugin.Session.Generation
                 && CruciblePlugin.Session.Role != SessionRole.None
                 && CruciblePlugin.Session.AuthorityReady
-                && CyribexAuthority.ProductActive("com.cyribex.wildblood", ref reason);
+                && CyribexAuthority.ProductActive("com.cyribex.wildblood", out reason);
         }
     }
 

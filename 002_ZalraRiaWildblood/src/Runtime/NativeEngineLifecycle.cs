@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.AdoptedCm;
 using ZalraRia.Wildblood.AdoptedLuck;
 using ZalraRia.Wildblood.Adopted.Aspects;
@@ -91,8 +91,8 @@ internal static class NativeEngineLifecycle
   }
   internal static void Tick()
   {
-    ZalraRia.Meadworks.Crucible.SessionSnapshot session =
-      ZalraRia.Meadworks.Crucible.Plugin.Session;
+    ZalraRia.Cyribex.Crucible.SessionSnapshot session =
+      ZalraRia.Cyribex.Crucible.Plugin.Session;
     // A new session generation means a different world or reconnect, so all per-world state is
     // dropped before this frame's work runs against it.
     if (generation != session.Generation)
@@ -113,12 +113,12 @@ internal static class NativeEngineLifecycle
     if (world) Run("abandoned summoned bosses", NativeBossAbandon.Tick);
     if (world) Run("summoned offering delivery", NativeSummonDelivery.Tick);
     bool wantModifiers = world &&
-      WildbloodModules.Active(WildbloodModule.Modifiers);
+      WildbloodModules.Active(WildbloodModule.Traits);
     bool wantPressure = world &&
-      WildbloodModules.Active(WildbloodModule.ModifierKarma);
+      WildbloodModules.Active(WildbloodModule.Pressure);
     bool wantAttribution =
       StorageManager.CurrentMode == LuckMode.Attributed;
-    bool wantBosses = world && WildbloodModules.Active(WildbloodModule.Boss);
+    bool wantBosses = world && WildbloodModules.Active(WildbloodModule.Bosses);
     // Release happens only on the true-to-false edge, so owners are released once when bosses turn
     // off rather than every frame.
     if (bosses && !wantBosses)

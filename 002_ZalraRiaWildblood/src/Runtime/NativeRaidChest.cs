@@ -5,12 +5,13 @@ using System.Threading;
 using System.Linq;
 using System.Collections.Generic;
 using BepInEx;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Adopted.Transfers;
 using ZalraRia.Wildblood.Raids;
 using ZalraRia.Wildblood.Transfers;
 using HarmonyLib;
 using UnityEngine;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace ZalraRia.Wildblood.Runtime
 {
@@ -62,14 +63,14 @@ namespace ZalraRia.Wildblood.Runtime
                 foreach (InventoryDecisionRecord record in journal.Snapshot()) Bind(record);
                 if (authorityDecisions != null)
                     foreach (InventoryDecisionRecord prepared in journal.Snapshot().Where(r =>
-                        r.State == InventoryDecision.Undecided))
+                        r.State == InventoryDecision.Prepared))
                     {
                         // A prepared debit whose authority peer is still undecided or rolled back
                         // is aborted locally. Any other peer outcome, including none found, goes
                         // to Accept.
                         InventoryDecisionRecord peer = authorityDecisions.Find(prepared.Id);
-                        if (peer != null && (peer.State == InventoryDecision.Undecided ||
-                                             peer.State == InventoryDecision.RolledBack))
+                        if (peer != null && (peer.State == InventoryDecision.Prepared ||
+                                             peer.State == InventoryDecision.Aborted))
                             RaidStakeOwnerDecision.AbortUndecided(journal, authorityDecisions, world,
                                 token, prepared.Id, NativeTheftInventory.Bytes(chest.GetInventory()),
                                 ReceiptConfirmed(prepared.Source));
@@ -92,9 +93,9 @@ namespace ZalraRia.Wildblood.Runtime
             get
             {
                 return !disposed && Thread.CurrentThread.ManagedThreadId == thread &&
-                    chest && chest.GetInventory() != null && Plugin.IsReady &&
-                    Plugin.Session.IsAuthority && Plugin.Session.AuthorityReady &&
-                    Plugin.Session.WorldId == world && ZNet.instance && ZNet.instance.IsServer() &&
+                    chest && chest.GetInventory() != null && CruciblePlugin.IsReady &&
+                    CruciblePlugin.Session.IsAuthority && CruciblePlugin.Session.AuthorityReady &&
+                    CruciblePlugin.Session.WorldId == world && ZNet.instance && ZNet.instance.IsServer() &&
                     ZNet.instance.GetWorldUID() == world && chest.GetComponent<ZNetView>() &&
                     chest.GetComponent<ZNetView>().IsValid() && chest.GetComponent<ZNetView>().IsOwner() &&
                     chest.GetComponent<ZNetView>().GetZDO().GetString(TokenKey, "") == token;
@@ -430,7 +431,7 @@ namespace ZalraRia.Wildblood.Runtime
                 // Disposing rolls back every undecided debit so no coins stay pending without an
                 // owner.
                 foreach (InventoryDecisionRecord record in journal.Snapshot().Where(r =>
-                    r.State == InventoryDecision.Undecided)) participant.Rollback(record.Id);
+                    r.State == InventoryDecision.Prepared)) participant.Rollback(record.Id);
                 RefreshHold();
             }
             finally

@@ -3,10 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using System.Text;
 using BepInEx;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Adopted.Transfers;
 using ZalraRia.Wildblood.Transfers;
 using HarmonyLib;
@@ -249,10 +249,10 @@ static class NativeSummonPayment
             Hold(player, inventory, world, source);
             if (entries.Snapshot().Count != 1 || record.Source != source || !Matches(record.Metadata, source, altar, prefab, amount)
                 || record.Fingerprint != Fingerprint(record.Metadata, record.Before, record.After)) throw new InvalidDataException("Summon payment journal identity mismatch.");
-            // A prepared record moves to Accepted before commit; any other state apart from
+            // A prepared record moves to Decided before commit; any other state apart from
             // Committed is not finished here.
-            if (record.State == InventoryDecision.Prepared) entries.Transition(record, InventoryDecision.Accepted);
-            if (record.State != InventoryDecision.Accepted && record.State != InventoryDecision.Committed) return false;
+            if (record.State == InventoryDecision.Prepared) entries.Transition(record, InventoryDecision.Decided);
+            if (record.State != InventoryDecision.Decided && record.State != InventoryDecision.Committed) return false;
             bool completed = Finish(entries, record, world, actor, player);
             if (completed) Release(inventory, source);
             return completed;
@@ -279,8 +279,8 @@ static class NativeSummonPayment
 
     static bool Finish(InventoryDecisionJournal journal, InventoryDecisionRecord record, long world, string actor, Player player)
     {
-        if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Accepted);
-        if (record.State != InventoryDecision.Accepted && record.State != InventoryDecision.Committed) return false;
+        if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
+        if (record.State != InventoryDecision.Decided && record.State != InventoryDecision.Committed) return false;
         var holder = new NativeSummonInventory(journal, world, actor, player, record);
         // Done only when the participant reports Committed and the profile receipt is confirmed; a
         // commit without a receipt still counts as pending.

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.AdoptedLibs.PlayerGrid;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Transfers;
@@ -164,7 +164,7 @@ namespace ZalraRia.Wildblood.Runtime
                 WildbloodText.TopLeft(WildbloodText.Text("boss_summon_recovery_pending"));
             }
         }
-        private static void NoRoom() => WildbloodText.TopLeft(Localization.instance.Localize("$msg_noroom"));
+        private static void NoRoom() => WildbloodText.TopLeft(global::Localization.instance.Localize("$msg_noroom"));
         private static void Notice(long sender) => ZRoutedRpc.instance.InvokeRoutedRPC(sender, NoticeRpc, "boss_summon_recovery_pending");
         private static void Receive(long sender, ZPackage packet, Action<long, byte[]> handler)
         {
@@ -188,13 +188,13 @@ namespace ZalraRia.Wildblood.Runtime
 
         /// <summary>
         /// Client recovery runs first on every tick. The server part runs at most once a second: it
-        /// removes world drops whose claim is Completed, and resends Committed claims to the paying
+        /// removes world drops whose claim is Committed, and resends Decided claims to the paying
         /// player when that player is within range.
         /// </summary>
         internal static void Tick()
         {
             RecoverClient();
-            if (!Plugin.Ready || !Meadworks.Crucible.Plugin.IsReady || !Meadworks.Crucible.Plugin.Session.AuthorityReady || ZRoutedRpc.instance == null) return;
+            if (!Plugin.Ready || !Cyribex.Crucible.Plugin.IsReady || !Cyribex.Crucible.Plugin.Session.AuthorityReady || ZRoutedRpc.instance == null) return;
             Register();
             if (!NativeBossAbandon.Authority || !EnsureServer() || Time.unscaledTime < nextServer) return;
             nextServer = Time.unscaledTime + 1f;
@@ -202,9 +202,9 @@ namespace ZalraRia.Wildblood.Runtime
             {
                 string token = zdo.GetString("wildblood.summon.refund", "");
                 if (token.Length != 0 && claims.TryGetValue(token, out Claim claim)
-                    && claim.State == InventoryDecision.Completed) Destroy(zdo);
+                    && claim.State == InventoryDecision.Committed) Destroy(zdo);
             }
-            foreach (Claim claim in claims.Values.Where(c => c.State == InventoryDecision.Committed).ToArray())
+            foreach (Claim claim in claims.Values.Where(c => c.State == InventoryDecision.Decided).ToArray())
                 foreach (long recipient in Recipients(claim.Actor))
                 {
                     ZDO player = Character(recipient);
@@ -213,7 +213,7 @@ namespace ZalraRia.Wildblood.Runtime
         }
         /// <summary>
         /// Loads every claim file for the current world once per network instance and world.
-        /// Prepared records are promoted to Committed on load. A wrong file name, duplicate token
+        /// Prepared records are promoted to Decided on load. A wrong file name, duplicate token
         /// or more than 4096 files sets serverFault, and nothing is handled until the world or
         /// network changes.
         /// </summary>
@@ -242,7 +242,7 @@ namespace ZalraRia.Wildblood.Runtime
                         // another token is rejected.
                         if (Path.GetFileNameWithoutExtension(file) != Name(claim.Token) || claims.ContainsKey(claim.Token))
                             throw new InvalidDataException("Refund claim file identity.");
-                        if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Committed);
+                        if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
                         claim.State = record.State;
                         claims.Add(claim.Token, claim);
                     }
@@ -257,8 +257,8 @@ namespace ZalraRia.Wildblood.Runtime
             // metadata, and its fingerprint is the hash of the metadata.
             if (claim.World != world || record.Id != claim.Token || record.Source != claim.Source
                 || record.Fingerprint != Hash(record.Metadata) || record.Before.Length != 0 || !record.After.SequenceEqual(record.Metadata)
-                || (record.State != InventoryDecision.Prepared && record.State != InventoryDecision.Committed
-                    && record.State != InventoryDecision.Completed))
+                || (record.State != InventoryDecision.Prepared && record.State != InventoryDecision.Decided
+                    && record.State != InventoryDecision.Committed))
                 throw new InvalidDataException("Refund claim journal conflict.");
             return claim;
         }
@@ -321,12 +321,12 @@ namespace ZalraRia.Wildblood.Runtime
                     ZDO player = Character(sender);
                     if (stream.Position != stream.Length || world != serverWorld || !Canonical(token)
                         || player == null || actor == 0L || player.GetLong(ZDOVars.s_playerID, 0L) != actor) return;
-                    // A known claim is only resent, never recreated; for a Completed claim any
+                    // A known claim is only resent, never recreated; for a Committed claim any
                     // surviving copies of the drop are removed first.
                     if (claims.TryGetValue(token, out Claim existing))
                     {
                         if (existing.Actor != actor || !Near(player, existing.Position)) { Notice(sender); return; }
-                        if (existing.State == InventoryDecision.Completed) DestroyCopies(token);
+                        if (existing.State == InventoryDecision.Committed) DestroyCopies(token);
                         SendGrant(sender, existing);
                         return;
                     }
@@ -353,7 +353,7 @@ namespace ZalraRia.Wildblood.Runtime
                         // not loaded, so admission stops rather than overwrite it.
                         if (journal.Snapshot().Count != 0) throw new InvalidDataException("Refund claim admission raced retained history.");
                         InventoryDecisionRecord record = journal.Prepare(token, claim.Source, Hash(bytes2), 0d, Array.Empty<byte>(), bytes2, bytes2);
-                        journal.Transition(record, InventoryDecision.Committed);
+                        journal.Transition(record, InventoryDecision.Decided);
                         claim.State = record.State;
                     }
                     claims.Add(token, claim);
@@ -375,7 +375,7 @@ namespace ZalraRia.Wildblood.Runtime
         /// <summary>
         /// Completes a claim only when the returned bytes equal the stored claim exactly and the
         /// sender is the paying player within range. The journal is reread and checked before the
-        /// transition, and drop copies are destroyed only after it is Completed.
+        /// transition, and drop copies are destroyed only after it is Committed.
         /// </summary>
         private static void Acknowledge(long sender, byte[] bytes)
         {
@@ -394,10 +394,10 @@ namespace ZalraRia.Wildblood.Runtime
                     InventoryDecisionRecord record = journal.Find(claim.Token) ?? throw new InvalidDataException("Refund claim disappeared.");
                     VerifyClaim(record, serverWorld);
                     if (!record.Metadata.SequenceEqual(bytes)) throw new InvalidDataException("Refund acknowledgment changed its claim.");
-                    // The Completed transition below needs a Committed record, so a record still
+                    // The Committed transition below needs a Decided record, so a record still
                     // Prepared is promoted first.
-                    if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Committed);
-                    journal.Transition(record, InventoryDecision.Completed);
+                    if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
+                    journal.Transition(record, InventoryDecision.Committed);
                     claim.State = record.State;
                     DestroyCopies(claim.Token);
                 }
@@ -468,16 +468,16 @@ namespace ZalraRia.Wildblood.Runtime
             return claim;
         }
         /// <summary>
-        /// Only a Committed or Completed record is applied. Success needs both the participant to
-        /// report Completed and the receipt for the source to be confirmed.
+        /// Only a Decided or Committed record is applied. Success needs both the participant to
+        /// report Committed and the receipt for the source to be confirmed.
         /// </summary>
         private static bool Finish(InventoryDecisionJournal journal, InventoryDecisionRecord record, Claim claim, Player player)
         {
-            if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Committed);
-            if (record.State != InventoryDecision.Committed && record.State != InventoryDecision.Completed) return false;
+            if (record.State == InventoryDecision.Prepared) journal.Transition(record, InventoryDecision.Decided);
+            if (record.State != InventoryDecision.Decided && record.State != InventoryDecision.Committed) return false;
             NativeSummonInventory store = new NativeSummonInventory(journal, claim.World, claim.Actor.ToString(CultureInfo.InvariantCulture), player, record);
             DurableInventoryParticipant participant = new DurableInventoryParticipant(journal, store, () => Time.realtimeSinceStartupAsDouble);
-            return participant.Commit(record.Id) == InventoryDecision.Completed && store.ReceiptConfirmed(record.Source);
+            return participant.Commit(record.Id) == InventoryDecision.Committed && store.ReceiptConfirmed(record.Source);
         }
         private static string Fingerprint(byte[] metadata, byte[] before, byte[] after)
         {

@@ -105,7 +105,7 @@ namespace ZalraRia.Wildblood.Runtime
             if (!IsBound(source)) return false;
             if (binding == null) return true;
             if (!Capture(source).SequenceEqual(binding.After)) return false;
-            return SummonLedgerSnapshot.Decode(binding.After).Stage != SummonStage.Resolved ||
+            return SummonLedgerSnapshot.Decode(binding.After).Stage != SummonStage.RefundDelivered ||
                    savedReceipt == binding.Fingerprint;
         }
 
@@ -125,15 +125,15 @@ namespace ZalraRia.Wildblood.Runtime
             { decision = participant.Prepare(transition.Id, transition.Source,
                 transition.Fingerprint, transition.Before, transition.After); }
             finally { preparing = null; }
-            if (decision != InventoryDecision.Failed) binding = journal.Find(transition.Id);
-            if (binding == null || decision == InventoryDecision.Failed)
+            if (decision != InventoryDecision.Rejected) binding = journal.Find(transition.Id);
+            if (binding == null || decision == InventoryDecision.Rejected)
                 throw new IOException("Summon ledger refused the transition.");
             switch (participant.Commit(binding.Id))
             {
                 case InventoryDecision.Committed:
-                // RequiresRecovery is taken as success only when the altar already shows the After
+                // RecoveryRequired is taken as success only when the altar already shows the After
                 // image.
-                case InventoryDecision.RequiresRecovery:
+                case InventoryDecision.RecoveryRequired:
                     if (!Capture(binding.Source).SequenceEqual(transition.After))
                         throw new IOException("Summon world image requires recovery.");
                     State = next;
@@ -175,10 +175,10 @@ namespace ZalraRia.Wildblood.Runtime
             // A resolved snapshot from an earlier summon has already passed its save, so its
             // refunds are marked claimable.
             foreach (var state in records.Select(r => SummonLedgerSnapshot.Decode(r.After)))
-                if (state.Stage == SummonStage.Resolved && State != null && state.SummonId != State.SummonId)
+                if (state.Stage == SummonStage.RefundDelivered && State != null && state.SummonId != State.SummonId)
                     readyRefunds.Add(state.RefundId);
             if (binding != null && (binding.State == InventoryDecision.Prepared ||
-                participant.Status(binding.Id) == InventoryDecision.RequiresRecovery))
+                participant.Status(binding.Id) == InventoryDecision.RecoveryRequired))
                 participant.Commit(binding.Id);
             ReleaseCheckpointedDrops();
         }
@@ -192,8 +192,8 @@ namespace ZalraRia.Wildblood.Runtime
                 throw new InvalidDataException("Summon binding changed.");
             altar.SetOwner(ZDOMan.GetSessionID());
             // Returning to idle starts a new summon, so its refunds must wait for their own save.
-            if (snapshot.Stage == SummonStage.Idle) dropsReleased = false;
-            if (snapshot.Stage == SummonStage.Delivering) Deliver(snapshot);
+            if (snapshot.Stage == SummonStage.Pending) dropsReleased = false;
+            if (snapshot.Stage == SummonStage.RefundDelivered) Deliver(snapshot);
             // The image is written after delivery so a crash during delivery leaves the Before
             // image, and recovery replays the delivery.
             altar.Set("wildblood.summon.image", image);
@@ -290,7 +290,7 @@ namespace ZalraRia.Wildblood.Runtime
             // Only a resolved transition asks for a world save, because its refunds stay held
             // until that save is confirmed. The 0.1 second delay groups several resolutions into
             // one save.
-            if (SummonLedgerSnapshot.Decode(binding.After).Stage == SummonStage.Resolved && saveRequested == 0)
+            if (SummonLedgerSnapshot.Decode(binding.After).Stage == SummonStage.RefundDelivered && saveRequested == 0)
                 saveRequested = Time.unscaledTime + .1f;
         }
 
@@ -298,7 +298,7 @@ namespace ZalraRia.Wildblood.Runtime
         {
             // Drops are released only once the receipt seen in a completed save equals the current
             // binding's fingerprint.
-            if (dropsReleased || State?.Stage != SummonStage.Resolved || binding == null ||
+            if (dropsReleased || State?.Stage != SummonStage.RefundDelivered || binding == null ||
                 savedReceipt != binding.Fingerprint) return;
             foreach (var zdo in ZDOMan.instance.m_objectsByID.Values)
                 if (zdo.GetString("wildblood.summon.refund").StartsWith(State.RefundId + ":", StringComparison.Ordinal) &&

@@ -42,7 +42,7 @@ namespace ZalraRia.Wildblood.Runtime
             if (current == null) return;
 
             var settings = Plugin.Settings;
-            bool ours = settings != null && PlayerScaling.Acts(WildbloodModules.Active(WildbloodModule.PressureScaling), true);
+            bool ours = settings != null && PlayerScaling.Acts(WildbloodModules.Active(WildbloodModule.Pressure), true);
             // With the module inactive no owners are looked up and the desired values are default.
             var owners = ours
                 ? ownersCache.Installed(Chainloader.PluginInfos.Keys, settings!.Get(WildbloodSettings.Pressure.YieldScalingTo))
@@ -65,7 +65,7 @@ namespace ZalraRia.Wildblood.Runtime
         {
             // An installed owner is reported through step-aside using the first owner found; any
             // other reason shows a warning on screen.
-            if (reason == PlayerScalingYieldReason.InstalledOwner)
+            if (reason == PlayerScalingYieldReason.NamedMod)
             {
                 var owner = owners[0];
                 Cyribex.Crucible.CyribexStepAside.ReportModule(

@@ -14,7 +14,7 @@ using ZalraRia.Wildblood.Adopted.Patches;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Tally;
 using ZalraRia.Wildblood.AdoptedCm;
-using ZalraRia.Wildblood.AdoptedLibs;
+using PatchGuard = ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Config;
 using ZalraRia.Wildblood.Adopted.Util;
 using ZalraRia.Wildblood.Stars;
@@ -132,8 +132,8 @@ namespace ZalraRia.Wildblood.Runtime
                     ZalraRia.Wildblood.Integration.HookActivation.MayActivate(type.Namespace, type.Name,
                         type.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0)))
                 {
-                    // Raid patches are skipped entirely when no raid source is present.
-                    if (type.Namespace == "ZalraRia.Wildblood.Adopted.Raids" && !NativeRaidAdmission.SourcePresent)
+                    // Raid patches are skipped entirely when the raid chest's source mod is present.
+                    if (type.Namespace == "ZalraRia.Wildblood.Adopted.Raids" && NativeRaidAdmission.SourcePresent)
                         continue;
                     // Theft patches include the listed theft types, raid chest nested types and
                     // the two raid ownership types; luck death patches get their own instance.

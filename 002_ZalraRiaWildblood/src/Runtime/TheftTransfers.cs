@@ -13,7 +13,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
-using Vector2i = global::Vector2i;
 
 namespace ZalraRia.Wildblood.Runtime
 {
@@ -108,7 +107,7 @@ namespace ZalraRia.Wildblood.Runtime
                 // A journal that reopens with any intent whose final receipt is not confirmed
                 // starts in the waiting hold, so the inventory stays guarded until Tick reconciles
                 // it.
-                waiting = TheftHoldRules.HoldOnOpen(ledger.All.Select(i => i.Record.State == InventoryDecision.WriteCompletionConfirmed && ledger.FinalReceiptConfirmed(i, Store)));
+                waiting = TheftHoldRules.HoldOnOpen(ledger.All.Select(i => i.Record.State == InventoryDecision.Committed && ledger.FinalReceiptConfirmed(i, Store)));
                 return true;
             }
             catch (Exception exception) { fault = true; Warn("Wildblood theft recovery unavailable: " + exception.GetType().Name); return false; }
@@ -176,7 +175,7 @@ namespace ZalraRia.Wildblood.Runtime
                 // The debit is journaled and committed before any ask is built; if the native
                 // write is not confirmed, the hold stays set and no request goes out, so the owner
                 // never grants an item the inventory may still contain.
-                held = waiting = ledger.CommitDebit(intent, Store) != InventoryDecision.WriteCompletionConfirmed;
+                held = waiting = ledger.CommitDebit(intent, Store) != InventoryDecision.Committed;
                 if (held) { Warn("Wildblood theft debit requires recovery; no request sent."); return 0; }
                 pending[counter] = new Pending { Intent = intent, Bus = ZRoutedRpc.instance, Network = ZNet.instance,
                     Generation = CruciblePlugin.Session.Generation, Session = CruciblePlugin.Session.SessionId, Deadline = Time.realtimeSinceStartupAsDouble + 10,
@@ -209,8 +208,8 @@ namespace ZalraRia.Wildblood.Runtime
                 asked.Remove(answer.Root);
                 switch (TheftRecovery.Step(answer.Answer, ledger.HasOutcome(intent)))
                 {
-                    case TheftRecoveryStep.KeepUnaccounted: Warn("Wildblood theft owner has no authoritative outcome; debit retained."); return;
-                    case TheftRecoveryStep.WaitForReceipt: return;
+                    case TheftRecoveryStep.Retain: Warn("Wildblood theft owner has no authoritative outcome; debit retained."); return;
+                    case TheftRecoveryStep.Settled: return;
                 }
                 // The owner's answer is recorded only after the replicated proof agrees with it;
                 // until then the debit stays and a later Tick can adopt the proof.
@@ -227,9 +226,9 @@ namespace ZalraRia.Wildblood.Runtime
         {
             if (!Open() || ledger == null) return Array.Empty<StatusLine>();
             List<StatusLine> lines = new List<StatusLine>();
-            foreach (TheftIntent intent in ledger.All) if (intent.Record.State != InventoryDecision.WriteCompletionConfirmed)
+            foreach (TheftIntent intent in ledger.All) if (intent.Record.State != InventoryDecision.Committed)
                     lines.Add(new StatusLine { Root = intent.Root.Substring(0, 8), Counter = intent.Request.Counter,
-                        Phase = !ledger.HasOutcome(intent) ? "unknown" : ledger.Outcome(intent).Disposition == TheftDisposition.Approved ? "approved" : "denied",
+                        Phase = !ledger.HasOutcome(intent) ? "unknown" : ledger.Outcome(intent).Disposition == TheftDisposition.Stored ? "approved" : "denied",
                         Legacy = intent.WireVersion != 2 });
             return lines;
         }
@@ -281,7 +280,7 @@ namespace ZalraRia.Wildblood.Runtime
                 foreach (TheftIntent intent in ledger.All)
                 {
                     if (verified.Contains(intent.Root)) continue;
-                    if (intent.Record.State == InventoryDecision.WriteCompletionConfirmed && ledger.FinalReceiptConfirmed(intent, Store))
+                    if (intent.Record.State == InventoryDecision.Committed && ledger.FinalReceiptConfirmed(intent, Store))
                     { verified.Add(intent.Root); continue; }
                     // Another holder owns the inventory, so reconciliation stops here and resumes
                     // on a later tick.
@@ -291,12 +290,12 @@ namespace ZalraRia.Wildblood.Runtime
                     // inventory guarded.
                     held = waiting = true;
                     InventoryDecision decision = ledger.Reconcile(intent, Store);
-                    if (decision == InventoryDecision.Indeterminate) { Warn("Wildblood theft native debit requires recovery."); return; }
-                    if (decision == InventoryDecision.WriteCompletionConfirmed && ledger.FinalReceiptConfirmed(intent, Store))
+                    if (decision == InventoryDecision.RecoveryRequired) { Warn("Wildblood theft native debit requires recovery."); return; }
+                    if (decision == InventoryDecision.Committed && ledger.FinalReceiptConfirmed(intent, Store))
                     { held = waiting = false; verified.Add(intent.Root); Release(intent); continue; }
-                    // Any decision other than NoWrite without a confirmed receipt means the native
-                    // state is uncertain; the loop stops with the hold kept.
-                    if (decision != InventoryDecision.NoWrite) { Warn("Wildblood theft debit has no confirmed receipt; recovery required."); return; }
+                    // Any decision other than Prepared (debit applied, outcome awaited) without a
+                    // confirmed receipt means the native state is uncertain; the loop stops with the hold kept.
+                    if (decision != InventoryDecision.Prepared) { Warn("Wildblood theft debit has no confirmed receipt; recovery required."); return; }
                     held = waiting = false;
                     if (!ledger.HasOutcome(intent) && !AdoptProof(intent))
                     {
@@ -314,7 +313,7 @@ namespace ZalraRia.Wildblood.Runtime
                     if (ledger.Settlement(intent) == null && !PrepareSettlement(intent)) return;
                     held = waiting = true;
                     decision = ledger.CommitSettlement(intent, Store);
-                    if (decision != InventoryDecision.WriteCompletionConfirmed || !ledger.FinalReceiptConfirmed(intent, Store))
+                    if (decision != InventoryDecision.Committed || !ledger.FinalReceiptConfirmed(intent, Store))
                     { Warn("Wildblood theft settlement requires recovery."); return; }
                     held = waiting = false; verified.Add(intent.Root); Release(intent);
                 }
@@ -363,7 +362,7 @@ namespace ZalraRia.Wildblood.Runtime
         {
             Inventory native = player.GetInventory();
             byte[] before = NativeTheftInventory.Bytes(native), chosen = before;
-            if (ledger.Outcome(intent).Disposition == TheftDisposition.Denied)
+            if (ledger.Outcome(intent).Disposition == TheftDisposition.EquippedSelection)
             {
                 ItemDrop.ItemData original = NativeTheftInventory.Read(intent.Record.Before).GetItemAt(intent.Request.X, intent.Request.Y);
                 if (original == null) throw new InvalidDataException("Original theft item missing.");

@@ -1,6 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
-using ZalraRia.Wildblood.AdoptedLibs;
+using PatchGuard = ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Runtime;
 
 namespace ZalraRia.Wildblood.Runtime

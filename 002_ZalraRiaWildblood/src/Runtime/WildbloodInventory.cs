@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using UnityEngine;
-using SuitePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using SuitePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 namespace ZalraRia.Wildblood.Runtime;
 /// <summary>
 /// Reads the protected inventory slots from the shared capability and accepts them only while the

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.AdoptedCm;
 using ZalraRia.Wildblood.Adopted.Display;
 using ZalraRia.Wildblood.Adopted.Rules;
@@ -12,7 +12,7 @@ using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Integration;
 using ZalraRia.Wildblood.Runtime;
 using UnityEngine;
-using SuitePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using SuitePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 namespace ZalraRia.Wildblood.Runtime;
 /// <summary>Console command, input and opening of the creature compendium.</summary>
 internal static class WildbloodLore
@@ -32,7 +32,7 @@ internal static class WildbloodLore
     /// <summary>Whether the rules are ready and any creature module is active.</summary>
     internal static bool ContentAvailable =>
         Plugin.NativeRulesReady && Plugin.AllowsUi &&
-        (WildbloodModules.Active(WildbloodModule.CreatureLevels) || WildbloodModules.Active(WildbloodModule.Traits)
+        (WildbloodModules.Active(WildbloodModule.Stars) || WildbloodModules.Active(WildbloodModule.Traits)
             || WildbloodModules.Active(WildbloodModule.Bosses));
 
     private static bool Available => ContentAvailable && Player.m_localPlayer != null && SuitePlugin.Session.AuthorityReady;
@@ -97,13 +97,13 @@ internal static class WildbloodLore
                 case LoreRoute.Purge: Guard.Run("wildblood purge", () => Adopted.Commands.PurgeCommand.Run(args)); break;
                 case LoreRoute.Effects: Guard.Run("wildblood effects", () => Adopted.Commands.EffectsCommand.Run(args)); break;
                 case LoreRoute.Karma: Guard.Run("wildblood karma", () => Adopted.Commands.KarmaCommand.Run(args)); break;
-                case LoreRoute.Menu: if (!Open()) args.Context?.AddString(T("lore_unavailable")); break;
+                case LoreRoute.Lore: if (!Open()) args.Context?.AddString(T("lore_unavailable")); break;
                 case LoreRoute.Reference: Reference(args.Context); break;
                 case LoreRoute.Tier:
                     if (!ContentAvailable) { args.Context?.AddString(T("lore_unavailable")); break; }
                     Adopted.Commands.TierCommand.Run(args);
                     break;
-                case LoreRoute.Creature:
+                case LoreRoute.Inspect:
                     if (!ContentAvailable) { args.Context?.AddString(T("lore_unavailable")); break; }
                     // Inspecting needs authority, and non-admins also need the PlayersMayInspect
                     // setting.
@@ -124,8 +124,8 @@ internal static class WildbloodLore
         switch (LoreBook.Gate(route, SuitePlugin.Session.AuthorityReady, SuitePlugin.Session.IsAdmin, cheats))
         {
             case CommandGate.Allowed: return true;
-            case CommandGate.Standalone: context?.AddString(MeadworksBlockedOptions.Reason(ConfigBlockReason.Standalone)); return false;
-            case CommandGate.NotAdministrator: context?.AddString(MeadworksBlockedOptions.Reason(ConfigBlockReason.NotAdmin)); return false;
+            case CommandGate.AuthorityNotReady: context?.AddString(MeadworksBlockedOptions.Reason(ConfigBlockReason.Standalone)); return false;
+            case CommandGate.NotAdmin: context?.AddString(MeadworksBlockedOptions.Reason(ConfigBlockReason.NotAdmin)); return false;
             // Any other gate result means creature commands are off, and the cheat setting is
             // offered before refusing.
             default: Plugin.Settings?.TryUseCheat(WildbloodSettings.Cheats.CreatureCommands, T("cheat_creature_commands")); context?.AddString(T("commands_off")); return false;
@@ -145,9 +145,9 @@ internal static class WildbloodLore
     private static void TheftRecover(Terminal? context)
     {
         if (!Adopted.Runtime.ThievingRpc.Active || Player.m_localPlayer == null) { context?.AddString(T("theft_unavailable")); return; }
-        (int completed, int retained, int skipped) =
+        (int asked, int quiet, int unavailable) =
             TheftTransfers.Recover(kind => Adopted.Runtime.ThievingStatus.Ask(kind));
-        context?.AddString(WildbloodText.Format("theft_recover_done", completed, retained, skipped));
+        context?.AddString(WildbloodText.Format("theft_recover_done", asked, quiet, unavailable));
     }
 
     private static void Reference(Terminal? context)

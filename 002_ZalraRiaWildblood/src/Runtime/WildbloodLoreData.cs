@@ -4,9 +4,11 @@ using ZalraRia.Wildblood.AdoptedCm;
 using ZalraRia.Wildblood.Adopted.Display;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Localization;
 using ZalraRia.Wildblood.Runtime;
 using ZalraRia.Wildblood.Integration;
+using ZalraRia.Wildblood.Traits;
 using UnityEngine;
 namespace ZalraRia.Wildblood.Runtime;
 /// <summary>One immutable compendium row with a clipped title and body.</summary>
@@ -50,7 +52,7 @@ internal static class WildbloodLoreData
         // Any change in rules, language, biome, enabled modules or world tier yields a new code,
         // so cached pages rebuild.
         return HashCode.Combine(RuleState.Active, WildbloodText.LanguageVersion, Biome(), TraitsOn, BossesOn,
-            Adopted.Runtime.WorldTier.Current());
+            WorldTierReader.Current());
     }
 
     /// <summary>The note shown above a tab's entries.</summary>
@@ -145,7 +147,7 @@ internal static class WildbloodLoreData
         var list = new List<LoreEntry>
         {
             new(LoreTab.Difficulty, "preset", T("lore_tab_difficulty"), WildbloodText.Format("lore_difficulty", difficulty)),
-            new(LoreTab.Difficulty, "tier", T("tier_plate_title"), WildbloodText.Format("world_tier_label", Adopted.Runtime.WorldTier.Current())),
+            new(LoreTab.Difficulty, "tier", T("tier_plate_title"), WildbloodText.Format("world_tier_label", WorldTierReader.Current())),
             new(LoreTab.Difficulty, "stars", T("lore_tab_difficulty"), rules.CreatureStars
                 ? WildbloodText.Format("lore_stars", rules.MaxStars) : T("lore_stars_off")),
             new(LoreTab.Difficulty, "mutations", T("lore_tab_mutations"), WildbloodText.Format("lore_mutations", rules.MaxMutations))

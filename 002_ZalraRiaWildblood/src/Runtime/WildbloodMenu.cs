@@ -1,7 +1,7 @@
 using System;
 using BepInEx.Configuration;
-using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Contracts;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.AdoptedCm;
 using UnityEngine;
 namespace ZalraRia.Wildblood.Runtime;

@@ -74,12 +74,12 @@ public static class WildbloodModules
                 ModuleStepAside.Sources.Select(s => new SourceMod(s.Guid, s.Name)));
         }
 
-        // The four files are passed in this fixed order: horde, potion, chance, loot.
+        // The four files are passed in SourceSwitches.Read's fixed order: rules, CreatureManager, luck, config.
         SourceSwitches switches = SourceSwitches.Read(
-            ReadConfig(SourceImport.FileName(ImportSource.IronHordesHorde)),
-            ReadConfig(SourceImport.FileName(ImportSource.NoLosePotionTheWay)),
-            ReadConfig(SourceImport.FileName(ImportSource.NilschChance)),
-            ReadConfig(SourceImport.FileName(ImportSource.IronHordesLoot)));
+            ReadConfig(SourceImport.FileName(ImportSource.EliteCreaturesRebornRules)),
+            ReadConfig(SourceImport.FileName(ImportSource.CreatureManagerConfig)),
+            ReadConfig(SourceImport.FileName(ImportSource.SaveYourLuckBruhConfig)),
+            ReadConfig(SourceImport.FileName(ImportSource.EliteCreaturesRebornConfig)));
 
         bool defer = Plugin.Settings?.Get(WildbloodSettings.Loot.DeferToDropNSpawn) ?? true;
         decidedSwitches = switches;
@@ -146,6 +146,8 @@ public static class WildbloodModules
 
             case WildbloodModule.StarBadge:
             case WildbloodModule.StarDsp:
+            case WildbloodModule.Display:
+            case WildbloodModule.Recap:
                 return CyribexHeadless.AllowsUi;
 
             case WildbloodModule.Traits:
@@ -163,7 +165,7 @@ public static class WildbloodModules
             case WildbloodModule.Horde:
                 return settings.Get(WildbloodSettings.Horde.Enabled);
 
-            case WildbloodModule.Ai:
+            case WildbloodModule.AI:
                 return settings.Get(WildbloodSettings.AI.Enabled);
         }
 

@@ -1,8 +1,8 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 using ZalraRia.Wildblood.Adopted.Recap;
 using ZalraRia.Wildblood.Adopted.Recap.Window;
 using ZalraRia.Wildblood.Config;
@@ -43,11 +43,11 @@ namespace ZalraRia.Wildblood.Runtime {
         private static bool OwnerAvailable => Plugin.NativeRulesReady
             && Plugin.AllowsUi
             && WildbloodModules.Active(WildbloodModule.Recap)
-            && Meadworks.Crucible.Plugin.Session.AuthorityReady
-            && Meadworks.Crucible.Plugin.Session.WorldId != 0
+            && Cyribex.Crucible.Plugin.Session.AuthorityReady
+            && Cyribex.Crucible.Plugin.Session.WorldId != 0
             && ZNet.instance != null
             && ZNet.m_world != null
-            && ZNet.instance.GetWorldUID() == Meadworks.Crucible.Plugin.Session.WorldId;
+            && ZNet.instance.GetWorldUID() == Cyribex.Crucible.Plugin.Session.WorldId;
         private static bool Available => OwnerAvailable
             && Player.m_localPlayer != null
             && Player.m_localPlayer.GetPlayerID() != 0
@@ -61,7 +61,7 @@ namespace ZalraRia.Wildblood.Runtime {
         internal static bool Recording => Available
             && Plugin.Settings.Get<bool>(WildbloodSettings.Recap.RecordDeaths)
             && actor == Player.m_localPlayer
-            && generation == Meadworks.Crucible.Plugin.Session.Generation
+            && generation == Cyribex.Crucible.Plugin.Session.Generation
             && profile == Player.m_localPlayer.GetPlayerID();
 
         /// <summary>
@@ -76,7 +76,7 @@ namespace ZalraRia.Wildblood.Runtime {
             }
             // This must be read before Reset, because Reset sets generation back to -1 and the
             // comparison would then always be true.
-            var ownerChanged = generation != Meadworks.Crucible.Plugin.Session.Generation;
+            var ownerChanged = generation != Cyribex.Crucible.Plugin.Session.Generation;
             if(ownerChanged) Reset();
             if(!Available) {
                 StopCapture();
@@ -87,7 +87,7 @@ namespace ZalraRia.Wildblood.Runtime {
                 // The generation is stored even though no player is bound, so the next frame with
                 // a valid player does not take ownerChanged and fully Reset again. It still
                 // rebinds, because actor is null.
-                generation = Meadworks.Crucible.Plugin.Session.Generation;
+                generation = Cyribex.Crucible.Plugin.Session.Generation;
                 window?.Close();
                 return;
             }
@@ -106,7 +106,7 @@ namespace ZalraRia.Wildblood.Runtime {
                 RecapStore.CancelPending();
                 HitLog.Clear();
                 FrameRing.Clear();
-                generation = Meadworks.Crucible.Plugin.Session.Generation;
+                generation = Cyribex.Crucible.Plugin.Session.Generation;
                 profile = profileId;
                 actor = Player.m_localPlayer;
             }
@@ -198,6 +198,8 @@ namespace ZalraRia.Wildblood.Runtime {
         internal static void OpenFromMenu() {
             if(!IsOpen) Open();
         }
+
+        internal static void Close() => window?.Close();
 
         internal static void Open() {
             if(!Available || KitCanvas.Font == null) return;

@@ -68,7 +68,7 @@ internal static class WildbloodSeasons {
       } catch (System.Exception) {
         raw = "";
       }
-      if (!SeasonDrops.TryParse(raw, ref reading)) {
+      if (!SeasonDrops.TryParse(raw, out reading)) {
         // An absent or corrupt fact leaves gameplay unchanged (rate 1.0) and
         // retracts any previously published envelope.
         raw = "";
@@ -88,7 +88,7 @@ internal static class WildbloodSeasons {
             ? CyribexConfig.Effective(facts, "com.cyribex.wildblood", ConfigScope.World, "", true)
             : "",
           session.WorldId, session.SessionId, out validated) ||
-        !SeasonDrops.TryParse(validated, ref reading))
+        !SeasonDrops.TryParse(validated, out reading))
       reading = default;
   }
 

@@ -67,7 +67,7 @@ internal static class WildbloodStatus {
     world == CruciblePlugin.Session.WorldId && session == CruciblePlugin.Session.SessionId &&
     profile == Player.m_localPlayer.GetPlayerID();
   static bool TierEnabled =>
-    WildbloodModules.Active(WildbloodModule.LevelAndElite) &&
+    WildbloodModules.Active(WildbloodModule.Stars) &&
     Plugin.Settings.Get<bool>(WildbloodSettings.WorldTier.Enabled);
   static bool KarmaVisible => Current && !Hud.IsUserHidden() && !Minimap.IsOpen() &&
     !InventoryGui.IsVisible() && !KitWindows.HudBlocked &&
@@ -85,7 +85,7 @@ internal static class WildbloodStatus {
   }
 
   static string TierLine() {
-    int tier = WorldTier.Current();
+    int tier = WorldTierReader.Current();
     // The label is reformatted only when the tier, the language or the translation revision
     // changes.
     if (tier != tierShown || WildbloodText.LanguageVersion != tierLanguage ||
@@ -102,7 +102,7 @@ internal static class WildbloodStatus {
   internal static Tuple<string, string> ReadHud() {
     if (!Current) return EmptyHud;
     string tier = TierEnabled ? hud.Item1 : "";
-    string karma = KarmaVisible && WildbloodModules.Active(WildbloodModule.KarmaMechanics)
+    string karma = KarmaVisible && WildbloodModules.Active(WildbloodModule.Pressure)
       ? hud.Item2 : "";
     // When nothing is filtered out, the cached tuple itself is returned, so repeated reads get the
     // same instance.
@@ -122,7 +122,7 @@ internal static class WildbloodStatus {
     }
     string tier = TierEnabled ? TierLine() : "";
     string karma;
-    if (!KarmaVisible || !WildbloodModules.Active(WildbloodModule.KarmaMechanics)) {
+    if (!KarmaVisible || !WildbloodModules.Active(WildbloodModule.Pressure)) {
       karma = "";
       // Restarting the interval while karma is hidden keeps a stale timer from carrying over into
       // the next visible period.

@@ -23,5 +23,24 @@ namespace ZalraRia.Wildblood.Runtime
                 config.Get(WildbloodSettings.WorldTier.Override),
                 key => ZoneSystem.instance.GetGlobalKey(key));
         }
+
+        /// <summary>
+        /// Logs each configured boss key that no loaded creature sets on its defeat, since such a
+        /// key can never raise the tier. Nothing is said before the scene is up.
+        /// </summary>
+        public static void WarnUnknownKeys()
+        {
+            var config = Plugin.Settings;
+            if (config is null || ZNetScene.instance == null) return;
+            var known = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            foreach (var prefab in ZNetScene.instance.m_namedPrefabs.Values)
+            {
+                var character = prefab != null ? prefab.GetComponent<Character>() : null;
+                if (character != null && !string.IsNullOrEmpty(character.m_defeatSetGlobalKey)) known.Add(character.m_defeatSetGlobalKey);
+            }
+            foreach (var key in NameList.Parse(config.Get(WildbloodSettings.WorldTier.BossKeys)))
+                if (!known.Contains(key))
+                    Plugin.NativeLogger?.LogWarning("Wildblood world tier: no creature sets the boss key '" + key + "'.");
+        }
     }
 }

@@ -14,11 +14,11 @@ namespace ZalraRia.Wildblood.Adopted.Adapters {
         }
         /// <summary>
         /// Returns the neutral 1 unless the session is ready, its world id is non-zero and matches
-        /// the loaded world, and the Difficulty module is active.
+        /// the loaded world, and the Loot module is active.
         /// </summary>
         internal static float CreatureMultiplier() {
             if (!Cyribex.Crucible.Plugin.IsReady || !Cyribex.Crucible.Plugin.Session.AuthorityReady || Cyribex.Crucible.Plugin.Session.WorldId == 0 || ZNet.instance == null
-             || ZNet.instance.GetWorldUID() != Cyribex.Crucible.Plugin.Session.WorldId || !WildbloodModules.Active(Integration.WildbloodModule.Difficulty)
+             || ZNet.instance.GetWorldUID() != Cyribex.Crucible.Plugin.Session.WorldId || !WildbloodModules.Active(Integration.WildbloodModule.Loot)
              || Wildblood.Runtime.Plugin.Settings == null) { return 1f; }
             return Wildblood.Runtime.Plugin.Settings.Multipliers.Creature;
         }
@@ -52,7 +52,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters {
             // && binds tighter than ||, so a tethered creature counts only while its tether pair
             // is standing.
             bool phantom = rule?.Worthless == true || traits.PhantomCopy || traits.Decoy
-                || traits.HasAspect(Traits.Aspect.Tethered) && Aspects.TetherPair.Standing(TraitKeys.Id(zdo, "wildblood.tether"));
+                || traits.HasAspect(Bosses.Aspect.Tethered) && Aspects.TetherPair.Standing(TraitKeys.Id(zdo, "wildblood.tether"));
             // Elite if it has any trait or a mini-boss rule; a negative tier is reported as 0.
             return Tuple.Create(level, traits.Any || rule?.MiniBoss == true, NativeCreatureRules.IsBoss(creature), phantom, Math.Max(0, traits.Tier));
         }

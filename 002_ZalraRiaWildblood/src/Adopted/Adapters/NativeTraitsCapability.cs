@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Adopted.Util;
@@ -87,7 +87,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
             {
                 // Labels are empty while the mutation module is off, even if the creature still
                 // carries stored bits.
-                if (!WildbloodModules.Active(WildbloodModule.Mutations)) return "";
+                if (!WildbloodModules.Active(WildbloodModule.Traits)) return "";
                 var zdo = Data(target);
                 if (zdo == null) return "";
                 var set = TraitStore.ReadSet(zdo);
@@ -158,7 +158,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
                 // Example: caller 40, configured 25 gives 25.
                 mutationChance = float.IsNaN(mutationChance) || float.IsInfinity(mutationChance) || float.IsNaN(configured) || float.IsInfinity(configured) ? 0f : Math.Max(0f, Math.Min(100f, Math.Min(mutationChance, configured)));
                 var active = 0;
-                if (WildbloodModules.Active(WildbloodModule.Mutations)) {
+                if (WildbloodModules.Active(WildbloodModule.Traits)) {
                     foreach (var mutation in MutationCatalog.InOrder) {
                         if (RuleState.Active.IsEnabled(mutation)) {
                             // Only mutations enabled by the active rules can be inherited; with
@@ -168,11 +168,11 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
                     }
                 }
                 // Without settings the modifier cap falls back to the four-modifier setting.
-                var cap = Modifiers.Count(WildbloodPlugin.Settings?.Get(WildbloodSettings.Traits.CreatureModifiers) ?? ModifierCap.Four);
+                var cap = Modifiers.Count(WildbloodPlugin.Settings?.Get(WildbloodSettings.Traits.CreatureModifiers) ?? ModifierCap.Max4);
                 // The decode result is ignored; a failed decode leaves the default set, which
                 // encodes as no traits.
                 var inherit = TraitBlob.TryDecode(TraitInheritance.Inherit(mother, sire,
-                    mutationChance, active, 0, _ => WildbloodModules.Active(WildbloodModule.Mutations) && cap > 0, new SeededDice(seed),
+                    mutationChance, active, 0, _ => WildbloodModules.Active(WildbloodModule.Traits) && cap > 0, new SeededDice(seed),
                     WildbloodPlugin.Settings?.Get(WildbloodSettings.Traits.TamedKeepTraits) != false), out var inherited);
                 return TraitBlob.Encode(new TraitSet(
                     inherited.Mutations,

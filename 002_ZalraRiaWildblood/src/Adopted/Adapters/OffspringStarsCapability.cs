@@ -1,5 +1,5 @@
 using System;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Util;
 using ZalraRia.Wildblood.Config;

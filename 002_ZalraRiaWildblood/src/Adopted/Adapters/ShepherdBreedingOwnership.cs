@@ -1,5 +1,5 @@
 using System;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Runtime;
 using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
@@ -19,7 +19,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters {
             // Resolved on every read, not cached, so the answer follows the current provider. A
             // missing, null or false-returning provider hands the birth to the fallback; a throw
             // returns false.
-            get { try { Func<bool> provider; return !ZalraRia.Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve(Capability, Version, out provider) || provider == null || !provider(); } catch (Exception) { return false; } }
+            get { try { Func<bool> provider; return !ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(Capability, Version, out provider) || provider == null || !provider(); } catch (Exception) { return false; } }
         }
     }
 }

@@ -1,6 +1,7 @@
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Bosses;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Adopted.Aspects;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Traits;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Runtime;
 using UnityEngine;

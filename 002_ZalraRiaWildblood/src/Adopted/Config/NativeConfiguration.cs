@@ -131,13 +131,13 @@ namespace ZalraRia.Wildblood.Adopted.Config {
                     active = active && settings.Get(WildbloodSettings.Bosses.BossHints);
                 }
                 // Display and Recap switches, and the damage board, stay off until native rules
-                // are ready, UI is allowed and the module is active: Reports for Recap, Bosses
-                // otherwise.
+                // are ready, UI is allowed and the module is active: Recap for Recap, Display for
+                // Display, Bosses for the damage board.
                 if (spec.Section == "10 - Display" || spec.Section == "11 - Recap"
                  || spec == WildbloodSettings.Bosses.DamageBoard) {
                     active = active && Wildblood.Runtime.Plugin.NativeRulesReady && Wildblood.Runtime.Plugin.AllowsUi
                            && WildbloodModules.Active(spec.Section == "11 - Recap"
-                           ? WildbloodModule.Reports : WildbloodModule.Bosses);
+                           ? WildbloodModule.Recap : spec.Section == "10 - Display" ? WildbloodModule.Display : WildbloodModule.Bosses);
                 }
                 value = active;
             }

@@ -36,7 +36,7 @@ internal static class TierHud
 
         if (panel == null) {
             panel = KitHudPanel.Create(root, "WildbloodTierKarma", new Vector2(200, Height), Vector2.zero,
-                WildbloodPlugin.ModId, "WildbloodTierKarma");
+                Plugin.Guid, "WildbloodTierKarma");
             if (panel == null) return;
             owner = root; minimap = small;
             label = KitAlmanacDialog.Label(panel.Content, "Karma", "", Vector2.zero, new Vector2(200, Height), 12f);

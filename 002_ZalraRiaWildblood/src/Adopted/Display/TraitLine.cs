@@ -5,7 +5,9 @@ using ZalraRia.Wildblood.Adopted.Config;
 using ZalraRia.Wildblood.Adopted.Patches;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Traits;
 using ZalraRia.Wildblood.AdoptedCm;
+using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Runtime;
 using TMPro;
 using UnityEngine;
@@ -175,8 +177,8 @@ public sealed class TraitLine : MonoBehaviour
         if (dirty || frame - _nameFrame >= NameRefreshFrames)
         {
             _nameFrame = frame;
-            _plain = Localization.instance != null
-                ? Localization.instance.Localize(HoverNamePatch.Plain(_character))
+            _plain = global::Localization.instance != null
+                ? global::Localization.instance.Localize(HoverNamePatch.Plain(_character))
                 : HoverNamePatch.Plain(_character);
         }
 
@@ -333,8 +335,8 @@ public sealed class TraitLine : MonoBehaviour
         RestoreMarks();
 
         // The name as the game shows it.
-        if (_name != null && _character != null && Localization.instance != null)
-            _name.text = Localization.instance.Localize(_character.GetHoverName());
+        if (_name != null && _character != null && global::Localization.instance != null)
+            _name.text = global::Localization.instance.Localize(_character.GetHoverName());
 
         if (_text != null)
         {

@@ -17,9 +17,9 @@ internal static class HordeSettings
         NativeModifierRules.Ready &&
         WildbloodModules.ProductActive(out _) && Plugin.Settings != null &&
         Plugin.Settings.Get<bool>(WildbloodSettings.General.Enabled) &&
-        !WildbloodModules.StepAside.SteppedAside(WildbloodModule.HordeMode);
+        !WildbloodModules.StepAside.SteppedAside(WildbloodModule.Horde);
 
-    internal static bool Enabled => Available && WildbloodModules.Active(WildbloodModule.HordeMode);
+    internal static bool Enabled => Available && WildbloodModules.Active(WildbloodModule.Horde);
 
     internal static float Spawns =>
         Plugin.Settings?.Get<float>(WildbloodSettings.Horde.SpawnMultiplier) ?? 2f;
@@ -73,6 +73,11 @@ internal static class HordeSpawnPatch
         WildSpawn.End(__state);
         return __exception;
     }
+
+    // A creature the spawn makes wakes inside the game's call, while the flag still holds.
+    [HarmonyPatch(typeof(Character), "Awake")]
+    [HarmonyPostfix]
+    private static void Woke(Character __instance) => Guard.Run("Character.Awake wild tag", WildSpawn.Notice, __instance);
 }
 
 internal static class WildSpawn

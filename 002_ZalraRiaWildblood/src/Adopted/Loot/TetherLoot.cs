@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ZalraRia.Wildblood.Adopted.Aspects;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Bosses;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Adopted.Loot;

@@ -3,6 +3,7 @@ using ZalraRia.Wildblood.Adopted.Patches;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Traits;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Adopted.Mutations

@@ -4,9 +4,10 @@ using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Traits;
 using ZalraRia.Wildblood.Adopted.Util;
 using ZalraRia.Wildblood.Adopted.Visuals;
-using ZalraRia.Wildblood.AdoptedLibs;
+using PatchGuard = ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Adopted.Mutations;

@@ -4,6 +4,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
   using ZalraRia.Wildblood.Adopted.Runtime;
   using ZalraRia.Wildblood.Adopted.Scaling;
   using ZalraRia.Wildblood.Adopted.Traits;
+  using ZalraRia.Wildblood.Traits;
   using ZalraRia.Wildblood.Adopted.Util;
   using Jotunn.Extensions;
   using UnityEngine;

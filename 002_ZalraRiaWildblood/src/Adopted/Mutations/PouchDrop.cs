@@ -49,10 +49,10 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
           case PouchDropDecision.Create:
             Create(ledger, keys[i], entries[i], pos);
             break;
-          case PouchDropDecision.Retained:
+          case PouchDropDecision.Unknown:
             Wildblood.Runtime.PouchDropOwner.Warn("Wildblood pouch drop UNKNOWN retained; no second copy is created.");
             break;
-          case PouchDropDecision.Full:
+          case PouchDropDecision.Unavailable:
             // A full ledger drops without a receipt only at the last chance and only for unmarked
             // keys. Otherwise the entry waits.
             if (lastChance && !marked(keys[i])) {

@@ -67,7 +67,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 		{
 			__state = null;
 
-			if (!WildbloodModules.Active(WildbloodModule.TraitsLoot))
+			if (!WildbloodModules.Active(WildbloodModule.Loot))
 				return;
 
 			Character character = __instance != null ? __instance.m_character : null;
@@ -131,7 +131,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			if (drop == null || result == null)
 				return;
 
-			if (!WildbloodModules.Active(WildbloodModule.TraitsLoot))
+			if (!WildbloodModules.Active(WildbloodModule.Loot))
 			{
 				// Horde loot still applies when trait loot is off, and on every path below.
 				HordeLoot.Apply(drop, result);

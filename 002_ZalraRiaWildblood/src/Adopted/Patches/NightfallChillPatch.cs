@@ -15,7 +15,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 		{
 			__state = false;
 
-			if (!Plugin.NativeRulesReady || !WildbloodModules.Active(WildbloodModule.UnnaturalArmies)
+			if (!Plugin.NativeRulesReady || !WildbloodModules.Active(WildbloodModule.Bosses)
 				|| !NightfallBlend.Storming || __instance != Player.m_localPlayer)
 				return;
 

@@ -27,7 +27,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 		{
 			__state = default;
 
-			if (!Plugin.NativeRulesReady || !WildbloodModules.Active(WildbloodModule.UnnaturalArmies) || NightfallBlend.Idle)
+			if (!Plugin.NativeRulesReady || !WildbloodModules.Active(WildbloodModule.Bosses) || NightfallBlend.Idle)
 				return;
 
 			try

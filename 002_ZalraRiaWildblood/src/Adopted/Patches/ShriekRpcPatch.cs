@@ -1,4 +1,5 @@
 using HarmonyLib;
+using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Mutations;
 
 namespace ZalraRia.Wildblood.Adopted.Patches
@@ -11,6 +12,6 @@ namespace ZalraRia.Wildblood.Adopted.Patches
         /// Runs on every ZoneSystem start; errors are reported and kept out of Start.
         /// </summary>
         static void Postfix()
-            => SafeCall.Run("ZoneSystem.Start screecher deafen", ShriekRpc.EnsureRegistered);
+            => Guard.Run("ZoneSystem.Start screecher deafen", ShriekRpc.EnsureRegistered);
     }
 }

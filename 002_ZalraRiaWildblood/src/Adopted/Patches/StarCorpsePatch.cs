@@ -1,4 +1,5 @@
 using HarmonyLib;
+using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Visuals;
 
 namespace ZalraRia.Wildblood.Adopted.Patches
@@ -12,7 +13,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
         /// A failure in the handoff is reported and never stops the ragdoll from being created.
         /// </summary>
         static void Postfix(Character __instance, Ragdoll ragdoll)
-            => SafeCall.Run<Character, Ragdoll>(
+            => Guard.Run<Character, Ragdoll>(
                 "Character.OnRagdollCreated (star look)", StarCorpse.Made, __instance, ragdoll);
     }
 
@@ -23,7 +24,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
     public static class StarCorpseMadeHumanoidPatch
     {
         static void Postfix(Humanoid __instance, Ragdoll ragdoll)
-            => SafeCall.Run<Humanoid, Ragdoll>(
+            => Guard.Run<Humanoid, Ragdoll>(
                 "Humanoid.OnRagdollCreated (star look)", StarCorpse.Made, __instance, ragdoll);
     }
 
@@ -34,6 +35,6 @@ namespace ZalraRia.Wildblood.Adopted.Patches
         /// This is the fallback for a corpse that neither OnRagdollCreated postfix reached.
         /// </summary>
         static void Postfix(Ragdoll __instance)
-            => SafeCall.Run<Ragdoll>("Ragdoll.Awake (star look)", StarCorpse.Wake, __instance);
+            => Guard.Run<Ragdoll>("Ragdoll.Awake (star look)", StarCorpse.Wake, __instance);
     }
 }

@@ -12,9 +12,9 @@ namespace ZalraRia.Wildblood.Adopted.Patches
             => Guard.Run("Terminal.InitTerminal register", Register);
 
         /// <summary>
-        /// Since this runs on every InitTerminal, DamageCommand.Register must cope with being
-        /// called again.
+        /// Since this runs on every InitTerminal, BossBoardView.EnsureCommand must cope with
+        /// being called again.
         /// </summary>
-        static void Register() => DamageCommand.Register();
+        static void Register() => Tally.BossBoardView.EnsureCommand();
     }
 }

@@ -1,6 +1,7 @@
 using HarmonyLib;
 using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Runtime;
+using ZalraRia.Wildblood.Runtime;
 
 namespace ZalraRia.Wildblood.Adopted.Patches
 {
@@ -14,26 +15,26 @@ namespace ZalraRia.Wildblood.Adopted.Patches
             // If the read fails, this stays 0 and the postfix compares against tier 0.
             int before = 0;
             // The lambda writes the captured local, which is then handed to the postfix as state.
-            SafeCall.Run("ZoneSystem.RPC_SetGlobalKey tier before", () => before = WorldTier.Current());
+            Guard.Run("ZoneSystem.RPC_SetGlobalKey tier before", () => before = WorldTierReader.Current());
             __state = before;
         }
 
         static void Postfix(int __state)
-            => SafeCall.Run("ZoneSystem.RPC_SetGlobalKey tier after", () => TierAnnounce.IfRisen(__state));
+            => Guard.Run("ZoneSystem.RPC_SetGlobalKey tier after", () => TierAnnounce.IfRisen(__state));
     }
 
     [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.Start))]
     public static class TierStartPatch
     {
         static void Postfix()
-            => SafeCall.Run("ZoneSystem.Start tiers", Start);
+            => Guard.Run("ZoneSystem.Start tiers", Start);
 
         static void Start()
         {
             // Registration comes first, so a failing warning still leaves the announcement
             // registered.
             TierAnnounce.EnsureRegistered();
-            WorldTier.WarnUnknownKeys();
+            WorldTierReader.WarnUnknownKeys();
         }
     }
 }

@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Bosses;
+using ZalraRia.Wildblood.Stars;
+using ZalraRia.Wildblood.Traits;
 
 namespace ZalraRia.Wildblood.Adopted.Rules
 {
@@ -108,7 +111,7 @@ namespace ZalraRia.Wildblood.Adopted.Rules
                     SwingSpeed = new[] { 1f },
                     Speed = new[] { 1f }
                 },
-                Aspects = AspectDefaults.Build()
+                Aspects = AspectRules.Default()
             };
         }
 

@@ -1,5 +1,6 @@
 using ZalraRia.Wildblood.Adopted.Mutations;
 using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Traits;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime
 {

@@ -31,7 +31,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime {
             var prefab = material != null ? DropRoller.FindPrefab(material.Prefab) : null;
             if (material == null || prefab == null) return null;
             var factor = AspectLoot.Factor(controller);
-            if (Rules.RuleState.Active.Loot.Mode != Telemetry.LootMode.Original) {
+            if (Rules.RuleState.Active.Loot.Mode != Wildblood.Loot.LootMode.Vanilla) {
                 factor *= Rules.RuleState.Active.Loot.GlobalMultiplier * Rules.RuleState.Active.Loot.BossMultiplier;
             }
             plan = new Context {
@@ -60,7 +60,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime {
             var prefab = material != null ? DropRoller.FindPrefab(material.Prefab) : null;
             if (material == null || prefab == null) return "";
             var factor = aspectFactor;
-            if (Rules.RuleState.Active.Loot.Mode != Telemetry.LootMode.Original) {
+            if (Rules.RuleState.Active.Loot.Mode != Wildblood.Loot.LootMode.Vanilla) {
                 factor *= Rules.RuleState.Active.Loot.GlobalMultiplier * Rules.RuleState.Active.Loot.BossMultiplier;
             }
             // Shows the range by feeding Roll its extremes for one player; max - 1 matches

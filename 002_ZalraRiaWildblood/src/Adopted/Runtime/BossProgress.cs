@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Adopted.Aspects;
 using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Bosses;
@@ -15,7 +15,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Utils;
-using Crucible = ZalraRia.Meadworks.Crucible;
+using Crucible = ZalraRia.Cyribex.Crucible;
 using Plugin = ZalraRia.Wildblood.Runtime.Plugin;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime
@@ -90,7 +90,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
         internal static float StarBoost(string boss) => !Current || !keys.ContainsKey(boss) || !ZoneSystem.instance ? 1 : Read(boss)?.StarBoost(Adopted.Rules.RuleState.Active.Boss.HarderEachKill) ?? 1;
         internal static Death Prepare(Character creature, EliteController controller, ZDO zdo, bool terminal = false)
         {
-            if (!Current || !WildbloodModules.Active(WildbloodModule.BossPacing) || !zdo.IsOwner() || !Eligible(creature, controller.Traits, terminal)) return null;
+            if (!Current || !WildbloodModules.Active(WildbloodModule.Bosses) || !zdo.IsOwner() || !Eligible(creature, controller.Traits, terminal)) return null;
             string token = Token(zdo);
             if (token.Length == 0) return null;
             Death fact = new Death
@@ -153,7 +153,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
             if (ZNet.instance.IsServer()) { Receive(fact.Owner, fact, complete); return; }
             BossProgressMessage message = new BossProgressMessage(complete, fact.Terminal, fact.World, fact.Source.UserID, fact.Source.ID, fact.Boss, fact.Token);
             BossProgressFlightStart start = flightGate.Start(message, out long lease);
-            if (start != BossProgressFlightStart.Ready) { if (start == BossProgressFlightStart.Capacity && !capacityReported) { capacityReported = true; Plugin.NativeLogger?.LogError("Boss progression request capacity reached; defeat not guessed."); } return; }
+            if (start != BossProgressFlightStart.Started) { if (start == BossProgressFlightStart.Full && !capacityReported) { capacityReported = true; Plugin.NativeLogger?.LogError("Boss progression request capacity reached; defeat not guessed."); } return; }
             CancellationTokenSource cancellation = new CancellationTokenSource();
             try
             {
@@ -212,7 +212,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
         {
             if (!Current || ZNet.instance.IsServer() || !creature || creature.IsPlayer()) return true;
             ZNetView view = creature.m_nview; EliteController controller = creature.GetComponent<EliteController>();
-            if (!view || !view.IsValid() || !view.IsOwner() || controller == null || !controller.Ready || !Eligible(creature, controller.Traits, true) || !WildbloodModules.Active(WildbloodModule.BossPacing)) return true;
+            if (!view || !view.IsValid() || !view.IsOwner() || controller == null || !controller.Ready || !Eligible(creature, controller.Traits, true) || !WildbloodModules.Active(WildbloodModule.Bosses)) return true;
             ZDOID id = view.GetZDO().m_uid;
             if (admittedDeaths.Contains(id)) return true;
             if (retiring.ContainsKey(id)) return false;
@@ -242,7 +242,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
         private static bool Admit(long sender, Death fact, bool complete, Action decision = null)
         {
             if (!keys.ContainsKey(fact.Boss) || !InstanceToken.IsValid(fact.Token) || fact.World != Crucible.Plugin.Session.WorldId) return false;
-            if (!WildbloodModules.Active(WildbloodModule.BossPacing))
+            if (!WildbloodModules.Active(WildbloodModule.Bosses))
             {
                 // With BossPacing off, only completions backed by an existing terminal proof
                 // continue. Defeats proven before the module was disabled can still settle.
@@ -310,7 +310,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
             // Expired proofs are pruned here. Admit already rejects them at completion, and this
             // keeps the 512-entry limit from filling with stale sources.
             foreach (ZDOID id in proofs.Where(p => p.Value.Until < Time.unscaledTime).Select(p => p.Key).ToArray()) proofs.Remove(id);
-            if (WildbloodModules.Active(WildbloodModule.BossPacing))
+            if (WildbloodModules.Active(WildbloodModule.Bosses))
                 foreach (Character creature in Character.GetAllCharacters())
                 {
                     if (!creature || creature.IsPlayer() || creature.IsDead()) continue;
@@ -412,7 +412,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
     }
     internal static class NativeBossMessages
     {
-        internal static bool Active => Plugin.NativeRulesReady && WildbloodModules.Active(WildbloodModule.BossPacing) && Crucible.Plugin.Session.AuthorityReady && Crucible.Plugin.Session.WorldId != 0 && ZNet.instance != null && ZNet.m_world != null && ZNet.instance.GetWorldUID() == Crucible.Plugin.Session.WorldId;
+        internal static bool Active => Plugin.NativeRulesReady && WildbloodModules.Active(WildbloodModule.Bosses) && Crucible.Plugin.Session.AuthorityReady && Crucible.Plugin.Session.WorldId != 0 && ZNet.instance != null && ZNet.m_world != null && ZNet.instance.GetWorldUID() == Crucible.Plugin.Session.WorldId;
         internal static bool Current(ZRoutedRpc registered, NativeRpcOwner owner) => Active && registered != null && ReferenceEquals(registered, ZRoutedRpc.instance) && NativeRpcOwnership.OwnsRouted(registered, owner);
         internal static bool Known(long sender) => ZNet.instance == null ? false : sender == ZDOMan.GetSessionID() || ZNet.instance.GetPeer(sender)?.IsReady() == true;
         internal static bool Server(long sender) => ZRoutedRpc.instance != null && sender == ZRoutedRpc.instance.GetServerPeerID();

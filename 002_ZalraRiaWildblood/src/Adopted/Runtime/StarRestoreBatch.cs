@@ -1,9 +1,9 @@
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Runtime;
 using ZalraRia.Wildblood.Stars;
 using ZalraRia.Wildblood.Adopted.Util;
-using CruciblePlugin = ZalraRia.Meadworks.Crucible.Plugin;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime;

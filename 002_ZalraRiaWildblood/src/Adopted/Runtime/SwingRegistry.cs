@@ -23,7 +23,7 @@ public static class SwingRegistry
         // Only a swing speed factor other than 1, or the Tethered aspect, admits a controller. A
         // controller failing this neither adds nor replaces an entry.
         if (!UnityEngine.Mathf.Approximately(controller.SwingSpeedFactor, 1f)
-            || controller.Traits.HasAspect(Traits.Aspect.Tethered)) Swinging[controller.Creature] = controller;
+            || controller.Traits.HasAspect(Bosses.Aspect.Tethered)) Swinging[controller.Creature] = controller;
     }
 
     public static void Forget(Character character)

@@ -1,4 +1,4 @@
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Transfers;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime;

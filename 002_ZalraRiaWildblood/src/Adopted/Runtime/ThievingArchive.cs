@@ -66,7 +66,7 @@ internal static class ThievingArchive
             if (zdo is null) return TheftStatusAnswer.Unknown;
             var parsed = TheftOutcomeArchive.Decode(Outcomes(zdo));
             return parsed.Contains(request.Root) ? parsed.Find(request.Root, request.Fingerprint)
-                : PouchStore.HoldsExact(PouchStore.Load(zdo), request.Root, request.Fingerprint) ? TheftStatusAnswer.Held : TheftStatusAnswer.Unknown;
+                : PouchStore.HoldsExact(PouchStore.Load(zdo), request.Root, request.Fingerprint) ? TheftStatusAnswer.Approved : TheftStatusAnswer.Unknown;
         }
         catch (Exception) { return TheftStatusAnswer.Unknown; }
     }

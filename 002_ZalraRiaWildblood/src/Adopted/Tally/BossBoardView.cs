@@ -89,7 +89,7 @@ namespace ZalraRia.Wildblood.Adopted.Tally
         /// Rich text is off, so tags in player names show as plain text.
         /// </summary>
         static TMP_Text Label(Transform parent, string id, Vector2 at, Vector2 size, float font) { var text = KitAlmanacDialog.Label(parent, id, "", at, size, font); text.richText = false; text.overflowMode = TextOverflowModes.Truncate; return text; }
-        static string BossName(BossBoard board) => Literal(Localization.instance != null ? Localization.instance.Localize(board.BossName) : board.BossName);
+        static string BossName(BossBoard board) => Literal(global::Localization.instance != null ? global::Localization.instance.Localize(board.BossName) : board.BossName);
         static void Select(BossBoard board)
         {
             selected = board; drawnPage = -1; previewText = "";
@@ -130,7 +130,7 @@ namespace ZalraRia.Wildblood.Adopted.Tally
             if (open != null) panel.SetInteractive(open.GetComponent<Graphic>());
             return true;
         }
-        static void EnsureCommand()
+        internal static void EnsureCommand()
         {
             // An existing "damage" command registered elsewhere is never replaced.
             if (!Plugin.AllowsUi || command != null || Terminal.commands.ContainsKey("damage")) return;

@@ -1,4 +1,5 @@
 using System.Linq;
+using ZalraRia.Wildblood.Bosses;
 
 namespace ZalraRia.Wildblood.Adopted.Traits;
 

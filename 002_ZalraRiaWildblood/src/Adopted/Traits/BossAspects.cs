@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ZalraRia.Wildblood.Bosses;
 
 namespace ZalraRia.Wildblood.Adopted.Traits;
 

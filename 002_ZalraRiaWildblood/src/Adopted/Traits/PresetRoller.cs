@@ -2,6 +2,7 @@ using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Util;
 using ZalraRia.Wildblood.Runtime;
 using ZalraRia.Wildblood.Stars;
+using ZalraRia.Wildblood.Traits;
 using UnityEngine;
 
 namespace ZalraRia.Wildblood.Adopted.Traits;
@@ -21,7 +22,7 @@ public static class PresetRoller
         var cell = PresetCell.For(ruleSet.Difficulty, tier, PresetTables.Rank(biome));
         var weights = StarWeights.Effective(cell.Weights, ruleSet.MaxStars, ruleSet.RespectLevelUpRate, Game.m_enemyLevelUpRate);
 
-        var stars = ruleSet.CreatureStars ? TraitRoller.PickWeighted(weights) : 0;
+        var stars = ruleSet.CreatureStars ? UnityDice.Instance.PickWeighted(weights) : 0;
         // Each star adds a quarter of the base chance, capped at 100. For example, a base of 20
         // with 2 stars gives 30.
         var chance = Mathf.Min(100f, cell.Mutation * (1f + 0.25f * stars));
@@ -38,7 +39,7 @@ public static class PresetRoller
         for (var i = 0; i < mutations.Length; i++)
         {
             // Negative chances become 0, so they cannot lower the total or skew the pick.
-            eligible[i] = TraitRoller.MayRoll(mutations[i], ruleSet, barred)
+            eligible[i] = TraitRoller.MayRoll(mutations[i], ruleSet.Enabled, barred)
                 ? Mathf.Max(0f, rules.ChanceOf(mutations[i], stars))
                 : 0f;
             total += eligible[i];
@@ -46,6 +47,6 @@ public static class PresetRoller
 
         // Returns 0 when nothing is eligible. Otherwise it returns one mutation as a single-bit
         // mask.
-        return total <= 0f ? 0 : 1 << (int)mutations[TraitRoller.PickWeighted(eligible)];
+        return total <= 0f ? 0 : 1 << (int)mutations[UnityDice.Instance.PickWeighted(eligible)];
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZalraRia.Wildblood.Stars;
+using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Traits;
 
 namespace ZalraRia.Wildblood.Adopted.Traits;
@@ -118,7 +119,7 @@ public static class TraitStore
         // Stars follow the native level, not the blob.
         zdo.Set(TraitKeys.Mask,set.Mutations);zdo.Set(TraitKeys.Stars,Math.Max(0,zdo.GetInt(ZDOVars.s_level,1)-1));
         // A portable Any biome falls back to the biome at the creature's current position.
-        var native=(set.Biome is Biome.Any)?Heightmap.FindBiome(zdo.GetPosition()):NativeBiome(set.Biome);
+        var native=(set.Biome is Biome.Other)?Heightmap.FindBiome(zdo.GetPosition()):NativeBiome(set.Biome);
         zdo.Set(TraitKeys.Biome,(int)native);zdo.Set(TraitKeys.Source,(int)BiomeSource.Manual);zdo.Set(TraitKeys.Resolved,true);return true;
     }
     internal static Biome PortableBiome(Heightmap.Biome biome)=>TraitBlob.ParseBiome(biome.ToString());

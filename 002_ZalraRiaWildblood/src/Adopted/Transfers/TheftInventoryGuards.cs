@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Wildblood.Runtime;
 using ZalraRia.Wildblood.Transfers;
 using HarmonyLib;
@@ -111,15 +111,15 @@ internal static class TheftInventoryGuards
             var returnsVoid = __originalMethod is MethodInfo info && info.ReturnType == typeof(void);
             switch (TheftHoldRules.Decide(__originalMethod.Name, returnsVoid, held, __runOriginal, InventoryLoading(__instance)))
             {
-                case HeldWrite.Pass: return true;
-                case HeldWrite.Queue:
+                case HeldWrite.Run: return true;
+                case HeldWrite.Defer:
                     // Arguments are cloned so the replayed call keeps the values it had when it
                     // was refused.
                     if (deferredRemovals.TryAdd(__instance, (__originalMethod, (object[])__args.Clone()))) { return false; }
                     if (!warnedDeferLimit)
                     {
                         warnedDeferLimit = true;
-                        Runtime.Plugin.NativeLogger?.LogWarning("Wildblood: too many removals waiting for an inventory hold; further ones run at once.");
+                        Wildblood.Runtime.Plugin.NativeLogger?.LogWarning("Wildblood: too many removals waiting for an inventory hold; further ones run at once.");
                     }
                     // Once the queue is full, removals run immediately rather than being lost; the
                     // warning is only logged the first time.
@@ -164,8 +164,8 @@ internal static class TheftInventoryGuards
     {
         // Before Crucible is ready the caller's admission flag is the answer; Held passes the
         // default, so nothing is foreign-held then.
-        MainThread(); if (!Meadworks.Crucible.Plugin.IsReady) { return admission; }
-        CapabilityRegistry registry = Meadworks.Crucible.Plugin.Services.Capabilities;
+        MainThread(); if (!Cyribex.Crucible.Plugin.IsReady) { return admission; }
+        CapabilityRegistry registry = Cyribex.Crucible.Plugin.Services.Capabilities;
         foreach (string mod in new[] { "burrow" })
         {
             string capability = "meadworks." + mod + ".inventory_hold";
