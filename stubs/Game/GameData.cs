@@ -1,10 +1,10 @@
 // Stands in for the game's content: the prefabs built in code as data (items incl. coins, meat,
 // wood, trophies, a crossbow and its bolt; creatures of the Meadows, Black Forest and Swamp with
 // their drops; tames that breed (boar and piglet, hen and egg); the boss Eikthyr with its altar and
-// offering item; the chest piece "piece_chest", a tombstone, item stand, logs, spawners; blank
-// effect and sound placeholders), the natural spawn list and the places a new world starts with.
-// Prefabs sit under an inactive root so they never wake; ZNetScene, ObjectDB and Jotunn's
-// PrefabManager know them by name.
+// offering item, and the later bosses that set the other defeat keys; the chest piece "piece_chest",
+// a tombstone, item stand, logs, spawners; blank effect and sound placeholders), the natural spawn
+// list and the places a new world starts with. Prefabs sit under an inactive root so they never
+// wake; ZNetScene, ObjectDB and Jotunn's PrefabManager know them by name.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,9 +27,12 @@ public static class GameData
 
     public static GameObject Get(string name) => NetPrefabs.FirstOrDefault(p => p.name == name);
 
+    /// <summary>Builds the prefabs once; again after the engine was reset (which destroys them).</summary>
     public static void Build()
     {
         if (s_root != null) return;
+        NetPrefabs.Clear(); EffectPrefabs.Clear(); SpawnList.Clear(); StartLocations.Clear();
+        s_announced = false;
         s_root = new GameObject("_GamePrefabs");
         s_root.SetActive(false);
         s_icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
@@ -105,6 +108,16 @@ public static class GameData
         eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
         eikthyr.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = bossRagdoll } };
         foreach (CharacterDrop.Drop drop in eikthyr.GetComponent<CharacterDrop>().m_drops) drop.m_levelMultiplier = false;
+        // The later bosses, each setting the key the world tier counts (no altars: spawn them).
+        foreach (var (name, display, key, health) in new[] { ("gd_king", "The Elder", "defeated_gdking", 2500f), ("Bonemass", "Bonemass", "defeated_bonemass", 5000f),
+                     ("Dragon", "Moder", "defeated_dragon", 7500f), ("GoblinKing", "Yagluth", "defeated_goblinking", 10000f), ("SeekerQueen", "The Queen", "defeated_queen", 12500f),
+                     ("Fader", "Fader", "defeated_fader", 20000f), ("FrozenKing_p3", "The Frozen King", "defeated_frozenking_p3", 25000f) })
+        {
+            Humanoid boss = Creature(name, display, Character.Faction.Boss, health, 60f, ("Coins", 50, 100, 1f));
+            boss.m_boss = true;
+            boss.m_defeatSetGlobalKey = key;
+            boss.GetComponent<CharacterDrop>().m_drops[0].m_levelMultiplier = false;
+        }
 
         GameObject player = Prefab("Player", false);
         player.AddComponent<BoxCollider>();
@@ -191,7 +204,7 @@ public static class GameData
             Word(key, text);
     }
 
-    /// <summary>Registers the prefabs with Jotunn (raising its ready event once) and adds what mods registered there to the scene.</summary>
+    /// <summary>Registers the prefabs with Jotunn (raising its ready event once per build) and adds what mods registered there to the scene.</summary>
     public static void AnnounceReady()
     {
         foreach (GameObject prefab in NetPrefabs) Jotunn.Managers.PrefabManager.Instance.AddPrefab(prefab);

@@ -89,6 +89,8 @@ public class Humanoid : Character
         if (m_legItem == item) m_legItem = null;
         if (m_helmetItem == item) m_helmetItem = null;
         item.m_equipped = false;
+        // A weapon put away loses its load.
+        if (this is Player player && player.m_weaponLoaded == item) player.SetWeaponLoaded(null);
     }
 
     public void UnequipAllItems()

@@ -57,7 +57,7 @@ internal static class NativePseudoChancePatch
             bool floatMultiplier = codes[afterFirst + 2].opcode == OpCodes.Conv_R4;
             // A float multiply without both guards, or both guards without one, fits neither
             // shape.
-            if (floatMultiplier == bothMultiplierGuards) continue;
+            if (floatMultiplier != bothMultiplierGuards) continue;
             int mulIndex = afterFirst + (floatMultiplier ? 3 : 2);
             if (codes[mulIndex].opcode != OpCodes.Mul || StoreLocalIndex(codes[mulIndex + 1]) != LoadLocalIndex(codes[afterFirst]))
                 continue;
