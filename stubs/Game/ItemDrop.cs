@@ -55,9 +55,10 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
-        /// <summary>Writes the item's own data (not its prefab); Inventory.Save writes the prefab name before it.</summary>
+        /// <summary>Writes the item: its prefab name, then its own data.</summary>
         public void Save(ZPackage pkg)
         {
+            pkg.Write(PrefabName());
             pkg.Write(m_stack);
             pkg.Write(m_durability);
             pkg.Write(m_gridPos);
@@ -72,9 +73,11 @@ public class ItemDrop : MonoBehaviour
             pkg.Write(m_pickedUp);
         }
 
-        /// <summary>Reads what Save wrote.</summary>
+        /// <summary>Reads what Save wrote; the prefab and its shared data come from ObjectDB (none when unknown).</summary>
         public void Load(ZPackage pkg)
         {
+            m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(pkg.ReadString()) : null;
+            if (m_dropPrefab != null) m_shared = m_dropPrefab.GetComponent<ItemDrop>().m_itemData.m_shared;
             m_stack = pkg.ReadInt();
             m_durability = pkg.ReadSingle();
             m_gridPos = pkg.ReadVector2i();
@@ -408,11 +411,7 @@ public class Inventory
     {
         pkg.Write(1);
         pkg.Write(m_inventory.Count);
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            pkg.Write(item.PrefabName());
-            item.Save(pkg);
-        }
+        foreach (ItemDrop.ItemData item in m_inventory) item.Save(pkg);
     }
 
     /// <summary>Rebuilds the items from their prefabs (ObjectDB) and saved data; unknown prefabs are skipped.</summary>
@@ -423,16 +422,9 @@ public class Inventory
         m_inventory.Clear();
         for (int n = 0; n < count; n++)
         {
-            string prefabName = pkg.ReadString();
-            var read = new ItemDrop.ItemData();
-            read.Load(pkg);
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
-            if (prefab == null) { Debug.LogWarning("Failed to find item prefab " + prefabName); continue; }
-            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = read.m_stack; item.m_durability = read.m_durability; item.m_gridPos = read.m_gridPos; item.m_equipped = read.m_equipped;
-            item.m_quality = read.m_quality; item.m_variant = read.m_variant; item.m_crafterID = read.m_crafterID; item.m_crafterName = read.m_crafterName;
-            item.m_customData = read.m_customData; item.m_worldLevel = read.m_worldLevel; item.m_pickedUp = read.m_pickedUp;
+            var item = new ItemDrop.ItemData();
+            item.Load(pkg);
+            if (item.m_dropPrefab == null) { Debug.LogWarning("Failed to find an item prefab"); continue; }
             m_inventory.Add(item);
         }
         Changed();

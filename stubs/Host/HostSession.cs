@@ -44,6 +44,8 @@ namespace Wildblood.Host
         public static HostSession Start(string root, params string[] otherPlugins)
         {
             var session = new HostSession(root);
+            // A small screen: with no renderer a capture is blank, and a full-size one each frame only slows the run.
+            Screen.width = 640; Screen.height = 360;
             Paths.BepInExRootPath = Path.Combine(session.Root, "BepInEx");
             Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
             foreach (string folder in new[] { "config", "plugins", "patchers", "cache" }) Directory.CreateDirectory(Path.Combine(Paths.BepInExRootPath, folder));

@@ -56,6 +56,8 @@ public class RuleFileTests
     {
         using var host = new HostFixture();
         Set(WildbloodSettings.Stars.Difficulty, Difficulty.Custom);
+        // No mutations, so none changes the health or eats another.
+        Set(WildbloodSettings.General.TraitsEnabled, false);
         string shipped = File.ReadAllText(RulesPath(host));
         File.WriteAllText(RulesPath(host), shipped.Replace(
             "  - match: Meadows\n    star chances:    [73, 10, 10, 5, 1, 1]", "  - match: Meadows\n    star chances:    [0, 0, 100]"));
@@ -63,11 +65,10 @@ public class RuleFileTests
         host.Run("wait 3");
 
         host.Run("spawn Greydwarf 5");
-        // A mutated one carries its mutation's name before its own.
-        string[] creatures = host.Run("nearby 10").Split('\n').Where(line => line.Contains("Greydwarf lvl")).ToArray();
+        string[] creatures = host.Run("nearby 10").Split('\n').Where(line => line.StartsWith("Greydwarf")).ToArray();
 
         Assert.Equal(5, creatures.Length);
-        Assert.All(creatures, line => Assert.Contains("Greydwarf lvl 3 ", line));
+        Assert.All(creatures, line => Assert.StartsWith("Greydwarf lvl 3 hp 78/78", line));
     }
 
     [Fact]

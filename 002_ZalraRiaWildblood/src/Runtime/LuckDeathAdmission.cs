@@ -43,6 +43,8 @@ internal static class LuckDeathAdmission
     };
     internal static IDisposable RegisterCapability(ZalraRia.Cyribex.Crucible.ProductRegistration registration)
     {
+        // Each plugin start registers anew, so it lifts the stop of an earlier instance.
+        stopped = false;
         var lease = new CapabilityLease();
         registration.AddCapability<Func<bool>>(CapabilityId, new Version(1, 0), () => lease.Open && Plugin.Running);
         return lease;

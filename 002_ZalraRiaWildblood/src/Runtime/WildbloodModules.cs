@@ -74,6 +74,8 @@ public static class WildbloodModules
                 ModuleStepAside.Sources.Select(s => new SourceMod(s.Guid, s.Name)));
         }
 
+        Import(log);
+
         // The four files are passed in SourceSwitches.Read's fixed order: rules, CreatureManager, luck, config.
         SourceSwitches switches = SourceSwitches.Read(
             ReadConfig(SourceImport.FileName(ImportSource.EliteCreaturesRebornRules)),
@@ -88,6 +90,35 @@ public static class WildbloodModules
         foreach (StepAsideNotice notice in stepAside.Notices)
         {
             log.Info($"Wildblood {notice.Module.ToString().ToLowerInvariant()} module steps aside for {notice.SourceNames}.");
+        }
+    }
+
+    /// <summary>
+    /// Imports the source mods' files found beside Wildblood's config into the settings that still
+    /// hold their default, so a value the player chose is never overwritten and a later start
+    /// imports nothing again.
+    /// </summary>
+    private static void Import(CyribexLog log)
+    {
+        WildbloodConfig? settings = Plugin.Settings;
+        if (settings == null) return;
+        foreach (ImportSource source in Enum.GetValues(typeof(ImportSource)))
+        {
+            string? text = ReadConfig(SourceImport.FileName(source));
+            if (text == null) continue;
+            int count = 0;
+            foreach (ImportValue value in SourceImport.Plan(source, text).Values)
+            {
+                BepInEx.Configuration.ConfigEntryBase entry = settings.Entry(WildbloodSettings.Find(value.SettingId));
+                if (!Equals(entry.BoxedValue, entry.DefaultValue)) continue;
+                // Shortcut settings are bound as KeyboardShortcut; the plan holds their text.
+                entry.BoxedValue = entry.SettingType == typeof(BepInEx.Configuration.KeyboardShortcut)
+                    ? BepInEx.Configuration.KeyboardShortcut.Deserialize((string)value.Value) : value.Value;
+                if (!Equals(entry.BoxedValue, entry.DefaultValue)) count++;
+            }
+            ModuleSource mod = source == ImportSource.CreatureManagerConfig ? ModuleStepAside.CreatureManager
+                : source == ImportSource.SaveYourLuckBruhConfig ? ModuleStepAside.SaveYourLuckBruh : ModuleStepAside.EliteCreaturesReborn;
+            if (count > 0) WildbloodText.Centre(WildbloodText.Format("import_done", count, mod.Name), log);
         }
     }
 

@@ -25,7 +25,7 @@ namespace ZalraRia.Wildblood.Runtime
         }
 
         /// <summary>
-        /// Logs each configured boss key that no loaded creature sets on its defeat, since such a
+        /// Logs each configured boss key that no creature prefab sets on its defeat, since such a
         /// key can never raise the tier. Nothing is said before the scene is up.
         /// </summary>
         public static void WarnUnknownKeys()

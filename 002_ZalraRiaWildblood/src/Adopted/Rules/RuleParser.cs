@@ -46,10 +46,11 @@ public static class RuleParser
     {
         var result = new Result();
         YamlNode root;
+        var parser = new Parser(new StringReader(text ?? ""));
         try
         {
             var stream = new YamlStream();
-            stream.Load(new StringReader(text ?? ""));
+            stream.Load(parser);
             // An empty or comment-only file holds no document, and so no rules and no error.
             if (stream.Documents.Count == 0) return result;
             root = stream.Documents[0].RootNode;
@@ -61,7 +62,9 @@ public static class RuleParser
         }
         catch (Exception ex)
         {
-            result.Errors.Add(ex.Message);
+            // YamlDotNet throws a bare InvalidOperationException for a list left open; the line
+            // is that of the last node read.
+            result.Errors.Add((parser.Current != null ? "line " + parser.Current.Start.Line + ": " : "") + ex.Message);
             return result;
         }
         if (root is YamlScalarNode { Value: null or "" }) return result;

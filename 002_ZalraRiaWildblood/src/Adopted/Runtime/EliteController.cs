@@ -302,6 +302,7 @@ public sealed class EliteController : MonoBehaviour
         // While taming strips traits, a tame's mutations stay stored but do not act.
         bool keepTraits = Plugin.Settings?.Get(WildbloodSettings.Traits.TamedKeepTraits) != false;
         if (traitsOn && !TamedTraits.Stripped(keepTraits, Creature.IsTamed())) BehaviourInstaller.Install(this);
+        if (boss && WildbloodModules.Active(WildbloodModule.Bosses)) Adopted.Aspects.AspectBehaviours.Install(this);
         settled = true;
         Ready = true;
         LootReady = true;

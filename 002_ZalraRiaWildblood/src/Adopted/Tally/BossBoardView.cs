@@ -160,7 +160,8 @@ namespace ZalraRia.Wildblood.Adopted.Tally
                 // If the request cannot be sent, the wait state is cleared and "none" is reported
                 // right away.
                 if (!BossBoardRecall.Request(pending)) { CancelRequest(); args.Context?.AddString(T("none")); return; }
-                args.Context?.AddString(T("waiting"));
+                // A server answering at once (this peer is the server) has already cleared the wait.
+                if (pending != null) args.Context?.AddString(T("waiting"));
             });
         }
         static void CancelRequest() { if (pending != null) BossBoardRecall.CancelPending(pending); pending = null; waitingContext = null; waitingActor = null; waitingBus = null; waitingProfile = 0; epoch++; }

@@ -1,0 +1,256 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Wildblood.Adopted.Traits;
+using ZalraRia.Wildblood.Config;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
+using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
+
+namespace Wildblood.Tests;
+
+/// <summary>
+/// Bosses in play: aspects rolled at the altar and fought with, material and legendary rewards,
+/// defeats counted and guarded, summons paid and refunded, tamed pressure, the loaded crossbow.
+/// </summary>
+[Collection("Host")]
+public class BossTests
+{
+    private static void Set<T>(WildbloodSetting<T> setting, T value) =>
+        WildbloodPlugin.Settings!.Entry(setting).BoxedValue = value;
+
+    /// <summary>A host with the creature commands on (a cheat, so through the cfg) and no natural spawns.</summary>
+    private static HostFixture Host()
+    {
+        var host = new HostFixture();
+        var config = host.Session.Plugins.OfType<WildbloodPlugin>().Single().Config;
+        File.WriteAllText(config.ConfigFilePath, File.ReadAllText(config.ConfigFilePath).Replace("Creature Commands = false", "Creature Commands = true"));
+        config.Reload();
+        host.Run("spawns off");
+        host.Run("killall 1000");
+        return host;
+    }
+
+    private static IEnumerable<Character> All(string prefab) =>
+        Character.GetAllCharacters().Where(c => c && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab).ToList();
+
+    private static int Count(HostFixture host, string item) =>
+        Regex.Matches(host.Run("inventory"), "^" + item + " x(\\d+)", RegexOptions.Multiline).Sum(m => int.Parse(m.Groups[1].Value));
+
+    private static float StarBoost(string boss) => (float)typeof(WildbloodPlugin).Assembly
+        .GetType("ZalraRia.Wildblood.Adopted.Runtime.BossProgress")!
+        .GetMethod("StarBoost", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { boss })!;
+
+    [Fact]
+    public void J8_the_altar_rolls_an_aspect_the_summoned_boss_fights_with()
+    {
+        using var host = Host();
+        string rules = Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "rules.yml");
+        string text = File.ReadAllText(rules);
+        int start = text.IndexOf("    chances:\n", StringComparison.Ordinal), end = text.IndexOf("\n\n", start, StringComparison.Ordinal);
+        File.WriteAllText(rules, text[..start] + Regex.Replace(text[start..end], ": \\d+", ": 0").Replace("Adaptive: 0", "Adaptive: 100") + text[end..]);
+        host.Run("wait 3");
+        host.Run("wait 16");
+        host.Run("goto offeraltar_deer");
+        Assert.Contains("Adaptive", host.Run("look"));
+
+        host.Run("give AxeFlint 1");
+        host.Run("equip AxeFlint");
+        host.Run("give TrophyDeer 2");
+        host.Run("use TrophyDeer");
+        host.Run("wait 5");
+        Character boss = All("Eikthyr").Single();
+        Assert.Contains("Adaptive Eikthyr", host.Run("frames 1"));
+        // The flint axe cuts 12 slash; the boss then hardens against slash by half.
+        float full = boss.GetHealth();
+        host.Run("attack Eikthyr");
+        float once = boss.GetHealth();
+        host.Run("wait 1");
+        host.Run("attack Eikthyr");
+        Assert.Equal(12f, full - once);
+        Assert.Equal(6f, once - boss.GetHealth());
+    }
+
+    [Fact]
+    public void Phantom_splits_off_copies_that_count_for_nothing_and_gravitic_pulls_the_player_in()
+    {
+        using var host = Host();
+        host.Run("wildblood spawn Eikthyr 0 phantom");
+        host.Run("hit 200 Eikthyr");
+        host.Run("wait 1");
+        Character copy = All("Eikthyr").Single(c => c.GetMaxHealth() < 100f);
+        copy.Damage(new HitData { m_damage = { m_damage = 1000f } });
+        host.Run("frames 5");
+        Assert.True(copy.IsDead());
+        Assert.DoesNotContain("wildblood_boss_progress_eikthyr", host.Run("listkeys"));
+        host.Run("killall 100");
+
+        host.Run("wildblood spawn Eikthyr 0 gravitic");
+        host.Run("goto 15 0");
+        // The player does not move on its own here; only the pull brings it closer.
+        Assert.True(Player.m_localPlayer.transform.position.x < 14f);
+    }
+
+    [Fact]
+    public void A_tethered_pair_pays_and_counts_only_when_the_last_of_the_two_falls()
+    {
+        using var host = Host();
+        host.Run("wildblood spawn Eikthyr 0 tethered");
+        host.Run("wait 1");
+        Assert.Equal(2, All("Eikthyr").Count());
+
+        host.Run("hit 100000 Eikthyr");
+        host.Run("wait 2");
+        Assert.DoesNotContain("item ", host.Run("nearby 30"));
+        Assert.DoesNotContain("wildblood_boss_progress_eikthyr", host.Run("listkeys"));
+
+        host.Run("killall 50");
+        host.Run("wait 2");
+        Assert.Contains("item HardAntler x3", host.Run("nearby 30"));
+        Assert.Matches("wildblood_boss_progress_eikthyr 1\\|[0-9a-f]{32}", host.Run("listkeys"));
+    }
+
+    [Fact]
+    public void Nightfall_darkens_the_sky_near_its_boss_and_portalbound_opens_its_portal_above_the_target()
+    {
+        using var host = Host();
+        // Midday, so the blend has a night to turn toward.
+        host.Run("skiptime " + (int)(2700 - ZNet.instance.GetTimeSeconds() % 1800));
+        host.Run("wildblood spawn Eikthyr 0 nightfall");
+        host.Run("wait 3");
+        Assert.True(EnvMan.instance.m_shownDayFraction > EnvMan.instance.m_smoothDayFraction + 0.2f);
+        host.Run("killall 100");
+
+        host.Run("wildblood spawn gd_king 0 portalbound");
+        host.Run("wait 2");
+        ZDO king = All("gd_king").Single().m_nview.GetZDO();
+        Assert.NotEqual(0L, king.GetLong(TraitKeys.PortalAt));
+        Assert.True(king.GetVec3(TraitKeys.PortalSpot, Vector3.zero).y >= 5f);
+    }
+
+    [Fact]
+    public void J16_a_boss_kill_drops_its_material_reward_and_offers_a_legendary_inscription()
+    {
+        using var host = Host();
+        var offers = new List<(string Source, string Creature)>();
+        using var inscribe = CruciblePlugin.Services.Register(new ProductMetadata("test.inscribe", "Inscribe", new Version(1, 0), new Version(1, 0), new Version(1, 0), MultiplayerPolicy.AllPeers, "test"));
+        inscribe.AddCapability<Func<string, string, Vector3, bool>>("cyribex.inscribe.legendary_reward", new Version(1, 0), (source, creature, at) => { offers.Add((source, creature)); return true; });
+        host.Run("goto offeraltar_deer");
+        host.Run("wait 2");
+        Assert.Matches("Boss reward: \\d+ to \\d+ Flint", host.Run("look"));
+
+        host.Run("spawn Eikthyr 1");
+        host.Run("killall 20");
+        host.Run("wait 2");
+
+        Assert.Matches("item Flint x[234] ", host.Run("nearby 30"));
+        Assert.Equal(("boss", "Eikthyr"), Assert.Single(offers));
+    }
+
+    [Fact]
+    public void J18_a_defeat_is_counted_once_makes_the_next_roll_harder_and_its_key_is_guarded()
+    {
+        using var host = Host();
+        Assert.Equal(1f, StarBoost("Eikthyr"));
+
+        host.Run("spawn Eikthyr 1");
+        host.Run("killall 20");
+        host.Run("wait 2");
+
+        string key = Regex.Match(host.Run("listkeys"), "wildblood_boss_progress_eikthyr 1\\|[0-9a-f]{32}").Value;
+        Assert.NotEmpty(key);
+        Assert.Equal(1.5f, StarBoost("Eikthyr"));
+        // Neither a typed key nor a removal touches the count; other keys still go through.
+        host.Run("removekey wildblood_boss_progress_eikthyr");
+        host.Run("setkey wildblood_boss_progress_eikthyr 1|" + Guid.NewGuid().ToString("N") + "," + Guid.NewGuid().ToString("N"));
+        host.Run("setkey somekey");
+        string keys = host.Run("listkeys");
+        Assert.Contains(key + "\n", keys.Replace("\r", ""));
+        Assert.Contains("somekey", keys);
+    }
+
+    [Fact]
+    public void J19_a_summon_is_paid_from_the_inventory_refused_while_unsettled_and_refunded_when_abandoned()
+    {
+        using var host = Host();
+        Set(WildbloodSettings.Bosses.AbandonedBosses, true);
+        Set(WildbloodSettings.Bosses.AbandonMinutes, 1);
+        Set(WildbloodSettings.Bosses.AbandonRange, 10f);
+        host.Run("goto offeraltar_deer");
+        host.Run("give TrophyDeer 5");
+
+        host.Run("use TrophyDeer");
+        Assert.Equal(3, Count(host, "TrophyDeer"));
+        host.Run("wait 6");
+        host.Run("goto offeraltar_deer");
+        Assert.Contains("The altar refuses", host.Run("use TrophyDeer"));
+        Assert.Single(All("Eikthyr"));
+
+        host.Run("goto 300 0");
+        host.Run("wait 70");
+        Assert.Empty(All("Eikthyr"));
+        host.Run("goto offeraltar_deer");
+        host.Run("wait 3");
+        host.Run("pickup 20");
+        Assert.Equal(5, Count(host, "TrophyDeer"));
+    }
+
+    [Fact]
+    public void A_summoned_boss_that_was_killed_is_not_refunded()
+    {
+        using var host = Host();
+        Set(WildbloodSettings.Bosses.AbandonedBosses, true);
+        Set(WildbloodSettings.Bosses.AbandonMinutes, 1);
+        Set(WildbloodSettings.Bosses.AbandonRange, 10f);
+        host.Run("goto offeraltar_deer");
+        host.Run("give TrophyDeer 2");
+        host.Run("use TrophyDeer");
+        host.Run("wait 6");
+        host.Run("killall 30");
+
+        host.Run("goto 300 0");
+        host.Run("wait 70");
+        host.Run("goto offeraltar_deer");
+        Assert.DoesNotContain("TrophyDeer", host.Run("nearby 20"));
+    }
+
+    [Fact]
+    public void J30_a_tame_near_a_boss_is_worn_down()
+    {
+        using var host = Host();
+        Set(WildbloodSettings.Bosses.TamedPressure, true);
+        host.Run("spawn Eikthyr 1");
+        host.Run("goto 0 15");
+        host.Run("spawn Boar 1 1");
+        host.Run("tame 10");
+        host.Run("goto 200 0");
+        // The stand-in's creatures would start a fight; asleep, only the pressure acts on the tame.
+        foreach (Character creature in All("Eikthyr").Concat(All("Boar"))) ((MonsterAI)creature.GetBaseAI()).m_sleeping = true;
+        Character tame = All("Boar").Single(c => c.IsTamed());
+
+        host.Run("wait 10");
+
+        Assert.InRange(tame.GetHealth(), 0.1f, tame.GetMaxHealth() - 0.1f);
+    }
+
+    [Fact]
+    public void J28_a_loaded_crossbow_stays_loaded_across_a_weapon_swap()
+    {
+        using var host = Host();
+        host.Run("give CrossbowArbalest 1");
+        host.Run("give AxeFlint 1");
+        host.Run("equip CrossbowArbalest");
+        host.Run("spawn Boar 1");
+        Assert.Contains("Weapon loaded.", host.Run("attack Boar"));
+
+        host.Run("equip AxeFlint");
+        host.Run("equip CrossbowArbalest");
+
+        Assert.Contains("Attacked Boar", host.Run("attack Boar"));
+    }
+}
