@@ -16,8 +16,9 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>True from the framework's Awake until its OnDestroy.</summary>
         public static bool IsReady { get; private set; }
 
-        /// <summary>Registration, capabilities, operations and step-aside, one set per process.</summary>
-        public static CrucibleServices Services { get; } = new CrucibleServices();
+        /// <summary>Registration, capabilities, operations and step-aside, one set per process: a new
+        /// start of the framework (the host's next session) begins with an empty set.</summary>
+        public static CrucibleServices Services { get; private set; } = new CrucibleServices();
 
         /// <summary>Sends operations to the authority.</summary>
         public static RequestClient RequestClient { get; } = new RequestClient();
@@ -28,6 +29,7 @@ namespace ZalraRia.Cyribex.Crucible
         private void Awake()
         {
             Instance = this;
+            Services = new CrucibleServices();
             IsReady = true;
             Logger.LogInfo("Crucible ready.");
         }

@@ -1,4 +1,4 @@
-// Stands in for the game's creature AI and husbandry: BaseAI (enemy search, idle wander, move),
+// Stands in for the game's creature AI and husbandry: BaseAI (enemy search, idle wander, move, near-hit alert),
 // MonsterAI (target update, attack, follow, sleep, despawn by day), Tameable (tamed flag, follow,
 // summon distance), Procreation (tamed pairs breed offspring or eggs), EggGrow and Growup
 // (eggs and young grow into adults that keep the parent's level).
@@ -30,6 +30,13 @@ public class BaseAI : MonoBehaviour
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_spawnPoint = transform.position;
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<Vector3, float, ZDOID>("OnNearProjectileHit", RPC_OnNearProjectileHit);
+    }
+
+    /// <summary>A hit (or a call) near the creature alerts it when it stands within the range of the point.</summary>
+    public virtual void RPC_OnNearProjectileHit(long sender, Vector3 center, float range, ZDOID attacker)
+    {
+        if (m_nview.IsOwner() && Vector3.Distance(center, transform.position) <= range) m_alerted = true;
     }
 
     public virtual void OnDestroy() => s_instances.Remove(this);
@@ -172,6 +179,13 @@ public class MonsterAI : BaseAI
     }
 
     public void Wakeup() => m_sleeping = false;
+
+    /// <summary>Alerted by a near hit, a creature without a target takes the attacker as its own.</summary>
+    public override void RPC_OnNearProjectileHit(long sender, Vector3 center, float range, ZDOID attacker)
+    {
+        base.RPC_OnNearProjectileHit(sender, center, range, attacker);
+        if (m_alerted && m_targetCreature == null && ZNetScene.instance.FindInstance(attacker) is GameObject go) m_targetCreature = go.GetComponent<Character>();
+    }
 
     public override void OnDamaged(float damage, Character attacker)
     {

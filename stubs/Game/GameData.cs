@@ -272,6 +272,8 @@ public static class GameData
         foreach (var (item, min, max, chance) in drops)
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Get(item), m_amountMin = min, m_amountMax = max, m_chance = chance });
         GameObject visual = Child(go, "Visual");
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
         LevelEffects level = visual.AddComponent<LevelEffects>();
         level.m_character = body;
         level.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.1f, m_hue = -0.05f, m_saturation = 0.1f, m_value = 0.05f });

@@ -106,9 +106,10 @@ public class Humanoid : Character
         return armor;
     }
 
-    public virtual bool CanAttack() => !IsDead() && Time.time - m_lastAttackTime > 1f;
+    /// <summary>A creature swings again once its swing's animation is over; one without animations a second after.</summary>
+    public virtual bool CanAttack() => !IsDead() && (GetComponentInChildren<CharacterAnimEvent>() is CharacterAnimEvent anim ? !anim.Swinging() : Time.time - m_lastAttackTime > 1f);
 
-    /// <summary>Starts the current weapon's attack; it hits at once (no animation here).</summary>
+    /// <summary>Starts the current weapon's attack; it hits at once, then its swing's animation plays out.</summary>
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
@@ -117,6 +118,7 @@ public class Humanoid : Character
         if (!attack.Start(this, weapon)) return false;
         m_currentAttack = attack;
         m_lastAttackTime = Time.time;
+        GetComponentInChildren<CharacterAnimEvent>()?.StartSwing();
         attack.OnAttackTrigger(target);
         return true;
     }

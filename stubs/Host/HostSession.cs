@@ -149,6 +149,8 @@ namespace Wildblood.Host
                 if (loaded[i]) { UnityEngine.Object.Destroy(loaded[i]); Engine.Frame(FrameSeconds); }
             loaded.Clear();
             Engine.Reset();
+            // The game's process ends here: patches a plug-in kept for unsettled state go with it.
+            new HarmonyLib.Harmony("host").UnpatchAll();
             Say("Quit.");
         }
 
@@ -167,11 +169,12 @@ namespace Wildblood.Host
                 if (noticesSeen.Add(notice)) text.AppendLine("[notice " + owner + "] " + notice.Text);
             foreach (KitWindow window in KitWindows.Open) Block(text, "window " + window.Id, KitCanvas.Texts(window.Panel));
             foreach (KitHudPanel panel in KitHudPanel.Visible) Block(text, "hud " + panel.Id, KitCanvas.Texts(panel.Root));
-            // The creatures' plates over their health bars: stars shown by the plate's level objects, then its texts.
+            // The creatures' plates over their health bars: stars shown by the plate's level objects, a boss's
+            // bar's place on screen, then its texts.
             if (EnemyHud.instance != null)
                 foreach (EnemyHud.HudData data in EnemyHud.instance.m_huds.Values.Where(d => d.m_gui && d.m_gui.activeInHierarchy))
-                    Block(text, "plate " + Utils.GetPrefabName(data.m_character.gameObject) + " " + new string('*', data.m_level3.activeSelf ? 2 : data.m_level2.activeSelf ? 1 : 0),
-                        KitCanvas.Texts(data.m_gui.transform));
+                    Block(text, "plate " + Utils.GetPrefabName(data.m_character.gameObject) + " " + new string('*', data.m_level3.activeSelf ? 2 : data.m_level2.activeSelf ? 1 : 0) +
+                        (data.m_character.IsBoss() ? " at " + ((RectTransform)data.m_gui.transform).anchoredPosition : ""), KitCanvas.Texts(data.m_gui.transform));
             return text.ToString();
         }
 

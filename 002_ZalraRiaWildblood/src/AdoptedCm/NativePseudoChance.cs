@@ -21,7 +21,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                     Integration.WildbloodModule.Loot
                 ) &&
                 ZoneSystem.instance != null &&
-                !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap) &&
+                !ZoneSystem.instance.GetGlobalKey(GlobalKeys.PseudoCounterOff) &&
                 character != null
             ) {
                 Wildblood.Adopted.Runtime.EliteController controller =

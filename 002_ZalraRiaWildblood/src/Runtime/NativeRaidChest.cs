@@ -365,8 +365,7 @@ namespace ZalraRia.Wildblood.Runtime
             // SingleOrDefault throws if two records share a source, so a source maps to at most
             // one debit.
             InventoryDecisionRecord record = journal.Snapshot().SingleOrDefault(r => r.Source == source);
-            if (record == null ||
-                (record.State != InventoryDecision.Committed && record.State != InventoryDecision.Aborted))
+            if (record == null || record.State == InventoryDecision.Prepared)
                 throw new System.InvalidOperationException("Raid debit requires a flushed decision.");
             DecisionFlushed(record);
         }

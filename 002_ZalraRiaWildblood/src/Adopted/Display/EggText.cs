@@ -26,7 +26,8 @@ internal static class EggText
     public static string For(global::ItemDrop.ItemData item)
     {
         // Items without egg data get null and no memo.
-        if (item == null || !item.m_customData.TryGetValue(TraitKeys.Blob, out string Raw) && !item.m_customData.TryGetValue(TraitKeys.EggTraits, out Raw)) return null;
+        if (item == null || !item.m_customData.TryGetValue(TraitKeys.Blob, out string Raw) && !item.m_customData.TryGetValue(TraitKeys.EggTraits, out Raw) &&
+            !item.m_customData.TryGetValue(TraitKeys.Legacy(TraitKeys.EggTraits), out Raw)) return null;
         var Memo = Kept.GetOrCreateValue(item);
         // Redraw when the egg data, palette or language changes; a null line is cached too.
         if (Memo.Raw != Raw || Memo.Palette != PaletteSettings.Version || Memo.Language != WildbloodText.LanguageVersion)
