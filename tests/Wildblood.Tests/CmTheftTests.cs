@@ -67,7 +67,14 @@ public class CmTheftTests
         string sp = host.Run("spawn Boar");
         string k2 = host.Run("wildblood karma");
         string hh = host.Run("hit 1000 Boar");
-        string k3 = host.Run("wildblood karma") + host.Run("nearby 30");
+        var km = typeof(WildbloodPlugin).Assembly.GetType("ZalraRia.Wildblood.AdoptedCm.CreatureKarmaManager");
+        var bf = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+        var enf = (System.Collections.IEnumerable)km.GetField("enforcers", bf).GetValue(null);
+        var sum = (System.Collections.IList)km.GetField("summons", bf).GetValue(null);
+        string diag = "enforcers: " + string.Join(",", enf.Cast<Character>().Select(c => (c == null ? "null" : c.name + "@" + c.transform.position + " dead " + c.IsDead()))) + " summons " + sum.Count
+            + " time " + ZNet.instance.GetTimeSeconds() + " export " + km.GetMethod("ExportPressure", bf).Invoke(null, new object[] { ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId })
+            + " chars " + string.Join(",", Character.GetAllCharacters().Select(c => c.name + "@" + c.transform.position + (c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO().GetBool("wildblood.cm.enforcer").ToString() : "-")));
+        string k3 = diag + host.Run("wildblood karma") + host.Run("nearby 30");
         Assert.True(hh.Contains("[notice com.cyribex.wildblood]"), k1 + "\n----\n" + sp + "\n----\n" + k2 + "\n----\n" + hh + "\n----\n" + k3);
         host.Run("wait 2");
         Assert.Contains("Karma 0", host.Run("wildblood karma"));

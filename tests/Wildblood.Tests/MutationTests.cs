@@ -1,0 +1,197 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZalraRia.Wildblood.Adopted.Mutations;
+using ZalraRia.Wildblood.Adopted.Runtime;
+using ZalraRia.Wildblood.Config;
+using ZalraRia.Wildblood.Stars;
+using ZalraRia.Wildblood.Traits;
+using TraitMutations = ZalraRia.Wildblood.Traits.Mutations;
+using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
+
+namespace Wildblood.Tests;
+
+/// <summary>Mutations (J6): rolled and kept on the creature, and each family acting in play, through the host.</summary>
+[Collection("Host")]
+public class MutationTests
+{
+    private static Player Me => Player.m_localPlayer;
+
+    private static void Set<T>(WildbloodSetting<T> setting, T value) =>
+        WildbloodPlugin.Settings.Entry(setting).BoxedValue = value;
+
+    /// <summary>The creature commands on, no modifier rolled beside the mutations, no other creature about.</summary>
+    private static HostFixture Start()
+    {
+        var host = new HostFixture();
+        Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        Set(WildbloodSettings.Traits.CreatureModifiers, ModifierCap.Off);
+        host.Run("spawns off");
+        host.Run("killall 200");
+        return host;
+    }
+
+    private static Character[] All(string prefab) => Character.GetAllCharacters()
+        .Where(c => c.name.StartsWith(prefab, StringComparison.Ordinal) && !c.IsDead()).ToArray();
+
+    private static Character One(string prefab) => Assert.Single(All(prefab));
+
+    [Fact]
+    public void A_rolled_mutation_is_kept_on_the_creature_across_a_reload()
+    {
+        using var host = Start();
+        Set(WildbloodSettings.Stars.Difficulty, Difficulty.Custom);
+        string rules = Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "rules.yml");
+        string meadows = "mutation chance: [2.5,  3.5,  5,    6,    7.5,  10]";
+        Assert.Contains(meadows, File.ReadAllText(rules));
+        File.WriteAllText(rules, File.ReadAllText(rules).Replace(meadows, "mutation chance: [100]"));
+        host.Run("wait 3");
+
+        host.Run("spawn Greydwarf 3");
+        Character[] rolled = All("Greydwarf");
+        var masks = rolled.ToDictionary(c => c.GetZDOID(), c => c.GetComponent<EliteController>().Traits.Mask);
+        // The shipped rules let one mutation onto a creature.
+        Assert.All(masks.Values, mask => Assert.Single(TraitMutations.Of(mask)));
+        host.Session.Reload();
+        host.Run("frames 5");
+
+        Assert.All(rolled, old => Assert.True(old == null));
+        Assert.Equal(masks, All("Greydwarf").ToDictionary(c => c.GetZDOID(), c => c.GetComponent<EliteController>().Traits.Mask));
+    }
+
+    [Fact]
+    public void A_mutated_blow_steals_roots_pierces_armour_and_heals_the_striker()
+    {
+        using var host = Start();
+        host.Run("give ArmorLeatherChest 1");
+        host.Run("equip ArmorLeatherChest");
+        host.Run("give Flint 5");
+        float before = Me.GetHealth();
+
+        host.Run("wildblood spawn Greydwarf 1 thieving binding piercing leeching");
+        float pierced = before - Me.GetHealth();
+
+        Assert.DoesNotContain("Flint", host.Run("inventory"));
+        Assert.True(Me.GetSEMan().HaveStatusEffect("wildblood_rooted"));
+        Character leech = One("Greydwarf");
+        host.Run("hit 30 Greydwarf");
+        float wounded = leech.GetHealth();
+        host.Run("wait 2");
+        Assert.True(leech.GetHealth() > wounded);
+        host.Run("killall");
+        before = Me.GetHealth();
+        // A plain greydwarf's first blow loses more to the tunic.
+        host.Run("wildblood spawn Greydwarf 1");
+        Assert.True(pierced > before - Me.GetHealth());
+    }
+
+    [Fact]
+    public void A_struck_creature_shrieks_leaves_a_decoy_and_keeps_its_footing()
+    {
+        using var host = Start();
+        // A deer deals no damage, so the player stands through the whole test.
+        host.Run("wildblood spawn Deer 1 screecher cloning juggernaut");
+        Character creature = One("Deer");
+
+        host.Run("hit 8 Deer");
+
+        Assert.Equal(0f, creature.GetBaseAI().m_staggerTimer);
+        Character decoy = Assert.Single(All("Deer"), c => c != creature);
+        Assert.NotNull(decoy.GetComponent<CloneDecoy>());
+        Assert.Contains("Can't attack yet.", host.Run("attack Deer"));
+        host.Run("wait 5");
+        Assert.Contains("Attacked Deer", host.Run("attack Deer"));
+    }
+
+    [Fact]
+    public void Dying_mutated_creatures_drop_gold_splinter_and_burst()
+    {
+        using var host = Start();
+        host.Run("wildblood spawn Deer 1 gilded");
+        host.Run("wait 2");
+        Assert.True(Vector3.Distance(One("Deer").transform.position, Me.transform.position) > 6f);
+        host.Run("hit 1000 Deer");
+        Assert.Contains("item Coins x20", host.Run("nearby 50"));
+
+        host.Run("wildblood spawn Neck 2 splintering");
+        host.Run("hit 1000 Neck");
+        Assert.Equal(2, All("Neck").Length);
+        host.Run("killall");
+
+        host.Run("wildblood spawn Greydwarf 1 bloated");
+        host.Run("hit 1000 Greydwarf");
+        float before = Me.GetHealth();
+        host.Run("wait 2");
+        // The Bloated blast goes off 1.5 seconds after the death and hurts those within 4 m.
+        Assert.True(before - Me.GetHealth() > 0f);
+    }
+
+    [Fact]
+    public void Trails_and_clouds_slow_chill_ice_burn_and_poison_the_player_standing_in_them()
+    {
+        using var host = Start();
+        host.Run("wildblood spawn Deer 1 mudbound frostbound flamebound miasmic");
+        // Struck, the deer turns on the player, and a creature breathes its clouds while it fights.
+        host.Run("hit 1 Deer");
+        float before = Me.GetHealth();
+
+        host.Run("goto 0 3");
+        host.Run("frames 10");
+
+        Assert.True(Me.GetSEMan().HaveStatusEffect("wildblood_trail_slow"));
+        Assert.True(Me.GetSEMan().HaveStatusEffect("wildblood_frost_aura"));
+        Assert.True(Me.m_collider.material.staticFriction < 0.6f);
+        Assert.True(Me.GetHealth() < before);
+    }
+
+    [Fact]
+    public void A_hunter_chases_far_calls_the_idle_and_eats_the_weak()
+    {
+        using var host = Start();
+        // A short-sighted greydwarf that does not see the player for itself.
+        Character called = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(0f, 0f, 15f), Quaternion.identity).GetComponent<Character>();
+        called.GetBaseAI().m_viewRange = 5f;
+        host.Run("frames 5");
+        Assert.Null(((MonsterAI)called.GetBaseAI()).GetTargetCreature());
+
+        host.Run("wildblood spawn Greydwarf 1 relentless howling devouring");
+        Character hunter = All("Greydwarf").Single(c => c != called);
+        float fasting = hunter.GetMaxHealth();
+        host.Run("spawn Neck");
+        host.Run("wait 2");
+        Assert.Same(Me, ((MonsterAI)called.GetBaseAI()).GetTargetCreature());
+        Assert.Empty(All("Neck"));
+        Assert.True(hunter.GetMaxHealth() > fasting);
+
+        host.Run("goto 60 0");
+        host.Run("wait 3");
+        Assert.True(hunter.transform.position.x > 10f);
+    }
+
+    [Fact]
+    public void A_cloaked_creature_is_unseen_from_afar_and_a_blinking_one_jumps_beside_its_target()
+    {
+        using var host = Start();
+        host.Run("wildblood spawn Greydwarf 1 cloaked blinking");
+        Character creature = One("Greydwarf");
+        CloakBehaviour cloak = creature.GetComponent<CloakBehaviour>();
+        Assert.False(cloak.Hidden);
+        host.Run("goto 0 -40");
+        host.Run("wait 1");
+        Assert.True(cloak.Hidden);
+        host.Run("goto 0 0");
+        Assert.False(cloak.Hidden);
+
+        host.Run("hit 20 Greydwarf");
+        float jump = 0f;
+        for (int frame = 0; frame < 150 && jump < 2f; frame++)
+        {
+            Vector3 was = creature.transform.position;
+            host.Run("frames 1");
+            jump = Vector3.Distance(was, creature.transform.position);
+        }
+        Assert.True(jump >= 2f);
+    }
+}
