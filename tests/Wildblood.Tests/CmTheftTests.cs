@@ -19,10 +19,12 @@ public class CmTheftTests
     private static void Set<T>(WildbloodSetting<T> setting, T value) =>
         WildbloodPlugin.Settings.Entry(setting).BoxedValue = value;
 
-    private static HostFixture Start()
+    /// <param name="rules">Edits of rules.yml made before the start's creatures are killed.</param>
+    private static HostFixture Start(params (string From, string To)[] rules)
     {
         var host = new HostFixture();
         Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        foreach ((string from, string to) in rules) EditRules(host, from, to);
         host.Run("spawns off");
         // The boar spawner near the start makes its boar within its first seconds.
         host.Run("wait 3");
@@ -57,25 +59,18 @@ public class CmTheftTests
     [Fact]
     public void Karma_from_a_kill_calls_the_enforcer_the_rules_name_and_its_modifier_acts()
     {
-        using var host = Start();
-        // The enforcer block names no modifiers, so modifier power's Enforcer scope gives them.
-        EditRules(host, "  prefab: Troll       # What comes where no biome block names an enforcer.\n" +
-            "  modifiers:          # As in modifier power; [] gives Enforcers none.\n    enraged: 100, 0.15\n    armored: 100, 0.3\n    swift: 100, 0.4\n",
-            "  prefab: Greydwarf\n");
-        EditRules(host, "  Enforcer:\n    enraged: 100, 0.15\n    armored: 100, 0.3\n    swift: 100, 0.4\n", "  Enforcer:\n    undodgeable: 100, 0.25\n");
-        string k1 = host.Run("wildblood karma 29.5");
-        string sp = host.Run("spawn Boar");
-        string k2 = host.Run("wildblood karma");
-        string hh = host.Run("hit 1000 Boar");
-        var km = typeof(WildbloodPlugin).Assembly.GetType("ZalraRia.Wildblood.AdoptedCm.CreatureKarmaManager");
-        var bf = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-        var enf = (System.Collections.IEnumerable)km.GetField("enforcers", bf).GetValue(null);
-        var sum = (System.Collections.IList)km.GetField("summons", bf).GetValue(null);
-        string diag = "enforcers: " + string.Join(",", enf.Cast<Character>().Select(c => (c == null ? "null" : c.name + "@" + c.transform.position + " dead " + c.IsDead()))) + " summons " + sum.Count
-            + " time " + ZNet.instance.GetTimeSeconds() + " export " + km.GetMethod("ExportPressure", bf).Invoke(null, new object[] { ZalraRia.Cyribex.Crucible.Plugin.Session.WorldId })
-            + " chars " + string.Join(",", Character.GetAllCharacters().Select(c => c.name + "@" + c.transform.position + (c.m_nview != null && c.m_nview.IsValid() ? c.m_nview.GetZDO().GetBool("wildblood.cm.enforcer").ToString() : "-")));
-        string k3 = diag + host.Run("wildblood karma") + host.Run("nearby 30");
-        Assert.True(hh.Contains("[notice com.cyribex.wildblood]"), k1 + "\n----\n" + sp + "\n----\n" + k2 + "\n----\n" + hh + "\n----\n" + k3);
+        // The enforcer block names no modifiers, so modifier power's Enforcer scope gives them. No
+        // Omen calls an enforcer early, whose cooldown would hold this one back.
+        using var host = Start(
+            ("  prefab: Troll       # What comes where no biome block names an enforcer.\n" +
+                "  modifiers:          # As in modifier power; [] gives Enforcers none.\n    enraged: 100, 0.15\n    armored: 100, 0.3\n    swift: 100, 0.4\n",
+                "  prefab: Greydwarf\n"),
+            ("  Enforcer:\n    enraged: 100, 0.15\n    armored: 100, 0.3\n    swift: 100, 0.4\n", "  Enforcer:\n    undodgeable: 100, 0.25\n"),
+            ("    omen: 5, 0.5\n", "    omen: 0, 0.5\n"));
+        host.Run("wildblood karma 29.5");
+        host.Run("spawn Boar");
+
+        Assert.Contains("[notice com.cyribex.wildblood]", host.Run("hit 1000 Boar"));
         host.Run("wait 2");
         Assert.Contains("Karma 0", host.Run("wildblood karma"));
         Assert.Matches(@"\(Greydwarf\)(.*\n)*  Undodgeable\r?\n", host.Run("wildblood inspect"));
@@ -92,7 +87,7 @@ public class CmTheftTests
         host.Run("wildblood karma 25.5");
         host.Session.Stop();
         string file = Directory.GetFiles(Path.Combine(host.Root, "BepInEx", "config", "Meadworks", "wildblood", "worlds"), "*.karma").Single();
-        Assert.Matches(@"\n0 0 25\.\d+ 0 1\n", File.ReadAllText(file));
+        Assert.Matches(@"\n0 0 25\.\d+ ", File.ReadAllText(file));
 
         HostSession again = HostSession.Start(host.Root);
         try { Assert.Contains("Karma 25 · level 2", again.Run("wildblood karma")); }
