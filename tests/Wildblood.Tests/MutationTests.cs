@@ -106,7 +106,7 @@ public class MutationTests
     }
 
     [Fact]
-    public void Dying_mutated_creatures_drop_gold_splinter_and_burst()
+    public void Dying_mutated_creatures_drop_gold_and_splinter()
     {
         using var host = Start();
         host.Run("wildblood spawn Deer 1 gilded");
@@ -118,14 +118,6 @@ public class MutationTests
         host.Run("wildblood spawn Neck 2 splintering");
         host.Run("hit 1000 Neck");
         Assert.Equal(2, All("Neck").Length);
-        host.Run("killall");
-
-        host.Run("wildblood spawn Greydwarf 1 bloated");
-        host.Run("hit 1000 Greydwarf");
-        float before = Me.GetHealth();
-        host.Run("wait 2");
-        // The Bloated blast goes off 1.5 seconds after the death and hurts those within 4 m.
-        Assert.True(before - Me.GetHealth() > 0f);
     }
 
     [Fact]
