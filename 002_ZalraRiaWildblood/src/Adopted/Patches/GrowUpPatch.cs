@@ -27,7 +27,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 
 		private static void Postfix(Lineage.Call __state)
 		{
-			if (__state != null) Guard.Run("Growup.GrowUpdate grow up", Settle, __state);
+			if (__state != null) Guard.Run("Growup.GrowUpdate grow up", call => Settle(call, SpawnSource.Growup), __state);
 		}
 
 		private static Exception Finalizer(Exception __exception, Lineage.Call __state)
@@ -36,11 +36,12 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			return __exception;
 		}
 
-		private static void Settle(Lineage.Call call)
+		/// <summary>Completes the lineage and marks the new creature with where it came from (also for hatching).</summary>
+		internal static void Settle(Lineage.Call call, SpawnSource source)
 		{
 			Lineage.Complete(call);
 			if (call.Creature != null && call.Creature.m_nview.IsOwner())
-				call.Creature.m_nview.GetZDO().Set(TraitKeys.Source, (int)SpawnSource.Growup);
+				call.Creature.m_nview.GetZDO().Set(TraitKeys.Source, (int)source);
 		}
 	}
 }

@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using ZalraRia.Wildblood.Adopted.Adapters;
 using ZalraRia.Wildblood.Adopted.Breeding;
-using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Stars;
 
@@ -27,20 +26,13 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 
 		private static void Postfix(Lineage.Call __state)
 		{
-			if (__state != null) Guard.Run("EggGrow.GrowUpdate hatch", Settle, __state);
+			if (__state != null) Guard.Run("EggGrow.GrowUpdate hatch", call => GrowUpPatch.Settle(call, SpawnSource.Egg), __state);
 		}
 
 		private static Exception Finalizer(Exception __exception, Lineage.Call __state)
 		{
 			Lineage.End(__state);
 			return __exception;
-		}
-
-		private static void Settle(Lineage.Call call)
-		{
-			Lineage.Complete(call);
-			if (call.Creature != null && call.Creature.m_nview.IsOwner())
-				call.Creature.m_nview.GetZDO().Set(TraitKeys.Source, (int)SpawnSource.Egg);
 		}
 	}
 }
