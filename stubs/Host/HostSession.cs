@@ -52,6 +52,9 @@ namespace Wildblood.Host
             World.SaveRoot = Path.Combine(session.Root, "worlds_local");
             PlayerProfile.SaveRoot = Path.Combine(session.Root, "characters_local");
 
+            // A new process of the game: natural spawns on again and no drop counters carried over.
+            SpawnSystem.m_spawnsEnabled = true;
+            CharacterDrop.s_pseudoCounter.Clear();
             Chainloader.PluginInfos.Clear();
             Chainloader.PluginInfos[Jotunn.Main.ModGuid] = new PluginInfo { Metadata = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.30.2") };
             foreach (string id in otherPlugins) Chainloader.PluginInfos[id] = new PluginInfo { Metadata = new BepInPlugin(id, id, "1.0.0") };

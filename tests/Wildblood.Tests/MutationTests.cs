@@ -106,7 +106,7 @@ public class MutationTests
     }
 
     [Fact]
-    public void Dying_mutated_creatures_drop_gold_and_splinter()
+    public void Dying_mutated_creatures_drop_gold_splinter_and_burst()
     {
         using var host = Start();
         host.Run("wildblood spawn Deer 1 gilded");
@@ -118,6 +118,18 @@ public class MutationTests
         host.Run("wildblood spawn Neck 2 splintering");
         host.Run("hit 1000 Neck");
         Assert.Equal(2, All("Neck").Length);
+        // The splinters go too, so nothing else strikes or shoves the player.
+        host.Run("killall");
+        host.Run("wait 1");
+        host.Run("killall");
+        Assert.Empty(All("Neck"));
+
+        host.Run("wildblood spawn Greydwarf 1 bloated");
+        host.Run("hit 1000 Greydwarf");
+        float before = Me.GetHealth();
+        host.Run("wait 2");
+        // The Bloated blast goes off 1.5 seconds after the death: 40 damage to what stands within 4 m.
+        Assert.Equal(40f, before - Me.GetHealth(), 1);
     }
 
     [Fact]
