@@ -143,6 +143,7 @@ public class BossTests
         host.Run("goto offeraltar_deer");
         host.Run("wait 2");
         Assert.Matches("Boss reward: \\d+ to \\d+ Flint", host.Run("look"));
+        Set(WildbloodSettings.Bosses.Aspects, false);
 
         host.Run("spawn Eikthyr 1");
         host.Run("killall 20");
@@ -157,6 +158,7 @@ public class BossTests
     {
         using var host = Host();
         Assert.Equal(1f, StarBoost("Eikthyr"));
+        Set(WildbloodSettings.Bosses.Aspects, false);
 
         host.Run("spawn Eikthyr 1");
         host.Run("killall 20");
@@ -224,6 +226,7 @@ public class BossTests
     {
         using var host = Host();
         Set(WildbloodSettings.Bosses.TamedPressure, true);
+        Set(WildbloodSettings.Bosses.Aspects, false);
         host.Run("spawn Eikthyr 1");
         host.Run("goto 0 15");
         host.Run("spawn Boar 1 1");
@@ -252,5 +255,27 @@ public class BossTests
         host.Run("equip CrossbowArbalest");
 
         Assert.Contains("Attacked Boar", host.Run("attack Boar"));
+    }
+
+    /// <summary>Rules whose aspect chances give every boss the one aspect.</summary>
+    private static void OnlyAspect(HostFixture host, string aspect)
+    {
+        string rules = Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "rules.yml");
+        string text = File.ReadAllText(rules);
+        int start = text.IndexOf("    chances:\n", StringComparison.Ordinal), end = text.IndexOf("\n\n", start, StringComparison.Ordinal);
+        File.WriteAllText(rules, text[..start] + Regex.Replace(text[start..end], ": \\d+", ": 0").Replace(aspect + ": 0", aspect + ": 100") + text[end..]);
+        host.Run("wait 3");
+    }
+
+    [Fact]
+    public void A_boss_that_appears_without_an_altar_rolls_its_aspect_as_the_altar_does()
+    {
+        using var host = Host();
+        OnlyAspect(host, "Mending");
+        host.Run("spawn Eikthyr");
+        host.Run("spawn gd_king");
+        string seen = host.Run("frames 3");
+        Assert.Contains("Mending Eikthyr", seen);
+        Assert.Contains("Mending The Elder", seen);
     }
 }

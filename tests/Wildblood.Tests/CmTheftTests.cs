@@ -115,6 +115,7 @@ public class CmTheftTests
     {
         using var host = Start();
         foreach (SpawnSystem.SpawnData entry in SpawnSystem.instance.m_spawners) entry.m_spawnChance = 100f;
+        Set(WildbloodSettings.Bosses.Aspects, false);
         host.Run("spawn Eikthyr");
         // Out of the boss's sight, inside its sectors.
         host.Run("goto 60 0");

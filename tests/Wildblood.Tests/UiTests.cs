@@ -123,6 +123,7 @@ public class UiTests
         Assert.Contains("No boss damage board yet.", none);
         Assert.DoesNotContain("Asking the server", none);
         Assert.Contains("damage: opens the damage board", host.Run("damage now"));
+        Set(host, "5 - Bosses", "Aspects", false);
         host.Run("spawn Eikthyr");
         host.Run("hit 100000 Eikthyr");
         // This client forgets its board; the server still holds the last one it published.

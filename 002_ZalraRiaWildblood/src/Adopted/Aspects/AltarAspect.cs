@@ -73,6 +73,18 @@ public sealed class AltarAspect : MonoBehaviour
 			stars = StarRoller.Decide(new StarRequest(StarMode.Wildblood, SpawnSource.BossAltar, false, false, 1, weights, set.MaxStars), UnityDice.Instance).Stars;
 		}
 		AspectRules aspects = set.Boss.Aspects;
+		Aspect headline = Headline(aspects, boss, out int extras);
+		float shift = aspects.ShiftSeconds;
+		TraitKeys.MigrateAuxiliary(zdo);
+		zdo.Set(TraitKeys.AltarStars, stars);
+		zdo.Set(TraitKeys.AltarAspect, (int)headline);
+		zdo.Set(TraitKeys.AltarExtra, extras);
+		zdo.Set(TraitKeys.AltarShiftAt, shift > 0f ? NetTime.NowMs() + (long)(shift * 1000f) : long.MaxValue);
+	}
+
+	/// <summary>The boss's rolled Aspects: the headline, and a Bountiful one's extras as bits; None while Aspects are off.</summary>
+	internal static Aspect Headline(AspectRules aspects, string boss, out int bits)
+	{
 		Aspect headline = Aspect.None;
 		int extras = 0;
 		if (aspects.Enabled && Plugin.Settings?.Get(WildbloodSettings.Bosses.Aspects) != false)
@@ -85,12 +97,8 @@ public sealed class AltarAspect : MonoBehaviour
 					if (extra != Aspect.None) extras |= Bosses.Aspects.Bit(extra);
 				}
 		}
-		float shift = aspects.ShiftSeconds;
-		TraitKeys.MigrateAuxiliary(zdo);
-		zdo.Set(TraitKeys.AltarStars, stars);
-		zdo.Set(TraitKeys.AltarAspect, (int)headline);
-		zdo.Set(TraitKeys.AltarExtra, extras);
-		zdo.Set(TraitKeys.AltarShiftAt, shift > 0f ? NetTime.NowMs() + (long)(shift * 1000f) : long.MaxValue);
+		bits = extras;
+		return headline;
 	}
 
 	/// <summary>One weighted pick among the offered Aspects the boss's rotation allows; None when nothing weighs.</summary>

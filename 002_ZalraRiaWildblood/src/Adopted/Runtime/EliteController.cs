@@ -229,9 +229,14 @@ public sealed class EliteController : MonoBehaviour
 
         // Traits another part set before this roll (a boss's Aspects, a copy's origin) are kept.
         var kept = TraitStore.Load(zdo);
+        Aspect aspect = kept.Aspect;
+        int extras = kept.ExtraAspects;
+        // A boss nothing handed its Aspects to (no altar, no caller) rolls them on appearance, as an altar does.
+        if (boss && sire == null && aspect == Aspect.None && extras == 0 && WildbloodModules.Active(WildbloodModule.Bosses))
+            aspect = Adopted.Aspects.AltarAspect.Headline(set.Boss.Aspects, prefab, out extras);
         rolled = new CreatureTraits(rolled.Stars, rolled.Mask)
         {
-            Aspect = kept.Aspect, ExtraAspects = kept.ExtraAspects, PhantomCopy = kept.PhantomCopy,
+            Aspect = aspect, ExtraAspects = extras, PhantomCopy = kept.PhantomCopy,
             Decoy = kept.Decoy, Echo = kept.Echo, Tier = tier
         };
         TraitStore.SetBiome(zdo, biome);
