@@ -58,7 +58,7 @@ public static class GameData
                      ("Root", "Root"), ("Stone", "Stone"), ("HardAntler", "Hard antler") })
             Item(name, display, ItemType.Material, 50);
         foreach (var (name, display) in new[] { ("TrophyBoar", "Boar trophy"), ("TrophyDeer", "Deer trophy"), ("TrophyNeck", "Neck trophy"),
-                     ("TrophyGreydwarf", "Greydwarf trophy"), ("TrophyDraugr", "Draugr trophy"), ("TrophyEikthyr", "Eikthyr trophy") })
+                     ("TrophyGreydwarf", "Greydwarf trophy"), ("TrophyDraugr", "Draugr trophy"), ("TrophyEikthyr", "Eikthyr trophy"), ("TrophyTheElder", "The Elder trophy") })
             Item(name, display, ItemType.Trophy, 20);
         GameObject bolt = Prefab("bolt_projectile", false);
         bolt.AddComponent<Projectile>();
@@ -118,6 +118,7 @@ public static class GameData
             boss.m_defeatSetGlobalKey = key;
             boss.GetComponent<CharacterDrop>().m_drops[0].m_levelMultiplier = false;
         }
+        Get("gd_king").GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = Get("TrophyTheElder"), m_amountMin = 1, m_amountMax = 1, m_chance = 1f, m_levelMultiplier = false });
 
         GameObject player = Prefab("Player", false);
         player.AddComponent<BoxCollider>();

@@ -278,4 +278,61 @@ public class BossTests
         Assert.Contains("Mending Eikthyr", seen);
         Assert.Contains("Mending The Elder", seen);
     }
+
+    [Fact]
+    public void Phantom_copies_drop_nothing()
+    {
+        using var host = Host();
+        foreach (var (boss, damage, head) in new[] { ("Eikthyr", 200, "TrophyEikthyr"), ("gd_king", 900, "TrophyTheElder") })
+        {
+            host.Run("wildblood spawn " + boss + " 0 phantom");
+            // Asleep, the boss leaves the player alive to pick up what it drops.
+            ((MonsterAI)All(boss).Single().GetBaseAI()).m_sleeping = true;
+            host.Run("hit " + damage + " " + boss);
+            Assert.Equal(2, All(boss).Count());
+            host.Run("killall");
+            host.Run("wait 3");
+            host.Run("pickup 40");
+            // The boss's own heads (one player, no stars); its copies add none.
+            Assert.Equal(2, Count(host, head));
+        }
+    }
+
+    [Fact]
+    public void A_bosss_stars_pay_in_heads()
+    {
+        using var host = Host();
+        host.Run("wildblood spawn Eikthyr 2 bountiful");
+        host.Run("wildblood spawn gd_king 1");
+        host.Run("killall");
+        host.Run("wait 3");
+        // One player near: players + stars + 1, twice over for Bountiful.
+        string items = host.Run("nearby 30");
+        Assert.Contains("item TrophyEikthyr x8 ", items);
+        Assert.Contains("item TrophyTheElder x3 ", items);
+    }
+
+    [Fact]
+    public void With_traits_off_the_altar_promises_no_material_reward_as_the_kill_pays_none()
+    {
+        using var host = Host();
+        Set(WildbloodSettings.General.TraitsEnabled, false);
+        host.Run("goto offeraltar_deer");
+        host.Run("wait 2");
+        Assert.DoesNotContain("Boss reward", host.Run("look"));
+    }
+
+    [Fact]
+    public void A_bosss_defeat_shows_its_hint_and_the_next_fight_with_it_opens_with_it()
+    {
+        using var host = Host();
+        foreach (string boss in new[] { "Eikthyr", "gd_king" })
+        {
+            Assert.DoesNotContain("This boss has fallen", host.Run("wildblood spawn " + boss + " 0"));
+            Assert.Contains("This boss has fallen once", host.Run("killall"));
+            host.Run("wait 3");
+            Assert.Contains("This boss has fallen once", host.Run("wildblood spawn " + boss + " 0"));
+            host.Run("killall");
+        }
+    }
 }

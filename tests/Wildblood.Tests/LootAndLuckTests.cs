@@ -121,4 +121,17 @@ public class LootAndLuckTests
             Assert.Equal(kill == Math.Max(1, row.Counter) ? 1 : 0, Dropped("TrophyNeck"));
         }
     }
+
+    [Fact]
+    public void A_gilded_creature_drops_three_times_its_meat_and_hide()
+    {
+        using var host = new HostFixture();
+        Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        host.Run("spawns off");
+        int meat = Dropped("DeerMeat"), hide = Dropped("DeerHide");
+        host.Run("wildblood spawn Deer 0 gilded");
+        host.Run("killall 50");
+        Assert.Contains(Dropped("DeerMeat") - meat, new[] { 3, 6 });
+        Assert.Contains(Dropped("DeerHide") - hide, new[] { 3, 6 });
+    }
 }

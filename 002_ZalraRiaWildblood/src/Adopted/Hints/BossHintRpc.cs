@@ -1,5 +1,7 @@
+using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
+using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Runtime;
 
@@ -20,6 +22,16 @@ namespace ZalraRia.Wildblood.Adopted.Hints
             NativeRpcOwnership.Routed(bus, NativeRpcOwner.BossHints,
                 () => bus.Register<string, int>(Rpc, (sender, key, count) => Guard.Run("BossHintRpc.Receive", () => Receive(bus, sender, key, count))),
                 () => { }, Rpc);
+        }
+
+        /// <summary>Server: shows every player the boss-progress hint of a boss fallen count times; nothing while hints have nothing to say.</summary>
+        internal static void Send(string boss)
+        {
+            ZRoutedRpc bus = ZRoutedRpc.instance;
+            if (bus == null || ZNet.instance == null || !ZNet.instance.IsServer() || !NativeRpcOwnership.OwnsRouted(bus, NativeRpcOwner.BossHints)) return;
+            int count = BossProgress.Count(boss);
+            string key = BossProgression.HintKey(count, RuleState.Active.Boss.HarderEachKill);
+            if (key.Length != 0) bus.InvokeRoutedRPC(ZRoutedRpc.Everybody, Rpc, key, count);
         }
 
         static void Receive(ZRoutedRpc bus, long sender, string key, int count)

@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ZalraRia.Wildblood.Adopted.Rules;
 using ZalraRia.Wildblood.Adopted.Runtime;
+using ZalraRia.Wildblood.Adopted.Scaling;
+using ZalraRia.Wildblood.Bosses;
 using ZalraRia.Wildblood.Config;
 using ZalraRia.Wildblood.Loot;
 using ZalraRia.Wildblood.Runtime;
+using ZalraRia.Wildblood.Traits;
 using UnityEngine;
 using CoreLoot = ZalraRia.Wildblood.Loot.LootEngine;
 
@@ -53,6 +56,12 @@ internal static class LootEngine
             AmountPerStar = settings?.Get(WildbloodSettings.Loot.AmountPerStar) ?? 50,
             AmountPerStarBosses = settings?.Get(WildbloodSettings.Loot.AmountPerStarBosses) ?? 50,
             AspectLoot = isBoss ? AspectLoot.Factor(controller) : 1f,
+            GildedLoot = controller.Traits.Has(Mutation.Gilded) ? Enhance.Stat(controller.Rules, controller.Traits, Mutation.Gilded, "loot") : 1f,
+            // What the loot capability tells other mods is worthless drops nothing: a phantom copy, a decoy, a worthless rule.
+            Worthless = controller.Traits.PhantomCopy || controller.Traits.Decoy || NativeCreatureRules.Find(drop.m_character)?.Worthless == true,
+            // A boss's stars pay in heads.
+            BossTrophyCount = isBoss ? BossTrophies.Count(Player.GetPlayersInRangeXZ(drop.m_character.transform.position, BossTrophies.PlayerRange),
+                stars, controller.Traits.Aspect, RuleState.Active.Boss.Aspects, controller.Traits.PhantomCopy) : 0,
             // Vanilla leaves out the global and boss multipliers, as it does for boss materials.
             Multipliers = loot.Mode == LootMode.Vanilla ? DropMultipliers.None
                 : new DropMultipliers(loot.GlobalMultiplier, loot.BossMultiplier, 1f),

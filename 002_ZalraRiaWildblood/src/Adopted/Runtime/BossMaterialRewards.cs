@@ -55,7 +55,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime {
         }
 
         internal static string AltarLine(string boss, int stars, float aspectFactor) {
-            if (!WildbloodModules.Active(WildbloodModule.Bosses) || !Rules.RuleState.Active.Boss.Rewards) return "";
+            if (!WildbloodModules.Active(WildbloodModule.Traits) || !WildbloodModules.Active(WildbloodModule.Bosses) || !Rules.RuleState.Active.Boss.Rewards) return "";
             var material = BossMaterials.For(boss);
             var prefab = material != null ? DropRoller.FindPrefab(material.Prefab) : null;
             if (material == null || prefab == null) return "";
