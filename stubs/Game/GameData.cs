@@ -103,6 +103,7 @@ public static class GameData
         grow.m_grownPrefab = hen.gameObject;
         Creature("Greydwarf", "Greydwarf", Character.Faction.ForestMonsters, 40f, 10f, ("Wood", 1, 2, 1f), ("Resin", 1, 1, 0.5f), ("TrophyGreydwarf", 1, 1, 0.05f));
         Creature("Draugr", "Draugr", Character.Faction.Undead, 100f, 25f, ("Coins", 3, 8, 0.5f), ("TrophyDraugr", 1, 1, 0.1f));
+        Creature("Troll", "Troll", Character.Faction.ForestMonsters, 600f, 50f, ("Wood", 2, 4, 1f));
         Humanoid eikthyr = Creature("Eikthyr", "Eikthyr", Character.Faction.Boss, 500f, 20f, ("TrophyEikthyr", 1, 1, 1f), ("HardAntler", 3, 3, 1f));
         eikthyr.m_boss = true;
         eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";

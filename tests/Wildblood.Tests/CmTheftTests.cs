@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Wildblood.Host;
 using Xunit;
@@ -68,7 +69,8 @@ public class CmTheftTests
             ("  Enforcer:\n    enraged: 100, 0.15\n    armored: 100, 0.3\n    swift: 100, 0.4\n", "  Enforcer:\n    undodgeable: 100, 0.25\n"),
             ("    omen: 5, 0.5\n", "    omen: 0, 0.5\n"));
         host.Run("wildblood karma 29.5");
-        host.Run("spawn Boar");
+        // A wild boar: a console spawn earns no Karma.
+        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(0f, 0f, 3f), Quaternion.identity);
 
         Assert.Contains("[notice com.cyribex.wildblood]", host.Run("hit 1000 Boar"));
         host.Run("wait 2");
@@ -262,5 +264,19 @@ public class CmTheftTests
             Assert.Contains("No stolen items are waiting.", again.Run("wildblood theft status"));
         }
         finally { again.Stop(); }
+    }
+
+    [Fact]
+    public void Creatures_that_appear_where_karma_has_a_level_gain_it_and_console_spawns_earn_no_karma()
+    {
+        using var host = Start();
+        host.Run("wildblood karma 25.5");
+        host.Run("spawn Deer 5");
+        host.Run("wait 1");
+        // Karma level 2: each Deer has those two stars at least (level 3).
+        Assert.Equal(5, host.Run("nearby 20").Split('\n').Count(line => Regex.IsMatch(line, "^Deer lvl [3-9] ")));
+
+        host.Run("killall 50");
+        Assert.Contains("Karma 25 · level 2", host.Run("wildblood karma"));
     }
 }

@@ -464,6 +464,10 @@ namespace ZalraRia.Wildblood.AdoptedCm
             return (karma, level);
         }
 
+        /// <summary>The levels a creature appearing here gains, while Karma Mode gives levels.</summary>
+        internal static int LevelsAt(Vector3 position) =>
+            Includes(CreatureManagerPlugin.KarmaMode.Value, false) ? StatusAt(position).Level : 0;
+
         /// <summary>
         /// The line under the minimap; a client shows the server's last answer and asks again.
         /// </summary>

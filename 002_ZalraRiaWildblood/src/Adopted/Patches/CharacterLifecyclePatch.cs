@@ -19,6 +19,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
         {
             if (character == null || character.IsPlayer() || character.GetComponent<EliteController>() != null)
                 return;
+            // A creature made while a spawn source is open (a console spawn) takes that source.
+            AdoptedCm.CreatureManagerSpawnLifecycle.RecordAwake(character);
             // A view that is not valid is a copy without a network object, which has nothing to
             // store traits on.
             if (character.m_nview == null || !character.m_nview.IsValid() || ProtectedCreatures.IsProtected(character.gameObject))

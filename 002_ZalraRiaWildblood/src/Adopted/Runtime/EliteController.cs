@@ -225,6 +225,10 @@ public sealed class EliteController : MonoBehaviour
         else
         {
             rolled = RollCreature(set, rules, biome, tier, existing, MutationBars.Of(Creature), starsOn, traitsOn);
+            // One that appears where Karma has a level gains those levels; a bred, hatched or grown
+            // one keeps its birth level.
+            int karma = TamedStars.KeepsBirthLevel(source) ? 0 : AdoptedCm.CreatureKarmaManager.LevelsAt(transform.position);
+            if (karma > 0 && rolled.Stars < set.MaxStars) rolled = WithStars(rolled, Mathf.Min(set.MaxStars, rolled.Stars + karma));
         }
 
         // Traits another part set before this roll (a boss's Aspects, a copy's origin) are kept.
