@@ -279,4 +279,18 @@ public class CmTheftTests
         host.Run("killall 50");
         Assert.Contains("Karma 25 · level 2", host.Run("wildblood karma"));
     }
+
+    [Fact]
+    public void A_faulty_karma_or_modifier_line_is_named_by_its_line_in_rules_yml()
+    {
+        using var host = Start();
+        string logged = Logged(() =>
+        {
+            EditRules(host, "    undodgeable: 5, 0.25\n", "    undodgeable: 5, x\n");
+            EditRules(host, "  cooldown: 600 ", "  bogus: 3\n  cooldown: 600 ");
+        });
+        string[] lines = File.ReadAllLines(Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "rules.yml"));
+        Assert.Contains("line " + (Array.IndexOf(lines, "    undodgeable: 5, x") + 1) + ": undodgeable damageReduction must be", logged);
+        Assert.Contains("line " + (Array.IndexOf(lines, "  bogus: 3") + 1) + ": unknown field 'bogus' in karma.", logged);
+    }
 }

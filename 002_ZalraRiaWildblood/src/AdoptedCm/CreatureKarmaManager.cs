@@ -146,19 +146,15 @@ namespace ZalraRia.Wildblood.AdoptedCm
         }
 
         /// <summary>
-        /// Reads the projected karma rules: karma, Global, Enforcer and biome blocks. Empty text
-        /// gives no rules beyond the built-in values.
+        /// Reads the projected karma rules: karma, Global, Enforcer and biome blocks, made of the
+        /// rule file's own nodes so that a problem names its line there. An empty mapping gives no
+        /// rules beyond the built-in values.
         /// </summary>
-        internal static bool TryParseYaml(string text, string source, out ParsedConfiguration parsed)
+        internal static bool TryParseYaml(YamlMappingNode root, string source, out ParsedConfiguration parsed)
         {
             parsed = new ParsedConfiguration();
-            if (string.IsNullOrWhiteSpace(text)) return true;
             try
             {
-                var stream = new YamlStream();
-                stream.Load(new StringReader(text));
-                if (stream.Documents.Count != 1 || !(stream.Documents[0].RootNode is YamlMappingNode root))
-                    throw new InvalidDataException("one mapping document is required.");
                 CreatureYaml.ValidateUniqueMappingKeys(root, source, "root");
                 foreach (KeyValuePair<YamlNode, YamlNode> pair in root.Children)
                 {

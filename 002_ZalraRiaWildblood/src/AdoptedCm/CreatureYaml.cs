@@ -69,6 +69,25 @@ namespace ZalraRia.Wildblood.AdoptedCm
                 if (stream.Documents.Count == 0) return true;
                 if (stream.Documents.Count != 1 || !(stream.Documents[0].RootNode is YamlMappingNode root))
                     throw new Failure(null, "one mapping document is required.");
+                return TryReadLevelDefinitions(root, source, out definitions);
+            }
+            catch (Exception exception) when (exception is Failure || exception is YamlException)
+            {
+                Report(source, exception.Message);
+                definitions = new List<LevelDefinition>();
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The same from a mapping already read, so the lines named are those of the file it was
+        /// read from.
+        /// </summary>
+        internal static bool TryReadLevelDefinitions(YamlMappingNode root, string source, out List<LevelDefinition> definitions)
+        {
+            definitions = new List<LevelDefinition>();
+            try
+            {
                 ValidateUniqueMappingKeys(root, source, "root");
                 foreach (KeyValuePair<YamlNode, YamlNode> pair in root.Children)
                 {

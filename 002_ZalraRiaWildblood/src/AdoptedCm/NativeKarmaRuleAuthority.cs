@@ -97,23 +97,8 @@ internal static class NativeKarmaRuleAuthority
             }
         }
 
-        string projectedText;
-        // An empty mapping becomes empty text instead of a serialized "{}", so the parser sees no
-        // rules at all.
-        if (projected.Children.Count == 0)
-        {
-            projectedText = "";
-        }
-        else
-        {
-            var projectedWriter = new StringWriter();
-            new YamlStream(new YamlDocument(projected)).Save(
-                projectedWriter,
-                false);
-            projectedText = projectedWriter.ToString();
-        }
-
-        if (!CreatureKarmaManager.TryParseYaml(projectedText,
+        // The projection keeps the file's own nodes, so the parser names the file's lines.
+        if (!CreatureKarmaManager.TryParseYaml(projected,
                 "Wildblood rules",
                 out var parsed))
         {

@@ -90,7 +90,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                     };
                     definitions.AddRange(
                         ParseTarget(
-                            name,
+                            scope.Key,
                             row,
                             "modifier power." + name
                         )
@@ -128,7 +128,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                     groups.Add(name, prefabs);
                     if (mapped != null) {
                         definitions.AddRange(
-                            ParseTarget(name, Project(mapped), "groups." + name)
+                            ParseTarget(entry.Key, Project(mapped), "groups." + name)
                         );
                     }
                 }
@@ -177,7 +177,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                 }
                 string match = Scalar(Child(scope, "match"), key + " match");
                 definitions.AddRange(
-                    ParseTarget(match, Project(scope), key + "." + match)
+                    ParseTarget(Child(scope, "match"), Project(scope), key + "." + match)
                 );
             }
         }
@@ -297,7 +297,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
         }
 
         private static List<LevelDefinition> ParseTarget(
-            string target,
+            YamlNode target,
             YamlMappingNode row,
             string source
         ) {
@@ -306,12 +306,17 @@ namespace ZalraRia.Wildblood.AdoptedCm {
             if (row.Children.Count == 0) {
                 return new List<LevelDefinition>();
             }
-            // Rebuilt as a one-key document and written back to text because the level parser
-            // reads text, with the source label used in its diagnostics.
+            // Rebuilt as a one-key mapping of the file's own nodes, so the level parser's
+            // diagnostics name the source label and the file's lines.
             YamlMappingNode root = new YamlMappingNode {
                 { target, row }
             };
-            return ParseSource(Write(root), source);
+            if (!CreatureYaml.TryReadLevelDefinitions(root, source, out List<LevelDefinition> definitions)) {
+                throw new InvalidDataException(
+                    "Invalid " + source + "; see source parser diagnostic."
+                );
+            }
+            return definitions;
         }
 
         private static List<LevelDefinition> ParseSource(string text, string source) {
