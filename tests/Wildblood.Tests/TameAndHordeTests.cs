@@ -59,4 +59,41 @@ public class TameAndHordeTests
         Assert.Equal(2, group.m_groupSizeMax);
         Assert.All(wild, c => Assert.Equal(6.5f, c.GetMaxHealth(), 3));
     }
+
+    [Fact]
+    public void A_young_born_while_stars_are_off_keeps_the_game_level_and_regains_its_rolled_stars_once_loaded_with_stars_on()
+    {
+        using var host = new HostFixture();
+        Set(host, "12 - Cheats", "Creature Commands", true);
+        Set(host, "1 - General", "Stars Enabled", false);
+        host.Run("spawns off");
+        host.Run("wildblood spawn Boar 1");
+        host.Run("wildblood spawn Boar 1");
+        host.Run("tame");
+        // The keeper's bonus rolls the young one a star above its parents: 2 stars, while the game gives it their level.
+        Character mother = All("Boar").First(c => c.IsTamed());
+        mother.m_nview.GetZDO().Set("grindstone_star_up", 5);
+        mother.m_nview.GetZDO().Set(ZDOVars.s_pregnant, 1L);
+        mother.GetComponent<Procreation>().Procreate();
+        Assert.Equal(2, All("Boar_piggy").Single().GetLevel());
+        Set(host, "1 - General", "Stars Enabled", true);
+        host.Run("reload");
+        Assert.Equal(3, All("Boar_piggy").Single().GetLevel());
+    }
+
+    [Fact]
+    public void A_leeching_boar_tamed_while_tames_lose_their_traits_stops_healing()
+    {
+        using var host = new HostFixture();
+        Set(host, "12 - Cheats", "Creature Commands", true);
+        Set(host, "4 - Traits", "Tamed Keep Traits", false);
+        host.Run("spawns off");
+        host.Run("wildblood spawn Boar 2 leeching");
+        host.Run("hit 12");
+        host.Run("tame");
+        Character boar = All("Boar").Single(c => c.IsTamed());
+        float health = boar.GetHealth();
+        host.Run("wait 15");
+        Assert.Equal(health, boar.GetHealth());
+    }
 }

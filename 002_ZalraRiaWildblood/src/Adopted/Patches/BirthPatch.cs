@@ -4,6 +4,7 @@ using HarmonyLib;
 using ZalraRia.Wildblood.Adopted.Adapters;
 using ZalraRia.Wildblood.Adopted.Breeding;
 using ZalraRia.Wildblood.Adopted.Rules;
+using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Stars;
@@ -91,6 +92,9 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			Lineage.Complete(call);
 			if (call.Creature != null && call.Creature.m_nview.IsOwner())
 				call.Creature.m_nview.GetZDO().Set(TraitKeys.Source, (int)SpawnSource.Breeding);
+			// A young one left at the game's level is parked there with the stars it rolled.
+			if (birth.Child != null && call.Creature != null && call.Creature.m_nview.IsOwner() && !OffspringStarsCapability.Allow())
+				TameGameLevel.Park(call.Creature.m_nview.GetZDO(), birth.Child.Stars);
 		}
 
 		/// <summary>The child's mutation over the mother's modifiers and biome.</summary>

@@ -54,7 +54,8 @@ public sealed class EliteController : MonoBehaviour
     /// <summary>Its name with its trait names in front.</summary>
     public readonly NameTag Name = new();
 
-    private bool settled, suspended, restoreChecked, healthCaptured;
+    private bool settled, suspended, restoreChecked, healthCaptured, behavioursOn;
+    private readonly System.Collections.Generic.List<Component> installed = new();
     private float ownedHealthBase, appliedHealth;
     private Vector3 baseScale;
     private SpawnSource source;
@@ -84,6 +85,8 @@ public sealed class EliteController : MonoBehaviour
         }
         if (Ready && Creature.IsTamed() && IsOwner())
             AdoptedLibs.PatchGuard.Guard.Run("Wildblood tamed star restore", RestoreParkedStars);
+        if (behavioursOn && Creature.IsTamed())
+            AdoptedLibs.PatchGuard.Guard.Run("Wildblood tamed traits", StripTamedTraits);
     }
 
     private void OnDestroy()
@@ -102,7 +105,10 @@ public sealed class EliteController : MonoBehaviour
     public T InstallBehaviour<T>() where T : Component
     {
         var present = GetComponent<T>();
-        return present != null ? present : gameObject.AddComponent<T>();
+        if (present != null) return present;
+        var added = gameObject.AddComponent<T>();
+        installed.Add(added);
+        return added;
     }
 
     /// <summary>A loot-only creature's stars, judged again from the level the game gives it now.</summary>
@@ -301,13 +307,31 @@ public sealed class EliteController : MonoBehaviour
         if (IsOwner()) StatApplier.ApplyHealth(Creature, Rules, Traits, fresh);
         // While taming strips traits, a tame's mutations stay stored but do not act.
         bool keepTraits = Plugin.Settings?.Get(WildbloodSettings.Traits.TamedKeepTraits) != false;
-        if (traitsOn && !TamedTraits.Stripped(keepTraits, Creature.IsTamed())) BehaviourInstaller.Install(this);
+        if (traitsOn && !TamedTraits.Stripped(keepTraits, Creature.IsTamed()))
+        {
+            BehaviourInstaller.Install(this);
+            behavioursOn = true;
+        }
         if (boss && WildbloodModules.Active(WildbloodModule.Bosses)) Adopted.Aspects.AspectBehaviours.Install(this);
         settled = true;
         Ready = true;
         LootReady = true;
         ReadyElites.Track(this);
         SwingRegistry.Track(this);
+    }
+
+    /// <summary>
+    /// While taming strips traits, a creature tamed after it settled loses the behaviours its
+    /// traits installed; its mutations stay stored.
+    /// </summary>
+    private void StripTamedTraits()
+    {
+        bool keepTraits = Plugin.Settings?.Get(WildbloodSettings.Traits.TamedKeepTraits) != false;
+        if (!TamedTraits.Stripped(keepTraits, true)) return;
+        behavioursOn = false;
+        foreach (var behaviour in installed)
+            if (behaviour != null) Destroy(behaviour);
+        installed.Clear();
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Transfers;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime;
@@ -20,4 +21,15 @@ internal static class TameGameLevel
     /// Writes 0 only when currently marked, so unmarked objects are left untouched.
     /// </summary>
     public static void Clear(ZDO? zdo) { if (Marked(zdo)) zdo!.Set(Mark, 0); }
+
+    /// <summary>
+    /// Parks a creature at the level the game gave it: the level is saved and marked, and its rolled
+    /// stars are stored for a later restore.
+    /// </summary>
+    public static void Park(ZDO zdo, int stars)
+    {
+        zdo.Set(TraitKeys.Stars, stars);
+        zdo.Set(Key, zdo.GetInt(ZDOVars.s_level, 1));
+        zdo.Set(Mark, 1);
+    }
 }
