@@ -94,8 +94,14 @@ public class EnemyHud : MonoBehaviour
         new GameObject("Name", typeof(RectTransform), typeof(TextMeshProUGUI)).transform.SetParent(root.transform, false);
         new GameObject("Alerted", typeof(RectTransform)).transform.SetParent(root.transform, false);
         new GameObject("Aware", typeof(RectTransform)).transform.SetParent(root.transform, false);
-        new GameObject("level_2", typeof(RectTransform)).transform.SetParent(root.transform, false);
-        new GameObject("level_3", typeof(RectTransform)).transform.SetParent(root.transform, false);
+        // Each level object holds its star images: one at level 2, two from level 3.
+        for (int level = 2; level <= 3; level++)
+        {
+            var stars = new GameObject("level_" + level, typeof(RectTransform));
+            stars.transform.SetParent(root.transform, false);
+            ((RectTransform)stars.transform).sizeDelta = new Vector2(16f * (level - 1), 16f);
+            for (int i = 0; i < level - 1; i++) new GameObject("star", typeof(RectTransform), typeof(Image)).transform.SetParent(stars.transform, false);
+        }
         return root;
     }
 

@@ -5,6 +5,7 @@
 // of open windows and visible HUD panels. Program.cs feeds it standard input; tests drive it directly.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,6 +13,7 @@ using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.UI;
 using ZalraRia.Cyribex.Crucible.UI;
 
 namespace Wildblood.Host
@@ -173,9 +175,26 @@ namespace Wildblood.Host
             // bar's place on screen, then its texts.
             if (EnemyHud.instance != null)
                 foreach (EnemyHud.HudData data in EnemyHud.instance.m_huds.Values.Where(d => d.m_gui && d.m_gui.activeInHierarchy))
-                    Block(text, "plate " + Utils.GetPrefabName(data.m_character.gameObject) + " " + new string('*', data.m_level3.activeSelf ? 2 : data.m_level2.activeSelf ? 1 : 0) +
+                    Block(text, "plate " + Utils.GetPrefabName(data.m_character.gameObject) + " " + Stars(data.m_gui.transform) +
                         (data.m_character.IsBoss() ? " at " + ((RectTransform)data.m_gui.transform).anchoredPosition : ""), KitCanvas.Texts(data.m_gui.transform));
             return text.ToString();
+        }
+
+        /// <summary>
+        /// The star images shown on a plate: <c>*</c> each at the game's size and colour, else
+        /// <c>*x</c> its size against the game's, and <c>#</c> its colour when not white.
+        /// </summary>
+        private static string Stars(Transform plate)
+        {
+            var stars = new List<string>();
+            foreach (Image image in plate.GetComponentsInChildren<Image>())
+            {
+                float scale = 1f;
+                for (Transform at = image.transform; at != plate; at = at.parent) scale *= at.localScale.x;
+                stars.Add("*" + (Mathf.Approximately(scale, 1f) ? "" : "x" + scale.ToString("0.##", CultureInfo.InvariantCulture)) +
+                    (image.color == Color.white ? "" : "#" + ColorUtility.ToHtmlStringRGB(image.color)));
+            }
+            return stars.All(star => star == "*") ? string.Concat(stars) : string.Join(" ", stars);
         }
 
         private static void Block(StringBuilder text, string title, IEnumerable<string> lines)

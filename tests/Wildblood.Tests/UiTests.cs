@@ -52,7 +52,7 @@ public class UiTests
     {
         using var host = Quiet();
         string shown = host.Run("wildblood spawn Greydwarf 2 bloated");
-        Assert.Contains("[plate Greydwarf **]\n  Greydwarf\n  Bloated", shown);
+        Assert.Contains("[plate Greydwarf *x1.3#8B5A2B *x1.3#8B5A2B]\n  Greydwarf\n  Bloated", shown);
         Assert.Contains("[hud WildbloodTierKarma]\n  Karma 0", shown);
         Assert.Contains("Bloated Greydwarf", host.Run("look"));
     }
@@ -63,14 +63,14 @@ public class UiTests
         using var host = Quiet();
         host.Run("wildblood spawn Greydwarf 2 bloated");
         Set(host, "10 - Display", "Trait Names Above Creature Name", false);
-        Assert.EndsWith("[plate Greydwarf **]\n  Bloated Greydwarf\n", host.Run("frames 1"));
+        Assert.EndsWith("[plate Greydwarf *x1.3#8B5A2B *x1.3#8B5A2B]\n  Bloated Greydwarf\n", host.Run("frames 1"));
         Set(host, "10 - Display", "Trait Names Above Creature Name", true);
         Set(host, "10 - Display", "Nameplate Distance", 1f);
-        Assert.EndsWith("[plate Greydwarf **]\n  Greydwarf\n", host.Run("frames 1"));
+        Assert.EndsWith("[plate Greydwarf *x1.3#8B5A2B *x1.3#8B5A2B]\n  Greydwarf\n", host.Run("frames 1"));
         Assert.Equal("Greydwarf", host.Run("look").Split('\n')[0]);
         Set(host, "10 - Display", "Nameplate Distance", 0f);
         Set(host, "10 - Display", "Show Trait Names", false);
-        Assert.EndsWith("[plate Greydwarf **]\n  Greydwarf\n", host.Run("frames 1"));
+        Assert.EndsWith("[plate Greydwarf *x1.3#8B5A2B *x1.3#8B5A2B]\n  Greydwarf\n", host.Run("frames 1"));
         Assert.Equal("Greydwarf", host.Run("look").Split('\n')[0]);
     }
 
@@ -182,5 +182,16 @@ public class UiTests
         MeadworksMenu.Choose("wildblood.recap");
         Assert.Contains("death 1 of 2", host.Run("frames 1"));
         Settle(host);
+    }
+
+    [Fact]
+    public void Plates_show_the_creatures_own_stars_one_large_per_five_sized_and_coloured_as_the_display_settings_say()
+    {
+        using var host = Quiet();
+        Assert.Contains("[plate Greydwarf *x2.2#8B5A2B *x1.3#8B5A2B *x1.3#8B5A2B]", host.Run("wildblood spawn Greydwarf 7 bloated"));
+        Set(host, "10 - Display", "Large Star Size", 3f);
+        Set(host, "10 - Display", "Small Star Size", 1f);
+        Set(host, "10 - Display", "Colored Stars", false);
+        Assert.Contains("[plate Greydwarf *x3 * *]", host.Run("frames 1"));
     }
 }

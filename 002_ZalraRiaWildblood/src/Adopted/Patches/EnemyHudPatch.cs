@@ -41,6 +41,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 				{
 					TraitLine line = data.m_gui != null ? data.m_gui.GetComponent<TraitLine>() : null;
 					if (line != null) line.Remove();
+					StarBadge badge = data.m_gui != null ? data.m_gui.GetComponent<StarBadge>() : null;
+					if (badge != null) badge.Remove();
 				}
 			foreach (GameObject gui in Laid) PhantomBarShape.Restore(gui, true);
 			Laid.Clear();
@@ -66,12 +68,18 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			{
 				if (data.m_gui == null || data.m_character == null) continue;
 				EliteController controller = ReadyElites.Of(data.m_character);
-				if (controller != null) Guard.Run("EnemyHud trait line", TraitLine.Apply, data, controller);
+				if (controller != null)
+				{
+					Guard.Run("EnemyHud trait line", TraitLine.Apply, data, controller);
+					Guard.Run("EnemyHud star badge", StarBadge.Apply, data, controller);
+				}
 				else
 				{
-					// A creature that is no longer a ready elite loses its line.
+					// A creature that is no longer a ready elite loses its line and its stars.
 					TraitLine line = data.m_gui.GetComponent<TraitLine>();
 					if (line != null) line.Remove();
+					StarBadge badge = data.m_gui.GetComponent<StarBadge>();
+					if (badge != null) badge.Remove();
 				}
 				if (TetherBars.IsTethered(data.m_character, out ZDOID id)) Bars.Add(new PhantomBars.Bar { Id = id, Gui = data.m_gui });
 			}
