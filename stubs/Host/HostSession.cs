@@ -171,7 +171,7 @@ namespace Wildblood.Host
                 if (noticesSeen.Add(notice)) text.AppendLine("[notice " + owner + "] " + notice.Text);
             foreach (KitWindow window in KitWindows.Open) Block(text, "window " + window.Id, KitCanvas.Texts(window.Panel));
             foreach (KitHudPanel panel in KitHudPanel.Visible) Block(text, "hud " + panel.Id, KitCanvas.Texts(panel.Root));
-            // The creatures' plates over their health bars: stars shown by the plate's level objects, a boss's
+            // The creatures' plates over their health bars: the star images shown on the plate, a boss's
             // bar's place on screen, then its texts.
             if (EnemyHud.instance != null)
                 foreach (EnemyHud.HudData data in EnemyHud.instance.m_huds.Values.Where(d => d.m_gui && d.m_gui.activeInHierarchy))
