@@ -204,6 +204,8 @@ public class Player : Humanoid
     [NonSerialized] public bool m_dodgeInvincible;
     [NonSerialized] public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     [NonSerialized] public float m_respawnAt = -1f;
+    public float m_dodgeInvincibleTime = 0.5f;
+    [NonSerialized] public float m_dodgeTimer;
 
     public override void Awake()
     {
@@ -224,6 +226,8 @@ public class Player : Humanoid
         base.Update();
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         float dt = Time.deltaTime;
+        if (this == m_localPlayer && Input.GetKeyDown(KeyCode.LeftAlt)) Dodge(transform.forward);
+        if (m_dodgeTimer > 0f && (m_dodgeTimer -= dt) <= 0f) m_dodgeInvincible = false;
         m_currentBiome = Heightmap.FindBiome(transform.position);
         UpdateEnvStatusEffects(dt);
         if (!IsDead()) AutoPickup(dt);
@@ -328,6 +332,15 @@ public class Player : Humanoid
     }
 
     public void OnSpawned(bool spawnValkyrie) { }
+
+    /// <summary>Rolls away: for the dodge's time the player is untouchable by what can be dodged (the dodge key here is Left Alt).</summary>
+    public bool Dodge(Vector3 dodgeDir)
+    {
+        if (IsDead()) return false;
+        m_dodgeInvincible = true;
+        m_dodgeTimer = m_dodgeInvincibleTime;
+        return true;
+    }
 
     /// <summary>Builds an enabled piece two metres in front of the player.</summary>
     public bool TryPlacePiece(Piece piece)

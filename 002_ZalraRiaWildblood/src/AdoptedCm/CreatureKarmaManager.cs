@@ -583,5 +583,19 @@ namespace ZalraRia.Wildblood.AdoptedCm
             nextScan = 0;
             shown = false;
         }
+
+        /// <summary>
+        /// A Blamer's Karma for the sector it stands in, added on the server while Karma is on;
+        /// false when nothing was added.
+        /// </summary>
+        internal static bool AddBlame(Vector3 position, float karma)
+        {
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || karma <= 0f ||
+                CreatureManagerPlugin.KarmaMode.Value == KarmaSystemMode.Off) return false;
+            (int X, int Y) key = SectorOf(position);
+            if (!sectors.TryGetValue(key, out Sector sector)) sectors[key] = sector = new Sector { Biome = Heightmap.FindBiome(position) };
+            sector.Karma += karma;
+            return true;
+        }
     }
 }

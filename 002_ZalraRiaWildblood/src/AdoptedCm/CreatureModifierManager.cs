@@ -494,7 +494,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
         /// </summary>
         internal static void ApplyUndodgeableDodgeOverride(Player player, ref bool result)
         {
-            if (!result) return;
+            if (!result || askingDodge) return;
             if (undodgeableSources.Concat(undodgeableDamage).Any(attacker => attacker != null && attacker != player))
                 result = false;
         }
@@ -551,6 +551,397 @@ namespace ZalraRia.Wildblood.AdoptedCm
             if (character == null) return;
             stored.Remove(character.GetInstanceID());
             reapingSuspended.Remove(character.GetInstanceID());
+            remembered.Remove(character.GetInstanceID());
+            swiftBase.Remove(character.GetInstanceID());
+            reapingScale.Remove(character.GetInstanceID());
+            crushedAt.Remove(character.GetInstanceID());
+        }
+
+        // ---------- Modifier behaviours ----------
+
+        /// <summary>
+        /// One hit being applied at its victim's owner: who struck, whom, and the victim's health
+        /// before it, for the effects that follow what the hit really took.
+        /// </summary>
+        internal sealed class HitScope
+        {
+            internal Character Victim;
+            internal Character Attacker;
+            internal HitData Hit;
+            internal float Before;
+        }
+
+        private static readonly List<HitScope> hitScopes = new List<HitScope>();
+        private static readonly Dictionary<int, AdaptiveMemory> remembered = new Dictionary<int, AdaptiveMemory>();
+        private static readonly Dictionary<(int, Modifier), float> afflictions = new Dictionary<(int, Modifier), float>();
+        private static readonly Dictionary<int, (float Walk, float Run, float Speed, float Applied)> swiftBase =
+            new Dictionary<int, (float, float, float, float)>();
+        private static readonly Dictionary<int, float> reapingScale = new Dictionary<int, float>();
+        private static readonly Dictionary<int, double> crushedAt = new Dictionary<int, double>();
+        // Set while the player's own dodge is asked, so the Undodgeable override stays out of it.
+        private static bool askingDodge;
+
+        private sealed class AdaptiveMemory
+        {
+            internal int Type = -1;
+        }
+
+        private const string DeathwardCountKey = "wildblood.cm.deathward_count";
+        private const string DeathwardAtKey = "wildblood.cm.deathward_at";
+        private const string ChameleonTypeKey = "wildblood.cm.chameleon_type";
+        private const string ChameleonAtKey = "wildblood.cm.chameleon_at";
+        private const string BlamerKarmaKey = "wildblood.cm.blamer_karma";
+        private const string ReapingKillsKey = "wildblood.cm.reaping_kills";
+        private const string ReapingHealthKey = "wildblood.cm.reaping_health";
+
+        /// <summary>The damage types Adaptive remembers and Chameleon turns immune to, in this order.</summary>
+        private static readonly string[] DamageTypeNames = { "blunt", "slash", "pierce", "fire", "frost", "lightning", "poison", "spirit" };
+
+        private static float Power(Character character, string key, int index) => Definition(character, key).Number(index, 0f);
+
+        private static double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
+
+        private static float TypeOf(ref HitData.DamageTypes damage, int type, float? set = null)
+        {
+            switch (type)
+            {
+                case 0: if (set.HasValue) damage.m_blunt = set.Value; return damage.m_blunt;
+                case 1: if (set.HasValue) damage.m_slash = set.Value; return damage.m_slash;
+                case 2: if (set.HasValue) damage.m_pierce = set.Value; return damage.m_pierce;
+                case 3: if (set.HasValue) damage.m_fire = set.Value; return damage.m_fire;
+                case 4: if (set.HasValue) damage.m_frost = set.Value; return damage.m_frost;
+                case 5: if (set.HasValue) damage.m_lightning = set.Value; return damage.m_lightning;
+                case 6: if (set.HasValue) damage.m_poison = set.Value; return damage.m_poison;
+                case 7: if (set.HasValue) damage.m_spirit = set.Value; return damage.m_spirit;
+                default: return 0f;
+            }
+        }
+
+        private static string AfflictionName(Modifier affliction) => "SE_Wildblood_" + Modifiers.Id(affliction);
+
+        /// <summary>
+        /// The power of an affliction the player carries now; 0 when its status has run out.
+        /// </summary>
+        private static float Afflicted(Character character, Modifier affliction)
+        {
+            if (!(character is Player) || character.GetSEMan() == null ||
+                !character.GetSEMan().HaveStatusEffect(AfflictionName(affliction)))
+                return 0f;
+            return afflictions.TryGetValue((character.GetInstanceID(), affliction), out float power) ? power : 0f;
+        }
+
+        /// <summary>
+        /// Before a hit lands at its victim's owner: the attacker's offense (Enraged, the added
+        /// Fire, Frost, Lightning and Spirit, Reaping's damage), a Weakened player's lesser blows,
+        /// then the victim's defense (Armored, Adaptive's remembered type, Chameleon's immune
+        /// type) and an Exposed player's greater hurt.
+        /// </summary>
+        internal static HitScope BeginHit(Character victim, HitData hit)
+        {
+            if (victim == null || hit == null || victim.m_nview == null || !victim.m_nview.IsValid() || !victim.m_nview.IsOwner())
+                return null;
+            Character attacker = hit.GetAttacker();
+            if (attacker == victim) attacker = null;
+            if (attacker != null)
+            {
+                if (Acts(attacker, Modifier.Enraged)) hit.ApplyModifier(1f + Power(attacker, "enraged", 0));
+                ZDO reaper = Acts(attacker, Modifier.Reaping) ? Zdo(attacker) : null;
+                if (reaper != null)
+                    hit.ApplyModifier(1f + Mathf.Min(reaper.GetInt(ReapingKillsKey) * Power(attacker, "reaping", 4), Power(attacker, "reaping", 5)));
+                float total = hit.GetTotalDamage();
+                if (Acts(attacker, Modifier.Fire)) hit.m_damage.m_fire += total * Power(attacker, "fire", 0);
+                if (Acts(attacker, Modifier.Frost)) hit.m_damage.m_frost += total * Power(attacker, "frost", 0);
+                if (Acts(attacker, Modifier.Lightning)) hit.m_damage.m_lightning += total * Power(attacker, "lightning", 0);
+                if (Acts(attacker, Modifier.Spirit)) hit.m_damage.m_spirit += total * Power(attacker, "spirit", 0);
+                float weakened = Afflicted(attacker, Modifier.Weakened);
+                if (weakened > 0f) hit.ApplyModifier(Mathf.Max(0f, 1f - weakened));
+            }
+            if (Acts(victim, Modifier.Armored)) hit.ApplyModifier(Mathf.Max(0f, 1f - Power(victim, "armored", 0)));
+            if (Acts(victim, Modifier.Adaptive) && remembered.TryGetValue(victim.GetInstanceID(), out AdaptiveMemory memory) && memory.Type >= 0)
+                TypeOf(ref hit.m_damage, memory.Type, TypeOf(ref hit.m_damage, memory.Type) * Mathf.Max(0f, 1f - Power(victim, "adaptive", 0)));
+            if (Acts(victim, Modifier.Chameleon)) TypeOf(ref hit.m_damage, Zdo(victim).GetInt(ChameleonTypeKey), 0f);
+            float exposed = Afflicted(victim, Modifier.Exposed);
+            if (exposed > 0f) hit.ApplyModifier(1f + exposed);
+            var scope = new HitScope { Victim = victim, Attacker = attacker, Hit = hit, Before = victim.GetHealth() };
+            hitScopes.Add(scope);
+            return scope;
+        }
+
+        /// <summary>
+        /// After the hit: Adaptive remembers its largest type; of what it really took, Reflection
+        /// sends a share of a melee blow back (at most the Reflection Damage Cap), Vampiric heals
+        /// its attacker, and an attacker's afflictions may stay on a player it hurt.
+        /// </summary>
+        internal static void EndHit(HitScope scope, bool landed)
+        {
+            if (scope == null) return;
+            hitScopes.Remove(scope);
+            if (!landed) return;
+            Character victim = scope.Victim, attacker = scope.Attacker;
+            HitData hit = scope.Hit;
+            if (victim != null && Acts(victim, Modifier.Adaptive))
+            {
+                int largest = -1;
+                float most = 0f;
+                for (int type = 0; type < DamageTypeNames.Length; type++)
+                    if (TypeOf(ref hit.m_damage, type) > most) { most = TypeOf(ref hit.m_damage, type); largest = type; }
+                if (largest >= 0)
+                {
+                    if (!remembered.TryGetValue(victim.GetInstanceID(), out AdaptiveMemory memory))
+                        remembered[victim.GetInstanceID()] = memory = new AdaptiveMemory();
+                    memory.Type = largest;
+                }
+            }
+            float taken = victim != null ? Mathf.Max(0f, scope.Before - victim.GetHealth()) : 0f;
+            if (attacker == null || taken <= 0f) return;
+            if (!hit.m_ranged && Acts(victim, Modifier.Reflection) && UnityEngine.Random.value < Power(victim, "reflection", 1))
+            {
+                float reflected = taken * Power(victim, "reflection", 0);
+                int cap = CreatureManagerPlugin.ReflectionDamageCap.Value;
+                if (cap > 0) reflected = Mathf.Min(reflected, cap);
+                if (reflected > 0f)
+                {
+                    var back = new HitData { m_point = attacker.GetCenterPoint(), m_dir = (attacker.transform.position - victim.transform.position).normalized };
+                    back.m_damage.m_damage = reflected;
+                    attacker.Damage(back);
+                }
+            }
+            if (Acts(attacker, Modifier.Vampiric)) attacker.Heal(taken * Power(attacker, "vampiric", 0));
+            if (victim is Player player)
+                foreach (Modifier affliction in Afflictions)
+                    if (Acts(attacker, affliction)) Afflict(player, attacker, affliction);
+        }
+
+        /// <summary>
+        /// Rolls the attacker's proc for one affliction and, on success, puts its status on the
+        /// player for the duration with the attacker's power; Crippling slows, Disruptive slows
+        /// stamina regeneration.
+        /// </summary>
+        private static void Afflict(Player player, Character attacker, Modifier affliction)
+        {
+            string key = KeyOf(affliction);
+            TryGetModifierKey(key, out string _, out string[] parameters);
+            int count = parameters.Length;
+            if (UnityEngine.Random.value >= Power(attacker, key, count - 2)) return;
+            StatusEffect effect = player.GetSEMan()?.AddStatusEffect(AfflictionName(affliction).GetStableHashCode(), true);
+            if (effect == null) return;
+            effect.m_ttl = Power(attacker, key, count - 1);
+            float power = Power(attacker, key, 0);
+            afflictions[(player.GetInstanceID(), affliction)] = power;
+            if (effect is SE_Stats stats)
+            {
+                if (affliction == Modifier.Crippling) stats.m_speedModifier = -power;
+                if (affliction == Modifier.Disruptive) stats.m_staminaRegenMultiplier = Mathf.Max(0f, 1f - power);
+            }
+        }
+
+        /// <summary>The hit now being applied to this character, if any.</summary>
+        private static HitScope HitOn(Character victim)
+        {
+            for (int i = hitScopes.Count - 1; i >= 0; i--)
+                if (hitScopes[i].Victim == victim) return hitScopes[i];
+            return null;
+        }
+
+        /// <summary>Armor Piercing: a player struck by one keeps only part of its armor.</summary>
+        internal static void ApplyArmorPiercing(Player player, ref float armor)
+        {
+            Character attacker = HitOn(player)?.Attacker;
+            if (attacker != null && Acts(attacker, Modifier.ArmorPiercing))
+                armor *= Mathf.Max(0f, 1f - Power(attacker, "armorPiercing", 0));
+        }
+
+        /// <summary>
+        /// An Undodgeable hit that goes through a dodge deals its damageReduction less.
+        /// </summary>
+        internal static void ApplyUndodgeableDamage(Character victim, HitData hit)
+        {
+            if (!(victim is Player player) || hit == null || !hit.m_dodgeable || !player.m_nview.IsOwner()) return;
+            Character attacker = undodgeableDamage.Count > 0 ? undodgeableDamage[undodgeableDamage.Count - 1] : hit.GetAttacker();
+            if (attacker == null || attacker == player || !Acts(attacker, Modifier.Undodgeable)) return;
+            askingDodge = true;
+            bool dodging;
+            try { dodging = player.IsDodgeInvincible(); }
+            finally { askingDodge = false; }
+            if (dodging) hit.ApplyModifier(Mathf.Max(0f, 1f - Power(attacker, "undodgeable", 0)));
+        }
+
+        /// <summary>
+        /// Stagger damage: an Unflinching creature takes none; a Staggering attacker's counts
+        /// its staggerBonus more.
+        /// </summary>
+        internal static bool AdjustStaggerDamage(Character character, ref float damage)
+        {
+            if (Acts(character, Modifier.Unflinching)) return false;
+            Character attacker = HitOn(character)?.Attacker;
+            if (attacker != null && Acts(attacker, Modifier.Staggering)) damage *= 1f + Power(attacker, "staggering", 0);
+            return true;
+        }
+
+        /// <summary>
+        /// Pushback: an Unflinching creature is not pushed; a Juggernaut attacker pushes at least
+        /// its minimumPushForce, once per cooldown.
+        /// </summary>
+        internal static bool AdjustPushback(Character character, ref float pushForce)
+        {
+            if (Acts(character, Modifier.Unflinching)) return false;
+            Character attacker = HitOn(character)?.Attacker;
+            if (attacker == null || !Acts(attacker, Modifier.Crushing)) return true;
+            float minimum = Power(attacker, "juggernaut", 0);
+            double now = Now();
+            if (pushForce >= minimum || crushedAt.TryGetValue(attacker.GetInstanceID(), out double last) && now - last < Power(attacker, "juggernaut", 1))
+                return true;
+            crushedAt[attacker.GetInstanceID()] = now;
+            pushForce = minimum;
+            return true;
+        }
+
+        /// <summary>
+        /// Deathward: a blow that would leave the creature at no health leaves it at
+        /// restoredHealth of its most instead, once per cooldown, up to maxActivations times.
+        /// </summary>
+        internal static void ApplyDeathward(Character character, ref float health)
+        {
+            if (health > 0f || !Acts(character, Modifier.Deathward) || character.IsDead()) return;
+            ZDO zdo = Zdo(character);
+            if (!zdo.IsOwner()) return;
+            int count = zdo.GetInt(DeathwardCountKey);
+            double now = Now();
+            float last = zdo.GetFloat(DeathwardAtKey, float.NegativeInfinity);
+            if (count >= (int)Power(character, "deathward", 2) || now - last < Power(character, "deathward", 1)) return;
+            zdo.Set(DeathwardCountKey, count + 1);
+            zdo.Set(DeathwardAtKey, (float)now);
+            health = character.GetMaxHealth() * Power(character, "deathward", 0);
+        }
+
+        /// <summary>Withered: a player carrying it heals its healingReduction less.</summary>
+        internal static void ApplyWithered(Character character, ref float health)
+        {
+            float withered = Afflicted(character, Modifier.Withered);
+            if (withered > 0f) health *= Mathf.Max(0f, 1f - withered);
+        }
+
+        /// <summary>Attack Speed: the creature's swings play its attackSpeedBonus faster.</summary>
+        internal static float AttackSpeedFactor(Character character) =>
+            Acts(character, Modifier.AttackSpeed) ? 1f + Power(character, "attackSpeed", 0) : 1f;
+
+        /// <summary>
+        /// Each frame on the creature's owner: Regenerating heals, Swift's speed is kept stamped,
+        /// Chameleon turns immune to another type each immunitySwitchSeconds, a hurt Blamer
+        /// raises its sector's Karma, and Reaping's growth is kept on its size.
+        /// </summary>
+        internal static void UpdateCharacter(Character character, float dt)
+        {
+            if (character == null || character.IsPlayer() || character.IsDead()) return;
+            HashSet<Modifier> modifiers = StoredModifiers(character);
+            if (modifiers == null || modifiers.Count == 0 && !swiftBase.ContainsKey(character.GetInstanceID())) return;
+            ZDO zdo = Zdo(character);
+            UpdateSwift(character);
+            UpdateReapingScale(character, zdo);
+            if (!zdo.IsOwner()) return;
+            if (Acts(character, Modifier.Regenerating) && character.GetHealth() < character.GetMaxHealth())
+            {
+                float heal = character.GetMaxHealth() * Power(character, "regenerating", 0) * dt;
+                float cap = Power(character, "regenerating", 1);
+                if (cap > 0f) heal = Mathf.Min(heal, cap * dt);
+                character.SetHealth(character.GetHealth() + heal);
+            }
+            if (Acts(character, Modifier.Chameleon) && Now() - zdo.GetFloat(ChameleonAtKey, float.NegativeInfinity) >= Power(character, "chameleon", 0))
+            {
+                zdo.Set(ChameleonAtKey, (float)Now());
+                zdo.Set(ChameleonTypeKey, UnityEngine.Random.Range(0, DamageTypeNames.Length));
+            }
+            if (Blaming(character))
+            {
+                float most = Power(character, "blamer", 1), gained = zdo.GetFloat(BlamerKarmaKey);
+                float karma = Power(character, "blamer", 0) * dt;
+                if (most > 0f) karma = Mathf.Min(karma, most - gained);
+                if (karma > 0f && CreatureKarmaManager.AddBlame(character.transform.position, karma)) zdo.Set(BlamerKarmaKey, gained + karma);
+            }
+        }
+
+        /// <summary>A Blamer at or below its fleeHealthRatio of health flees and blames.</summary>
+        internal static bool Blaming(Character character) =>
+            Acts(character, Modifier.Blamer) &&
+            character.GetHealth() <= character.GetMaxHealth() * Power(character, "blamer", 2);
+
+        /// <summary>The damage type a Chameleon is immune to now, or null.</summary>
+        internal static string ChameleonImmunity(Character character) =>
+            Acts(character, Modifier.Chameleon) ? DamageTypeNames[Mathf.Clamp(Zdo(character).GetInt(ChameleonTypeKey), 0, DamageTypeNames.Length - 1)] : null;
+
+        private static void UpdateSwift(Character character)
+        {
+            int id = character.GetInstanceID();
+            float bonus = SwiftMovement.Bonus(Acts(character, Modifier.Swift), Power(character, "swift", 0));
+            if (!swiftBase.TryGetValue(id, out (float Walk, float Run, float Speed, float Applied) stamped))
+            {
+                if (bonus <= 0f) return;
+                stamped = (character.m_walkSpeed, character.m_runSpeed, character.m_speed, 0f);
+            }
+            if (!SwiftMovement.NeedsReapply(stamped.Applied, bonus)) return;
+            character.m_walkSpeed = stamped.Walk * (1f + bonus);
+            character.m_runSpeed = stamped.Run * (1f + bonus);
+            character.m_speed = stamped.Speed * (1f + bonus);
+            swiftBase[id] = (stamped.Walk, stamped.Run, stamped.Speed, bonus);
+        }
+
+        /// <summary>
+        /// A creature's death: a Reaping killer grows, and a Toxic Death creature bursts, hurting
+        /// the creatures hostile to it within its radius by maxHealthDamage of its own most health.
+        /// </summary>
+        internal static void OnCharacterDeath(Character victim)
+        {
+            if (victim == null || victim.IsDead()) return;
+            Character killer = victim.m_lastHit?.GetAttacker();
+            if (killer != null && killer != victim && Acts(killer, Modifier.Reaping)) Reap(killer);
+            if (victim.IsPlayer() || !Acts(victim, Modifier.ToxicDeath) || !victim.m_nview.IsOwner()) return;
+            float damage = victim.GetMaxHealth() * Power(victim, "toxicDeath", 0), radius = Power(victim, "toxicDeath", 1);
+            string effect = Definition(victim, "toxicDeath").Values.ElementAtOrDefault(2);
+            GameObject prefab = !string.IsNullOrEmpty(effect) && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(effect) : null;
+            if (prefab != null) UnityEngine.Object.Instantiate(prefab, victim.transform.position, Quaternion.identity);
+            foreach (Character other in Character.GetAllCharacters().ToList())
+            {
+                if (other == null || other == victim || other.IsDead() || !BaseAI.IsEnemy(victim, other) ||
+                    Vector3.Distance(other.transform.position, victim.transform.position) > radius)
+                    continue;
+                var hit = new HitData { m_point = other.GetCenterPoint(), m_dir = (other.transform.position - victim.transform.position).normalized };
+                hit.m_damage.m_poison = damage;
+                other.Damage(hit);
+            }
+        }
+
+        /// <summary>
+        /// A Reaping creature's kill on its owner: it heals heal/base of its base health (up to
+        /// healMaxActivations kills), its most health grows maxHealth/base per kill up to
+        /// maxHealthCap, and its damage and size grow per kill up to their caps.
+        /// </summary>
+        private static void Reap(Character reaper)
+        {
+            ZDO zdo = Zdo(reaper);
+            if (zdo == null || !zdo.IsOwner() || reaper.IsDead()) return;
+            int kills = zdo.GetInt(ReapingKillsKey) + 1;
+            zdo.Set(ReapingKillsKey, kills);
+            float bonus = zdo.GetFloat(ReapingHealthKey);
+            float basis = reaper.GetMaxHealth() - bonus;
+            float grown = basis * Mathf.Min(kills * Power(reaper, "reaping", 2), Power(reaper, "reaping", 3));
+            if (!reapingSuspended.Contains(reaper.GetInstanceID()) && grown > bonus)
+            {
+                zdo.Set(ReapingHealthKey, grown);
+                reaper.SetMaxHealth(basis + grown);
+            }
+            if (kills <= (int)Power(reaper, "reaping", 1)) reaper.SetHealth(reaper.GetHealth() + basis * Power(reaper, "reaping", 0));
+            UpdateReapingScale(reaper, zdo);
+        }
+
+        private static void UpdateReapingScale(Character character, ZDO zdo)
+        {
+            int id = character.GetInstanceID();
+            if (reapingSuspended.Contains(id) || !Acts(character, Modifier.Reaping)) return;
+            float scale = 1f + Mathf.Min(zdo.GetInt(ReapingKillsKey) * Power(character, "reaping", 6), Power(character, "reaping", 7));
+            float applied = reapingScale.TryGetValue(id, out float was) ? was : 1f;
+            if (Mathf.Approximately(scale, applied)) return;
+            character.transform.localScale *= scale / applied;
+            reapingScale[id] = scale;
         }
 
         // ---------- Transport ----------
@@ -597,6 +988,12 @@ namespace ZalraRia.Wildblood.AdoptedCm
             impacts.Clear();
             stored.Clear();
             reapingSuspended.Clear();
+            hitScopes.Clear();
+            remembered.Clear();
+            afflictions.Clear();
+            swiftBase.Clear();
+            reapingScale.Clear();
+            crushedAt.Clear();
             pinned = null;
         }
 
