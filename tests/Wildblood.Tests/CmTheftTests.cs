@@ -263,4 +263,91 @@ public class CmTheftTests
         }
         finally { again.Stop(); }
     }
+
+    /// <summary>A Greydwarf beside the player carrying only the named modifiers: none rolls beside them.</summary>
+    private static Character Carrier(HostFixture host, string modifiers)
+    {
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
+        host.Run("killall 200");
+        host.Run("wait 2");
+        host.Run("goto 0 0");
+        host.Run("wildblood spawn Greydwarf 0 " + modifiers);
+        return Nearest("Greydwarf");
+    }
+
+    [Fact]
+    public void Offense_modifiers_change_the_blows_a_creature_deals()
+    {
+        using var host = Start();
+        Player player = Player.m_localPlayer;
+        Carrier(host, "mod:fire");
+        host.Run("wait 1.5");
+        Assert.Equal(2f, player.m_lastHit.m_damage.m_fire, 3);
+
+        // Dodging all along (Left Alt), the player is still hit, by damageReduction less.
+        Carrier(host, "mod:undodgeable");
+        host.Run("press LeftAlt");
+        player.m_lastHit = null;
+        for (int i = 0; i < 8; i++) host.Run("press LeftAlt");
+        Assert.Equal(7.5f, player.m_lastHit.m_damage.m_blunt, 3);
+    }
+
+    [Fact]
+    public void Defense_modifiers_change_what_a_creature_takes_and_reflection_is_capped()
+    {
+        using var host = Start(("    reflection: 5, 0.1, 0.5\n", "    reflection: 5, 1, 1\n"));
+        Carrier(host, "mod:armored");
+        Assert.Contains("hp 33/40", host.Run("hit 10 Greydwarf"));
+        Carrier(host, "mod:deathward");
+        Assert.Contains("hp 8/40", host.Run("hit 1000 Greydwarf"));
+        Carrier(host, "mod:reflection");
+        host.Run("goto 0 40");
+        host.Run("hit 30 Greydwarf");
+        Assert.Equal(25f, Player.m_localPlayer.m_lastHit.m_damage.m_damage);
+    }
+
+    [Fact]
+    public void Affliction_modifiers_leave_their_status_on_the_player_they_hurt()
+    {
+        using var host = Start(("    exposed: 5, 0.2, 0.5, 5\n", "    exposed: 5, 0.2, 1, 5\n"),
+            ("    weakened: 5, 0.2, 0.5, 5\n", "    weakened: 5, 0.2, 1, 5\n"));
+        Carrier(host, "mod:exposed");
+        host.Run("wait 2.5");
+        Assert.Equal(12f, Player.m_localPlayer.m_lastHit.m_damage.m_blunt, 3);
+        Carrier(host, "mod:weakened");
+        host.Run("wait 1.5");
+        Assert.Contains("hp 32/40", host.Run("hit 10 Greydwarf"));
+    }
+
+    [Fact]
+    public void Regenerating_and_vampiric_creatures_heal()
+    {
+        using var host = Start();
+        Player player = Player.m_localPlayer;
+        Character creature = Carrier(host, "mod:regenerating mod:vampiric");
+        host.Run("goto 0 40");
+        host.Run("hit 30 Greydwarf");
+        host.Run("wait 4");
+        Assert.InRange(creature.GetHealth(), 11f, 12f);
+
+        host.Run("goto 0 0");
+        float had = creature.GetHealth(), health = player.GetHealth();
+        host.Run("wait 2");
+        float lost = health - player.GetHealth();
+        Assert.True(lost > 0f);
+        Assert.InRange(creature.GetHealth() - had - 0.3f * lost, 0f, 1f);
+    }
+
+    [Fact]
+    public void A_hurt_blamer_flees_and_raises_its_sectors_karma()
+    {
+        using var host = Start();
+        Character creature = Carrier(host, "mod:blamer");
+        int Karma() => int.Parse(System.Text.RegularExpressions.Regex.Match(host.Run("wildblood karma"), @"Karma (\d+)").Groups[1].Value);
+        int had = Karma();
+        host.Run("hit 15 Greydwarf");
+        host.Run("wait 4");
+        Assert.True(Vector3.Distance(creature.transform.position, Player.m_localPlayer.transform.position) > 10f);
+        Assert.True(Karma() >= had + 2);
+    }
 }
