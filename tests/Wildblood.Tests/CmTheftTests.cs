@@ -24,6 +24,8 @@ public class CmTheftTests
     {
         var host = new HostFixture();
         Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        // No modifier rolls: a creature carries only the modifiers a test names.
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         foreach ((string from, string to) in rules) EditRules(host, from, to);
         host.Run("spawns off");
         // The boar spawner near the start makes its boar within its first seconds.
@@ -264,10 +266,9 @@ public class CmTheftTests
         finally { again.Stop(); }
     }
 
-    /// <summary>A Greydwarf beside the player carrying only the named modifiers: none rolls beside them.</summary>
+    /// <summary>A Greydwarf beside the player carrying only the named modifiers.</summary>
     private static Character Carrier(HostFixture host, string modifiers)
     {
-        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         host.Run("killall 200");
         host.Run("wait 2");
         host.Run("goto 0 0");

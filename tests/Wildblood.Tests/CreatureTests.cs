@@ -41,6 +41,8 @@ public class CreatureTests
     {
         using var host = new HostFixture();
         Set(WildbloodSettings.Stars.Difficulty, Difficulty.VeryHard);
+        // No modifier rolls: one that acts (Deathward, Blamer...) would change the batches.
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         host.Run("spawns off");
         host.Run("wait 3");
         UnityEngine.Random.InitState(7);
@@ -103,6 +105,8 @@ public class CreatureTests
     {
         using var host = new HostFixture();
         Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        // No modifier rolls: Attack Speed or Swift would change the swings timed here.
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         host.Run("spawns off");
         var swings = new List<(Character By, float At)>();
         Player.m_localPlayer.m_onDamaged += (damage, attacker) => swings.Add((attacker, UnityEngine.Time.time));

@@ -98,6 +98,8 @@ public class LootAndLuckTests
         using var host = new HostFixture();
         // The game's levels, so every neck is level 1 and each miss counts one.
         Set(WildbloodSettings.General.StarsEnabled, false);
+        // No modifier rolls: a Deathward neck would outlive its blow.
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         host.Run("spawns off");
         string key = LuckCodec.StorageKey(ZNet.instance.GetWorldUID());
         host.Run("spawn Boar 1 1");

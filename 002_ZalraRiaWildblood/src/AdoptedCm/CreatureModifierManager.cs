@@ -865,10 +865,6 @@ namespace ZalraRia.Wildblood.AdoptedCm
             Acts(character, Modifier.Blamer) &&
             character.GetHealth() <= character.GetMaxHealth() * Power(character, "blamer", 2);
 
-        /// <summary>The damage type a Chameleon is immune to now, or null.</summary>
-        internal static string ChameleonImmunity(Character character) =>
-            Acts(character, Modifier.Chameleon) ? DamageTypeNames[Mathf.Clamp(Zdo(character).GetInt(ChameleonTypeKey), 0, DamageTypeNames.Length - 1)] : null;
-
         private static void UpdateSwift(Character character)
         {
             int id = character.GetInstanceID();
