@@ -1,7 +1,7 @@
 // Stands in for the game's content: the prefabs built in code as data (items incl. coins, meat,
 // wood, trophies, a crossbow and its bolt; creatures of the Meadows, Black Forest and Swamp with
 // their drops; tames that breed (boar and piglet, hen and egg); the boss Eikthyr with its altar and
-// offering item, and the later bosses that set the other defeat keys; the chest piece "piece_chest",
+// offering item, and the later bosses that set the other defeat keys (The Elder and Bonemass shoot); the chest piece "piece_chest",
 // a tombstone, item stand, logs, spawners; blank effect and sound placeholders), the natural spawn
 // list and the places a new world starts with. Prefabs sit under an inactive root so they never
 // wake; ZNetScene, ObjectDB and Jotunn's PrefabManager know them by name.
@@ -62,6 +62,8 @@ public static class GameData
             Item(name, display, ItemType.Trophy, 20);
         GameObject bolt = Prefab("bolt_projectile", false);
         bolt.AddComponent<Projectile>();
+        GameObject bossShot = Prefab("boss_projectile", false);
+        bossShot.AddComponent<Projectile>();
         Item("AxeFlint", "Flint axe", ItemType.OneHandedWeapon, 1, s =>
         {
             s.m_skillType = Skills.SkillType.Axes;
@@ -117,6 +119,9 @@ public static class GameData
             boss.m_boss = true;
             boss.m_defeatSetGlobalKey = key;
             boss.GetComponent<CharacterDrop>().m_drops[0].m_levelMultiplier = false;
+            // The Elder and Bonemass strike from afar: their blow is a shot.
+            if (name == "gd_king" || name == "Bonemass")
+                boss.m_unarmedWeapon.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = bossShot, m_projectileVel = 40f };
         }
 
         GameObject player = Prefab("Player", false);
@@ -177,6 +182,8 @@ public static class GameData
                      "vfx_blob_death", "vfx_blob_frost_death", "vfx_blobtar_death", "vfx_ghost_spawn", "vfx_odin_despawn", "vfx_spawn_small" })
             EffectPrefabs.Add(Child(s_root, effect));
 
+        var freezing = ScriptableObject.CreateInstance<SE_Stats>();
+        freezing.name = "Freezing"; freezing.m_name = "Freezing"; freezing.m_icon = s_icon;
         var tared = ScriptableObject.CreateInstance<SE_Stats>();
         tared.name = "Tared"; tared.m_name = "Tared"; tared.m_icon = s_icon; tared.m_ttl = 5f; tared.m_speedModifier = -0.5f;
 
@@ -185,6 +192,7 @@ public static class GameData
         ObjectDB = dbHolder.AddComponent<ObjectDB>();
         ObjectDB.m_items.AddRange(items);
         ObjectDB.m_StatusEffects.Add(tared);
+        ObjectDB.m_StatusEffects.Add(freezing);
 
         Spawn("Boar", Heightmap.Biome.Meadows, 2, 1, 2);
         Spawn("Deer", Heightmap.Biome.Meadows, 2, 1, 1);

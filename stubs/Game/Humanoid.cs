@@ -1,6 +1,6 @@
 // Stands in for the game's Humanoid (a character with an inventory, equipment, attacks, shield block
 // and pickup) and Player (the local player: profile data with m_customData and the inventory in
-// Player.Save/Load, auto pickup, armor, crouch/stealth, dodge, loaded crossbow, building a piece,
+// Player.Save/Load, auto pickup, armor, crouch/stealth, dodge, loaded crossbow, building a piece, freezing,
 // death with a tombstone and respawn).
 using System;
 using System.Collections.Generic;
@@ -292,8 +292,14 @@ public class Player : Humanoid
         CheckDeath();
     }
 
-    /// <summary>Environment effects (cold at night) would be applied here; nothing is tracked.</summary>
-    public void UpdateEnvStatusEffects(float dt) { }
+    /// <summary>A freezing environment gives the player the Freezing effect, which goes when it is no longer freezing.</summary>
+    public void UpdateEnvStatusEffects(float dt)
+    {
+        EnvSetup env = EnvMan.instance != null ? EnvMan.instance.GetCurrentEnvironment() : null;
+        int freezing = "Freezing".GetStableHashCode();
+        if (env != null && env.m_isFreezing) m_seman.AddStatusEffect(freezing);
+        else m_seman.RemoveStatusEffect(freezing);
+    }
 
     public void AutoPickup(float dt)
     {

@@ -253,4 +253,135 @@ public class BossTests
 
         Assert.Contains("Attacked Boar", host.Run("attack Boar"));
     }
+
+    [Fact]
+    public void Reflective_shielded_and_mending_bosses_change_the_blows_they_take()
+    {
+        using var host = Host();
+        // Reflective hands back 15% of the 300 it loses, held to the Reflection Damage Cap of 25.
+        host.Run("goto 0 0");
+        host.Run("wildblood spawn Eikthyr 0 reflective");
+        host.Run("goto 40 0");
+        Player.m_localPlayer.SetHealth(100f);
+        host.Run("hit 300 Eikthyr");
+        Assert.Equal(75f, Player.m_localPlayer.GetHealth());
+        host.Run("killall 50");
+
+        // Shielded takes 30% off a bolt's 60 pierce.
+        host.Run("give CrossbowArbalest 1");
+        host.Run("equip CrossbowArbalest");
+        host.Run("wildblood spawn Eikthyr 0 shielded");
+        host.Run("attack Eikthyr");
+        host.Run("attack Eikthyr");
+        Assert.Equal(458f, All("Eikthyr").Single().GetHealth(), 1);
+        host.Run("killall 20");
+
+        // Mending heals 0.2% of its 500 each second.
+        host.Run("goto 0 0");
+        host.Run("wildblood spawn Eikthyr 0 mending");
+        host.Run("goto 40 0");
+        host.Run("hit 100 Eikthyr");
+        host.Run("wait 10");
+        Assert.InRange(All("Eikthyr").Single().GetHealth(), 408f, 412f);
+    }
+
+    [Fact]
+    public void Enraged_fixated_and_stormbound_elementalist_bosses_hit_harder()
+    {
+        using var host = Host();
+        var blows = new List<float>();
+        Player.m_localPlayer.m_onDamaged += (damage, _) => blows.Add(damage);
+        // The stand-in's Eikthyr swings for 20 blunt: Enraged adds 20%, Fixated 50% on its marked player.
+        host.Run("wildblood spawn Eikthyr 0 enraged");
+        host.Run("wait 1");
+        Assert.Equal(24f, blows[0], 2);
+        host.Run("killall 20");
+        Player.m_localPlayer.SetHealth(100f);
+        blows.Clear();
+        host.Run("wildblood spawn Eikthyr 0 fixated");
+        host.Run("wait 1");
+        Assert.Equal(30f, blows[0], 2);
+        host.Run("killall 20");
+        Player.m_localPlayer.SetHealth(100f);
+
+        // Lightning strikes where the player stood the tell time before: 8, and 20% more as Elementalist.
+        // The player dodges the swings, so none pushes it out of the circle; the lightning is not dodged.
+        Player.m_localPlayer.m_dodgeInvincible = true;
+        host.Run("wildblood spawn Eikthyr 0 stormbound elementalist");
+        host.Run("wait 3");
+        Assert.Contains(blows, damage => Math.Abs(damage - 9.6f) < 0.01f);
+    }
+
+    [Fact]
+    public void A_summoner_calls_up_its_creatures_and_a_tethered_boss_ahead_of_its_partner_hardens()
+    {
+        using var host = Host();
+        // A third of its health lost: one wave of two from Eikthyr's summons list, at two stars.
+        host.Run("goto 0 0");
+        host.Run("wildblood spawn Eikthyr 0 summoner");
+        host.Run("goto 40 0");
+        host.Run("hit 170 Eikthyr");
+        host.Run("wait 0.5");
+        Assert.Equal(2, All("Boar").Concat(All("Neck")).Count(creature => creature.GetLevel() == 3));
+        host.Run("killall 100");
+        host.Run("goto 0 0");
+
+        // One of the pair loses more than half of its share: the other takes half and swings half again as fast.
+        host.Run("wildblood spawn Eikthyr 0 tethered");
+        host.Run("goto 40 0");
+        host.Run("wait 1");
+        host.Run("hit 200 Eikthyr");
+        Character ahead = All("Eikthyr").Single(c => c.GetHealth() == c.GetMaxHealth());
+        Assert.Equal(1.5f, ahead.GetComponentInChildren<Animator>().speed, 2);
+        ahead.Damage(new HitData { m_damage = { m_damage = 100f } });
+        host.Run("frames 2");
+        Assert.Equal(ahead.GetMaxHealth() - 50f, ahead.GetHealth(), 1);
+    }
+
+    [Fact]
+    public void A_colossal_boss_is_slower_its_blows_send_a_shockwave_and_its_corpse_keeps_its_size()
+    {
+        using var host = Host();
+        host.Run("goto 0 0");
+        host.Run("spawn Boar 1");
+        host.Run("tame 10");
+        Character boar = All("Boar").Single(c => c.IsTamed());
+        ((MonsterAI)boar.GetBaseAI()).m_sleeping = true;
+        host.Run("goto 0 -6");
+        host.Run("wildblood spawn Eikthyr 0 colossal");
+        Character boss = All("Eikthyr").Single();
+        host.Run("wait 1");
+        Assert.Equal(4f * 0.85f, boss.m_speed, 2);
+        // The boss swings at the player; the sleeping tame seven metres off is struck by the shockwave.
+        Assert.True(boar.IsDead() || boar.GetHealth() < boar.GetMaxHealth());
+
+        host.Run("killall 20");
+        host.Run("frames 1");
+        Assert.Equal(1.4f, UnityEngine.Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None).Single(r => r.name.StartsWith("Eikthyr")).transform.localScale.x, 2);
+    }
+
+    [Fact]
+    public void An_echoing_boss_is_walked_after_by_its_echo_and_portalbound_shots_fall_from_the_portal_and_nightfall_freezes()
+    {
+        using var host = Host();
+        host.Run("wildblood spawn Eikthyr 0 echoing");
+        host.Run("goto 25 0");
+        host.Run("frames 1");
+        Character boss = All("Eikthyr").Single(c => c.GetComponent<ZNetView>().GetZDO().GetZDOID(TraitKeys.EchoOf) == ZDOID.None);
+        Vector3 was = boss.transform.position;
+        host.Run("wait 15");
+        Character echo = All("Eikthyr").Single(c => c != boss);
+        Assert.True(Vector3.Distance(was, echo.transform.position) < 0.5f && Vector3.Distance(was, boss.transform.position) > 3f);
+        host.Run("killall 100");
+
+        host.Run("wildblood spawn gd_king 0 portalbound");
+        host.Run("wait 2");
+        HitData shot = Player.m_localPlayer.m_lastHit;
+        Assert.True(shot.m_ranged && shot.m_dir.y < -0.5f);
+        host.Run("killall 100");
+
+        host.Run("wildblood spawn Eikthyr 0 nightfall");
+        host.Run("wait 2");
+        Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect("Freezing"));
+    }
 }

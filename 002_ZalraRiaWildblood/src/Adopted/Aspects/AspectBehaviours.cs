@@ -19,9 +19,15 @@ public static class AspectBehaviours
 		if (traits.HasAspect(Aspect.Portalbound)) controller.InstallBehaviour<PortalboundBehaviour>();
 		if (traits.HasAspect(Aspect.Gravitic)) GraviticPull.Track(controller);
 		if (traits.HasAspect(Aspect.Nightfall)) NightfallBlend.Track(controller);
+		if (traits.HasAspect(Aspect.Mending)) controller.InstallBehaviour<MendingBehaviour>();
+		if (traits.HasAspect(Aspect.Fixated)) controller.InstallBehaviour<FixatedBehaviour>();
+		if (traits.HasAspect(Aspect.Stormbound)) controller.InstallBehaviour<StormboundBehaviour>();
+		if (traits.HasAspect(Aspect.Colossal)) Colossal.Slow(controller);
 		// Copies never call up copies of their own.
 		if (traits.PhantomCopy || traits.Echo || !controller.IsOwner()) return;
 		if (traits.HasAspect(Aspect.Phantom)) controller.InstallBehaviour<PhantomBehaviour>();
+		if (traits.HasAspect(Aspect.Summoner)) controller.InstallBehaviour<SummonerBehaviour>();
+		if (traits.HasAspect(Aspect.Echoing)) controller.InstallBehaviour<EchoBehaviour>();
 		ZDO zdo = controller.View.GetZDO();
 		if (traits.HasAspect(Aspect.Twin) && AspectStore.GetTwin(zdo) == ZDOID.None) BossCopy.Make(controller, Aspect.Twin);
 		if (traits.HasAspect(Aspect.Tethered) && AspectStore.GetTether(zdo) == ZDOID.None) BossCopy.Make(controller, Aspect.Tethered);

@@ -7,14 +7,14 @@ namespace ZalraRia.Wildblood.Adopted.Aspects;
 
 /// <summary>
 /// Copies of a boss its Aspects call up: a Twin's twin, a Tethered boss's partner, a Phantom's
-/// phantoms. A copy takes the boss's stars and Aspects, its encounter token and its link; its own
+/// phantoms, an Echoing boss's echo. A copy takes the boss's stars and Aspects, its encounter token and its link; its own
 /// controller settles it from these.
 /// </summary>
 public static class BossCopy
 {
 	private const float Apart = 4f;
 
-	/// <summary>A copy of the boss linked as kind says (Twin, Tethered or Phantom); null when none could be made.</summary>
+	/// <summary>A copy of the boss linked as kind says (Twin, Tethered, Phantom or Echoing); null when none could be made.</summary>
 	public static Character Make(EliteController boss, Aspect kind)
 	{
 		GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(boss.gameObject)) : null;
@@ -43,6 +43,9 @@ public static class BossCopy
 			case Aspect.Tethered:
 				AspectStore.SetTether(zdo, parent.m_uid);
 				AspectStore.SetTether(parent, zdo.m_uid);
+				break;
+			case Aspect.Echoing:
+				AspectStore.SetEchoOf(zdo, parent.m_uid);
 				break;
 			default:
 				AspectStore.SetPhantomOf(zdo, parent.m_uid);

@@ -43,8 +43,8 @@ public sealed class PortalboundBehaviour : MonoBehaviour
 	public void Redirect(Attack attack, ref Vector3 spawnPoint, ref Vector3 aimDir)
 	{
 		if (_attack == null || !ReferenceEquals(attack, _attack) || _target == null || _target.IsDead()) return;
-		spawnPoint = _spot;
-		Vector3 toward = _target.GetCenterPoint() - _spot;
+		spawnPoint = _controller.View.GetZDO().GetVec3(TraitKeys.PortalSpot, _spot);
+		Vector3 toward = _target.GetCenterPoint() - spawnPoint;
 		if (toward.sqrMagnitude > 0.01f) aimDir = toward.normalized;
 	}
 }

@@ -14,7 +14,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
         static void Postfix(Character ___m_character, Animator ___m_animator)
         {
             EliteController swing = SwingRegistry.For(___m_character);
-            if (swing != null && ___m_animator != null) ___m_animator.speed = swing.SwingSpeedFactor;
+            if (swing != null && ___m_animator != null) ___m_animator.speed = swing.SwingSpeedFactor * Aspects.TetherStrain.Swing(swing);
         }
     }
 }

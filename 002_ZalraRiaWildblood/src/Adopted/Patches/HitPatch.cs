@@ -45,6 +45,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 					victim.InstallBehaviour<AdaptiveBehaviour>();
 					AdaptiveResist.Apply(victim, hit);
 				}
+				if (victim != null)
+					AspectHits.Taken(victim, hit);
 				PiercingArmour.Begin(struck);
 			}
 			catch (Exception e)
@@ -85,6 +87,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			if (elite == null)
 				return;
 
+			AspectHits.Landed(elite, struck.Attacker, lost);
 			elite.GetComponent<LeechBehaviour>()?.Fought();
 			elite.GetComponent<ScreecherBehaviour>()?.Struck(lost);
 			Character by = struck.Attacker;

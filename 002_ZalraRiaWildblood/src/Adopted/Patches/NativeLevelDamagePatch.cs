@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using ZalraRia.Wildblood.Adopted.Aspects;
 using ZalraRia.Wildblood.Adopted.Horde;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
@@ -34,6 +35,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 				float factor = Factor(attacker, attacker.View.GetZDO());
 				if (!Mathf.Approximately(factor, 1f))
 					hit.ApplyModifier(factor);
+				if (attacker.Ready)
+					AspectHits.Dealt(attacker, hit, __instance);
 			}
 			catch (Exception e)
 			{

@@ -15,6 +15,7 @@ public static class AspectStore
     public static void SetTwin(ZDO zdo, ZDOID partner) => Set(zdo, TraitKeys.TwinPartner, partner);
     public static void SetTether(ZDO zdo, ZDOID partner) => Set(zdo, TraitKeys.TetherPartner, partner);
     public static void SetPhantomOf(ZDO zdo, ZDOID boss) => Set(zdo, TraitKeys.PhantomOf, boss);
+    public static void SetEchoOf(ZDO zdo, ZDOID boss) => Set(zdo, TraitKeys.EchoOf, boss);
 
     /// <summary>
     /// Only the owner writes. Legacy values are carried over first, so a link written here is
