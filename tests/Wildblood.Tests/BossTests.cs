@@ -126,6 +126,7 @@ public class BossTests
         Assert.True(EnvMan.instance.m_shownDayFraction > EnvMan.instance.m_smoothDayFraction + 0.2f);
         host.Run("killall 100");
 
+        Player.m_localPlayer.m_dodgeInvincible = false;
         host.Run("wildblood spawn gd_king 0 portalbound");
         host.Run("wait 2");
         ZDO king = All("gd_king").Single().m_nview.GetZDO();
@@ -364,6 +365,8 @@ public class BossTests
     public void An_echoing_boss_is_walked_after_by_its_echo_and_portalbound_shots_fall_from_the_portal_and_nightfall_freezes()
     {
         using var host = Host();
+        // The player dodges every swing, so the boss follows it and stays by it.
+        Player.m_localPlayer.m_dodgeInvincible = true;
         host.Run("wildblood spawn Eikthyr 0 echoing");
         host.Run("goto 25 0");
         host.Run("frames 1");
@@ -374,6 +377,7 @@ public class BossTests
         Assert.True(Vector3.Distance(was, echo.transform.position) < 0.5f && Vector3.Distance(was, boss.transform.position) > 3f);
         host.Run("killall 100");
 
+        Player.m_localPlayer.m_dodgeInvincible = false;
         host.Run("wildblood spawn gd_king 0 portalbound");
         host.Run("wait 2");
         HitData shot = Player.m_localPlayer.m_lastHit;
