@@ -362,7 +362,7 @@ public class BossTests
     }
 
     [Fact]
-    public void An_echoing_boss_is_walked_after_by_its_echo_and_portalbound_shots_fall_from_the_portal_and_nightfall_freezes()
+    public void An_echoing_boss_is_walked_after_by_its_echo_portalbound_shots_fall_from_the_portal_and_nightfall_freezes_and_tosses()
     {
         using var host = Host();
         // The player dodges every swing, so the boss follows it and stays by it.
@@ -384,8 +384,16 @@ public class BossTests
         Assert.True(shot.m_ranged && shot.m_dir.y < -0.5f);
         host.Run("killall 100");
 
+        // A tornado forms where the player stands; caught in it, the player takes 25 and is tossed 10 metres.
+        host.Run("goto 0 0");
+        host.Run("wait 1");
+        Player.m_localPlayer.m_dodgeInvincible = true;
+        Player.m_localPlayer.SetHealth(100f);
+        Vector3 stood = Player.m_localPlayer.transform.position;
         host.Run("wildblood spawn Eikthyr 0 nightfall");
         host.Run("wait 2");
         Assert.True(Player.m_localPlayer.GetSEMan().HaveStatusEffect("Freezing"));
+        Assert.Equal(10f, Vector3.Distance(stood, Player.m_localPlayer.transform.position), 1);
+        Assert.Equal(75f, Player.m_localPlayer.GetHealth());
     }
 }

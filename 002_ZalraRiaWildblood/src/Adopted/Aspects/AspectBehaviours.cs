@@ -19,6 +19,7 @@ public static class AspectBehaviours
 		if (traits.HasAspect(Aspect.Portalbound)) controller.InstallBehaviour<PortalboundBehaviour>();
 		if (traits.HasAspect(Aspect.Gravitic)) GraviticPull.Track(controller);
 		if (traits.HasAspect(Aspect.Nightfall)) NightfallBlend.Track(controller);
+		if (traits.HasAspect(Aspect.Nightfall)) controller.InstallBehaviour<NightfallTornadoes>();
 		if (traits.HasAspect(Aspect.Mending)) controller.InstallBehaviour<MendingBehaviour>();
 		if (traits.HasAspect(Aspect.Fixated)) controller.InstallBehaviour<FixatedBehaviour>();
 		if (traits.HasAspect(Aspect.Stormbound)) controller.InstallBehaviour<StormboundBehaviour>();

@@ -36,6 +36,9 @@ public sealed class EchoBehaviour : MonoBehaviour
 		{
 			_echo = EchoLink.Of(_controller.View.GetZDO().m_uid) ?? BossCopy.Make(_controller, Aspect.Echoing);
 			if (_echo == null) return;
+			// Tracked at once, so the echo never moves or swings on its own before it settles.
+			EliteController settling = _echo.GetComponent<EliteController>();
+			if (settling != null) EchoLink.Track(settling);
 		}
 		float now = Time.time, due = now - AspectMath.Power(Aspect.Echoing, "delay");
 		_path.Enqueue((now, transform.position, transform.rotation));
