@@ -287,7 +287,7 @@ public class BossTests
     }
 
     [Fact]
-    public void Enraged_fixated_and_stormbound_elementalist_bosses_hit_harder()
+    public void Enraged_fixated_and_stormbound_elementalist_bosses_hit_harder_and_brutal_ones_launch()
     {
         using var host = Host();
         var blows = new List<float>();
@@ -311,6 +311,16 @@ public class BossTests
         host.Run("wildblood spawn Eikthyr 0 stormbound elementalist");
         host.Run("wait 3");
         Assert.Contains(blows, damage => Math.Abs(damage - 9.6f) < 0.01f);
+        host.Run("killall 20");
+
+        // A Brutal boss's swing launches the player at 20 (a plain swing pushes at 10) and lifts it at 3.
+        Player.m_localPlayer.m_dodgeInvincible = false;
+        var pushes = new List<Vector3>();
+        Player.m_localPlayer.m_onDamaged += (_, _) => pushes.Add(Player.m_localPlayer.m_pushForce);
+        host.Run("wildblood spawn Eikthyr 0 brutal");
+        host.Run("wait 1");
+        Assert.Equal(20f, new Vector2(pushes[0].x, pushes[0].z).magnitude, 1);
+        Assert.True(Player.m_localPlayer.transform.position.y > 0.3f);
     }
 
     [Fact]
