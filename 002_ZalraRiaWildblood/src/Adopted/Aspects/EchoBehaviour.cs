@@ -19,6 +19,7 @@ public sealed class EchoBehaviour : MonoBehaviour
 	private readonly Queue<(float At, Character Target, Vector3 Aim)> _cues = new();
 	private EliteController _controller;
 	private Character _echo;
+	private bool _called;
 
 	private void Awake() => _controller = GetComponent<EliteController>();
 
@@ -34,8 +35,11 @@ public sealed class EchoBehaviour : MonoBehaviour
 		if (_controller == null || !_controller.Ready || !_controller.IsOwner() || _controller.Creature.IsDead()) return;
 		if (_echo == null)
 		{
+			// One echo a boss: once it is gone, no other takes its place.
+			if (_called) return;
 			_echo = EchoLink.Of(_controller.View.GetZDO().m_uid) ?? BossCopy.Make(_controller, Aspect.Echoing);
 			if (_echo == null) return;
+			_called = true;
 			// Tracked at once, so the echo never moves or swings on its own before it settles.
 			EliteController settling = _echo.GetComponent<EliteController>();
 			if (settling != null) EchoLink.Track(settling);

@@ -12,8 +12,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 {
 	/// <summary>
 	/// Hands every hit its victim's owner applies to the mutations and aspects that act on hits:
-	/// before it lands, tamed pressure, adaptive resistance and piercing; after it lands, binding,
-	/// leeching, thieving, and the victim's screech, cloning and provocation.
+	/// before it lands, tamed pressure, adaptive resistance, the victim's other aspects and piercing;
+	/// after it lands, binding, leeching, thieving, reflection, and the victim's screech, cloning and provocation.
 	/// </summary>
 	[HarmonyPatch(typeof(Character), "RPC_Damage")]
 	public static class HitPatch

@@ -14,7 +14,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 {
 	/// <summary>
 	/// Scales the damage a ready creature deals by what it is: its star line's attack, its distance
-	/// and horde factors, what it has devoured, its splinter generation and its aspects' damage cuts.
+	/// and horde factors, what it has devoured, its splinter generation and its aspects' damage cuts
+	/// and bonuses.
 	/// A creature that keeps the game's level has a neutral star line, so the game's own scaling
 	/// stands for it.
 	/// </summary>
