@@ -12,8 +12,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 {
 	/// <summary>
 	/// Hands every hit its victim's owner applies to the mutations and aspects that act on hits:
-	/// before it lands, tamed pressure, adaptive resistance and piercing; after it lands, binding,
-	/// leeching, thieving, and the victim's screech, cloning and provocation.
+	/// before it lands, tamed pressure, adaptive resistance, the victim's other aspects and piercing;
+	/// after it lands, binding, leeching, thieving, reflection, and the victim's screech, cloning and provocation.
 	/// </summary>
 	[HarmonyPatch(typeof(Character), "RPC_Damage")]
 	public static class HitPatch
@@ -45,6 +45,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 					victim.InstallBehaviour<AdaptiveBehaviour>();
 					AdaptiveResist.Apply(victim, hit);
 				}
+				if (victim != null)
+					AspectHits.Taken(victim, hit);
 				PiercingArmour.Begin(struck);
 			}
 			catch (Exception e)
@@ -85,6 +87,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 			if (elite == null)
 				return;
 
+			AspectHits.Landed(elite, struck.Attacker, lost);
 			elite.GetComponent<LeechBehaviour>()?.Fought();
 			elite.GetComponent<ScreecherBehaviour>()?.Struck(lost);
 			Character by = struck.Attacker;

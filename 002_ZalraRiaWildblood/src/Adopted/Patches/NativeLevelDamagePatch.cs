@@ -1,5 +1,6 @@
 using System;
 using HarmonyLib;
+using ZalraRia.Wildblood.Adopted.Aspects;
 using ZalraRia.Wildblood.Adopted.Horde;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
@@ -13,7 +14,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 {
 	/// <summary>
 	/// Scales the damage a ready creature deals by what it is: its star line's attack, its distance
-	/// and horde factors, what it has devoured, its splinter generation and its aspects' damage cuts.
+	/// and horde factors, what it has devoured, its splinter generation and its aspects' damage cuts
+	/// and bonuses.
 	/// A creature that keeps the game's level has a neutral star line, so the game's own scaling
 	/// stands for it.
 	/// </summary>
@@ -34,6 +36,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 				float factor = Factor(attacker, attacker.View.GetZDO());
 				if (!Mathf.Approximately(factor, 1f))
 					hit.ApplyModifier(factor);
+				if (attacker.Ready)
+					AspectHits.Dealt(attacker, hit, __instance);
 			}
 			catch (Exception e)
 			{
