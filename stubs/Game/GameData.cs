@@ -80,6 +80,12 @@ public static class GameData
             s.m_damages.m_spirit = 15f;
             s.m_attack = new Attack { m_attackType = Attack.AttackType.Area, m_attackRange = 4f };
         });
+        Item("MaceSilver", "Frostner", ItemType.OneHandedWeapon, 1, s =>
+        {
+            s.m_skillType = Skills.SkillType.Clubs;
+            s.m_damages.m_blunt = 4f; s.m_damages.m_frost = 20f;
+            s.m_attack = new Attack { m_attackType = Attack.AttackType.Horizontal, m_attackRange = 2.5f };
+        });
         Item("ArmorLeatherChest", "Leather tunic", ItemType.Chest, 1, s => s.m_armor = 6f);
         Item("ShieldWood", "Wood shield", ItemType.Shield, 1, s => { s.m_armor = 2f; s.m_blockPower = 10f; });
         GameObject egg = Item("ChickenEgg", "Egg", ItemType.Material, 20);

@@ -150,6 +150,8 @@ public class MutationTests
 
         host.Run("wildblood spawn Greydwarf 1 relentless howling devouring");
         Character hunter = All("Greydwarf").Single(c => c != called);
+        // A devourer leaves players be until one strikes it.
+        host.Run("hit 1 Greydwarf");
         float fasting = hunter.GetMaxHealth();
         host.Run("spawn Neck");
         host.Run("wait 2");

@@ -112,6 +112,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
             }
             float fraction = _character.GetHealth() / Mathf.Max(1f, _character.GetMaxHealth());
             StatApplier.ApplyHealth(_character, rules, traits, false);
+            _controller.ApplySpeed();
             _character.SetHealth(_character.GetMaxHealth() * fraction + health);
             Log.Diag($"{name} devoured {prey.name}: +{health:0} health, +{damage:0}% damage");
         }

@@ -12,8 +12,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 {
 	/// <summary>
 	/// Hands every hit its victim's owner applies to the mutations and aspects that act on hits:
-	/// before it lands, tamed pressure, adaptive resistance and piercing; after it lands, binding,
-	/// leeching, thieving, and the victim's screech, cloning and provocation.
+	/// before it lands, tamed pressure, adaptive resistance, piercing and plates; after it lands,
+	/// binding, leeching, thieving, and the victim's screech, ward, cloning and provocation.
 	/// </summary>
 	[HarmonyPatch(typeof(Character), "RPC_Damage")]
 	public static class HitPatch
@@ -46,6 +46,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 					AdaptiveResist.Apply(victim, hit);
 				}
 				PiercingArmour.Begin(struck);
+				PlatedArmour.Apply(struck);
 			}
 			catch (Exception e)
 			{
@@ -87,6 +88,7 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 
 			elite.GetComponent<LeechBehaviour>()?.Fought();
 			elite.GetComponent<ScreecherBehaviour>()?.Struck(lost);
+			WardingReflection.Reflect(struck, elite, lost);
 			Character by = struck.Attacker;
 			if (by != null && (by.IsPlayer() || by.IsTamed()))
 			{

@@ -57,6 +57,7 @@ public sealed class EliteController : MonoBehaviour
     private bool settled, suspended, restoreChecked, healthCaptured;
     private float ownedHealthBase, appliedHealth;
     private Vector3 baseScale;
+    private float baseWalk, baseRun, baseSpeed;
     private SpawnSource source;
 
     /// <summary>The native max health the owner's scaling starts from.</summary>
@@ -72,6 +73,7 @@ public sealed class EliteController : MonoBehaviour
         View = Creature != null ? Creature.m_nview : null;
         if (View == null) View = GetComponent<ZNetView>();
         LootBiome = Heightmap.Biome.None;
+        if (Creature != null) (baseWalk, baseRun, baseSpeed) = (Creature.m_walkSpeed, Creature.m_runSpeed, Creature.m_speed);
     }
 
     private void Update()
@@ -295,6 +297,7 @@ public sealed class EliteController : MonoBehaviour
             Rules.Star = kept ? new StarPower() : set.Boss.Star;
         }
         SwingSpeedFactor = StatMath.SwingSpeed(Rules, Traits);
+        ApplySpeed();
         StarLook.Apply(Creature, Traits.Stars);
         baseScale = transform.localScale;
         StatApplier.ApplySize(Creature, Rules, Traits);
@@ -334,6 +337,7 @@ public sealed class EliteController : MonoBehaviour
         Traits = WithStars(Traits, StarMath.StarsOfLevel(restore.Level));
         TraitStore.Save(zdo, Traits);
         SwingSpeedFactor = StatMath.SwingSpeed(Rules, Traits);
+        ApplySpeed();
         StarLook.Apply(Creature, Traits.Stars);
         transform.localScale = baseScale;
         StatApplier.ApplySize(Creature, Rules, Traits);
@@ -394,5 +398,19 @@ public sealed class EliteController : MonoBehaviour
             if (words.Length > 0) words.Append(' ');
             words.Append(word.Trim());
         }
+    }
+
+    /// <summary>
+    /// Sets its walk and run speeds to its prefab's times its stars' and mutations' move speed; a
+    /// Devouring creature is slower by its slow per 100 health for each 100 health it has devoured.
+    /// </summary>
+    public void ApplySpeed()
+    {
+        float factor = StatMath.MoveSpeed(Rules, Traits);
+        if (Traits.Has(Mutation.Devouring) && View != null && View.IsValid())
+            factor *= Mathf.Max(0f, 1f - Enhance.Magnitude(Rules, Traits, Mutation.Devouring, "slow per 100 health") / 100f * TraitStore.GetDevouredHealth(View.GetZDO()) / 100f);
+        Creature.m_walkSpeed = baseWalk * factor;
+        Creature.m_runSpeed = baseRun * factor;
+        Creature.m_speed = baseSpeed * factor;
     }
 }

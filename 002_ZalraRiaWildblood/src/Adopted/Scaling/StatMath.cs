@@ -23,6 +23,10 @@ public static class StatMath
     public static float SwingSpeed(BiomeRules rules, CreatureTraits traits) =>
         At(rules.Star.SwingSpeed, traits.Stars, 1f) * MutationFactor(rules, traits, "attack speed");
 
+    /// <summary>The star line's speed times each acting mutation's move field: a 2-star Mad creature moves 1.03 * 1.6 times as fast.</summary>
+    public static float MoveSpeed(BiomeRules rules, CreatureTraits traits) =>
+        At(rules.Star.Speed, traits.Stars, 1f) * MutationFactor(rules, traits, "move");
+
     private static float MutationFactor(BiomeRules rules, CreatureTraits traits, string field)
     {
         float factor = 1f;
