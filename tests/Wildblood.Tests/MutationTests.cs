@@ -188,4 +188,129 @@ public class MutationTests
         }
         Assert.True(jump >= 2f);
     }
+
+    [Fact]
+    public void Plates_blunt_a_blow_and_a_ward_returns_part_of_it()
+    {
+        using var host = Start();
+        foreach (string prefab in new[] { "Deer", "Hen" })
+        {
+            host.Run("wildblood spawn " + prefab + " 1 plated warding");
+            Character creature = One(prefab);
+            float mine = Me.GetHealth(), theirs = creature.GetHealth();
+            host.Run("hit 8 " + prefab);
+            // Armour 40 takes its most, 55%, off a blow of 8, and 30% of the rest comes back.
+            Assert.Equal(theirs - 3.6f, creature.GetHealth(), 2);
+            Assert.Equal(mine - 1.08f, Me.GetHealth(), 2);
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void A_corrodent_blow_wears_the_gear_worn()
+    {
+        using var host = Start();
+        host.Run("give ArmorLeatherChest 1");
+        host.Run("equip ArmorLeatherChest");
+        foreach (string prefab in new[] { "Greydwarf", "Neck" })
+        {
+            float durability = Me.m_chestItem.m_durability;
+            string seen = host.Run("wildblood spawn " + prefab + " 1 corrodent") + host.Run("wait 2");
+            Assert.Contains($"Leather tunic corroded: {durability - 3} durability left.", seen);
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void Frost_mends_a_frostbound_creature()
+    {
+        using var host = Start();
+        host.Run("give MaceSilver 1");
+        host.Run("equip MaceSilver");
+        foreach (string prefab in new[] { "Deer", "Hen" })
+        {
+            host.Run("wildblood spawn " + prefab + " 1 frostbound");
+            Character creature = One(prefab);
+            host.Run("hit 4 " + prefab);
+            host.Run("attack " + prefab);
+            // The mace's 20 frost heal the wound before its 4 blunt land.
+            Assert.Equal(creature.GetMaxHealth() - 4f, creature.GetHealth(), 2);
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void Stars_and_madness_quicken_a_creature()
+    {
+        using var host = Start();
+        foreach (var (spawn, prefab, least) in new[] { ("Greydwarf 5", "Greydwarf", 1.1f), ("Neck 1 mad", "Neck", 1.5f) })
+        {
+            host.Run("wildblood spawn " + spawn);
+            Character creature = One(prefab);
+            host.Run("goto 0 -20");
+            Vector3 from = creature.transform.position;
+            host.Run("wait 1");
+            float speed = ZNetScene.instance.GetPrefab(prefab).GetComponent<Character>().m_speed;
+            Assert.True(Vector3.Distance(from, creature.transform.position) > speed * least);
+            host.Run("goto 0 0");
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void A_devourer_leaves_the_player_be_until_struck()
+    {
+        using var host = Start();
+        foreach (string prefab in new[] { "Greydwarf", "Neck" })
+        {
+            float before = Me.GetHealth();
+            host.Run("wildblood spawn " + prefab + " 1 devouring");
+            host.Run("wait 3");
+            Assert.Equal(before, Me.GetHealth());
+            host.Run("hit 1 " + prefab);
+            host.Run("wait 3");
+            Assert.True(Me.GetHealth() < before);
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void A_hidden_cloaked_creature_shows_no_plate()
+    {
+        using var host = Start();
+        foreach (string prefab in new[] { "Deer", "Greydwarf" })
+        {
+            host.Run("wildblood spawn " + prefab + " 1 cloaked");
+            Assert.Contains("[plate " + prefab, host.Run("frames 1"));
+            host.Run("goto 0 -20");
+            host.Run("wait 1");
+            Assert.True(One(prefab).GetComponent<CloakBehaviour>().Hidden);
+            Assert.DoesNotContain("[plate " + prefab, host.Run("frames 1"));
+            host.Run("goto 0 0");
+            host.Run("killall");
+        }
+    }
+
+    [Fact]
+    public void A_thief_eaten_whole_drops_what_it_stole()
+    {
+        foreach (string prefab in new[] { "Neck", "Boar" })
+        {
+            using var host = Start();
+            host.Run("give Flint 1");
+            host.Run("wildblood spawn " + prefab + " 1 thieving");
+            Character thief = All(prefab).OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).First();
+            // A boar only turns on the player once struck.
+            host.Run("hit 1 " + prefab);
+            host.Run("wait 1");
+            Assert.DoesNotContain("Flint", host.Run("inventory"));
+            host.Run("wildblood spawn Greydwarf 1 devouring");
+            // Struck, the devourer comes up beside the thief.
+            host.Run("hit 1 Greydwarf");
+            host.Run("wait 3");
+            Assert.True(thief == null);
+            host.Run("pickup");
+            Assert.Contains("Flint", host.Run("inventory"));
+        }
+    }
 }
