@@ -137,6 +137,8 @@ public class DropTable
 
     public bool IsEmpty() => m_drops.Count == 0;
 
+    /// <summary>A call of its own, as the game's is, so a patch on it runs.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
 
     /// <summary>Picks rows by weight; each picked row gives a stack of its prefab.</summary>

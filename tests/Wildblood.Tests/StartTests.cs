@@ -155,7 +155,7 @@ public class StartTests
         traits.Item3(boar, "wb1;m=mad;c=;b=meadows");
         Assert.Contains("m=mad;", traits.Item1(boar));
         Assert.Equal("Mad", Capability<Func<object, string>>("meadworks.creatures.trait_labels")(boar));
-        Assert.True(Capability<Func<bool>>("meadworks.wildblood.offspring_stars")());
+        Assert.True(Capability<Func<bool>>(TamedStars.OffspringCapability)());
         Assert.True(Capability<Func<bool>>("cyribex.wildblood.breeding_ready")());
         Assert.Equal(1f, Capability<Func<float>>("cyribex.loot.creature_multiplier")());
         Assert.Equal("World tier 0", Capability<Func<Tuple<string, string>>>("cyribex.wildblood.hud")().Item1);

@@ -23,7 +23,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
         public static void Register(ProductRegistration registration)
         {
             if (registration == null) throw new ArgumentNullException(nameof(registration));
-            registration.AddCapability("meadworks.wildblood.offspring_stars",
+            registration.AddCapability(TamedStars.OffspringCapability,
                 TamedStars.OffspringVersion, (Func<bool>)Allow);
         }
 
