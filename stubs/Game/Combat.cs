@@ -65,6 +65,9 @@ public class Attack
             m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit
         };
         hit.m_damage.Modify(m_damageMultiplier);
+        // A wild creature hits harder for each player near it, by the game's damage share per player.
+        if (!m_character.IsPlayer() && !m_character.IsTamed() && Game.instance != null)
+            hit.m_damage.Modify(1f + (Game.instance.GetPlayerDifficulty(m_character.transform.position) - 1) * Game.instance.m_damageScalePerPlayer);
         hit.SetAttacker(m_character);
         return hit;
     }

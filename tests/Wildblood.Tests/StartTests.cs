@@ -194,4 +194,19 @@ public class StartTests
         Assert.Null(parsed.Rules);
         Assert.StartsWith("line 2: ", Assert.Single(parsed.Errors));
     }
+
+    [Fact]
+    public void A_wild_creature_hits_harder_for_each_player_near_it_by_the_damage_setting()
+    {
+        using var host = new HostFixture();
+        host.Run("spawns off");
+        Set(WildbloodSettings.Stars.StarMode, StarMode.KeepExisting);
+        Set(WildbloodSettings.Pressure.DamagePerExtraPlayer, 100f);
+        host.Run("spawn Player");
+        float before = Player.GetAllPlayers().Sum(player => player.GetHealth());
+
+        // A greydwarf's blow of 10, doubled for the second player.
+        host.Run("spawn Greydwarf");
+        Assert.Equal(20f, before - Player.GetAllPlayers().Sum(player => player.GetHealth()));
+    }
 }
