@@ -149,8 +149,6 @@ namespace Wildblood.Host
                 if (loaded[i]) { UnityEngine.Object.Destroy(loaded[i]); Engine.Frame(FrameSeconds); }
             loaded.Clear();
             Engine.Reset();
-            // The game's process ends here: patches a plug-in kept for unsettled state go with it.
-            new HarmonyLib.Harmony("host").UnpatchAll();
             Say("Quit.");
         }
 
