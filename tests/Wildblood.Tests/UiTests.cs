@@ -144,6 +144,8 @@ public class UiTests
         string window = host.Run("press F9");
         Assert.Contains("[window WildbloodRecap]\n  Wildblood · Draugr", window);
         Assert.Contains("death 1 of 1 · ", window);
+        // Opened at 0:00.0, before the first kept frame, it shows that frame.
+        Assert.DoesNotContain("No video for this death.", window);
         Assert.Matches(@"· Draugr\n  \d+ damage · 0 / 100 health\n  Blunt \d+", window);
         Click("WildbloodRecap", "PriorHit");
         string frame = host.Run("frames 1");

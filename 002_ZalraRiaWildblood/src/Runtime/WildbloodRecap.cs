@@ -335,7 +335,8 @@ namespace ZalraRia.Wildblood.Runtime {
             title.text = selected == null ? "Wildblood · " + T("title") : "Wildblood · " + Literal(selected.Killer);
             summary.text = selected == null ? T("no_deaths") : F("summary", F("when", selected.Day, selected.Clock.ToString("HH:mm", CultureInfo.InvariantCulture)), death + 1,
                 RecapStore.Deaths.Count, Math.Round(selected.Hits.Sum(hit => hit.Damage)));
-            var index = selected?.FrameAt(position) ?? -1;
+            // Before the first kept frame the first one shows, as RecapPictures.Thumbnail does.
+            var index = selected?.HasVideo == true ? Math.Max(0, selected.FrameAt(position)) : -1;
             // A frame is decoded only when the index changes. If Show fails, frame keeps its old
             // value so the next draw tries again.
             if(selected != null && index >= 0 && index != frame) {
