@@ -18,7 +18,9 @@ public class WildbloodCommandTests
     public void Reading_subcommands_answer_and_a_wrong_one_prints_help()
     {
         using var host = new HostFixture();
-        Assert.Contains("wildblood lore | inspect", host.Run("wildblood nonsense"));
+        string help = host.Run("wildblood nonsense");
+        Assert.Contains("wildblood lore | inspect", help);
+        Assert.Contains("\nlore opens the creature compendium;", help);
         Assert.Contains("World tier 0", host.Run("wildblood tier"));
         string path = Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "reference.txt");
         Assert.Contains(path, host.Run("wildblood reference"));
@@ -60,5 +62,15 @@ public class WildbloodCommandTests
         Assert.DoesNotContain("WildbloodCompendium", host.Run("frames 1"));
         Assert.True(MeadworksMenu.Choose("wildblood.lore"));
         Assert.Contains("[window WildbloodCompendium]", host.Run("frames 2"));
+    }
+
+    [Fact]
+    public void Tier_lists_every_boss_key_with_which_are_set()
+    {
+        using var host = new HostFixture();
+        host.Run("setkey defeated_gdking");
+        string tier = host.Run("wildblood tier");
+        Assert.Contains("World tier 1\n  defeated_eikthyr: not set\n  defeated_gdking: set\n", tier);
+        Assert.Contains("\n  defeated_frozenking_p3: not set\n", tier);
     }
 }
