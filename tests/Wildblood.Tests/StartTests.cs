@@ -209,4 +209,38 @@ public class StartTests
         host.Run("spawn Greydwarf");
         Assert.Equal(20f, before - Player.GetAllPlayers().Sum(player => player.GetHealth()));
     }
+
+    [Fact]
+    public void A_source_file_is_imported_once_with_its_notes_shown_in_the_world_and_step_aside_follows_the_worlds_defer_value()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "wb-host-" + Guid.NewGuid().ToString("N"));
+        string config = Path.Combine(root, "BepInEx", "config");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, "sighsorry.CreatureManager.cfg"),
+            "[1 - General]\nNormal Creature Nameplate Range = 25\n\n[4 - Multiplayer Difficulty]\nMaximum Player Count For Multiplayer Scaling = lots\n");
+        File.WriteAllText(Path.Combine(config, WildbloodPlugin.Guid + ".cfg"), "[6 - Loot]\nDefer To DropNSpawn = false\n");
+        var log = new StringWriter();
+        TextWriter was = System.Console.Out;
+        System.Console.SetOut(TextWriter.Synchronized(log));
+        HostSession session;
+        try { session = HostSession.Start(root, ModuleStepAside.DropNSpawn.Guid); }
+        finally { System.Console.SetOut(was); }
+        try
+        {
+            Assert.Contains("[notice com.cyribex.wildblood] Imported 1 settings from CreatureManager.\nFallback 4 - Multiplayer Difficulty.Maximum Player Count For Multiplayer Scaling: unreadable \"lots\"", session.Output());
+            Assert.True(WildbloodModules.Active(WildbloodModule.Loot));
+            Assert.DoesNotContain("steps aside", log.ToString());
+            // The player sets the default again; the next start imports nothing.
+            Set(WildbloodSettings.Display.NameplateDistance, 0f);
+            session.Stop();
+            session = HostSession.Start(root);
+            Assert.DoesNotContain("Imported", session.Output());
+            Assert.Equal(0f, WildbloodPlugin.Settings!.Get(WildbloodSettings.Display.NameplateDistance));
+        }
+        finally
+        {
+            session.Stop();
+            Directory.Delete(root, true);
+        }
+    }
 }

@@ -22,6 +22,8 @@ public static class WildbloodModules
     /// </summary>
     private static long noticedSession = -1;
     private static long offNoticedSession = -1;
+    /// <summary>What the last import did and what did not translate, shown once the world is loaded.</summary>
+    private static string? importNotice;
 
     private static StepAsideDecision stepAside;
     private static SourceSwitches decidedSwitches;
@@ -62,7 +64,7 @@ public static class WildbloodModules
     /// Declares Wildblood's sources with the Crucible unless they are already declared, reads the source
     /// mods' switches from their config files, and decides which modules step aside.
     /// </summary>
-    /// <param name="log">Receives one line per stepped-aside module.</param>
+    /// <param name="log">Receives the import's lines; the step-aside lines wait for the world, in Tick.</param>
     public static void Decide(CyribexLog log)
     {
         // A product already declared is not redeclared.
@@ -87,27 +89,27 @@ public static class WildbloodModules
         decidedSwitches = switches;
         decidedDefer = defer;
         stepAside = ModuleStepAside.Decide(BepInEx.Bootstrap.Chainloader.PluginInfos.Keys, switches, defer);
-        foreach (StepAsideNotice notice in stepAside.Notices)
-        {
-            log.Info($"Wildblood {notice.Module.ToString().ToLowerInvariant()} module steps aside for {notice.SourceNames}.");
-        }
     }
 
     /// <summary>
-    /// Imports the source mods' files found beside Wildblood's config into the settings that still
-    /// hold their default, so a value the player chose is never overwritten and a later start
-    /// imports nothing again.
+    /// Imports each source mod's file found beside Wildblood's config once, into the settings that
+    /// still hold their default, so a value the player chose is never overwritten; the imported
+    /// files are listed in Cyribex/wildblood/imported and a later start leaves them alone.
     /// </summary>
     private static void Import(CyribexLog log)
     {
         WildbloodConfig? settings = Plugin.Settings;
         if (settings == null) return;
+        string marker = Path.Combine("Cyribex", "wildblood", "imported");
+        string[] done = (ReadConfig(marker) ?? "").Split('\n');
+        var lines = new System.Collections.Generic.List<string>();
         foreach (ImportSource source in Enum.GetValues(typeof(ImportSource)))
         {
             string? text = ReadConfig(SourceImport.FileName(source));
-            if (text == null) continue;
+            if (text == null || done.Contains(SourceImport.FileName(source))) continue;
+            ImportPlan plan = SourceImport.Plan(source, text);
             int count = 0;
-            foreach (ImportValue value in SourceImport.Plan(source, text).Values)
+            foreach (ImportValue value in plan.Values)
             {
                 BepInEx.Configuration.ConfigEntryBase entry = settings.Entry(WildbloodSettings.Find(value.SettingId));
                 if (!Equals(entry.BoxedValue, entry.DefaultValue)) continue;
@@ -118,8 +120,15 @@ public static class WildbloodModules
             }
             ModuleSource mod = source == ImportSource.CreatureManagerConfig ? ModuleStepAside.CreatureManager
                 : source == ImportSource.SaveYourLuckBruhConfig ? ModuleStepAside.SaveYourLuckBruh : ModuleStepAside.EliteCreaturesReborn;
-            if (count > 0) WildbloodText.Centre(WildbloodText.Format("import_done", count, mod.Name), log);
+            Directory.CreateDirectory(Path.Combine(Paths.ConfigPath, "Cyribex", "wildblood"));
+            File.AppendAllText(Path.Combine(Paths.ConfigPath, marker), SourceImport.FileName(source) + "\n");
+            // What did not translate is named by what happened to it.
+            if (count == 0 && plan.Notes.Count == 0) continue;
+            lines.Add(WildbloodText.Format("import_done", count, mod.Name));
+            lines.AddRange(plan.Notes.Select(note => note.ToString()));
         }
+        foreach (string line in lines) log.Info(line);
+        importNotice = lines.Count > 0 ? string.Join("\n", lines) : null;
     }
 
     /// <summary>
@@ -205,7 +214,7 @@ public static class WildbloodModules
     }
 
     /// <summary>
-    /// Every-frame housekeeping: shows the step-aside notices once per session, and once per session says
+    /// Every-frame housekeeping: shows the import's notice once, the step-aside notices once per session, and once per session says
     /// when Wildblood is off for a reason the player can act on.
     /// </summary>
     public static void Tick(CyribexLog log)
@@ -218,11 +227,18 @@ public static class WildbloodModules
 
         SessionSnapshot session = ZalraRia.Cyribex.Crucible.Plugin.Session;
 
-        // This reads the field, not the property. A changed defer toggle reaches these notices
-        // only after something has read StepAside.
-        if (stepAside != null && stepAside.Any && noticedSession != session.Generation)
+        if (importNotice != null)
+        {
+            WildbloodText.Centre(importNotice, log);
+            importNotice = null;
+        }
+
+        // The property re-decides with the defer toggle as the loaded world has it.
+        if (stepAside != null && StepAside.Any && noticedSession != session.Generation)
         {
             noticedSession = session.Generation;
+            foreach (StepAsideNotice notice in stepAside.Notices)
+                log.Info($"Wildblood {notice.Module.ToString().ToLowerInvariant()} module steps aside for {notice.SourceNames}.");
             // All notices are joined into one centred message, one line each.
             WildbloodText.Centre(string.Join("\n", stepAside.Notices.Select(n => WildbloodText.Format(n.Key, n.SourceNames))), log);
         }
@@ -246,6 +262,7 @@ public static class WildbloodModules
         // decidedSwitches is kept, but with stepAside null the getter still falls back until the
         // next Decide.
         stepAside = null;
+        importNotice = null;
         noticedSession = -1;
         offNoticedSession = -1;
     }
