@@ -121,4 +121,54 @@ public class LootAndLuckTests
             Assert.Equal(kill == Math.Max(1, row.Counter) ? 1 : 0, Dropped("TrophyNeck"));
         }
     }
+
+    private static bool Alive(string prefab) => Character.GetAllCharacters().Any(c => Utils.GetPrefabName(c.gameObject) == prefab && !c.IsDead());
+
+    [Fact]
+    public void Kills_made_together_all_end_in_deaths_with_luck_deciding_them()
+    {
+        using var host = new HostFixture();
+        Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        host.Run("spawns off");
+        for (int i = 0; i < 8; i++) host.Run("wildblood spawn Neck 0 Leeching");
+
+        host.Run("killall");
+        host.Run("wait 1");
+        Assert.False(Alive("Neck"));
+    }
+
+    [Fact]
+    public void Malformed_saved_luck_refuses_writes_but_holds_no_death()
+    {
+        using var host = new HostFixture();
+        host.Run("spawns off");
+        // An entry with no number for its counter, brought over from the luck mod's key at load.
+        Player.m_localPlayer.m_customData[LuckCodec.SourceKey(ZNet.instance.GetWorldUID())] = "TrophyNeck:0.1:x";
+        host.Session.Reload();
+        Assert.Equal("TrophyNeck:0.1:x", Player.m_localPlayer.m_customData[LuckCodec.StorageKey(ZNet.instance.GetWorldUID())]);
+
+        host.Run("spawn Deer 2");
+        host.Run("killall");
+        Assert.False(Alive("Deer"));
+    }
+
+    [Fact]
+    public void A_decoy_removed_with_its_cloning_creature_leaves_no_luck_decision_waiting()
+    {
+        using var host = new HostFixture();
+        Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        host.Run("spawns off");
+        host.Run("wildblood spawn Neck 1 cloning");
+        host.Run("hit 3 Neck");
+        // The decoy looks for its creature on the next frame, the one in which the creature dies
+        // while the decoy's kill still waits its turn.
+        var decoy = UnityEngine.Object.FindObjectsByType<ZalraRia.Wildblood.Adopted.Mutations.CloneDecoy>(UnityEngine.FindObjectsSortMode.None).Single();
+        typeof(ZalraRia.Wildblood.Adopted.Mutations.CloneDecoy).GetField("_nextCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.SetValue(decoy, 0f);
+        global::Console.instance.TryRunCommand("killall");
+        host.Run("wait 2");
+        Assert.False(Alive("Neck"));
+
+        host.Session.Stop();
+        Assert.DoesNotContain("com.cyribex.wildblood.luck-decision", HarmonyLib.Harmony.GetAllPatchedMethods().SelectMany(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners));
+    }
 }

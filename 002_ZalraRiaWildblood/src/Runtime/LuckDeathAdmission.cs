@@ -80,6 +80,11 @@ internal static class LuckDeathAdmission
             completed.Dequeue();
         requests.Remove(flight.Request.Id);
         sources.Remove(flight.Credit.Dead);
+        // Kills made together asked against the revision this one moved on: they ask again at
+        // once instead of at their next resend.
+        foreach (var waiting in requests.Values)
+            if (waiting.Phase == "Waiting")
+                waiting.Next = 0;
     }
     private static ZDO? OwnedSource(Flight flight)
     {
@@ -187,8 +192,10 @@ internal static class LuckDeathAdmission
             return false;
         try
         {
-            if (!LuckAttributionRuntime.TryCredit(drop2!, out var credit) || credit == null ||
-                credit.View.GetZDO().GetInt(ProtocolKey, 0) != 1 || credit.Player.GetPlayerID() == 0)
+            // A kill that cannot be credited (unreadable counters refuse writes) is not decided here.
+            if (!LuckAttributionRuntime.TryCredit(drop2!, out var credit) || credit == null)
+                return true;
+            if (credit.View.GetZDO().GetInt(ProtocolKey, 0) != 1 || credit.Player.GetPlayerID() == 0)
                 return false;
             var catalog = NativeWeightedPity.Catalog();
             if (catalog == null)
@@ -297,6 +304,16 @@ internal static class LuckDeathAdmission
         }
         foreach (var flight in requests.Values.ToArray())
         {
+            // A source removed before its death ran (a Cloning decoy taken away with the creature
+            // it stood for) rolls nothing: its grant settles with no change, and a request never
+            // granted holds nothing at the owner and is dropped.
+            if (flight.Source == null && !flight.Entered)
+            {
+                if (flight.Grant == null) { requests.Remove(flight.Request.Id); sources.Remove(flight.Credit.Dead); continue; }
+                flight.Entered = true;
+                flight.Result = new LuckDecisionResult(flight.Grant, new List<string>(), LuckCodec.Write(LuckCodec.Parse(flight.Grant.BaseImage)));
+                flight.Phase = "Result"; flight.Next = 0;
+            }
             if (flight.Phase == "Acknowledged" || flight.Request.World != world ||
                 flight.Request.RequesterEpoch != Epoch(generation) || Time.realtimeSinceStartup < flight.Next)
                 continue;
