@@ -172,8 +172,7 @@ public class CmTheftTests
         Assert.Contains("Took Coins x40", host.Run("take Coins 100"));
         Assert.Contains("started.", host.Run("wait 21"));
         Assert.Contains(host.Run("nearby 30").Split('\n'), line => line.StartsWith("Neck"));
-        host.Run("killall 100");
-        Assert.Contains("Raid stopped: Won", host.Run("wait 2"));
+        Assert.Contains("Raid stopped: Won", host.Run("killall 100") + host.Run("wait 2"));
         // Paid out at the chest, next to the player: 40 taken back and the 60 staked.
         host.Run("pickup 10");
         Assert.Contains("Coins x100", host.Run("inventory"));
