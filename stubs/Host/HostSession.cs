@@ -54,8 +54,10 @@ namespace Wildblood.Host
             World.SaveRoot = Path.Combine(session.Root, "worlds_local");
             PlayerProfile.SaveRoot = Path.Combine(session.Root, "characters_local");
 
-            // A new process of the game: natural spawns on again and no drop counters carried over.
+            // A new process of the game: natural spawns on again and no drop counters carried over;
+            // the engine's dice start from one seed, so a session's run is repeatable.
             SpawnSystem.m_spawnsEnabled = true;
+            UnityEngine.Random.InitState(1);
             CharacterDrop.s_pseudoCounter.Clear();
             Chainloader.PluginInfos.Clear();
             Chainloader.PluginInfos[Jotunn.Main.ModGuid] = new PluginInfo { Metadata = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.30.2") };

@@ -35,6 +35,7 @@ public class LootAndLuckTests
     {
         using var host = new HostFixture();
         Set(WildbloodSettings.Cheats.CreatureCommands, true);
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         host.Run("spawns off");
         var trophy = ZNetScene.instance.GetPrefab("Deer").GetComponent<CharacterDrop>().m_drops.Single(d => d.m_prefab.name == "TrophyDeer");
         trophy.m_chance = 1f;

@@ -201,6 +201,7 @@ public class StartTests
         using var host = new HostFixture();
         host.Run("spawns off");
         Set(WildbloodSettings.Stars.StarMode, StarMode.KeepExisting);
+        Set(WildbloodSettings.Traits.CreatureModifiers, ZalraRia.Wildblood.Traits.ModifierCap.Off);
         Set(WildbloodSettings.Pressure.DamagePerExtraPlayer, 100f);
         host.Run("spawn Player");
         float before = Player.GetAllPlayers().Sum(player => player.GetHealth());
