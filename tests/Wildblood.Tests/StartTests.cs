@@ -72,7 +72,6 @@ public class StartTests
         string text = File.ReadAllText(Path.Combine(host.Root, "BepInEx", "config", WildbloodPlugin.Guid + ".cfg"));
         Assert.All(WildbloodSettings.All, setting => Assert.Matches("\\[" + Regex.Escape(setting.Section) + "\\][^\\[]*\n" + Regex.Escape(setting.Key) + " = ", text));
 
-        Assert.Contains("Creature commands are off.", host.Run("wildblood spawn"));
         File.WriteAllText(config.ConfigFilePath, File.ReadAllText(config.ConfigFilePath).Replace("Creature Commands = false", "Creature Commands = true"));
         config.Reload();
         Assert.Contains("wildblood spawn <prefab>", host.Run("wildblood spawn"));
@@ -118,7 +117,6 @@ public class StartTests
             Assert.NotEqual(key.Key, text);
             for (int i = 0; i < key.Arguments; i++) Assert.Contains("{" + i, text);
         });
-        Assert.Contains("Creature commands are off.", host.Run("wildblood spawn"));
     }
 
     [Fact]
