@@ -88,12 +88,15 @@ public class TameAndHordeTests
         Set(host, "12 - Cheats", "Creature Commands", true);
         Set(host, "4 - Traits", "Tamed Keep Traits", false);
         host.Run("spawns off");
-        host.Run("wildblood spawn Boar 2 leeching");
+        host.Run("wildblood spawn Boar 2 leeching plated");
         host.Run("hit 12");
         host.Run("tame");
         Character boar = All("Boar").Single(c => c.IsTamed());
         float health = boar.GetHealth();
         host.Run("wait 15");
         Assert.Equal(health, boar.GetHealth());
+        // Its plates went with its traits: a blow lands whole.
+        host.Run("hit 4");
+        Assert.Equal(health - 4f, boar.GetHealth(), 2);
     }
 }

@@ -1,6 +1,9 @@
 using ZalraRia.Wildblood.Adopted.Patches;
 using ZalraRia.Wildblood.Adopted.Runtime;
 using ZalraRia.Wildblood.Adopted.Scaling;
+using ZalraRia.Wildblood.Config;
+using ZalraRia.Wildblood.Runtime;
+using ZalraRia.Wildblood.Stars;
 using ZalraRia.Wildblood.Traits;
 using UnityEngine;
 
@@ -18,7 +21,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
         public static void Apply(Struck struck)
         {
             EliteController plated = ReadyElites.Of(struck.Victim);
-            if (plated == null || !plated.Traits.Has(Mutation.Plated)) return;
+            if (plated == null || !plated.Traits.Has(Mutation.Plated) || Stripped(struck.Victim)) return;
             float damage = struck.Hit.GetTotalDamage();
             float armour = Mathf.Max(0f, Enhance.Magnitude(plated.Rules, plated.Traits, Mutation.Plated, "armour"));
             if (damage <= 0f || armour <= 0f) return;
@@ -26,5 +29,9 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
             float most = Mathf.Clamp(plated.Rules.PowerOf(Mutation.Plated, "max reduction"), 0f, 100f) / 100f;
             struck.Hit.ApplyModifier(Mathf.Max(after / damage, 1f - most));
         }
+
+        /// <summary>Whether a tame has lost its traits (Tamed Keep Traits off), plates and ward with them.</summary>
+        internal static bool Stripped(Character creature) =>
+            TamedTraits.Stripped(Plugin.Settings?.Get(WildbloodSettings.Traits.TamedKeepTraits) != false, creature.IsTamed());
     }
 }

@@ -17,7 +17,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
         public static void Reflect(Struck struck, EliteController warding, float lost)
         {
             Character striker = struck.Attacker;
-            if (!warding.Traits.Has(Mutation.Warding) || striker == null || striker == struck.Victim || striker.IsDead() || lost <= 0f) return;
+            if (!warding.Traits.Has(Mutation.Warding) || PlatedArmour.Stripped(struck.Victim) || striker == null || striker == struck.Victim || striker.IsDead() || lost <= 0f) return;
             var rules = warding.Rules;
             float back = lost * Mathf.Max(0f, Enhance.Magnitude(rules, warding.Traits, Mutation.Warding, "reflect")) / 100f;
             back = Mathf.Min(back, Mathf.Max(0f, rules.PowerOf(Mutation.Warding, "max reflect")));
