@@ -28,7 +28,7 @@ public sealed class NightfallTornadoes : MonoBehaviour
 		if (_controller == null || !_controller.Ready || _controller.Creature.IsDead() || _controller.View == null || !_controller.View.IsValid()) return;
 		ZDO zdo = _controller.View.GetZDO();
 		long now = NetTime.NowMs(), at = TraitKeys.Long(zdo, TraitKeys.TornadoAt);
-		if (_controller.IsOwner() && Fighting() && (at == 0 || (now - at) / 1000f >= _wait))
+		if (_controller.IsOwner() && AspectMath.FightsPlayerNear(_controller.Creature, Aspect.Nightfall) && (at == 0 || (now - at) / 1000f >= _wait))
 		{
 			Send(zdo, now);
 			at = now;
@@ -49,26 +49,11 @@ public sealed class NightfallTornadoes : MonoBehaviour
 		player.m_nview.GetZDO().SetPosition(tossed);
 	}
 
-	private bool Fighting()
-	{
-		Character target = _controller.Creature.GetBaseAI() != null ? _controller.Creature.GetBaseAI().GetTargetCreature() : null;
-		float range = AspectMath.Power(Aspect.Nightfall, "range");
-		return target is Player && (target.transform.position - transform.position).sqrMagnitude <= range * range;
-	}
-
 	/// <summary>Stamps a wave: a tornado where each living player within range stands; the next is due after a random wait.</summary>
 	private void Send(ZDO zdo, long now)
 	{
-		float range = AspectMath.Power(Aspect.Nightfall, "range");
-		var spots = new List<Vector3>();
-		foreach (Player player in Player.GetAllPlayers())
-			if (player != null && !player.IsDead() && (player.transform.position - transform.position).sqrMagnitude <= range * range)
-				spots.Add(player.transform.position);
-		var wave = new ZPackage();
-		wave.Write(spots.Count);
-		foreach (Vector3 spot in spots) wave.Write(spot);
 		TraitKeys.MigrateAuxiliary(zdo);
-		zdo.Set(TraitKeys.TornadoWave, wave.GetArray());
+		zdo.Set(TraitKeys.TornadoWave, AspectMath.PlayerSpots(transform.position, Aspect.Nightfall));
 		zdo.Set(TraitKeys.TornadoAt, now);
 		float every = AspectMath.Power(Aspect.Nightfall, "every");
 		_wait = Random.Range(every, Mathf.Max(every, AspectMath.Power(Aspect.Nightfall, "every max")));

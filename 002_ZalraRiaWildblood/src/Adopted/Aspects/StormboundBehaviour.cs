@@ -27,7 +27,7 @@ public sealed class StormboundBehaviour : MonoBehaviour
 		if (_controller == null || !_controller.Ready || _controller.Creature.IsDead() || _controller.View == null || !_controller.View.IsValid()) return;
 		ZDO zdo = _controller.View.GetZDO();
 		long now = NetTime.NowMs(), at = TraitKeys.Long(zdo, TraitKeys.StormAt);
-		if (_controller.IsOwner() && Fighting() && (at == 0 || (now - at) / 1000f >= AspectMath.Power(Aspect.Stormbound, "every")))
+		if (_controller.IsOwner() && AspectMath.FightsPlayerNear(_controller.Creature, Aspect.Stormbound) && (at == 0 || (now - at) / 1000f >= AspectMath.Power(Aspect.Stormbound, "every")))
 		{
 			Call(zdo, now);
 			at = now;
@@ -45,26 +45,11 @@ public sealed class StormboundBehaviour : MonoBehaviour
 		player.Damage(hit);
 	}
 
-	private bool Fighting()
-	{
-		Character target = _controller.Creature.GetBaseAI() != null ? _controller.Creature.GetBaseAI().GetTargetCreature() : null;
-		float range = AspectMath.Power(Aspect.Stormbound, "range");
-		return target is Player && (target.transform.position - transform.position).sqrMagnitude <= range * range;
-	}
-
 	/// <summary>Stamps a storm: a circle at each living player within range.</summary>
 	private void Call(ZDO zdo, long now)
 	{
-		float range = AspectMath.Power(Aspect.Stormbound, "range");
-		var spots = new List<Vector3>();
-		foreach (Player player in Player.GetAllPlayers())
-			if (player != null && !player.IsDead() && (player.transform.position - transform.position).sqrMagnitude <= range * range)
-				spots.Add(player.transform.position);
-		var circles = new ZPackage();
-		circles.Write(spots.Count);
-		foreach (Vector3 spot in spots) circles.Write(spot);
 		TraitKeys.MigrateAuxiliary(zdo);
-		zdo.Set(TraitKeys.StormCircles, circles.GetArray());
+		zdo.Set(TraitKeys.StormCircles, AspectMath.PlayerSpots(transform.position, Aspect.Stormbound));
 		zdo.Set(TraitKeys.StormAt, now);
 	}
 

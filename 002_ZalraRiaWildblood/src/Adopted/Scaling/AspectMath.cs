@@ -16,6 +16,28 @@ public static class AspectMath
             ? values[0]
             : 0f;
 
+    /// <summary>Whether the boss fights a player within the Aspect's range.</summary>
+    public static bool FightsPlayerNear(Character boss, Aspect aspect)
+    {
+        Character target = boss.GetBaseAI() != null ? boss.GetBaseAI().GetTargetCreature() : null;
+        float range = Power(aspect, "range");
+        return target is Player && (target.transform.position - boss.transform.position).sqrMagnitude <= range * range;
+    }
+
+    /// <summary>Where each living player within the Aspect's range stands, packed for the boss's ZDO.</summary>
+    public static byte[] PlayerSpots(UnityEngine.Vector3 from, Aspect aspect)
+    {
+        float range = Power(aspect, "range");
+        var spots = new System.Collections.Generic.List<UnityEngine.Vector3>();
+        foreach (Player player in Player.GetAllPlayers())
+            if (player != null && !player.IsDead() && (player.transform.position - from).sqrMagnitude <= range * range)
+                spots.Add(player.transform.position);
+        var package = new ZPackage();
+        package.Write(spots.Count);
+        foreach (var spot in spots) package.Write(spot);
+        return package.GetArray();
+    }
+
     /// <summary>A percent cut as a factor: 25 leaves 0.75, 100 or more leaves nothing.</summary>
     public static float Cut(float percent) => UnityEngine.Mathf.Clamp01(1f - percent / 100f);
 
