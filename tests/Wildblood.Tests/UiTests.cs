@@ -55,6 +55,11 @@ public class UiTests
         Assert.Contains("[plate Greydwarf *x1.3#8B5A2B *x1.3#8B5A2B]\n  Greydwarf\n  Bloated", shown);
         Assert.Contains("[hud WildbloodTierKarma]\n  Karma 0", shown);
         Assert.Contains("Bloated Greydwarf", host.Run("look"));
+        // The label's top (placed from the HUD root's top, y down) lies below the minimap image's bottom.
+        RectTransform karma = KitHudPanel.Visible.Single(p => p.Id == "WildbloodTierKarma").Root, root = (RectTransform)karma.parent;
+        RectTransform map = Minimap.instance.m_mapImageSmall.rectTransform;
+        float mapBottom = root.InverseTransformPoint(map.TransformPoint(new Vector3(0, map.rect.yMin, 0))).y;
+        Assert.True(root.rect.yMax + karma.anchoredPosition.y < mapBottom);
     }
 
     [Fact]

@@ -58,7 +58,7 @@ internal static class TierHud
         label.rectTransform.sizeDelta = new Vector2(width, Height);
         // Y counts down from the root's top edge, so the label's top sits Inset below the
         // minimap's bottom.
-        panel.SetPosition(new Vector2(left, rootRect.rect.yMax - a.y - Height - Inset));
+        panel.SetPosition(new Vector2(left, rootRect.rect.yMax - a.y + Inset));
         if (label.text != karma) label.text = karma;
         panel.Update(true, false, 1, 0);
     }
