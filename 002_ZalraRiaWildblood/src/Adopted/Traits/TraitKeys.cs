@@ -65,7 +65,7 @@ public static class TraitKeys
         {var current=zdo.GetString(key.GetStableHashCode(),null);var legacy=zdo.GetString(Legacy(key).GetStableHashCode(),null);if(current==null&&legacy!=null)zdo.Set(key,legacy);}
         foreach(var key in new[]{MiasmaTrail,DevouredMeals,Pouch,BossDamage,StormCircles,FrostTrail,MudTrail,TornadoWave,TornadoTrack})
         {var current=zdo.GetByteArray(key.GetStableHashCode());var legacy=zdo.GetByteArray(Legacy(key).GetStableHashCode());if(current==null&&legacy!=null)zdo.Set(key,legacy);}
-        foreach(var key in new[]{DevouredBy,TwinPartner,PhantomOf,Fixated,Quarry,TetherPartner,CloneDecoy,CloneOf})
+        foreach(var key in new[]{DevouredBy,TwinPartner,PhantomOf,Fixated,Quarry,TetherPartner,EchoOf,CloneDecoy,CloneOf})
         {var current=zdo.GetZDOID(ZDO.GetHashZDOID(key));var legacy=zdo.GetZDOID(ZDO.GetHashZDOID(Legacy(key)));if(current==ZDOID.None&&legacy!=ZDOID.None)zdo.Set(key,legacy);}
         // Vector3 cannot be null, so an all-NaN default marks a missing spot. Only x is checked.
         var missing=new UnityEngine.Vector3(float.NaN,float.NaN,float.NaN);
