@@ -81,7 +81,13 @@ namespace ZalraRia.Wildblood.Runtime
                 // it; any failure closes the journal before rethrowing.
                 Recover();
             }
-            catch { journal.Dispose(); throw; }
+            catch
+            {
+                if (saveStores.TryGetValue(identity, out var registered) && registered == this)
+                    saveStores.Remove(identity);
+                journal.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
