@@ -18,9 +18,9 @@ namespace ZalraRia.Wildblood.AdoptedCm
             // a warning and returns null.
             if (argumentTypes != null)
             {
-                var signature = AccessTools.DeclaredMethod(
+                var method = AccessTools.DeclaredMethod(
                     declaringType, methodName, argumentTypes);
-                if (signature is null && warnIfMissing)
+                if (method is null && warnIfMissing)
                 {
                     string signatureText = "(" + string.Join(
                         ", ", argumentTypes.Select(type => type.Name)) + ")";
@@ -29,7 +29,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
                         + $"{declaringType.FullName}.{methodName}{signatureText}; "
                         + $"{feature} may be incomplete for this game version.");
                 }
-                return signature;
+                return method;
             }
 
             return FindUniqueDeclared(declaringType, methodName, feature,

@@ -27,8 +27,8 @@ namespace ZalraRia.Wildblood.AdoptedCm
         internal static string Localize(string key, string fallback)
         {
             // Keys may arrive with or without the leading "$"; both forms are looked up as "$key".
-            bool lookupBareKey = key.StartsWith("$", StringComparison.Ordinal);
-            string valheimKey = lookupBareKey ? key : "$" + key;
+            bool hasDollarPrefix = key.StartsWith("$", StringComparison.Ordinal);
+            string valheimKey = hasDollarPrefix ? key : "$" + key;
 
             var localization = global::Localization.instance;
             if (localization is null) return fallback;
@@ -51,7 +51,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
 
                 // A result equal to the bare key ("foo" for "$foo") is treated as untranslated
                 // too, so the fallback is shown instead of a raw identifier.
-                return (lookupBareKey
+                return (hasDollarPrefix
                         ? localized.Length == key.Length - 1
                             && string.CompareOrdinal(localized, 0, key, 1, localized.Length) == 0
                         : string.Equals(localized, key, StringComparison.Ordinal))

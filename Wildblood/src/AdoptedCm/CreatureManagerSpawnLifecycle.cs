@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Stars;
 
 namespace ZalraRia.Wildblood.AdoptedCm
@@ -151,7 +152,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
             if (zdo is null) return CreatureSpawnSourceKind.Unknown;
             // The shared "wildblood.source" key takes precedence. Undefined or negative values
             // fall through to the older CM key.
-            int sharedSource = zdo.GetInt("wildblood.source", -1);
+            int sharedSource = zdo.GetInt(TraitKeys.Source, -1);
             if (sharedSource >= 0
                 && System.Enum.IsDefined(typeof(SpawnSource), sharedSource))
                 return FromWildblood((SpawnSource)sharedSource);
@@ -246,7 +247,7 @@ namespace ZalraRia.Wildblood.AdoptedCm
             // Only the ZDO owner writes the shared key; other clients still get the in-memory
             // command mark.
             if (zdo.IsOwner())
-                zdo.Set("wildblood.source", (int)ToWildblood(source));
+                zdo.Set(TraitKeys.Source, (int)ToWildblood(source));
         }
 
         // Existing Wildblood source identifiers are already authoritative when

@@ -60,14 +60,14 @@ internal static class NativeKarmaRuleAuthority
 
             // Both "enforcers" and "Enforcer" map to the single Enforcer key the karma parser
             // expects.
-            var projectedKey = enforcer
+            YamlScalarNode projectedKey = enforcer
                 ? new YamlScalarNode("Enforcer")
-                : pair.Key;
+                : key;
             // Because two spellings fold into one key, a file with both "enforcers" and "Enforcer"
             // would otherwise give the scope twice.
             if (Find(
                     projected,
-                    ((YamlScalarNode)projectedKey).Value ?? "") != null)
+                    projectedKey.Value ?? "") != null)
             {
                 throw new InvalidDataException(
                     "Duplicate pressure scope after Enforcer alias resolution.");

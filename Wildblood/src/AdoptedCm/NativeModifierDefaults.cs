@@ -89,9 +89,9 @@ internal static class NativeModifierDefaults
         string drain = bossDefaults ? "0.002" : "0.01";
         // Blamer chance is 0 for bosses, so regular bosses never roll it by default; non-bosses
         // use the shared chance.
-        string bossCheck = bossDefaults ? "0" : chance;
-        string blamerFlee = bossDefaults ? "1" : "0.5";
-        string blamerThreshold = bossDefaults ? "60" : "45";
+        string blamerChance = bossDefaults ? "0" : chance;
+        string blamerKarmaPerSecond = bossDefaults ? "1" : "0.5";
+        string blamerMaxKarmaGain = bossDefaults ? "60" : "45";
 
         // With eight 5% entries in a group the total is 40, so 60% of rolls give no modifier in
         // that group.
@@ -236,7 +236,7 @@ internal static class NativeModifierDefaults
         AppendIndented(
             builder,
             2,
-            $"blamer: {bossCheck}, {blamerFlee}, {blamerThreshold}, 0.75           # chance%, karmaPerSecond, maxKarmaGain (0 = unlimited), fleeHealthRatio");
+            $"blamer: {blamerChance}, {blamerKarmaPerSecond}, {blamerMaxKarmaGain}, 0.75           # chance%, karmaPerSecond, maxKarmaGain (0 = unlimited), fleeHealthRatio");
     }
 
     /// <summary>

@@ -181,16 +181,16 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                     string prefab = row.m_prefab.name;
                     float chance = CharacterDropPatch.EffectiveChance(drop, row);
                     if (!(chance > 0f && chance <= 0.3f)) continue;
-                    int counter = NativeLuckCounters.Bucket(prefab.GetStableHashCode(), chance);
+                    int bucket = NativeLuckCounters.Bucket(prefab.GetStableHashCode(), chance);
                     if (rows.TryGetValue(
-                        counter, out var aggregate))
+                        bucket, out var aggregate))
                     {
                         // Two prefabs in one bucket cannot be told apart, so that bucket is left
                         // out below.
-                        if (aggregate.Prefab != prefab) ambiguous.Add(counter);
-                        rows[counter] = (prefab, chance, aggregate.Count + 1);
+                        if (aggregate.Prefab != prefab) ambiguous.Add(bucket);
+                        rows[bucket] = (prefab, chance, aggregate.Count + 1);
                     }
-                    else rows.Add(counter, (prefab, chance, 1));
+                    else rows.Add(bucket, (prefab, chance, 1));
                 }
                 foreach (KeyValuePair<int, (string Prefab, float Chance, int Count)> row in rows)
                 {
@@ -313,7 +313,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             var decide = AccessTools.Method(typeof(CharacterDropPatch),
                 nameof(Decide));
             var quantityOpen = Enumerable.Range(1, Math.Max(0, codes.Count - 1))
-                .Where(integer => codes[integer].LoadsField(quantity)).ToList();
+                .Where(index => codes[index].LoadsField(quantity)).ToList();
             var guards = new List<int>();
             // The guard is two bool locals cleared and tested, then the counter field loaded.
             // Exactly one match is accepted.
@@ -334,14 +334,14 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             int quantityIndex = quantityOpen.Count == 1 ? quantityOpen[0] - 1 : -1;
             int guardIndex = guards.Count == 1 ? guards[0] : -1;
             int dropLocal = quantityIndex >= 0 ? Local(codes[quantityIndex], true) : -1;
-            int magnitudeLocal = quantityIndex >= 3 ? Local(codes[quantityIndex - 2], true) : -1;
+            int chanceLocal = quantityIndex >= 3 ? Local(codes[quantityIndex - 2], true) : -1;
             // Matching requires exactly one Random.value call and one m_dontScale load, plus no
             // exception blocks, so the splice cannot pick the wrong roll or branch across a try
             // region.
             bool patternMatches = locals != null && guardIndex >= 0 &&
-                quantityIndex > guardIndex + 6 && dropLocal >= 0 && magnitudeLocal >= 0 &&
+                quantityIndex > guardIndex + 6 && dropLocal >= 0 && chanceLocal >= 0 &&
                 LocalHasType(dropLocal, typeof(CharacterDrop.Drop)) &&
-                LocalHasType(magnitudeLocal, typeof(float)) &&
+                LocalHasType(chanceLocal, typeof(float)) &&
                 codes[quantityIndex - 3].Calls(random) &&
                 (codes[quantityIndex - 1].opcode == OpCodes.Bgt_Un ||
                  codes[quantityIndex - 1].opcode == OpCodes.Bgt_Un_S) &&
@@ -446,16 +446,15 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             if (__instance == null ||
                 (credit == null && (StorageManager.CurrentMode == LuckMode.Off ||
                     (!lucky && !StorageManager.IsPersistenceEnabled)))) return;
-            var c = __instance.m_character;
+            var character = __instance.m_character;
             // Only the owner of the character's network view rolls drops, so only it tracks pity.
-            if (c == null || c.m_nview == null || !c.m_nview.IsValid() || !c.m_nview.IsOwner()) return;
+            if (character == null || character.m_nview == null || !character.m_nview.IsValid() || !character.m_nview.IsOwner()) return;
             if (Player.m_localPlayer != null && ZNet.instance != null && ZNet.m_world != null)
                 StorageManager.EnsureLoaded(Player.m_localPlayer, ZNet.instance.GetWorldUID());
-            var lead = credit;
             // With no credit, no cheat and no enclosing scope, only LocalPersisted mode needs a scope.
-            if (lead == null && !lucky && current == null &&
+            if (credit == null && !lucky && current == null &&
                 StorageManager.CurrentMode != LuckMode.LocalPersisted) return;
-            __state = new CounterScope(__instance, lead, lucky,
+            __state = new CounterScope(__instance, credit, lucky,
                 StorageManager.CurrentMode == LuckMode.LocalPersisted);
             // A partial Enter is undone before the exception propagates.
             try { __state.Enter(); } catch { __state.Restore(); throw; }

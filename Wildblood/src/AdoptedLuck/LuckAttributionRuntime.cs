@@ -45,8 +45,8 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             if(!view||!view.IsValid())return;
             NativeRpcOwnership.View(view,NativeRpcOwner.LuckPlayer,()=>{
                 view.Register<ZPackage>(Rpc,(sender,pkg)=>Receive(player,view,world,currentGeneration,sender,pkg));
-                view.Register<ZPackage>("wildblood.luck.decision",(sender,pkg)=>{if(pkg is not null&&pkg.Size()<=MaximumPacketBytes)LuckDeathAdmission.Receive(player,view,sender,pkg.GetArray());});
-            },Rpc,"wildblood.luck.decision");
+                view.Register<ZPackage>(LuckDeathAdmission.Rpc,(sender,pkg)=>{if(pkg is not null&&pkg.Size()<=MaximumPacketBytes)LuckDeathAdmission.Receive(player,view,sender,pkg.GetArray());});
+            },Rpc,LuckDeathAdmission.Rpc);
         }
         /// <summary>
         /// The player RPC ownership is kept while admission decisions are still unsettled, so
@@ -69,7 +69,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             return killer is null?null:global::Player.GetAllPlayers().FirstOrDefault(candidate=>candidate&&candidate.GetPlayerID()==killer.Value);
         }
         internal static bool TryCredit(CharacterDrop drop,out Credit credit){credit=null;
-            if(!Session(out var world,out var capture))return false;
+            if(!Session(out var world,out var currentGeneration))return false;
             var dead=drop.m_character;
             var view=dead?.m_nview;
             if(!dead||!view||!view.IsValid()||!view.IsOwner() || !Finite(dead.transform.position))return false;
@@ -89,7 +89,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                 var wire=attackerZdo.GetString(Rpc,"");
                 // The wire table stored on the attacker's ZDO is capped at 4096 UTF-8 bytes and
                 // must survive the storage format before it is parsed.
-                if(System.Text.Encoding.UTF8.GetByteCount(wire)>4096||!StorageManager.CanPreserveFormat(wire))return false;
+                if(System.Text.Encoding.UTF8.GetByteCount(wire)>LuckCodec.PublishBytes||!StorageManager.CanPreserveFormat(wire))return false;
                 table=LuckCodec.Parse(wire);
             }
             if(!NativeLuckCounters.TryConvert(table,prefab=>global::StringExtensionMethods.GetStableHashCode(prefab),out var adoptedCounters))return false;
@@ -112,7 +112,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             if(deadId.IsNone()||attackerId.IsNone()||attackerZdo.GetOwner()==0L)return false;
             credit=new Credit{
                 Player=player,View=attackerView,Dead=deadId,Attacker=attackerId,
-                Position=dead.transform.position,World=world,Generation=capture,Owner=view.GetZDO().GetOwner(),Table=table,WeightedSupported=attackerZdo.GetInt(PityProtocolKey,0)==1
+                Position=dead.transform.position,World=world,Generation=currentGeneration,Owner=view.GetZDO().GetOwner(),Table=table,WeightedSupported=attackerZdo.GetInt(PityProtocolKey,0)==1
             };return true;
         }
         internal static void Send(Credit credit,List<LuckDelta> deltas){
@@ -134,7 +134,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
         internal static void SendDecision(Player player,long target,byte[] bytes){
             if(!player||!player.m_nview||!player.m_nview.IsValid()||bytes is null||bytes.Length>MaximumPacketBytes||!NativeRpcOwnership.OwnsView(player.m_nview,NativeRpcOwner.LuckPlayer))return;
             if(target==ZNet.GetUID())LuckDeathAdmission.Receive(player,player.m_nview,ZNet.GetUID(),bytes);
-            else player.m_nview.InvokeRPC(target,"wildblood.luck.decision",new ZPackage(bytes));
+            else player.m_nview.InvokeRPC(target,LuckDeathAdmission.Rpc,new ZPackage(bytes));
         }
         private static bool OwnedLocal(Player player,ZNetView view,long world,long capturedGeneration){return player&&player==global::Player.m_localPlayer&&player.m_nview==view&&view.IsValid()&&view.IsOwner()&&NativeRpcOwnership.OwnsView(view,NativeRpcOwner.LuckPlayer)&&Session(out var currentWorld,out var currentGeneration)&&world==currentWorld&&capturedGeneration==currentGeneration&&Plugin.Settings?.Get(WildbloodSettings.Cheats.LuckyKills)!=true;}
         private static void Receive(Player player,ZNetView view,long world,long capturedGeneration,long sender,ZPackage package){
@@ -164,7 +164,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             // for the same death is refused while it waits. If StartCoroutine throws, reserved is
             // still true and the finally block releases the reservation; once it returns, the
             // coroutine's own finally takes over removing it.
-            if(package.GetPos()!=package.Size())return;pending.Add(deadId);reserved=true;var coroutineAuthority=ZDOMan.instance;ZNet.instance.StartCoroutine(AfterDeathSync(player,view,world,capturedGeneration,sender,deadId,position,coroutineAuthority,deltas,pityCatalog));reserved=false;
+            if(package.GetPos()!=package.Size())return;pending.Add(deadId);reserved=true;ZNet.instance.StartCoroutine(AfterDeathSync(player,view,world,capturedGeneration,sender,deadId,position,ZDOMan.instance,deltas,pityCatalog));reserved=false;
             }catch(Exception ex){Plugin.NativeLogger?.LogDebug("Luck claim refused: "+ex.GetType().Name);}
             finally{if(reserved)pending.Remove(deadId);}
         }
@@ -176,19 +176,19 @@ namespace ZalraRia.Wildblood.AdoptedLuck
             const int minimum=1;const float exponent=2f;int eligible=0;var chances=new List<float>();
             if(delta.Weighted){
                 if(pityCatalog is null)return false;
-                foreach(var source0 in source.m_drops){if(source0 is null||!source0.m_prefab||source0.m_prefab.name!=delta.Prefab||source0.m_chance!=delta.Chance||!NativeWeightedPity.SafeSource(source,source0,pityCatalog))continue;
+                foreach(var entry in source.m_drops){if(entry is null||!entry.m_prefab||entry.m_prefab.name!=delta.Prefab||entry.m_chance!=delta.Chance||!NativeWeightedPity.SafeSource(source,entry,pityCatalog))continue;
                     // For weighted rows, a reset must consume exactly the level weight. The first
                     // matching safe source decides the result.
-                    if(WeightedPity.TryWeight(capturedLevel??dead.GetInt(global::ZDOVars.s_level,1),source0.m_levelMultiplier,out var weight))return delta.NewCounter==-1?delta.Consumed==weight:delta.Consumed==0&&delta.NewCounter<=NativeLuckCounters.MaximumReset(delta.Chance);}
+                    if(WeightedPity.TryWeight(capturedLevel??dead.GetInt(global::ZDOVars.s_level,1),entry.m_levelMultiplier,out var weight))return delta.NewCounter==-1?delta.Consumed==weight:delta.Consumed==0&&delta.NewCounter<=NativeLuckCounters.MaximumReset(delta.Chance);}
                 return false;
             }
-            foreach(var source0 in source.m_drops){if(source0 is null||!source0.m_prefab||source0.m_prefab.name!=delta.Prefab)continue;
+            foreach(var entry in source.m_drops){if(entry is null||!entry.m_prefab||entry.m_prefab.name!=delta.Prefab)continue;
                 // With a level multiplier the chance scales by 2^(level-1), at least 1. For
                 // example, 0.05 at level 3 gives 0.05*4 = 0.2. Both the base and the scaled chance
                 // count toward the maximum reset.
-                var scaled=source0.m_levelMultiplier?source0.m_chance*Mathf.Max(minimum,(int)Mathf.Pow(exponent,(capturedLevel??dead.GetInt(global::ZDOVars.s_level,1))-1)):source0.m_chance;
-                chances.Add(source0.m_chance);chances.Add(scaled);
-                if(NativeLuckCounters.Bucket(0,source0.m_chance)==NativeLuckCounters.Bucket(0,delta.Chance)||NativeLuckCounters.Bucket(0,scaled)==NativeLuckCounters.Bucket(0,delta.Chance))eligible++;}
+                var scaled=entry.m_levelMultiplier?entry.m_chance*Mathf.Max(minimum,(int)Mathf.Pow(exponent,(capturedLevel??dead.GetInt(global::ZDOVars.s_level,1))-1)):entry.m_chance;
+                chances.Add(entry.m_chance);chances.Add(scaled);
+                if(NativeLuckCounters.Bucket(0,entry.m_chance)==NativeLuckCounters.Bucket(0,delta.Chance)||NativeLuckCounters.Bucket(0,scaled)==NativeLuckCounters.Bucket(0,delta.Chance))eligible++;}
             if(eligible==0||!NativeLuckCounters.TryMaximumReset(delta.Chance,chances,out var maximum))return false;
             // A reset row (NewCounter -1) may consume at most one count per eligible drop entry. A
             // non-reset row consumes nothing and may not exceed the maximum counter for its
@@ -234,7 +234,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
         {
             return !float.IsNaN(value.x)&&!float.IsInfinity(value.x) && !float.IsNaN(value.y)&&!float.IsInfinity(value.y) && !float.IsNaN(value.z)&&!float.IsInfinity(value.z);
         }
-        private static void Prune(){var expired=Expired;expired.Clear();foreach(var row in completed)if(row.Value<=Time.realtimeSinceStartup)expired.Add(row.Key);foreach(var id in expired)completed.Remove(id);}
+        private static void Prune(){Expired.Clear();foreach(var row in completed)if(row.Value<=Time.realtimeSinceStartup)Expired.Add(row.Key);foreach(var id in Expired)completed.Remove(id);}
         private static readonly List<ZDOID> Expired=new List<ZDOID>();
         internal sealed class Credit{internal Player Player;internal ZNetView View;internal ZDOID Dead;internal ZDOID Attacker;internal Vector3 Position;internal long World,Generation,Owner;internal LuckTable Table;internal bool WeightedSupported;internal LuckDeathAdmission.DeathScope Decision;}
     }

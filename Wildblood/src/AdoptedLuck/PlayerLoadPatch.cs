@@ -25,8 +25,7 @@ internal static class PlayerLoadPatch
         if (!StorageManager.IsPersistenceEnabled) return;
         if (__instance == Player.m_localPlayer && ZNet.instance != null && ZNet.m_world is not null)
         {
-            var worldUid = ZNet.instance.GetWorldUID();
-            StorageManager.LoadFromCustomData(__instance, worldUid);
+            StorageManager.LoadFromCustomData(__instance, ZNet.instance.GetWorldUID());
         }
     }
 
@@ -51,10 +50,9 @@ internal static class PlayerSavePatch
         if (StorageManager.IsPersistenceEnabled && __instance == Player.m_localPlayer &&
             ZNet.instance != null && ZNet.m_world is not null)
         {
-            var worldUid = ZNet.instance.GetWorldUID();
             // Custom data is written before the store swap so it lands in the character file this
             // save writes.
-            StorageManager.SaveToCustomData(__instance, worldUid);
+            StorageManager.SaveToCustomData(__instance, ZNet.instance.GetWorldUID());
         }
         __state = StorageManager.SuspendForNativeSave();
     }
@@ -74,10 +72,9 @@ internal static class PlayerSpawnPatch
         if (!StorageManager.IsPersistenceEnabled) return;
         if (__instance == Player.m_localPlayer && ZNet.instance != null && ZNet.m_world is not null)
         {
-            var worldUid = ZNet.instance.GetWorldUID();
             // Spawning can come after a mode change or without a prior load; EnsureLoaded covers
             // both.
-            StorageManager.EnsureLoaded(__instance, worldUid);
+            StorageManager.EnsureLoaded(__instance, ZNet.instance.GetWorldUID());
         }
     }
 }

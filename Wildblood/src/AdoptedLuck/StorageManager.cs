@@ -285,7 +285,7 @@ internal static class StorageManager
         if (!LocalWorld(player, worldUid) || player.m_nview == null || !player.m_nview.IsValid() ||
             !player.m_nview.IsOwner() || player.m_customData is null || Game.instance == null ||
             Game.instance.GetPlayerProfile()?.GetPlayerID() != player.GetPlayerID() ||
-            player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out var sessionCharacter) ||
+            player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out _) ||
             sessionWorld != worldUid || CurrentMode != LuckMode.Attributed || ownsMachineCounters ||
             !ledger.MatchesStore(worldUid, player.GetPlayerID()) ||
             ledger.OwnerEpoch != LuckDeathAdmission.CurrentOwnerEpoch ||
@@ -293,10 +293,10 @@ internal static class StorageManager
             retained.Grant.Request.World != worldUid || retained.Grant.Request.Player != player.GetPlayerID()) return false;
         if (!ledger.RetainedOperations().Any(o => o.Grant.Request.Id == retained.Grant.Request.Id &&
             o.GrantDigest == retained.GrantDigest && o.ResultDigest == retained.ResultDigest)) return false;
-        var legacy = player.m_customData.TryGetValue(GetStorageKey(worldUid), out var stored) ? stored : "";
+        var storedImage = player.m_customData.TryGetValue(GetStorageKey(worldUid), out var stored) ? stored : "";
         // Stored text must equal either the grant's base image or the result's final image, so
         // recovery applies to a known state only.
-        if (retained.Result is null || (legacy != retained.Grant.BaseImage && legacy != retained.Result.FinalImage)) return false;
+        if (retained.Result is null || (storedImage != retained.Grant.BaseImage && storedImage != retained.Result.FinalImage)) return false;
         if (loadedPlayer is not null)
         {
             if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.Attributed) return false;
@@ -318,15 +318,15 @@ internal static class StorageManager
         if (!LocalWorld(player, worldUid) || player.m_nview == null || !player.m_nview.IsValid() ||
             !player.m_nview.IsOwner() || player.m_customData is null || Game.instance == null ||
             Game.instance.GetPlayerProfile()?.GetPlayerID() != player.GetPlayerID() ||
-            player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out var sessionCharacter) ||
+            player.GetPlayerID() == 0 || !LuckDeathAdmission.Session(out var sessionWorld, out _) ||
             sessionWorld != worldUid || CurrentMode != LuckMode.Attributed || ownsMachineCounters ||
             !ledger.MatchesStore(worldUid, player.GetPlayerID()) ||
             ledger.OwnerEpoch != LuckDeathAdmission.CurrentOwnerEpoch ||
             plan.World != worldUid || plan.Player != player.GetPlayerID()) return false;
-        var legacy = player.m_customData.TryGetValue(GetStorageKey(worldUid), out var stored) ? stored : "";
+        var storedImage = player.m_customData.TryGetValue(GetStorageKey(worldUid), out var stored) ? stored : "";
         // The plan is checked against stored text, then against the loaded copy, then against the
         // final image, so all three must agree.
-        if (!ledger.ValidateCounterPlan(plan, legacy) || !CanPreserveFormat(legacy)) return false;
+        if (!ledger.ValidateCounterPlan(plan, storedImage) || !CanPreserveFormat(storedImage)) return false;
         if (loadedPlayer is not null)
         {
             if (loadedWorld != worldUid || loadedPlayerId != player.GetPlayerID() || loadedMode != LuckMode.Attributed) return false;
@@ -365,10 +365,10 @@ internal static class StorageManager
         if (zdo is not null)
         {
             // The published value is capped at 4096 bytes by the codec.
-            zdo.Set("wildblood.luck", LuckCodec.Publish(counters, 4096));
-            zdo.Set("wildblood.luck.world", loadedWorld);
-            zdo.Set("wildblood.luck.weighted.protocol", 1);
-            zdo.Set("wildblood.luck.decision.protocol", 1);
+            zdo.Set("wildblood.luck", LuckCodec.Publish(counters, LuckCodec.PublishBytes));
+            zdo.Set(LuckAttributionRuntime.WorldKey, loadedWorld);
+            zdo.Set(LuckAttributionRuntime.PityProtocolKey, 1);
+            zdo.Set(LuckDeathAdmission.ProtocolKey, 1);
         }
     }
 
