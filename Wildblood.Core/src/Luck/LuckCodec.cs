@@ -60,7 +60,7 @@ namespace ZalraRia.Wildblood.Luck
                 {
                     // Allows only chances in (0, 0.3] with non-negative counters, and one record
                     // per bucket, since anything else would be changed by parsing.
-                    if (!(row.Chance > 0 && row.Chance <= 0.3f)
+                    if (!(row.Chance > 0 && row.Chance <= Loot.LootMath.BadLuckThreshold)
                         || row.Counter < 0
                         || !buckets.Add((row.Prefab, NativeLuckCounters.Bucket(0, row.Chance))))
                     {

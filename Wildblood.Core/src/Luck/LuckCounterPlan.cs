@@ -72,7 +72,7 @@ namespace ZalraRia.Wildblood.Luck
             {
                 // Only rare chances (0 to 0.3) that collide with the reported bucket count.
                 // Returns true only when one of them equals the reported chance exactly.
-                if (chance > 0f && chance <= 0.3f && Bucket(0, chance) == Bucket(0, reportedChance))
+                if (chance > 0f && chance <= Loot.LootMath.BadLuckThreshold && Bucket(0, chance) == Bucket(0, reportedChance))
                 {
                     reported |= chance == reportedChance;
                     maximum = Math.Max(maximum, MaximumReset(chance));
@@ -89,7 +89,7 @@ namespace ZalraRia.Wildblood.Luck
             foreach ((string prefab, float chance, int counter) in table.Entries)
             {
                 // Any chance or counter outside range fails the whole table, not just one row.
-                if (!(chance > 0f && chance <= 0.3f && counter >= 0))
+                if (!(chance > 0f && chance <= Loot.LootMath.BadLuckThreshold && counter >= 0))
                 {
                     return false;
                 }
@@ -185,7 +185,7 @@ namespace ZalraRia.Wildblood.Luck
         public static bool Eligible(float chance, int minimum, int maximum)
         {
             // Only single-item drops at rare chances take part in pity.
-            return chance > 0f && chance <= .3f && minimum == 1 && maximum == 1;
+            return chance > 0f && chance <= Loot.LootMath.BadLuckThreshold && minimum == 1 && maximum == 1;
         }
         public static bool TryWeight(int nativeLevel, bool levelMultiplier, out int weight)
         {
@@ -267,7 +267,7 @@ namespace ZalraRia.Wildblood.Luck
                          level *= 2)
                     {
                         float chance = baseChance * level;
-                        if (chance > .3f)
+                        if (chance > Loot.LootMath.BadLuckThreshold)
                         {
                             break;
                         }
@@ -298,7 +298,7 @@ namespace ZalraRia.Wildblood.Luck
                          level *= 2)
                     {
                         float chance = candidate.Chance * level;
-                        if (!(chance > 0f && chance <= .3f))
+                        if (!(chance > 0f && chance <= Loot.LootMath.BadLuckThreshold))
                         {
                             break;
                         }
@@ -340,7 +340,7 @@ namespace ZalraRia.Wildblood.Luck
             {
                 for (int level = 1; level <= (weighted ? 256 : 1); level *= 2)
                 {
-                    if (old.Chance > 0f && old.Chance <= .3f && old.Chance == baseChance * level)
+                    if (old.Chance > 0f && old.Chance <= Loot.LootMath.BadLuckThreshold && old.Chance == baseChance * level)
                     {
                         // Rounds up so a scaled row never reaches its guarantee sooner. For
                         // example, remaining 10 at level 4 stores 3.

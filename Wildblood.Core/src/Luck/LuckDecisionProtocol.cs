@@ -117,7 +117,7 @@ namespace ZalraRia.Wildblood.Luck
                 LuckDecisionCodec.Text(row, 256);
                 if (!LuckDelta.TryParse(row, out LuckDelta parsed)
                     || parsed.Consumed < 0 || parsed.NewCounter < -1
-                    || !(parsed.Chance > 0 && parsed.Chance <= 0.3f))
+                    || !(parsed.Chance > 0 && parsed.Chance <= Loot.LootMath.BadLuckThreshold))
                     throw new InvalidDataException("Invalid luck decision row.");
             }
             OwnerEpoch = ownerEpoch; Revision = revision; BaseHash = baseHash;

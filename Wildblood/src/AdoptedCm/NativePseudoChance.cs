@@ -16,7 +16,7 @@ namespace ZalraRia.Wildblood.AdoptedCm {
                     row.m_levelMultiplier,
                     row.m_levelMultiplierNotAmount
                 ) && chance > 0f &&
-                chance <= 0.3f &&
+                chance <= Wildblood.Loot.LootMath.BadLuckThreshold &&
                 Runtime.WildbloodModules.Active(
                     Integration.WildbloodModule.Loot
                 ) &&

@@ -86,7 +86,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                 foreach (var row in drop.m_drops)
                 {
                     if (row == null || row.m_prefab == null ||
-                        !(row.m_chance > 0f && row.m_chance <= 0.3f)) continue;
+                        !(row.m_chance > 0f && row.m_chance <= Loot.LootMath.BadLuckThreshold)) continue;
                     heldChances.Add((row, row.m_chance));
                     row.m_chance = 1f;
                 }
@@ -133,7 +133,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                 bool bonusWin = raw <= (needsThreshold ? 0 : weight);
                 // At an effective chance of 0.3 or less the pity roll replaces the native roll.
                 // Above that the native roll still applies and the pity win is only a bonus.
-                bool dropped = effectiveChance <= 0.3f ? bonusWin :
+                bool dropped = effectiveChance <= Loot.LootMath.BadLuckThreshold ? bonusWin :
                     UnityEngine.Random.value <= effectiveChance || bonusWin;
                 // After a drop the counter is re-rolled over two more values than the roll range
                 // (0 to 41 at chance 0.05). After a miss it falls by the weight, floored at 0.
@@ -180,7 +180,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                     if (row == null || row.m_prefab == null || weightedRows.Contains(row)) continue;
                     string prefab = row.m_prefab.name;
                     float chance = CharacterDropPatch.EffectiveChance(drop, row);
-                    if (!(chance > 0f && chance <= 0.3f)) continue;
+                    if (!(chance > 0f && chance <= Loot.LootMath.BadLuckThreshold)) continue;
                     int bucket = NativeLuckCounters.Bucket(prefab.GetStableHashCode(), chance);
                     if (rows.TryGetValue(
                         bucket, out var aggregate))

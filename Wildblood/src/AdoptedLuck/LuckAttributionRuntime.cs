@@ -100,7 +100,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
                 var effective=CharacterDropPatch.EffectiveChance(drop,stored);
                 // Drops outside (0, 0.3] after effective-chance scaling are not tracked, matching
                 // the range ValidDeltaWithCatalog accepts.
-                if(!(effective>0f&&effective<=.3f))continue;
+                if(!(effective>0f&&effective<=Loot.LootMath.BadLuckThreshold))continue;
                 var bucket=NativeLuckCounters.Bucket(global::StringExtensionMethods.GetStableHashCode(stored.m_prefab.name),effective);
                 // If two different prefabs would land in the same bucket, their counters could not
                 // be told apart, so the credit is refused.
@@ -172,7 +172,7 @@ namespace ZalraRia.Wildblood.AdoptedLuck
         internal static bool ValidDeltaWithCatalog(CharacterDrop source,ZDO dead,LuckDelta delta,IReadOnlyList<PitySource> pityCatalog,int? capturedLevel=null){
             // Only rare chances in (0, 0.3] carry luck. NewCounter of -1 marks a reset; lower
             // values and negative consumption are refused.
-            if(!(delta.Chance>0f&&delta.Chance<=.3f)||delta.NewCounter<-1||delta.Consumed<0)return false;
+            if(!(delta.Chance>0f&&delta.Chance<=Loot.LootMath.BadLuckThreshold)||delta.NewCounter<-1||delta.Consumed<0)return false;
             const int minimum=1;const float exponent=2f;int eligible=0;var chances=new List<float>();
             if(delta.Weighted){
                 if(pityCatalog is null)return false;

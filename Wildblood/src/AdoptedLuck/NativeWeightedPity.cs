@@ -49,7 +49,7 @@ internal static class NativeWeightedPity
         for (var scale = 1; scale <= (row.m_levelMultiplier ? 256 : 1); scale *= 2)
         {
             var scaled = row.m_chance * scale;
-            if (scaled > 0.3f) break;
+            if (scaled > Loot.LootMath.BadLuckThreshold) break;
             var bucket = NativeLuckCounters.Bucket(row.m_prefab.name.GetStableHashCode(), scaled);
             foreach (var source in catalog)
             {
@@ -58,7 +58,7 @@ internal static class NativeWeightedPity
                     var sourceScaled = source.Chance * sourceScale;
                     // Stops on a zero, negative or NaN chance as well as one above 0.3, since the
                     // negated comparisons are false for NaN.
-                    if (!(sourceScaled > 0f) || !(sourceScaled <= 0.3f)) break;
+                    if (!(sourceScaled > 0f) || !(sourceScaled <= Loot.LootMath.BadLuckThreshold)) break;
                     // Sharing a bucket is only allowed with this very row at the same scaled
                     // chance; any other prefab, chance, scale or an ineligible source sharing the
                     // bucket rejects the row.
@@ -80,7 +80,7 @@ internal static class NativeWeightedPity
         for (var scale = 1; scale <= (scaled ? 256 : 1); scale *= 2)
         {
             var scaledChance = chance * scale;
-            if (scaledChance > 0.3f) break;
+            if (scaledChance > Loot.LootMath.BadLuckThreshold) break;
             if (native.ContainsKey(NativeLuckCounters.Bucket(prefab.GetStableHashCode(), scaledChance)) &&
                 !table.TryGet(prefab, scaledChance, out _))
                 return false;
