@@ -1,4 +1,4 @@
-using context = ZalraRia.Wildblood.Loot.DropMultipliers;
+using ZalraRia.Wildblood.Loot;
 
 namespace ZalraRia.Wildblood.Config;
 
@@ -23,14 +23,14 @@ public static class WildbloodCheats
     }
 
     /// <summary>
-    /// The drop multipliers the game sees; the context carries the same locked=identity
+    /// The drop multipliers the game sees; the multipliers carry the same locked=identity
     /// rule, so this is the cheat's single reader.
     /// </summary>
-    public static context Multipliers(bool locked, bool enabled, float creature, float boss, float trophy) =>
+    public static DropMultipliers Multipliers(bool locked, bool enabled, float creature, float boss, float trophy) =>
         Effective(WildbloodSettings.Cheats.DropMultipliers, locked, enabled)
-            ? new context(
+            ? new DropMultipliers(
                 WildbloodSettings.Cheats.CreatureDropMultiplier.Normalize(creature),
                 WildbloodSettings.Cheats.BossDropMultiplier.Normalize(boss),
                 WildbloodSettings.Cheats.TrophyDropMultiplier.Normalize(trophy))
-            : context.None;
+            : DropMultipliers.None;
 }

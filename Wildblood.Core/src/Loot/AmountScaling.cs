@@ -18,19 +18,19 @@ public static class AmountScaling
     {
         // Amounts of zero or less come back unchanged, and amounts of 100 or more are capped at
         // 100 without scaling or rolling.
-        if (amount <= 0 || amount >= 100)
-            return Math.Min(amount, 100);
+        if (amount <= 0 || amount >= LootMath.AmountCap)
+            return Math.Min(amount, LootMath.AmountCap);
 
-        var a = Math.Max(0L, level - 1L);
+        var extraLevels = Math.Max(0L, level - 1L);
         // Level 3, amount 3, percent 50: 3 * (100 + 2 * 50) = 600, so exactly 6. Percent is
         // clamped to 0..100 and long arithmetic avoids overflow.
-        var b = (long)amount * (100L + a * Math.Max(0, Math.Min(percent, 100)));
-        var c = (int)Math.Min(100L, b / 100L);
-        var d = b % 100L;
+        var hundredths = amount * (100L + extraLevels * Math.Max(0, Math.Min(percent, 100)));
+        var scaled = (int)Math.Min(LootMath.AmountCap, hundredths / 100L);
+        var remainder = hundredths % 100L;
         // The remainder out of 100 becomes the chance of one more item. An amount of 150
         // hundredths gives 1, then 2 half the time.
-        if (c < 100 && d > 0 && dice.Value() < d / 100f)
-            c++;
-        return c;
+        if (scaled < LootMath.AmountCap && remainder > 0 && dice.Value() < remainder / 100f)
+            scaled++;
+        return scaled;
     }
 }

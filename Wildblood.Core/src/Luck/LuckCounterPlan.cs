@@ -60,7 +60,7 @@ namespace ZalraRia.Wildblood.Luck
         {
             // The result is roughly twice the expected number of tries. For example, 0.1 gives
             // trunc(20) + 1 = 21. It is capped at int.MaxValue; callers keep chance above 0.
-            return Math.Min(2147483647d, Math.Truncate(1f / chance * 2f) + 1d);
+            return Math.Min(int.MaxValue, Math.Truncate(1f / chance * 2f) + 1d);
         }
 
         public static bool TryMaximumReset(float reportedChance, IEnumerable<float> sourceChances,
@@ -248,8 +248,8 @@ namespace ZalraRia.Wildblood.Luck
                                     float baseChance, out int? remaining)
         {
             remaining = null;
-            List<PitySource> source = sources.Where(source => source.Prefab == prefab).ToList();
-            if (!source.Any(source => source.Chance == baseChance && source.Eligible))
+            List<PitySource> matching = sources.Where(source => source.Prefab == prefab).ToList();
+            if (!matching.Any(source => source.Chance == baseChance && source.Eligible))
             {
                 return false;
             }
@@ -257,7 +257,7 @@ namespace ZalraRia.Wildblood.Luck
             foreach ((_, float storedChance, int counter) in legacy.Entries.Where(row => row.Prefab == prefab))
             {
                 int weight = 0;
-                foreach (PitySource candidate in source.Where(source =>
+                foreach (PitySource candidate in matching.Where(source =>
                              source.Chance == baseChance && source.Eligible))
                 {
                     // Level doubles from 1 to 256, matching the weights from TryWeight, and stops
@@ -291,7 +291,7 @@ namespace ZalraRia.Wildblood.Luck
 
                 // Any other source whose scaled chance shares the stored bucket would make the row
                 // ambiguous, so the merge is rejected.
-                foreach (PitySource candidate in source)
+                foreach (PitySource candidate in matching)
                 {
                     for (int level = 1;
                          level <= (candidate.LevelMultiplier ? 256 : 1);
@@ -328,13 +328,13 @@ namespace ZalraRia.Wildblood.Luck
                 return false;
             }
 
-            List<PitySource> source = sources.ToList();
+            List<PitySource> snapshot = sources.ToList();
             // The merge is checked first so nothing is written to an ambiguous table.
-            if (!TryMerge(table, source, prefab, baseChance, out _))
+            if (!TryMerge(table, snapshot, prefab, baseChance, out _))
             {
                 return false;
             }
-            bool weighted = source.Any(source => source.Prefab == prefab && source.Chance == baseChance &&
+            bool weighted = snapshot.Any(source => source.Prefab == prefab && source.Chance == baseChance &&
                                                  source.Eligible && source.LevelMultiplier);
             foreach (var old in table.Entries.Where(row => row.Prefab == prefab).ToList())
             {

@@ -368,10 +368,10 @@ public sealed class LuckDecisionLedger : IDisposable
 
     private long ReadFloor()
     {
-        var floor = path + ".floor";
+        var floorPath = path + ".floor";
         // A directory at the floor path is rejected instead of being treated as absent.
-        if (Directory.Exists(floor)) throw new InvalidDataException("Luck retirement floor is not a file.");
-        if (!File.Exists(floor))
+        if (Directory.Exists(floorPath)) throw new InvalidDataException("Luck retirement floor is not a file.");
+        if (!File.Exists(floorPath))
         {
             var directory = Path.GetDirectoryName(path)!;
             var stored = Path.GetFileName(path) + ".retired-*";
@@ -381,11 +381,11 @@ public sealed class LuckDecisionLedger : IDisposable
                 throw new InvalidDataException("Luck retirement floor is missing.");
             return 0;
         }
-        var info = new FileInfo(floor);
+        var info = new FileInfo(floorPath);
         // The floor file is 60 bytes: a 28-byte body of version, world, player and revision (4 + 8
         // + 8 + 8) followed by a 32-byte checksum.
         if (info.Length != 60) throw new InvalidDataException("Invalid luck retirement floor.");
-        var payload = File.ReadAllBytes(floor);
+        var payload = File.ReadAllBytes(floorPath);
         // Length is checked again after reading in case the file changed between the size check
         // and the read.
         if (payload.Length != 60)
@@ -452,17 +452,17 @@ public sealed class LuckDecisionLedger : IDisposable
             entries.Clear();
             // The last acknowledged operation is replayed into the new journal so it still answers
             // repeated requests after rotation.
-            var request = last.Grant; var result = last.Result;
-            var baseBytes = System.Text.Encoding.UTF8.GetBytes(request.BaseImage);
-            var grant = journal.Prepare(GrantId(request.Request.Id), GrantSource, RequestHash(request.Request),
-                0, baseBytes, baseBytes, LuckDecisionCodec.EncodeGrant(request, LuckDecisionMessageKind.Grant));
-            journal.Transition(grant, InventoryDecision.Decided);
-            var resultRecord = journal.Prepare(ResultId(request.Request.Id), ResultSource,
-                RequestHash(request.Request), 0, baseBytes, LuckDecisionCodec.EncodeResult(result), null);
+            var carried = last.Grant; var result = last.Result;
+            var baseBytes = System.Text.Encoding.UTF8.GetBytes(carried.BaseImage);
+            var grantRecord = journal.Prepare(GrantId(carried.Request.Id), GrantSource, RequestHash(carried.Request),
+                0, baseBytes, baseBytes, LuckDecisionCodec.EncodeGrant(carried, LuckDecisionMessageKind.Grant));
+            journal.Transition(grantRecord, InventoryDecision.Decided);
+            var resultRecord = journal.Prepare(ResultId(carried.Request.Id), ResultSource,
+                RequestHash(carried.Request), 0, baseBytes, LuckDecisionCodec.EncodeResult(result), null);
             journal.Transition(resultRecord, InventoryDecision.Decided);
             journal.Transition(resultRecord, InventoryDecision.Committed);
-            journal.Transition(grant, InventoryDecision.Committed);
-            entries.Add(request.Request.Id, new Entry(request, grant)
+            journal.Transition(grantRecord, InventoryDecision.Committed);
+            entries.Add(carried.Request.Id, new Entry(carried, grantRecord)
             { Result = result, ResultRecord = resultRecord });
             // After rotation the floor must match the head and every replayed record must be
             // committed, or the ledger becomes unavailable.
@@ -479,7 +479,7 @@ public sealed class LuckDecisionLedger : IDisposable
         var prefix = Path.GetFileName(path) + ".retired-";
         // Only archives at or below the proven head, from the checkpoint or else the floor, may be
         // removed.
-        var proof = checkpoint?.HeadRevision ?? ReadFloor();
+        var provenHead = checkpoint?.HeadRevision ?? ReadFloor();
         var candidates = new List<(string File, long Revision, string Hash)>();
         foreach (var file in Directory.GetFiles(Path.GetDirectoryName(path)!, prefix + "*"))
         {
@@ -490,7 +490,7 @@ public sealed class LuckDecisionLedger : IDisposable
             if (separator < 1 || !long.TryParse(name[..separator], NumberStyles.None,
                     CultureInfo.InvariantCulture, out var revision) ||
                 !Guid.TryParseExact(name[(separator + 1)..], "N", out _)) continue;
-            if (revision > proof) continue;
+            if (revision > provenHead) continue;
             var inspection = path + ".inspect-" + Guid.NewGuid().ToString("N");
             try
             {
@@ -696,17 +696,17 @@ public sealed class LuckDecisionLedger : IDisposable
 
     private static void CopyEntry(InventoryDecisionJournal target, Entry entry)
     {
-        var request = entry.Grant; var result = entry.Result;
-        var baseBytes = System.Text.Encoding.UTF8.GetBytes(request.BaseImage);
-        var grant = target.Prepare(GrantId(request.Request.Id), GrantSource, RequestHash(request.Request),
-            0, baseBytes, baseBytes, LuckDecisionCodec.EncodeGrant(request, LuckDecisionMessageKind.Grant));
-        target.Transition(grant, InventoryDecision.Decided);
-        var record = target.Prepare(ResultId(request.Request.Id), ResultSource, RequestHash(request.Request),
+        var carried = entry.Grant; var result = entry.Result;
+        var baseBytes = System.Text.Encoding.UTF8.GetBytes(carried.BaseImage);
+        var grantRecord = target.Prepare(GrantId(carried.Request.Id), GrantSource, RequestHash(carried.Request),
+            0, baseBytes, baseBytes, LuckDecisionCodec.EncodeGrant(carried, LuckDecisionMessageKind.Grant));
+        target.Transition(grantRecord, InventoryDecision.Decided);
+        var resultRecord = target.Prepare(ResultId(carried.Request.Id), ResultSource, RequestHash(carried.Request),
             0, baseBytes, LuckDecisionCodec.EncodeResult(result), null);
-        target.Transition(record, InventoryDecision.Decided);
-        target.Transition(record, InventoryDecision.Committed);
+        target.Transition(resultRecord, InventoryDecision.Decided);
+        target.Transition(resultRecord, InventoryDecision.Committed);
         if (entry.GrantRecord.State == InventoryDecision.Committed)
-            target.Transition(grant, InventoryDecision.Committed);
+            target.Transition(grantRecord, InventoryDecision.Committed);
     }
 
     public bool HasRecoveryReceipts => checkpoint is not null ||

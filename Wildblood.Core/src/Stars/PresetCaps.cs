@@ -8,13 +8,13 @@ namespace ZalraRia.Wildblood.Stars;
 public static class PresetCaps
 {
     /// <summary>
-    /// b == -1 marks "no bosses"; otherwise progress counts the tiers past b. For example, Medium
-    /// at t=3, b=1 gives min(5, 2 + 2) = 4.
+    /// rank == -1 marks "no bosses"; otherwise progress counts the tiers past rank. For example, Medium
+    /// at tier=3, rank=1 gives min(5, 2 + 2) = 4.
     /// </summary>
-    public static int Cap(Difficulty preset, int t, int b)
+    public static int Cap(Difficulty preset, int tier, int rank)
     {
-        bool noBosses = b == -1;
-        int progress = noBosses ? 0 : Math.Max(0, t - b);
+        bool noBosses = rank == -1;
+        int progress = noBosses ? 0 : Math.Max(0, tier - rank);
 
         switch (preset)
         {
@@ -23,27 +23,27 @@ public static class PresetCaps
 
             case Difficulty.Medium:
                 return noBosses
-                    ? (t >= 4 ? 3 : 2)
+                    ? (tier >= 4 ? 3 : 2)
                     : Math.Min(5, 2 + progress);
 
             case Difficulty.Hard:
                 return noBosses
-                    ? (t >= 4 ? 4 : 3)
+                    ? (tier >= 4 ? 4 : 3)
                     : Math.Min(5, 3 + progress);
 
             case Difficulty.VeryHard:
                 return noBosses
-                    ? (t >= 4 ? 5 : 4)
+                    ? (tier >= 4 ? 5 : 4)
                     : Math.Min(5, 4 + progress);
 
             default:
-                // Extreme: the table cap once tier b is reached, otherwise one below it but not
-                // under 5. t indexes ExtremeCaps directly, so it must lie within that table.
-                return Reached(t, b) ? PresetTables.ExtremeCaps[t] : Math.Max(5, PresetTables.ExtremeCaps[t] - 1);
+                // Extreme: the table cap once the rank is reached, otherwise one below it but not
+                // under 5. tier indexes ExtremeCaps directly, so it must lie within that table.
+                return Reached(tier, rank) ? PresetTables.ExtremeCaps[tier] : Math.Max(5, PresetTables.ExtremeCaps[tier] - 1);
         }
     }
 
-    public static float Lean(Difficulty preset, int t, int b)
+    public static float Lean(Difficulty preset, int tier, int rank)
     {
         switch (preset)
         {
@@ -57,20 +57,20 @@ public static class PresetCaps
                 return 1.25f;
 
             case Difficulty.VeryHard:
-                // For example, t=2 gives 1.1 * 1.3 = 1.43.
-                return 1.1f * (1f + 0.15f * t);
+                // For example, tier=2 gives 1.1 * 1.3 = 1.43.
+                return 1.1f * (1f + 0.15f * tier);
 
             default:
-                // The table rise applies only to tiers 1 to 3 once b is reached. b affects only
+                // The table rise applies only to tiers 1 to 3 once rank is reached. rank affects only
                 // this case.
-                return Reached(t, b) && t >= 1 && t <= 3
-                    ? PresetTables.ExtremeRise[t]
-                    : 1.3f * (1f + 0.05f * t);
+                return Reached(tier, rank) && tier >= 1 && tier <= 3
+                    ? PresetTables.ExtremeRise[tier]
+                    : 1.3f * (1f + 0.05f * tier);
         }
     }
 
-    private static bool Reached(int t, int b)
+    private static bool Reached(int tier, int rank)
     {
-        return b != -1 && b <= t;
+        return rank != -1 && rank <= tier;
     }
 }
