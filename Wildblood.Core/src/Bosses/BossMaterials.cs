@@ -14,9 +14,9 @@ public sealed class BossMaterial
         if (stars < 0 || players < 0 || float.IsNaN(factor) || float.IsInfinity(factor) || factor < 0) throw new ArgumentOutOfRangeException();
         // Draws are (stars + 1) times the player count, with at least one player. For example, 2
         // stars and 3 players give 9 draws. Overflow throws.
-        int acts = checked((stars + 1) * Math.Max(1, players));
+        int draws = checked((stars + 1) * Math.Max(1, players));
         long total = 0;
-        for (int i = 0; i < acts; i++)
+        for (int i = 0; i < draws; i++)
         {
             // The upper bound passed to draw is exclusive. A draw outside Minimum..Maximum throws
             // rather than being clamped.

@@ -227,20 +227,20 @@ namespace ZalraRia.Wildblood.Conversion
                     if (Eq(text, "false") || Eq(text, "Off")) return false;
                     return Fallback("unreadable \"" + text + "\"");
 
-                case WildbloodSetting<float> real:
+                case WildbloodSetting<float> _:
                     // NaN and infinities parse successfully but are refused here, so they can
                     // never reach a setting.
                     return float.TryParse(text, NumberStyles.Float,
                             CultureInfo.InvariantCulture, out float number)
                         && !float.IsNaN(number) && !float.IsInfinity(number)
-                        ? Normal((float)number) : Fallback("unreadable \"" + text + "\"");
+                        ? Normal(number) : Fallback("unreadable \"" + text + "\"");
 
-                case WildbloodSetting<int> whole:
+                case WildbloodSetting<int> _:
                     return int.TryParse(text, NumberStyles.Integer,
                             CultureInfo.InvariantCulture, out int count)
                         ? Normal(count) : Fallback("unreadable \"" + text + "\"");
 
-                case WildbloodSetting<string> name:
+                case WildbloodSetting<string> _:
                     return Normal(text);
             }
 

@@ -92,7 +92,7 @@ public sealed class CreatureRuleRegistry
         // An unreadable rule is refused. Once 256 prefabs are held, a new prefab is refused, but
         // replacing a prefab already held is still allowed at the cap.
         if (!CreatureRulesContract.TryRead(prefab, json, out var rule) ||
-            (!local.ContainsKey(prefab) && local.Count >= 256))
+            (!local.ContainsKey(prefab) && local.Count >= CreatureRulesContract.MaximumEntries))
             return false;
         // Serialize the candidate FIRST: the byte budget is the serialized one (the
         // multi-rule total included), enforced where the value is cheap.
@@ -100,7 +100,7 @@ public sealed class CreatureRuleRegistry
             local.Values.Where(r => r.Prefab != prefab).Append(rule));
         // The 65536-byte limit applies to the UTF-8 size of the whole combined snapshot, not to
         // each rule. When it is exceeded, neither local nor Snapshot changes.
-        if (System.Text.Encoding.UTF8.GetByteCount(snapshot) > 65536)
+        if (System.Text.Encoding.UTF8.GetByteCount(snapshot) > CreatureRulesContract.MaximumBytes)
             return false;
         // Both are written only after every check passes, so local and Snapshot always describe
         // the same set of rules.

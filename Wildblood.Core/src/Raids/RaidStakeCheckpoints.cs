@@ -91,7 +91,7 @@ public sealed class RaidStakeCheckpoints
         // Stage bytes 1..3 are walked in order. Once a stage is absent, any later stage that
         // exists means a gap and throws.
         for (RaidStakeStage stage = RaidStakeStage.Debited;
-            (byte)stage <= 3; stage = (RaidStakeStage)((byte)stage + 1)) {
+            stage <= RaidStakeStage.Terminal; stage = (RaidStakeStage)((byte)stage + 1)) {
             InventoryDecisionRecord? proof = journal.Find(Id(root, stage));
             if (proof is null) { missing = true; continue; }
             if (missing) throw new InvalidDataException("Raid checkpoint skips a stage.");
@@ -256,7 +256,7 @@ public sealed class RaidStakePlan
     /// Version 2 is used only when a tier value of 7 appears. Decode requires this exact version,
     /// so each plan has one encoding.
     /// </summary>
-    public ushort FormatVersion => Tier > 6 || PresenceStrongestTier > 6 ? (ushort)2 : (ushort)1;
+    public ushort FormatVersion => Tier > RaidTiers.BeforeDeepNorth || PresenceStrongestTier > RaidTiers.BeforeDeepNorth ? (ushort)2 : (ushort)1;
 
     public RaidStakePlan(
         long worldUid, string chestToken, string eventRoot, string requestId,
@@ -273,7 +273,7 @@ public sealed class RaidStakePlan
         // Stake fits in 30 bits. Heat must be finite and in (0, 32768*327.68].
         StakeWire.Require(stake >= 1 && stake <= MaxStake && StakeWire.Finite(heat) && heat > 0 && heat <= 32768f * 327.68f,
             "Stake/heat outside codec bounds.");
-        StakeWire.Require(band <= 4 && tier <= 7 && coinBudget >= 0 && StakeWire.Finite(drops)
+        StakeWire.Require(band <= 4 && tier <= RaidTiers.Top && coinBudget >= 0 && StakeWire.Finite(drops)
             && drops >= 0.1f && drops <= 5f, "Raid table fields outside codec bounds.");
         // The deadline is always start plus 900000 ms and the countdown start plus 20000 ms. The
         // start upper bound leaves room for those additions without long overflow.
@@ -281,7 +281,7 @@ public sealed class RaidStakePlan
             && deadlineMs == startedAtMs + 900000L
             && countdownUntilMs == startedAtMs + 20000L && seenAtMs == startedAtMs
             && cooldownUntilMs >= startedAtMs, "Invalid initial raid clocks.");
-        StakeWire.Require(presencePlayers <= 1024 && presenceStrongestTier <= 7
+        StakeWire.Require(presencePlayers <= 1024 && presenceStrongestTier <= RaidTiers.Top
             && (presencePlayers != 0 || !localNear) && initialRunnerPeer != 0 && initialServerSession != 0,
             "Invalid initial presence.");
         WorldUid = worldUid; ChestToken = chestToken; EventRoot = eventRoot; RequestId = requestId;
@@ -457,7 +457,7 @@ public sealed class RaidStakeReceipt
         StakeWire.Require(worldUid != 0, "Missing receipt world.");
         StakeWire.Id(chestToken); StakeWire.Id(eventRoot); StakeWire.Id(requestId);
         StakeWire.Hex(planHash, 32, false);
-        StakeWire.Require((byte)stage is >= 1 and <= 3, "Unknown receipt stage.");
+        StakeWire.Require(stage is >= RaidStakeStage.Debited and <= RaidStakeStage.Terminal, "Unknown receipt stage.");
         // Only the terminal stage carries an end reason of 1..5 and an end time; earlier stages
         // must carry zeros.
         StakeWire.Require(stage == RaidStakeStage.Terminal

@@ -36,8 +36,8 @@ namespace ZalraRia.Wildblood.Transfers
             return journal.Snapshot().Any(r => r.Source == source && (
                 r.State == InventoryDecision.Prepared ||
                 r.State == InventoryDecision.Decided ||
-                (r.State == InventoryDecision.Committed && store is IInventoryCheckpointStore unresolved &&
-                 !unresolved.ReceiptConfirmed(source))));
+                (r.State == InventoryDecision.Committed && store is IInventoryCheckpointStore checkpoints &&
+                 !checkpoints.ReceiptConfirmed(source))));
         }
 
         public InventoryDecision Prepare(string id, string source, string fingerprint, byte[] before, byte[] after, byte[] metadata = null)
@@ -94,8 +94,8 @@ namespace ZalraRia.Wildblood.Transfers
         /// </summary>
         private InventoryDecision Result(InventoryDecisionRecord record) =>
             record.State == InventoryDecision.Decided ||
-            (record.State == InventoryDecision.Committed && store is IInventoryCheckpointStore unresolved &&
-             !unresolved.ReceiptConfirmed(record.Source)) ? InventoryDecision.RecoveryRequired : record.State;
+            (record.State == InventoryDecision.Committed && store is IInventoryCheckpointStore checkpoints &&
+             !checkpoints.ReceiptConfirmed(record.Source)) ? InventoryDecision.RecoveryRequired : record.State;
 
         public InventoryDecision Commit(string id)
         {

@@ -263,13 +263,13 @@ public sealed class TheftClientLedger : IDisposable
     {
         if (record.State == InventoryDecision.Prepared)
             journal.Transition(record, InventoryDecision.Decided);
-        var image = storeFactory(journal);
-        var participant = new DurableInventoryParticipant(journal, image, () => 0);
+        var store = storeFactory(journal);
+        var participant = new DurableInventoryParticipant(journal, store, () => 0);
         var outcome = participant.Commit(record.Id);
         // With a checkpoint store, a commit counts only once its receipt is confirmed; otherwise
         // RecoveryRequired is returned so it is retried.
         return outcome == InventoryDecision.Committed &&
-               (image is not IInventoryCheckpointStore confirmed || confirmed.ReceiptConfirmed(record.Source))
+               (store is not IInventoryCheckpointStore confirmed || confirmed.ReceiptConfirmed(record.Source))
             ? outcome : InventoryDecision.RecoveryRequired;
     }
 
