@@ -4,8 +4,8 @@ using System.Linq;
 
 namespace ZalraRia.Wildblood.Integration;
 
-/// One out-of-star Harmony seam, fully named in the Wildblood registry (startup
-/// plan A3.0, final contract): the exact type, its source-backed path, the owner of
+/// One out-of-star Harmony seam, fully named in the Wildblood registry: the
+/// exact type, its source-backed path, the owner of
 /// the gameplay that the belt-equipped hook would also drive, and why it is not
 /// active. Naming the type, never a subset of it, is what makes the seam's patch a
 /// NO-OP by construction: a type active in a star owns ONLY that star's dormant
@@ -38,8 +38,8 @@ public sealed class HookExclusion
     public override string ToString() => TypeName + " (" + Owner + ")";
 }
 
-/// The fail-closed Harmony patch-surface guard (startup plan A3.0/A3, the
-/// time-capsule answer to old seams over new code). Every plugin class carrying
+/// The fail-closed Harmony patch-surface guard (the time-capsule answer to old
+/// seams over new code). Every plugin class carrying
 /// Harmony patch metadata must be named in exactly one of two places - the native
 /// star discovery registry, or below - and only a REGISTERED patch may auto-apply.
 /// New seams therefore fail closed until a source-backed decision names them: a
@@ -93,11 +93,11 @@ public static class HookActivation
         "ZalraRia.Wildblood.Adopted.Patches.NativeLevelDamagePatch",
         "ZalraRia.Wildblood.Adopted.Patches.HitPatch",
         "ZalraRia.Wildblood.Adopted.Patches.LootPatch",
-        // Mutation F808: an authored boss's loot resolves on the dead (the
+        // Mutation: an authored boss's loot resolves on the dead (the
         // BossProgression run owns the record, and the resolve Prefix recovers
         // which); excluded bosses pass every Prefix unchanged.
         "ZalraRia.Wildblood.Adopted.Patches.DeathPatch",
-        // Mutation F618: a mod's Set (the preservation assist's deliberate dark
+        // Mutation: a mod's Set (the preservation assist's deliberate dark
         // write, or any other) must not open an authored boss's reward board over
         // a boss that never died; the legitimate grant writes Add and Remove.
         "ZalraRia.Wildblood.Adopted.Runtime.BossProgressSetGuard",
@@ -105,7 +105,7 @@ public static class HookActivation
         // the LEGACY roll AND the Wildblood filter - withheld, a visible bounded
         // record (an escape through DespawnAsync observed on the real core).
         "ZalraRia.Wildblood.Adopted.Runtime.BossProgressRemoveGuard",
-        // F808 follow-through (fresh-eyes verification): AddRandomReward's rolls
+        // The same record: AddRandomReward's rolls
         // and the boss's death ragdoll must not run on a board that never opened.
         "ZalraRia.Wildblood.Adopted.Runtime.BossRewardDropScope",
         "ZalraRia.Wildblood.Adopted.Runtime.BossRewardRagdollScope",
@@ -127,14 +127,14 @@ public static class HookActivation
         "ZalraRia.Wildblood.AdoptedCm.CreatureTargetingPatch",
         "ZalraRia.Wildblood.AdoptedCm.CreatureTargetingDestroyPatch",
         // The vendored core's OWN accounting (its storage-ownership identity
-        // deliberately avoids ISaveDataRegistration; r24): one store per path
+        // deliberately avoids ISaveDataRegistration): one store per path
         // with its own tracker and forget, both before the descriptor's
         // Load/Save. System-wide so a mod that loads or saves this store
         // cannot create a second one over the same path.
         "ZalraRia.Wildblood.AdoptedCm.NativePressureSavePatch",
         "ZalraRia.Wildblood.AdoptedCm.NativePressureShutdownPatch",
-        // The luck star's native definition (r15) - displayed luck, the RPC, and
-        // the Mapper T66: always on, equal inert in every star that never loaded it.
+        // The luck star's native definition - displayed luck, the RPC, and
+        // the mapper: always on, equal inert in every star that never loaded it.
         "ZalraRia.Wildblood.AdoptedLuck.CharacterDropPatch",
         "ZalraRia.Wildblood.AdoptedLuck.PlayerLoadPatch",
         "ZalraRia.Wildblood.AdoptedLuck.PlayerSavePatch",
@@ -143,9 +143,9 @@ public static class HookActivation
         "ZalraRia.Wildblood.AdoptedLuck.PlayerLuckRpcPatch",
     ];
 
-    /// The stat star's native hooks (r4): both arms are ALWAYS ON - the loot star
+    /// The stat star's native hooks: both arms are ALWAYS ON - the loot star
     /// has no Lore file and no first-encounter record to drop, and the stat star's
-    /// F19 level zero rides on BOTH (equal inert in every other game).
+    /// level zero rides on BOTH (equal inert in every other game).
     public static IReadOnlyList<string> NativeEffects { get; } =
     [
         "ZalraRia.Wildblood.Adopted.Patches.LoadedWeaponUnequipPatch",
@@ -205,7 +205,7 @@ public static class HookActivation
         "ZalraRia.Wildblood.Adopted.Patches.StarLookColorPatch",
         "ZalraRia.Wildblood.Adopted.Patches.ThievingDespawnPatch",
         "ZalraRia.Wildblood.Adopted.Patches.ThievingParryPatch",
-        // The vendored CreatureManager semantic core (r7): subscribed barrels the
+        // The vendored CreatureManager semantic core: subscribed barrels the
         // SERVER honors and the belt client applies through a star-gated client
         // adapter; the rest of the core is daemon-global or inert universally.
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerAttackStartSpeedPatch",
@@ -249,7 +249,7 @@ public static class HookActivation
         "ZalraRia.Wildblood.AdoptedCm.CreatureManagerVortexRpcDamageMarkerPatch",
     ];
 
-    /// The recap star's native hooks (r5) - two arms, equal inert in every game
+    /// The recap star's native hooks - two arms, equal inert in every game
     /// that never loaded the Recap star (zero standing code).
     public static IReadOnlyList<string> NativeRecap { get; } =
     [
@@ -257,7 +257,7 @@ public static class HookActivation
         "ZalraRia.Wildblood.Adopted.Patches.RecapDeathPatch",
     ];
 
-    /// The TargetHealth star's native hooks (Batch B): HUD numbers, cloak name/bar,
+    /// The TargetHealth star's native hooks: HUD numbers, cloak name/bar,
     /// hover, hatchling banner, plus the vendored CM class-info tooltip display
     /// core (ONE more seam - Wildblood-owned both arms; the server-side defeat
     /// count is root star code).
@@ -270,7 +270,7 @@ public static class HookActivation
         "ZalraRia.Wildblood.Adopted.Patches.EggTooltipPatch",
     ];
 
-    /// The withdrawal transfers guard (B5): profile load/death plus the
+    /// The withdrawal transfers guard: profile load/death plus the
     /// inventory/action barrels - four of ours and the one vendored assist seam.
     /// Constant-inert with the subsystem (no native: import entry).
     public static IReadOnlyList<string> NativeTheft { get; } =
@@ -282,15 +282,15 @@ public static class HookActivation
         "ZalraRia.Wildblood.Adopted.Transfers.TheftPlayerActionsGuard",
     ];
 
-    /// The names star's native hooks (Batch C) - the IngamePlayerSettings
-    /// compendium tabs, name authority [P1F3] + gathering [P4F1].
+    /// The names star's native hooks - the IngamePlayerSettings
+    /// compendium tabs, name authority + gathering.
     public static IReadOnlyList<string> NativeLore { get; } =
     [
         "ZalraRia.Wildblood.AdoptedCm.CompendiumListPatch",
         "ZalraRia.Wildblood.AdoptedCm.CompendiumShowPatch",
     ];
 
-    /// The raids star's native hooks (Batch E).
+    /// The raids star's native hooks.
     public static IReadOnlyList<string> NativeRaids { get; } =
     [
         "ZalraRia.Wildblood.Adopted.Raids.GearTierPatch",
@@ -313,10 +313,10 @@ public static class HookActivation
             .Concat(NativeRaids),
         StringComparer.Ordinal);
 
-    /// What the A2 discovery gate must consult before activating a type: always for
+    /// What the discovery gate must consult before activating a type: always for
     /// Wildblood's own namespace (every arm passes Prefixes/gates unchanged off its
-    /// star - the PENDING-EXIT and off-star-equivalence proof obligations named in
-    /// the plan), otherwise exactly the native star names; a named exclusion never
+    /// star - the PENDING-EXIT and off-star-equivalence proof obligations),
+    /// otherwise exactly the native star names; a named exclusion never
     /// activates, regardless of namespace.
     public static bool MayActivate(string ns, string typeName, bool hasHarmonyPatch)
     {
@@ -327,8 +327,8 @@ public static class HookActivation
         // supersession arm runs only where the Daemon Tick feature owns
         // dormancy-mode selection (Wildblood.Runtime.Compatibility.DaemonTick),
         // which the plugin reviews SEPARATELY and which no star discovery
-        // registry names (Native references may never point INTO Runtime -
-        // the A2 boundary) - so the class sits outside every star's
+        // registry names (Native references may never point INTO Runtime)
+        // - so the class sits outside every star's
         // star-equivalence set and every badge, like RuntimeRootPatch itself;
         // WithDaemonTick's policy list reactivates it EXPLICITLY once the
         // exact, diffed Runtime SHA is reviewed.

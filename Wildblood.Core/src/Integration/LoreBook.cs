@@ -46,8 +46,7 @@ public static class LoreBook
     }
 
     /// One free-text field (a discovered name) as literal text: every
-    /// '<'/'>' (rich-text) and '$' (the publisher's parameter/variable escape - the same
-    /// two the Delve/Wildblood round 16 closed) is replaced with a look-alike, so a
+    /// '<'/'>' (rich-text) and '$' (the publisher's parameter/variable escape) is replaced with a look-alike, so a
     /// name can neither recolor the row nor substitute a variable; other control
     /// characters than a line feed become one space; and the text ends at max characters
     /// with an ellipsis - the client enforces as well, because the table crosses a
