@@ -47,7 +47,7 @@ public class BossTests
         .GetMethod("StarBoost", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object[] { boss })!;
 
     [Fact]
-    public void J8_the_altar_rolls_an_aspect_the_summoned_boss_fights_with()
+    public void The_altar_rolls_an_aspect_the_summoned_boss_fights_with()
     {
         using var host = Host();
         string rules = Path.Combine(host.Root, "BepInEx", "config", "Cyribex", "wildblood", "rules.yml");
@@ -135,7 +135,7 @@ public class BossTests
     }
 
     [Fact]
-    public void J16_a_boss_kill_drops_its_material_reward_and_offers_a_legendary_inscription()
+    public void A_boss_kill_drops_its_material_reward_and_offers_a_legendary_inscription()
     {
         using var host = Host();
         var offers = new List<(string Source, string Creature)>();
@@ -155,7 +155,7 @@ public class BossTests
     }
 
     [Fact]
-    public void J18_a_defeat_is_counted_once_makes_the_next_roll_harder_and_its_key_is_guarded()
+    public void A_defeat_is_counted_once_makes_the_next_roll_harder_and_its_key_is_guarded()
     {
         using var host = Host();
         Assert.Equal(1f, StarBoost("Eikthyr"));
@@ -178,7 +178,7 @@ public class BossTests
     }
 
     [Fact]
-    public void J19_a_summon_is_paid_from_the_inventory_refused_while_unsettled_and_refunded_when_abandoned()
+    public void A_summon_is_paid_from_the_inventory_refused_while_unsettled_and_refunded_when_abandoned()
     {
         using var host = Host();
         Set(WildbloodSettings.Bosses.AbandonedBosses, true);
@@ -223,7 +223,7 @@ public class BossTests
     }
 
     [Fact]
-    public void J30_a_tame_near_a_boss_is_worn_down()
+    public void A_tame_near_a_boss_is_worn_down()
     {
         using var host = Host();
         Set(WildbloodSettings.Bosses.TamedPressure, true);
@@ -243,7 +243,7 @@ public class BossTests
     }
 
     [Fact]
-    public void J28_a_loaded_crossbow_stays_loaded_across_a_weapon_swap()
+    public void A_loaded_crossbow_stays_loaded_across_a_weapon_swap()
     {
         using var host = Host();
         host.Run("give CrossbowArbalest 1");

@@ -11,8 +11,8 @@ using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
 namespace Wildblood.Tests;
 
 /// <summary>
-/// Creature modifiers, karma and enforcers (J7), spawn blocking and retargeting (J13), paid raids
-/// (J21) and thieving (J22), through the host.
+/// Creature modifiers, karma and enforcers, spawn blocking and retargeting, paid raids
+/// and thieving, through the host.
 /// </summary>
 [Collection("Host")]
 public class CmTheftTests

@@ -13,7 +13,7 @@ using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
 
 namespace Wildblood.Tests;
 
-/// <summary>Mutations (J6): rolled and kept on the creature, and each family acting in play, through the host.</summary>
+/// <summary>Mutations: rolled and kept on the creature, and each family acting in play, through the host.</summary>
 [Collection("Host")]
 public class MutationTests
 {

@@ -11,7 +11,7 @@ namespace Wildblood.Tests;
 public class TameAndHordeTests
 {
     private static void Set<T>(HostFixture host, string section, string key, T value) =>
-        host.Session.Plugins.First(p => p.Info.Metadata.GUID == "com.cyribex.wildblood").Config.Bind(section, key, value).Value = value;
+        host.Session.Plugins.First(p => p.Info.Metadata.GUID == ZalraRia.Wildblood.Runtime.Plugin.Guid).Config.Bind(section, key, value).Value = value;
 
     private static List<Character> All(string prefab) =>
         Character.GetAllCharacters().Where(c => c && Utils.GetPrefabName(c.gameObject) == prefab).ToList();

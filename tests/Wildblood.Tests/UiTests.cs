@@ -9,12 +9,12 @@ using Xunit;
 
 namespace Wildblood.Tests;
 
-/// <summary>Names and HUD (J24), the boss damage board (J20) and the death recap (J25), through the host.</summary>
+/// <summary>Names and HUD, the boss damage board and the death recap, through the host.</summary>
 [Collection("Host")]
 public class UiTests
 {
     private static void Set<T>(HostFixture host, string section, string key, T value) =>
-        host.Session.Plugins.First(p => p.Info.Metadata.GUID == "com.cyribex.wildblood").Config.Bind(section, key, value).Value = value;
+        host.Session.Plugins.First(p => p.Info.Metadata.GUID == ZalraRia.Wildblood.Runtime.Plugin.Guid).Config.Bind(section, key, value).Value = value;
 
     /// <summary>A quiet world where the player may use the creature commands.</summary>
     private static HostFixture Quiet()

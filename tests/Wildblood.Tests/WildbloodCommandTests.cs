@@ -12,7 +12,7 @@ namespace Wildblood.Tests;
 public class WildbloodCommandTests
 {
     private static void Set<T>(HostFixture host, string section, string key, T value) =>
-        host.Session.Plugins.First(p => p.Info.Metadata.GUID == "com.cyribex.wildblood").Config.Bind(section, key, value).Value = value;
+        host.Session.Plugins.First(p => p.Info.Metadata.GUID == ZalraRia.Wildblood.Runtime.Plugin.Guid).Config.Bind(section, key, value).Value = value;
 
     [Fact]
     public void Reading_subcommands_answer_and_a_wrong_one_prints_help()

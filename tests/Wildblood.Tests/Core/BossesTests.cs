@@ -82,7 +82,7 @@ public class BossesTests
         Assert.Throws<ArgumentException>(() => progress.Complete(T1.ToUpperInvariant()));
         for (int i = 0; i < 20; i++) progress.Complete(Guid.NewGuid().ToString("N"));
         Assert.Equal(BossProgression.Maximum, progress.Count);
-        Assert.Equal("boss_defeated_cap", BossProgression.HintKey(10, true));
+        Assert.Equal("boss_defeated_cap", BossProgression.HintKey(BossProgression.Maximum, true));
         Assert.Equal("boss_defeated_once", BossProgression.HintKey(1, true));
         Assert.Equal("", BossProgression.HintKey(3, false));
     }

@@ -67,19 +67,19 @@ public class StarsTests
     [Fact]
     public void Player_scaling_writes_once_restores_baseline_and_yields_to_outside_writes()
     {
-        var base0 = new PlayerScalingValues(0f, 0f, 1);
+        var baseline = new PlayerScalingValues(0f, 0f, 1);
         var desired = PlayerScaling.Resolve(300f, float.NaN, 40);
         Assert.Equal((2f, 0f, 25), (desired.HealthPerPlayer, desired.DamagePerPlayer, desired.MaxPlayers));
 
         var coordinator = new PlayerScalingCoordinator();
-        var first = coordinator.Step(true, false, base0, desired);
+        var first = coordinator.Step(true, false, baseline, desired);
         Assert.True(first.Write);
         var restore = coordinator.Restore(desired);
         Assert.True(restore.Write);
-        Assert.True(PlayerScaling.Same(base0, restore.Values));
+        Assert.True(PlayerScaling.Same(baseline, restore.Values));
         Assert.False(coordinator.Restore(desired).Write);
 
-        coordinator.Step(true, false, base0, desired);
+        coordinator.Step(true, false, baseline, desired);
         var other = new PlayerScalingValues(0.1f, 0.1f, 3);
         var seen = coordinator.Step(true, false, other, desired);
         Assert.False(seen.Write);
@@ -87,7 +87,7 @@ public class StarsTests
         Assert.False(coordinator.Step(true, false, other, desired).Write);
 
         var named = new PlayerScalingCoordinator();
-        named.Step(true, false, base0, desired);
+        named.Step(true, false, baseline, desired);
         var aside = named.Step(true, true, desired, desired);
         Assert.True(aside.Write);
         Assert.Equal(PlayerScalingYieldReason.NamedMod, aside.StartedYield);
