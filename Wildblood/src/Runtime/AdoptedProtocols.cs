@@ -88,20 +88,20 @@ namespace ZalraRia.Wildblood.Runtime
                     // The damage base is one percent of max health, falling back to prefab health
                     // times level (at least 1); for example, 500 health at level 3 with no stored
                     // max gives 15.
-                    float maximum = zdo.GetFloat(ZDOVars.s_maxHealth, BaseHealth(zdo) * Math.Max(1, zdo.GetInt(ZDOVars.s_level, 1))) * .01f;
+                    float baseDamage = zdo.GetFloat(ZDOVars.s_maxHealth, BaseHealth(zdo) * Math.Max(1, zdo.GetInt(ZDOVars.s_level, 1))) * TamedPressure.DamageFraction;
                     Game? game = Game.instance;
                     Vector3 pos = zdo.GetPosition();
                     long owner = zdo.GetOwner();
                     // Bad numbers or a missing route only clear this round's damage and keep the
                     // lease, so the creature can be damaged again on a later tick.
-                    if (!Finite(maximum) || maximum <= 0 || owner == 0 || ZRoutedRpc.instance == null || game == null || !Finite(pos.x) || !Finite(pos.y) || !Finite(pos.z)) { clock.ClearDamage(id); continue; }
+                    if (!Finite(baseDamage) || baseDamage <= 0 || owner == 0 || ZRoutedRpc.instance == null || game == null || !Finite(pos.x) || !Finite(pos.y) || !Finite(pos.z)) { clock.ClearDamage(id); continue; }
                     int difficulty = game.GetPlayerDifficulty(pos);
                     if (!Current(stamp, expectedWorld, expectedEpoch)) { Reset(); return; }
                     // Getting the difficulty can run game code, so the owner, identity,
                     // eligibility and lease are checked again before damage is sent; a changed
                     // owner would route the RPC to the wrong peer.
                     if (game != Game.instance || !zdo.IsValid() || zdo.m_uid != id || zdo.GetOwner() != owner || !Eligible(zdo) || !Lease(zdo, now)) { clock.ClearDamage(id); continue; }
-                    if (!clock.TryDamage(id, now, owner, maximum, game.m_difficultyScaleMaxPlayers, difficulty, game.m_healthScalePerPlayer, Game.m_playerDamageRate, out float amount)) continue;
+                    if (!clock.TryDamage(id, now, owner, baseDamage, game.m_difficultyScaleMaxPlayers, difficulty, game.m_healthScalePerPlayer, Game.m_playerDamageRate, out float amount)) continue;
                     var hit = new HitData { m_hitType = HitData.HitType.Undefined, m_point = pos }; hit.m_damage.m_damage = amount;
                     ZRoutedRpc.instance.InvokeRoutedRPC(owner, id, "RPC_Damage", hit);
                 }
@@ -189,7 +189,7 @@ namespace ZalraRia.Wildblood.Runtime
                     if (!Current(stamp, expectedWorld, expectedEpoch)) return;
                     // At most the four nearest eligible creatures are leased per boss on each
                     // scan.
-                    if (++refreshed >= 4) break;
+                    if (++refreshed >= TamedPressure.MaxTargets) break;
                 }
             }
         }
@@ -201,7 +201,7 @@ namespace ZalraRia.Wildblood.Runtime
             ZNetView? view = ZNetScene.instance.FindInstance(zdo);
             // When a live instance exists, its state wins: a dead, invalid or mismatched view
             // counts as not alive, even if the stored health is still positive.
-            if (view != null && (Character?)view.GetComponent<Character>() is { } live && (!view.IsValid() || view.GetZDO() != zdo || live.IsDead())) return false;
+            if (view != null && view.GetComponent<Character>() is { } live && (!view.IsValid() || view.GetZDO() != zdo || live.IsDead())) return false;
             return zdo.GetFloat(ZDOVars.s_health, zdo.GetFloat(ZDOVars.s_maxHealth, BaseHealth(zdo))) > 0;
         }
         private static bool Eligible(ZDO zdo)
@@ -220,7 +220,7 @@ namespace ZalraRia.Wildblood.Runtime
             if (!Active || hit == null || !hit.HaveAttacker() || !struck.Owned || struck.Victim.IsDead()) return;
             ZDO? victim = struck.Victim.m_nview.GetZDO(); double now = Now;
             bool victimLeased = victim != null && Eligible(victim) && Lease(victim, now);
-            ZDO? attacker = (UnityEngine.Object)struck.Attacker != null && (UnityEngine.Object)struck.Attacker.m_nview != null && struck.Attacker.m_nview.IsValid() ? struck.Attacker.m_nview.GetZDO() : null;
+            ZDO? attacker = struck.Attacker != null && struck.Attacker.m_nview != null && struck.Attacker.m_nview.IsValid() ? struck.Attacker.m_nview.GetZDO() : null;
             // An attacker without a live view is looked up by its id, and the check on the next
             // line makes sure the found object really is the attacker in the hit.
             if (attacker == null && !hit.m_attacker.IsNone()) attacker = ZDOMan.instance.GetZDO(hit.m_attacker);

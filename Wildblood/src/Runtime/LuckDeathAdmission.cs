@@ -36,7 +36,7 @@ internal static class LuckDeathAdmission
         ChainHeadImage = recoveryHeadImage, Terminal = terminalCount, ChainApplied = chainApplyCount,
         Held = owners.TryGetValue((recoveryWorld, recoveryPlayer), out var o) && o.Held,
         Admitted = owners.TryGetValue((recoveryWorld, recoveryPlayer), out var a) && a.AdmissionReady,
-        Pending = (Player.m_localPlayer as Character)?.m_nview?.GetZDO()?.GetString(PendingKey, "") ?? "",
+        Pending = Player.m_localPlayer?.m_nview?.GetZDO()?.GetString(PendingKey, "") ?? "",
         Matches = Session(out long world, out long generation) && world == recoveryWorld && generation == recoveryGeneration &&
             Player.m_localPlayer is { } player && player.GetPlayerID() == recoveryPlayer && player.m_nview is { } view &&
             view.IsValid() && view.IsOwner() && Game.instance is { } game && game.GetPlayerProfile()?.GetPlayerID() == recoveryPlayer && recoveryEpoch == Epoch(generation)
@@ -183,25 +183,25 @@ internal static class LuckDeathAdmission
             return false;
         if (!Active)
             return true;
-        var drop2 = source.GetComponent<global::CharacterDrop>();
-        if (drop2 == null || LuckAttributionRuntime.Resolve(source.m_lastHit?.GetAttacker()) == null)
+        var sourceDrop = source.GetComponent<global::CharacterDrop>();
+        if (sourceDrop == null || LuckAttributionRuntime.Resolve(source.m_lastHit?.GetAttacker()) == null)
             return true;
         // At Capacity (128) in-flight requests, new deaths are deferred rather than admitted
         // without a decision.
-        if (!Session(out var liveWorld, out var liveSession) || requests.Count >= Capacity)
+        if (!Session(out var liveWorld, out var liveGeneration) || requests.Count >= Capacity)
             return false;
         try
         {
             // A kill that cannot be credited (unreadable counters refuse writes) is not decided here.
-            if (!LuckAttributionRuntime.TryCredit(drop2!, out var credit) || credit == null)
+            if (!LuckAttributionRuntime.TryCredit(sourceDrop!, out var credit) || credit == null)
                 return true;
             if (credit.View.GetZDO().GetInt(ProtocolKey, 0) != 1 || credit.Player.GetPlayerID() == 0)
                 return false;
             var catalog = NativeWeightedPity.Catalog();
             if (catalog == null)
                 return false;
-            if (!drop2!.m_drops.Any(row => row != null && row.m_prefab != null &&
-                NativeWeightedPity.SafeSource(drop2, row, catalog)))
+            if (!sourceDrop!.m_drops.Any(row => row != null && row.m_prefab != null &&
+                NativeWeightedPity.SafeSource(sourceDrop, row, catalog)))
                 return true;
             int level = Math.Max(1, view.GetZDO().GetInt(ZDOVars.s_level, 1));
             // Levels above 9 are not handled by the decision protocol and die natively.
@@ -215,9 +215,9 @@ internal static class LuckDeathAdmission
                 return false;
 
             var request = new LuckDecisionRequest(
-                LuckDecisionRequest.CreateId(previousEpoch, previousRevision), liveWorld, Epoch(liveSession),
+                LuckDecisionRequest.CreateId(previousEpoch, previousRevision), liveWorld, Epoch(liveGeneration),
                 Id(sourceId), view.GetZDO().GetOwner(), Id(credit.Attacker), credit.Player.GetPlayerID(), Id(credit.View.GetZDO().m_uid),
-                credit.View.GetZDO().GetOwner(), level, Fingerprint(drop2!, level, catalog),
+                credit.View.GetZDO().GetOwner(), level, Fingerprint(sourceDrop!, level, catalog),
                 previousEpoch, previousRevision);
             var flight = new Flight(source, credit, request);
             // The fence must be empty and must be claimed before the flight is registered. If two
@@ -334,7 +334,7 @@ internal static class LuckDeathAdmission
         Game.instance != null && Game.instance.GetPlayerProfile() != null &&
         Game.instance.GetPlayerProfile().GetPlayerID() == owner.Player &&
         player.m_nview is { } view && view.IsValid() && view.IsOwner() && view.GetZDO() != null &&
-        Session(out long world, out long session) && world == owner.World && session == generation &&
+        Session(out long world, out long liveGeneration) && world == owner.World && liveGeneration == generation &&
         owner.Epoch == Epoch(generation) && owner.Ledger.MatchesStore(owner.World, owner.Player);
 
     private static void Recover(Player player, Owner owner, long generation)
@@ -948,7 +948,7 @@ internal static class LuckDeathAdmission
     private static string Fingerprint(global::CharacterDrop drop, int level, IReadOnlyList<PitySource> catalog)
     {
         var rows = drop.m_drops.Where(row => row != null && row.m_prefab != null).Select(row =>
-            string.Join("|", ((UnityEngine.Object)row.m_prefab).name, row.m_chance.ToString("R", CultureInfo.InvariantCulture), row.m_amountMin, row.m_amountMax,
+            string.Join("|", row.m_prefab.name, row.m_chance.ToString("R", CultureInfo.InvariantCulture), row.m_amountMin, row.m_amountMax,
                 row.m_levelMultiplier, row.m_onePerPlayer, row.m_dontScale, row.m_levelMultiplierNotAmount));
         var source = catalog.Select(row => string.Join("|", row.Prefab, row.Chance.ToString("R", CultureInfo.InvariantCulture), row.Minimum, row.Maximum, row.LevelMultiplier))
             .OrderBy(row => row, StringComparer.Ordinal);

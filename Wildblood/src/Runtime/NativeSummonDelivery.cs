@@ -98,7 +98,7 @@ namespace ZalraRia.Wildblood.Runtime
             string prefab = Utils.GetPrefabName(item.m_dropPrefab);
             int requested = item.m_stack;
             if (!WildbloodInventory.Current(player, live) || !live.CanAddItem(item, requested)
-                || !WildbloodInventory.TryProtected(player, live, out HashSet<Vector2i> protected_)
+                || !WildbloodInventory.TryProtected(player, live, out HashSet<Vector2i> protectedCells)
                 || !PackPanelGrid.TryMainRows(player, out int mainRows) || mainRows <= 0
                 || live.GetWidth() != inventory.GetWidth() || live.GetHeight() != inventory.GetHeight()) return false;
             // AddComplete adds to the comparison copy, then moves any newly added stack that
@@ -110,14 +110,14 @@ namespace ZalraRia.Wildblood.Runtime
             Vector2i[] originalCells = original.Select(entry => entry.m_gridPos).ToArray();
             // Sums stack counts of items with the same prefab name, for example 3 + 5 before and 3
             // + 5 + 2 after adding a stack of 2 gives a rise of 2.
-            long Bytes() => inventory.GetAllItems().Where(i => i.m_dropPrefab && Utils.GetPrefabName(i.m_dropPrefab) == prefab).Sum(i => (long)i.m_stack);
-            long before = Bytes();
-            if (!inventory.AddItem(item) || Bytes() - before != requested) return false;
+            long PrefabCount() => inventory.GetAllItems().Where(i => i.m_dropPrefab && Utils.GetPrefabName(i.m_dropPrefab) == prefab).Sum(i => (long)i.m_stack);
+            long before = PrefabCount();
+            if (!inventory.AddItem(item) || PrefabCount() - before != requested) return false;
             foreach (ItemDrop.ItemData added in inventory.GetAllItems().Where(i => !original.Contains(i)))
             {
                 bool Available(Vector2i cell) => cell.x >= 0 && cell.x < inventory.GetWidth()
                     && cell.y >= 0 && cell.y < inventory.GetHeight()
-                    && cell.y < mainRows && !protected_.Contains(cell);
+                    && cell.y < mainRows && !protectedCells.Contains(cell);
                 if (Available(added.m_gridPos)) continue;
                 Vector2i? replacement = null;
                 // Scans row by row from the top, so the replacement is the first free allowed cell
@@ -139,10 +139,10 @@ namespace ZalraRia.Wildblood.Runtime
             return original.Select((entry, index) => entry.m_gridPos == originalCells[index]).All(unchanged => unchanged)
                 && WildbloodInventory.Current(player, live)
                 && live.CanAddItem(item, requested)
-                && WildbloodInventory.TryProtected(player, live, out HashSet<Vector2i> after)
-                && protected_.SetEquals(after)
-                && PackPanelGrid.TryMainRows(player, out int after_row)
-                && after_row == mainRows;
+                && WildbloodInventory.TryProtected(player, live, out HashSet<Vector2i> protectedAfter)
+                && protectedCells.SetEquals(protectedAfter)
+                && PackPanelGrid.TryMainRows(player, out int mainRowsAfter)
+                && mainRowsAfter == mainRows;
         }
         /// <summary>
         /// Lowercase hex of SHA-256, 64 characters; it is used for file names and fingerprints.
@@ -293,8 +293,8 @@ namespace ZalraRia.Wildblood.Runtime
         }
         private static IEnumerable<long> Recipients(long actor)
         {
-            ZDO session = Character(ZDOMan.GetSessionID());
-            if (session?.GetLong(ZDOVars.s_playerID, 0L) == actor) yield return ZDOMan.GetSessionID();
+            ZDO localCharacter = Character(ZDOMan.GetSessionID());
+            if (localCharacter?.GetLong(ZDOVars.s_playerID, 0L) == actor) yield return ZDOMan.GetSessionID();
             foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
             {
                 ZDO zdo = Character(peer.m_uid);
@@ -342,7 +342,7 @@ namespace ZalraRia.Wildblood.Runtime
                         World = world, Actor = actor, Token = token, Drop = id, Prefab = prefab,
                         Amount = item.m_stack, WorldLevel = item.m_worldLevel, Position = drop.GetPosition()
                     }.Encode());
-                    byte[] bytes2 = claim.Encode();
+                    byte[] encoded = claim.Encode();
                     // From here on a failure may leave a half-written claim file, so the catch
                     // sets serverFault and the server stops handling claims until the network or
                     // world changes.
@@ -352,7 +352,7 @@ namespace ZalraRia.Wildblood.Runtime
                         // Any existing history for this token means a claim file exists that was
                         // not loaded, so admission stops rather than overwrite it.
                         if (journal.Snapshot().Count != 0) throw new InvalidDataException("Refund claim admission raced retained history.");
-                        InventoryDecisionRecord record = journal.Prepare(token, claim.Source, Hash(bytes2), 0d, Array.Empty<byte>(), bytes2, bytes2);
+                        InventoryDecisionRecord record = journal.Prepare(token, claim.Source, Hash(encoded), 0d, Array.Empty<byte>(), encoded, encoded);
                         journal.Transition(record, InventoryDecision.Decided);
                         claim.State = record.State;
                     }

@@ -21,7 +21,7 @@ using ZalraRia.Wildblood.Stars;
 using ZalraRia.Cyribex.Contracts;
 using static ZalraRia.Wildblood.Integration.HookActivation;
 using CompatibilityLevel = Jotunn.Utils.CompatibilityLevel;
-using MWL = ZalraRia.Cyribex.Crucible.CyribexLog;
+using CyribexLog = ZalraRia.Cyribex.Crucible.CyribexLog;
 using VersionStrictness = Jotunn.Utils.VersionStrictness;
 
 namespace ZalraRia.Wildblood.Runtime
@@ -43,7 +43,7 @@ namespace ZalraRia.Wildblood.Runtime
         public const string Family = "Fang";
 
         private Cyribex.Crucible.ProductRegistration? registration;
-        private MWL? log;
+        private CyribexLog? log;
         private Harmony? harmony;
         private Harmony? theftHarmony;
         private Harmony? luckHarmony;
@@ -72,7 +72,7 @@ namespace ZalraRia.Wildblood.Runtime
         /// </summary>
         private void Awake()
         {
-            log = MWL.For(base.Logger, Name);
+            log = CyribexLog.For(base.Logger, Name);
             NativeLogger = base.Logger;
             instance = this;
             try

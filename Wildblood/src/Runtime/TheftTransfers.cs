@@ -153,15 +153,15 @@ namespace ZalraRia.Wildblood.Runtime
                 ZPackage package = new ZPackage(); same.Save(package); byte[] itemBytes = package.GetArray();
                 // The saved item must be non-empty and at most 1 << 20 bytes, that is 1,048,576
                 // bytes.
-                if (itemBytes.Length == 0 || itemBytes.Length > 1 << 20) return 0;
+                if (itemBytes.Length == 0 || itemBytes.Length > TheftWire.MaxItem) return 0;
                 // Counters grow from the highest journaled counter, so an empty journal starts at
                 // 1; checked arithmetic throws on overflow, which faults the ledger instead of
                 // reusing a counter.
                 int counter = checked(ledger.All.Select(i => i.Request.Counter).DefaultIfEmpty(0).Max() + 1);
                 double clock = Clock == null ? double.NaN : Clock();
                 if (double.IsNaN(clock) || double.IsInfinity(clock) || clock < 0) return 0;
-                global::ZDOID zdo = source.GetZDO().m_uid;
-                TheftRequest request = new TheftRequest(Guid.NewGuid().ToString("N"), world, actor, zdo.UserID, zdo.ID,
+                global::ZDOID sourceId = source.GetZDO().m_uid;
+                TheftRequest request = new TheftRequest(Guid.NewGuid().ToString("N"), world, actor, sourceId.UserID, sourceId.ID,
                     owner, counter, item.m_gridPos.x, item.m_gridPos.y, CruciblePlugin.Session.SessionId, TheftMetadata.Hash(itemBytes));
                 copy.RemoveItem(same);
                 byte[] after = NativeTheftInventory.Bytes(copy);
@@ -178,7 +178,7 @@ namespace ZalraRia.Wildblood.Runtime
                 held = waiting = ledger.CommitDebit(intent, Store) != InventoryDecision.Committed;
                 if (held) { Warn("Wildblood theft debit requires recovery; no request sent."); return 0; }
                 pending[counter] = new Pending { Intent = intent, Bus = ZRoutedRpc.instance, Network = ZNet.instance,
-                    Generation = CruciblePlugin.Session.Generation, Session = CruciblePlugin.Session.SessionId, Deadline = Time.realtimeSinceStartupAsDouble + 10,
+                    Generation = CruciblePlugin.Session.Generation, Session = CruciblePlugin.Session.SessionId, Deadline = Time.realtimeSinceStartupAsDouble + TheftWire.ReplyDeadlineSeconds,
                     Ask = TheftWire.EncodeAsk(request.Root, counter, request.Fingerprint, itemBytes, clock) };
                 return counter;
             }
@@ -236,11 +236,11 @@ namespace ZalraRia.Wildblood.Runtime
         internal static (int, int, int) Recover(Func<TheftRequest, long> ask)
         {
             if (!Open() || ledger == null) return (0, 0, 0);
-            int asked = 0, quiet = 0, unavailable = 0;
+            int askedCount = 0, quiet = 0, unavailable = 0;
             foreach (TheftIntent intent in ledger.Incomplete) if (!ledger.HasOutcome(intent))
                     if (!TheftRecovery.Eligible(intent.Request, intent.WireVersion == 2)) unavailable++;
-                    else { long owner = ask(intent.Request); if (owner == 0) quiet++; else { TheftTransfers.asked[intent.Root] = owner; asked++; } }
-            return (asked, quiet, unavailable);
+                    else { long owner = ask(intent.Request); if (owner == 0) quiet++; else { asked[intent.Root] = owner; askedCount++; } }
+            return (askedCount, quiet, unavailable);
         }
 
         internal static void Reply(ZRoutedRpc bus, long sender, int counter, bool banked)
@@ -344,10 +344,10 @@ namespace ZalraRia.Wildblood.Runtime
             // Each root is probed at most once every ProbeInterval seconds, five here, whether or
             // not the probe reaches an owner.
             nextProbe[intent.Root] = now + ProbeInterval;
-            long indirect = Probe(intent.Request);
+            long probedOwner = Probe(intent.Request);
             // A zero from the probe means no owner was reached, so no answer from any sender is
             // accepted through the probe path.
-            if (indirect != 0) asked[intent.Root] = indirect;
+            if (probedOwner != 0) asked[intent.Root] = probedOwner;
         }
 
         private static void Release(TheftIntent intent)
@@ -386,10 +386,10 @@ namespace ZalraRia.Wildblood.Runtime
                     target = new Vector2i(-1, -1);
                     for (int y = 0; y < copy.GetHeight() && target.x < 0; y++) for (int x = 0; x < copy.GetWidth(); x++) { Vector2i cell = new Vector2i(x, y); if (free(cell)) { target = cell; break; } }
                 }
-                int before_stack = original.m_stack;
+                int stackBefore = original.m_stack;
                 // The refund must land whole at the chosen cell; a merge that changes the stack or
                 // a failed add refuses the refund, keeping the hold.
-                if (target.x < 0 || !copy.AddItem(original, target) || copy.GetItemAt(target.x, target.y) != original || original.m_stack != before_stack)
+                if (target.x < 0 || !copy.AddItem(original, target) || copy.GetItemAt(target.x, target.y) != original || original.m_stack != stackBefore)
                 { Warn("Wildblood theft refund awaits an unprotected native cell; no world copy created."); return false; }
                 HashSet<Vector2i> after;
                 int mainAfter;

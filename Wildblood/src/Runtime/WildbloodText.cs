@@ -67,10 +67,10 @@ public static class WildbloodText {
   /// </summary>
   public static void TopLeft(string text) {
     if (MessageHud.instance == null) return;
-    var combat = Plugin.Source;
-    if (CyribexHeadless.AllowsUi && combat != null && combat.IsActive &&
+    var registration = Plugin.Source;
+    if (CyribexHeadless.AllowsUi && registration != null && registration.IsActive &&
         CrucibleUiPlugin.Active)
-      KitNotices.Show(combat, new KitNotice(text, KitNoticeKind.TopLeft, "", 0, null, true, false, true));
+      KitNotices.Show(registration, new KitNotice(text, KitNoticeKind.TopLeft, "", 0, null, true, false, true));
     else
       MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, text,
         0, null, false, true);
@@ -81,9 +81,9 @@ public static class WildbloodText {
   /// </summary>
   public static void Centre(string text, CyribexLog log) {
     if (CyribexHeadless.AllowsUi && MessageHud.instance != null) {
-      var combat = Plugin.Source;
-      if (combat != null && combat.IsActive && CrucibleUiPlugin.Active)
-        KitNotices.Show(combat, new KitNotice(text, KitNoticeKind.CentreBanner, "", 0, null, true, false, true));
+      var registration = Plugin.Source;
+      if (registration != null && registration.IsActive && CrucibleUiPlugin.Active)
+        KitNotices.Show(registration, new KitNotice(text, KitNoticeKind.CentreBanner, "", 0, null, true, false, true));
       else
         MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text, 0,
           null, false, true);
