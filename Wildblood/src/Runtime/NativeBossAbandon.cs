@@ -407,20 +407,20 @@ namespace ZalraRia.Wildblood.Runtime
 
         private static bool PlayerNear(long sender, Vector3 position, float distance)
         {
-            ZDOID? self = sender == ZDOMan.GetSessionID()
+            ZDOID? character = sender == ZDOMan.GetSessionID()
                 ? Player.m_localPlayer?.GetZDOID()
                 : ZNet.instance.GetPeer(sender)?.m_characterID;
-            ZDO body = self.HasValue ? ZDOMan.instance.GetZDO(self.Value) : null;
+            ZDO body = character.HasValue ? ZDOMan.instance.GetZDO(character.Value) : null;
             return body != null && body.GetFloat(ZDOVars.s_health, 1f) > 0f &&
                    Vector3.Distance(body.GetPosition(), position) <= distance;
         }
 
         private static long Actor(long sender)
         {
-            ZDOID? self = sender == ZDOMan.GetSessionID()
+            ZDOID? character = sender == ZDOMan.GetSessionID()
                 ? Player.m_localPlayer?.GetZDOID()
                 : ZNet.instance.GetPeer(sender)?.m_characterID;
-            return self.HasValue ? ZDOMan.instance.GetZDO(self.Value)?.GetLong(ZDOVars.s_playerID, 0L) ?? 0L : 0L;
+            return character.HasValue ? ZDOMan.instance.GetZDO(character.Value)?.GetLong(ZDOVars.s_playerID, 0L) ?? 0L : 0L;
         }
 
         private static void Offer(NativeSummonStore store, long peer)
@@ -579,16 +579,16 @@ namespace ZalraRia.Wildblood.Runtime
             {
                 return;
             }
-            ZNetView prefabView = boss.GetComponent<ZNetView>();
-            if (prefabView == null || !prefabView.IsValid())
+            ZNetView bossView = boss.GetComponent<ZNetView>();
+            if (bossView == null || !bossView.IsValid())
             {
                 throw new InvalidDataException("Summoned boss has no durable identity.");
             }
-            string primaryIdentity = SetIdentity(prefabView.GetZDO());
-            prefabView.GetZDO().Set(BossKey, store.State.AltarId);
-            prefabView.GetZDO().Set(SummonIdKey, store.State.SummonId);
-            prefabView.GetZDO().Set(PrimaryBornKey, true);
-            altar.Set(PrimaryKey, prefabView.GetZDO().m_uid);
+            string primaryIdentity = SetIdentity(bossView.GetZDO());
+            bossView.GetZDO().Set(BossKey, store.State.AltarId);
+            bossView.GetZDO().Set(SummonIdKey, store.State.SummonId);
+            bossView.GetZDO().Set(PrimaryBornKey, true);
+            altar.Set(PrimaryKey, bossView.GetZDO().m_uid);
             altar.Set(PrimaryIdentityKey, primaryIdentity);
             altar.Set(PendingIdKey, store.State.SummonId);
         }
@@ -630,10 +630,10 @@ namespace ZalraRia.Wildblood.Runtime
             {
                 return;
             }
-            string primaryKey = altar.GetString(PrimaryIdentityKey, "");
+            string primaryIdentity = altar.GetString(PrimaryIdentityKey, "");
             // If the altar lost its primary link, for example after a restart before Spawned wrote
             // it, the born flag finds the boss; two matches are an error rather than a guess.
-            if (primaryKey.Length == 0)
+            if (primaryIdentity.Length == 0)
             {
                 ZDO[] candidates = ZDOMan.instance.m_objectsByID.Values.Where(
                     z => z.GetString(BossKey, "") == pendingAfter.AltarId &&
@@ -647,13 +647,13 @@ namespace ZalraRia.Wildblood.Runtime
                 {
                     return; // Spawn transaction has not yet exposed its single callback identity.
                 }
-                primaryKey = SetIdentity(candidates[0]);
-                altar.Set(PrimaryIdentityKey, primaryKey);
+                primaryIdentity = SetIdentity(candidates[0]);
+                altar.Set(PrimaryIdentityKey, primaryIdentity);
                 altar.Set(PrimaryKey, candidates[0].m_uid);
             }
             // Walks the twin and tether links breadth-first from the primary; ids grows during the
             // loop, and the group is capped at 16 members.
-            List<string> ids = new List<string> { primaryKey };
+            List<string> ids = new List<string> { primaryIdentity };
             void add(string id)
             {
                 if (id.Length == 0 || ids.Contains(id))
@@ -666,7 +666,7 @@ namespace ZalraRia.Wildblood.Runtime
                 }
                 ids.Add(id);
             }
-            bool link(ZDO member, ZDOID link, string key)
+            bool link(ZDO member, ZDOID linked, string key)
             {
                 string partner = member.GetString(key, "");
                 if (partner.Length != 0)
@@ -674,7 +674,7 @@ namespace ZalraRia.Wildblood.Runtime
                     add(partner);
                     return true;
                 }
-                if (link == ZDOID.None)
+                if (linked == ZDOID.None)
                 {
                     return true;
                 }
@@ -684,7 +684,7 @@ namespace ZalraRia.Wildblood.Runtime
                 {
                     return false;
                 }
-                ZDO partnerZdo = ZDOMan.instance.GetZDO(link);
+                ZDO partnerZdo = ZDOMan.instance.GetZDO(linked);
                 if (partnerZdo == null)
                 {
                     return false;
@@ -1085,10 +1085,10 @@ namespace ZalraRia.Wildblood.Runtime
         {
             foreach (ZDO child in ZDOMan.instance.m_objectsByID.Values)
             {
-                string partnerKey = child.GetString(PhantomIdentityKey, "");
-                if (partnerKey.Length != 0)
+                string parentIdentity = child.GetString(PhantomIdentityKey, "");
+                if (parentIdentity.Length != 0)
                 {
-                    ZDO parent = Find(partnerKey);
+                    ZDO parent = Find(parentIdentity);
                     if (parent != null)
                     {
                         child.SetOwner(ZDOMan.GetSessionID());

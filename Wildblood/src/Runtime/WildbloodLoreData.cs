@@ -17,7 +17,7 @@ internal sealed class LoreEntry
     /// <summary>
     /// Titles are clipped to 96 characters and bodies to 1024.
     /// </summary>
-    public LoreEntry(LoreTab tab, string id, string title, string body) { Tab = tab; Id = id; Title = LoreBook.Literal(title, 96); Body = LoreBook.Literal(body, 1024); }
+    public LoreEntry(LoreTab tab, string id, string title, string body) { Tab = tab; Id = id; Title = LoreBook.Literal(title, LoreBook.MaxTitle); Body = LoreBook.Literal(body, LoreBook.MaxBody); }
     public LoreTab Tab { get; }
     public string Id { get; }
     public string Title { get; }
@@ -82,7 +82,7 @@ internal static class WildbloodLoreData
             }
         });
 
-    internal static string CompendiumTopic() { return LoreBook.Literal(T("lore_compendium"), 96); }
+    internal static string CompendiumTopic() { return LoreBook.Literal(T("lore_compendium"), LoreBook.MaxTitle); }
 
     /// <summary>
     /// A failing description falls back to the given text and logs only the exception type.
