@@ -119,7 +119,7 @@ namespace ZalraRia.Wildblood.Runtime
                 TheftInventoryGuards.Initialize();
                 registration.AddCapability<Func<object, bool>>(
                     "cyribex.wildblood.inventory_hold", new System.Version(1, 0),
-                    TheftInventoryGuards.Export);
+                    TheftInventoryGuards.InventoryHold);
                 WildbloodStatus.Register(registration);
                 BossProgress.Initialize(registration);
                 // Three Harmony instances let theft and luck patches outlive the main ones at

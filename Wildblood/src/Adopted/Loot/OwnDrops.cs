@@ -44,9 +44,9 @@ internal static class OwnDrops
     private static void ClaimOwn(CharacterDrop drop, CreatureLootRule rule)
     {
         Own.Clear();
-        foreach (var drop1 in drop.m_drops)
-            if (drop1.m_prefab != null)
-                Own.Add(drop1.m_prefab);
+        foreach (var row in drop.m_drops)
+            if (row.m_prefab != null)
+                Own.Add(row.m_prefab);
 
         if (rule == null) return;
         ClaimNamed(rule.Overrides);

@@ -28,23 +28,23 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
         public static void TryRoot(Struck struck, bool dodged)
         {
             HitData hit = struck.Hit;
-            EliteController loaded = struck.AttackerElite;
+            EliteController attacker = struck.AttackerElite;
             // A hit that fails any of these conditions returns before the cooldown is touched.
             if (hit == null || dodged || !(struck.Victim is Player player) || !struck.Owned
-                || player.IsDead() || loaded == null || !loaded.Ready
-                || !loaded.Traits.Has(Mutation.Binding)
+                || player.IsDead() || attacker == null || !attacker.Ready
+                || !attacker.Traits.Has(Mutation.Binding)
                 || struck.Attacker == null || struck.Attacker.IsTamed()
                 || ThievingParryPatch.Parried(hit) || hit.GetTotalDamage() <= 0f
                 || Time.time < _nextAt)
                 return;
 
             // The root time is clamped to 0–10 seconds; at zero there is no root and no cooldown.
-            float hold = Mathf.Clamp(Enhance.Magnitude(loaded.Rules, loaded.Traits,
+            float hold = Mathf.Clamp(Enhance.Magnitude(attacker.Rules, attacker.Traits,
                 Mutation.Binding, "root time"), 0f, 10f);
             if (hold <= 0f) return;
             // The cooldown is never shorter than the hold. For example, a hold of 4 with a
             // cooldown of 2 allows the next root after 4 seconds.
-            _nextAt = Time.time + Mathf.Max(hold, loaded.Rules.PowerOf(Mutation.Binding, "cooldown"));
+            _nextAt = Time.time + Mathf.Max(hold, attacker.Rules.PowerOf(Mutation.Binding, "cooldown"));
 
             StatusEffect status = player.GetSEMan().AddStatusEffect(Template(), true);
             // If no status comes back, the cooldown set above still runs.

@@ -23,15 +23,15 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
       // Cleared first so a hit that fails any check below never inherits the previous hit's
       // victim.
       _victim = null;
-      EliteController siege = struck.AttackerElite;
+      EliteController attacker = struck.AttackerElite;
       if (!(struck.Victim is Player player) || !struck.Owned
-        || siege == null || !siege.Ready
-        || !siege.Traits.Has(Mutation.Piercing) || struck.Attacker == null
+        || attacker == null || !attacker.Ready
+        || !attacker.Traits.Has(Mutation.Piercing) || struck.Attacker == null
         || struck.Attacker.IsTamed()) {
         return;
       }
       float percent = Mathf.Clamp(
-        Enhance.Magnitude(siege.Rules, siege.Traits, Mutation.Piercing, "ignore armour"),
+        Enhance.Magnitude(attacker.Rules, attacker.Traits, Mutation.Piercing, "ignore armour"),
         0f, 100f);
       if (percent > 0f) {
         _victim = player;

@@ -117,7 +117,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
             BossProgression progress = Read(fact.Boss);
             // If the server already holds the token, or the boss is capped at 10, nothing needs
             // retrying. This matters on the server, where Send has already written synchronously.
-            if (progress != null && (progress.Count == 10 || progress.Contains(fact.Token))) pending.Remove(fact.Token);
+            if (progress != null && (progress.Count == BossProgression.Maximum || progress.Contains(fact.Token))) pending.Remove(fact.Token);
         }
         internal static void Initialize(ProductRegistration registration)
         {
@@ -177,36 +177,36 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
         }
         private static void PollRequests()
         {
-            foreach (Flight cuckoo in flights.ToArray())
+            foreach (Flight flight in flights.ToArray())
             {
-                if (!cuckoo.Task.IsCompleted) continue;
-                flights.Remove(cuckoo);
-                flightGate.Finish(cuckoo.Message, cuckoo.Lease);
-                cuckoo.Cancellation.Dispose();
-                if (cuckoo.Task.IsFaulted)
+                if (!flight.Task.IsCompleted) continue;
+                flights.Remove(flight);
+                flightGate.Finish(flight.Message, flight.Lease);
+                flight.Cancellation.Dispose();
+                if (flight.Task.IsFaulted)
                 {
                     // Reading Exception marks the task's fault as observed, so no unobserved task
                     // exception is raised later.
-                    GC.KeepAlive(cuckoo.Task.Exception);
+                    GC.KeepAlive(flight.Task.Exception);
                     Plugin.NativeLogger?.LogError("Boss progression transport task failed; defeat not guessed.");
                     continue;
                 }
                 // A reply from an earlier session generation is dropped after its lease is
                 // released. A stale acknowledgement must not finish a death in the current
                 // session.
-                if (cuckoo.Generation != Crucible.Plugin.Session.Generation) continue;
-                if (cuckoo.Task.IsCanceled) { Plugin.NativeLogger?.LogError("Boss progression transport canceled; defeat not guessed."); continue; }
-                OperationResult<bool> result = cuckoo.Task.Result;
-                if (result.State == OperationState.Succeeded && result.Reply && cuckoo.Message.Terminal)
-                    FinishDeath(new ZDOID(cuckoo.Message.SourceUser, cuckoo.Message.SourceId));
+                if (flight.Generation != Crucible.Plugin.Session.Generation) continue;
+                if (flight.Task.IsCanceled) { Plugin.NativeLogger?.LogError("Boss progression transport canceled; defeat not guessed."); continue; }
+                OperationResult<bool> result = flight.Task.Result;
+                if (result.State == OperationState.Succeeded && result.Reply && flight.Message.Terminal)
+                    FinishDeath(new ZDOID(flight.Message.SourceUser, flight.Message.SourceId));
                 // BossFactRefused is an expected refusal and is not logged. Only transport or
                 // authority failures on completion messages are reported.
-                if ((result.State != OperationState.Succeeded || !result.Reply) && cuckoo.Message.Complete && result.Code != "BossFactRefused")
+                if ((result.State != OperationState.Succeeded || !result.Reply) && flight.Message.Complete && result.Code != "BossFactRefused")
                     Plugin.NativeLogger?.LogError("Boss progression request not admitted: " + result.Code + "; defeat not guessed.");
             }
             // The capacity error is reported once. It is re-armed only after the gate drops below
             // 32 in-flight requests.
-            if (flightGate.Count < 32) capacityReported = false;
+            if (flightGate.Count < BossProgressFlightGate.Capacity) capacityReported = false;
         }
         internal static bool ReadyForDeath(Character creature)
         {
@@ -283,7 +283,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
             if (progress == null) return false;
             // A token already recorded, or a count already at 10, reports success without writing.
             // Repeated completions are therefore idempotent and a capped boss never changes.
-            if (progress.Count == 10 || progress.Contains(fact.Token)) return true;
+            if (progress.Count == BossProgression.Maximum || progress.Contains(fact.Token)) return true;
             if (!progress.Complete(fact.Token)) return false;
             decision?.Invoke();
             // Raised before the write so BossProgressSetGuard admits this call. The finally
@@ -324,7 +324,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
             {
                 Death fact = item.Value;
                 BossProgression progress = Read(fact.Boss);
-                if (progress != null && (progress.Count == 10 || progress.Contains(fact.Token))) { pending.Remove(item.Key); continue; }
+                if (progress != null && (progress.Count == BossProgression.Maximum || progress.Contains(fact.Token))) { pending.Remove(item.Key); continue; }
                 if (fact.Until < Time.unscaledTime) { pending.Remove(item.Key); Plugin.NativeLogger?.LogError("Boss progression unresolved after retained owner proof expired; defeat not guessed: " + fact.Boss); continue; }
                 // Unsettled completions are re-sent at most once per second until recorded or
                 // until their Until passes.
@@ -335,12 +335,12 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
         {
             // Each flight is cancelled before being dropped, and faulted exceptions are observed
             // so discarded tasks report nothing later.
-            foreach (Flight cuckoo in flights)
+            foreach (Flight flight in flights)
             {
-                cuckoo.Cancellation.Cancel();
-                cuckoo.Cancellation.Dispose();
-                if (cuckoo.Task.IsFaulted)
-                    GC.KeepAlive(cuckoo.Task.Exception);
+                flight.Cancellation.Cancel();
+                flight.Cancellation.Dispose();
+                if (flight.Task.IsFaulted)
+                    GC.KeepAlive(flight.Task.Exception);
             }
             retiring.Clear(); admittedDeaths.Clear(); flights.Clear(); flightGate.Reset(); capacityReported = false;
             proofs.Clear(); pending.Clear(); invalid.Clear(); next = 0;

@@ -47,26 +47,26 @@ namespace ZalraRia.Wildblood.Adopted.Tally
             // language.
             if (language != WildbloodText.LanguageVersion) { language = WildbloodText.LanguageVersion; drawnPage = -1; previewText = ""; if (open != null) GameButtons.Caption(open.gameObject, T("open")); }
             if (window?.IsOpen == true && drawnPage != page) DrawWindow();
-            var alert = Hud.instance != null ? Hud.instance.m_rootObject?.transform : null;
+            var hudRoot = Hud.instance != null ? Hud.instance.m_rootObject?.transform : null;
             // The panel is rebuilt next tick under the new HUD root when its own root was
             // destroyed or the HUD root was replaced.
-            if (panel != null && (panel.Root == null || hudOwner != alert)) ReleasePanel();
+            if (panel != null && (panel.Root == null || hudOwner != hudRoot)) ReleasePanel();
             // A board opened by Replay shows even when the DamageBoard setting is off. The preview
             // stays hidden while the full window or other game UI is open.
-            bool show = selected != null && Time.time < hideAt && alert != null && Player.m_localPlayer != null && !Hud.IsUserHidden() && !Minimap.IsOpen() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !KitWindows.HudBlocked &&
-                window?.IsOpen != true && (explicitPreview || (bool)Plugin.Settings.Get<bool>(WildbloodSettings.Bosses.DamageBoard));
+            bool show = selected != null && Time.time < hideAt && hudRoot != null && Player.m_localPlayer != null && !Hud.IsUserHidden() && !Minimap.IsOpen() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !KitWindows.HudBlocked &&
+                window?.IsOpen != true && (explicitPreview || Plugin.Settings.Get<bool>(WildbloodSettings.Bosses.DamageBoard));
             if (!show) { panel?.Update(false, false, 1, 1); return; }
-            if (panel == null && !BuildPanel(alert)) return;
+            if (panel == null && !BuildPanel(hudRoot)) return;
             if (previewText.Length == 0) previewText = Preview(selected);
             if (preview.text != previewText) preview.text = previewText;
             // The panel only takes clicks while the cursor is unlocked and visible.
             panel.Update(true, ZCursor.LockState != CursorLockMode.Locked && ZCursor.IsVisible, 1, 1);
         }
-        public static void Show(BossBoard board) { if (!Available || !Plugin.Settings.Get<bool>(WildbloodSettings.Bosses.DamageBoard)) return; Select(board); explicitPreview = false; hideAt = Time.time + (float)Plugin.Settings.Get<int>(WildbloodSettings.Display.DamageBoardSeconds); }
+        public static void Show(BossBoard board) { if (!Available || !Plugin.Settings.Get<bool>(WildbloodSettings.Bosses.DamageBoard)) return; Select(board); explicitPreview = false; hideAt = Time.time + Plugin.Settings.Get<int>(WildbloodSettings.Display.DamageBoardSeconds); }
         public static bool Replay(BossBoard board)
         {
             if (!Available || !CrucibleUiPlugin.Active || KitCanvas.Font == null || KitCanvas.Front == null) return false;
-            Select(board); observed = board; explicitPreview = true; page = 0; hideAt = Time.time + (float)Plugin.Settings.Get<int>(WildbloodSettings.Display.DamageBoardSeconds);
+            Select(board); observed = board; explicitPreview = true; page = 0; hideAt = Time.time + Plugin.Settings.Get<int>(WildbloodSettings.Display.DamageBoardSeconds);
             if (window == null)
             {
                 window = KitWindow.Create("WildbloodBossBoard", new Vector2(720f, 680f)); if (window == null) return false;
@@ -95,7 +95,7 @@ namespace ZalraRia.Wildblood.Adopted.Tally
             selected = board; drawnPage = -1; previewText = "";
             // Rows are sorted once per board reference, highest damage first with ties broken by
             // Id, and capped at 128. That allows at most 11 pages of 12.
-            if (!ReferenceEquals(cachedBoard, board)) { cachedBoard = board; cachedRows = board.Entries.OrderByDescending(row => row.Damage).ThenBy(row => row.Id).Take(128).ToArray(); }
+            if (!ReferenceEquals(cachedBoard, board)) { cachedBoard = board; cachedRows = board.Entries.OrderByDescending(row => row.Damage).ThenBy(row => row.Id).Take(BossBoard.MaxRows).ToArray(); }
         }
         /// <summary>
         /// Any board other than the cached one yields no rows.

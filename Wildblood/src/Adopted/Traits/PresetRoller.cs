@@ -27,8 +27,8 @@ public static class PresetRoller
         // with 2 stars gives 30.
         var chance = Mathf.Min(100f, cell.Mutation * (1f + 0.25f * stars));
 
-        var ported = Dice.Percent(chance) ? PickOne(rules, ruleSet, stars, barred) : 0;
-        return new CreatureTraits(stars, ported) { Tier = tier };
+        var mask = Dice.Percent(chance) ? PickOne(rules, ruleSet, stars, barred) : 0;
+        return new CreatureTraits(stars, mask) { Tier = tier };
     }
 
     private static int PickOne(BiomeRules rules, RuleSet ruleSet, int stars, int barred)

@@ -50,10 +50,10 @@ public static class TraitStore
     public static CreatureTraits Load(ZDO zdo)
     {
         TraitKeys.MigrateAuxiliary(zdo);
-        var modifiers=ReadSet(zdo);
+        var set=ReadSet(zdo);
         // Resolved or native-level creatures take their stars from the ZDO level (level 4 gives 3)
         // instead of the stored Stars key.
-        return new(zdo.GetBool(TraitKeys.Resolved)||KeepsNativeLevel(zdo)?Math.Max(0,zdo.GetInt(ZDOVars.s_level,1)-1):TraitKeys.Int(zdo,TraitKeys.Stars),modifiers.Mutations)
+        return new(zdo.GetBool(TraitKeys.Resolved)||KeepsNativeLevel(zdo)?Math.Max(0,zdo.GetInt(ZDOVars.s_level,1)-1):TraitKeys.Int(zdo,TraitKeys.Stars),set.Mutations)
         {Aspect=(Aspect)TraitKeys.Int(zdo,TraitKeys.Aspect),ExtraAspects=TraitKeys.Int(zdo,TraitKeys.AspectExtra),
          PhantomCopy=TraitKeys.Id(zdo,TraitKeys.PhantomOf)!=ZDOID.None,Decoy=TraitKeys.Id(zdo,TraitKeys.CloneOf)!=ZDOID.None,Echo=TraitKeys.Id(zdo,TraitKeys.EchoOf)!=ZDOID.None,
          Tier=TraitKeys.Int(zdo,TraitKeys.Tier)};

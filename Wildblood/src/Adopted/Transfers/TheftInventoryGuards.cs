@@ -159,7 +159,7 @@ internal static class TheftInventoryGuards
         }
     }
     internal static bool Loading(Player player) => loading.Contains(player);
-    internal static bool Export(object value) { MainThread(); return value is Inventory inventory && (TheftTransfers.RawHeld(inventory) || NativeRaidChest.Held(inventory) || NativeSummonPayment.Held(inventory) || NativeSummonDelivery.Held(inventory)); }
+    internal static bool InventoryHold(object value) { MainThread(); return value is Inventory inventory && (TheftTransfers.RawHeld(inventory) || NativeRaidChest.Held(inventory) || NativeSummonPayment.Held(inventory) || NativeSummonDelivery.Held(inventory)); }
     internal static bool ForeignHeld(Inventory inventory, bool admission = false)
     {
         // Before Crucible is ready the caller's admission flag is the answer; Held passes the
