@@ -34,10 +34,10 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
                 // Any unready state answers false, the same as an absent capability, so offspring
                 // keep their tier.
                 if (!WildbloodPlugin.Running || !WildbloodPlugin.NativeRulesReady || WildbloodPlugin.Settings == null) return false;
-                var c = WildbloodPlugin.Settings;
-                if (!c.Get(WildbloodSettings.General.Enabled)) return false;
-                if (!c.Get(WildbloodSettings.General.StarsEnabled)) return false;
-                return TamedStars.InheritOffspring(c.Get(WildbloodSettings.Traits.TamedStars),
+                var settings = WildbloodPlugin.Settings;
+                if (!settings.Get(WildbloodSettings.General.Enabled)) return false;
+                if (!settings.Get(WildbloodSettings.General.StarsEnabled)) return false;
+                return TamedStars.InheritOffspring(settings.Get(WildbloodSettings.Traits.TamedStars),
                     RuleState.Active.CreatureStars);
             }
             catch (Exception)

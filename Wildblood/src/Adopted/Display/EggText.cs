@@ -26,31 +26,31 @@ internal static class EggText
     public static string For(global::ItemDrop.ItemData item)
     {
         // Items without egg data get null and no memo.
-        if (item == null || !item.m_customData.TryGetValue(TraitKeys.Blob, out string Raw) && !item.m_customData.TryGetValue(TraitKeys.EggTraits, out Raw) &&
-            !item.m_customData.TryGetValue(TraitKeys.Legacy(TraitKeys.EggTraits), out Raw)) return null;
-        var Memo = Kept.GetOrCreateValue(item);
+        if (item == null || !item.m_customData.TryGetValue(TraitKeys.Blob, out string raw) && !item.m_customData.TryGetValue(TraitKeys.EggTraits, out raw) &&
+            !item.m_customData.TryGetValue(TraitKeys.Legacy(TraitKeys.EggTraits), out raw)) return null;
+        var memo = Kept.GetOrCreateValue(item);
         // Redraw when the egg data, palette or language changes; a null line is cached too.
-        if (Memo.Raw != Raw || Memo.Palette != PaletteSettings.Version || Memo.Language != WildbloodText.LanguageVersion)
+        if (memo.Raw != raw || memo.Palette != PaletteSettings.Version || memo.Language != WildbloodText.LanguageVersion)
         {
-            Memo.Raw = Raw;
-            Memo.Palette = PaletteSettings.Version;
-            Memo.Language = WildbloodText.LanguageVersion;
-            Memo.Line = Draw(item);
+            memo.Raw = raw;
+            memo.Palette = PaletteSettings.Version;
+            memo.Language = WildbloodText.LanguageVersion;
+            memo.Line = Draw(item);
         }
-        return Memo.Line;
+        return memo.Line;
     }
 
     private static string Draw(global::ItemDrop.ItemData item)
     {
-        var Born = EggData.Read(item);
-        if (Born == null) return null;
-        CreatureTraits Traits = Born.Traits;
-        if (Traits.Stars == 0 && !Traits.Any) return WildbloodText.Text("egg_plain");
+        var egg = EggData.Read(item);
+        if (egg == null) return null;
+        CreatureTraits traits = egg.Traits;
+        if (traits.Stars == 0 && !traits.Any) return WildbloodText.Text("egg_plain");
         // One star has its own singular text.
-        var Stars = Traits.Stars == 1 ? WildbloodText.Text("egg_one_star") : WildbloodText.Format("egg_stars", Traits.Stars);
-        var Line = WildbloodText.Format("egg_hatches", Stars);
-        foreach (Mutation Mutation in Traits.Active())
-            Line += ", <color=#" + ColorUtility.ToHtmlStringRGB(PaletteSettings.Of(Mutation)) + ">" + WildbloodText.Text("mutation_" + Mutation.ToString().ToLowerInvariant()) + "</color>";
-        return Line;
+        var stars = traits.Stars == 1 ? WildbloodText.Text("egg_one_star") : WildbloodText.Format("egg_stars", traits.Stars);
+        var line = WildbloodText.Format("egg_hatches", stars);
+        foreach (Mutation mutation in traits.Active())
+            line += ", <color=#" + ColorUtility.ToHtmlStringRGB(PaletteSettings.Of(mutation)) + ">" + WildbloodText.Text("mutation_" + mutation.ToString().ToLowerInvariant()) + "</color>";
+        return line;
     }
 }

@@ -86,9 +86,9 @@ internal static class WildSpawn
 
     public static bool Begin(bool wild)
     {
-        var Was = _wild;
+        var was = _wild;
         _wild = wild;
-        return Was;
+        return was;
     }
 
     public static void End(bool was) => _wild = was;
@@ -97,9 +97,9 @@ internal static class WildSpawn
     {
         if (!_wild || !HordeSettings.Available || character.IsPlayer() || character.IsBoss() ||
             ProtectedCreatures.IsProtected(character.gameObject)) return;
-        var View = character.m_nview;
-        var Zdo = View != null ? View.GetZDO() : null;
+        var view = character.m_nview;
+        var zdo = view != null ? view.GetZDO() : null;
         // Only the owner writes the tag.
-        if ((object)Zdo != null && View.IsOwner()) WildTag.Mark(Zdo);
+        if (zdo != null && view.IsOwner()) WildTag.Mark(zdo);
     }
 }

@@ -199,13 +199,13 @@ namespace ZalraRia.Wildblood.Adopted.Runtime
                     object inserted = table[key] ?? throw new InvalidOperationException("Native RPC registration was not installed.");
                     FieldInfo actionField = inserted.GetType().GetField("m_action", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) ??
                         throw new InvalidOperationException("Native RPC delegate identity is unavailable.");
-                    Delegate inserted_action = actionField.GetValue(inserted) as Delegate ?? throw new InvalidOperationException("Native RPC delegate identity is unavailable.");
+                    Delegate insertedAction = actionField.GetValue(inserted) as Delegate ?? throw new InvalidOperationException("Native RPC delegate identity is unavailable.");
                     lease.Writes.Add(new Write
                     {
                         Key = key,
                         BoxedKey = key,
                         Registration = new WeakReference<object>(inserted),
-                        Action = new WeakReference<Delegate>(inserted_action),
+                        Action = new WeakReference<Delegate>(insertedAction),
                         ActionField = actionField
                     });
                 }

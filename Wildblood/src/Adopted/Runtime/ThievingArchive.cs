@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using ZalraRia.Wildblood.Runtime;
 using ZalraRia.Wildblood.Adopted.Mutations;
+using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Transfers;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime;
@@ -12,7 +13,7 @@ internal static class ThievingArchive
     /// <summary>
     /// The key's hash is computed once. Renaming the key string orphans outcomes already stored.
     /// </summary>
-    static readonly int OutcomesHash = "wildblood.stolen.outcomes".GetStableHashCode();
+    static readonly int OutcomesHash = TraitKeys.TheftOutcomes.GetStableHashCode();
 
     internal static byte[]? Outcomes(ZDO zdo) => zdo?.GetByteArray(OutcomesHash);
 
@@ -35,11 +36,11 @@ internal static class ThievingArchive
         // A row counts as published only when its key holds exactly this value.
         var missing = TheftWorldArchive.Rows(parsed).Where(r => !Published(zones, r)).ToList();
         // Existing theft keys are counted by prefix to check the world-wide bound.
-        var existing = zones.GetGlobalKeys().Count(k => k.StartsWith("wildblood_theft_", System.StringComparison.Ordinal));
+        var existing = zones.GetGlobalKeys().Count(k => k.StartsWith(TheftWorldArchive.Prefix, System.StringComparison.Ordinal));
         // A refusal keeps the thief so publication can be retried later.
         if (!TheftWorldArchive.Admit(existing, missing.Count, lastChance)) { Warn("Wildblood theft world archive full; thief kept until requesters settle."); return false; }
         // Only a last-chance publication may pass the 256-key bound. This just warns.
-        if (existing + missing.Count > 256) Warn("Wildblood theft world archive above its bound; a dying thief's outcomes were still published.");
+        if (existing + missing.Count > TheftWorldArchive.Capacity) Warn("Wildblood theft world archive above its bound; a dying thief's outcomes were still published.");
         foreach (var row in missing) zones.SetGlobalKey(row);
         return true;
     }

@@ -1,6 +1,7 @@
 using System.IO;
 using ZalraRia.Wildblood.AdoptedLibs.PatchGuard;
 using ZalraRia.Wildblood.Adopted.Mutations;
+using ZalraRia.Wildblood.Adopted.Traits;
 using ZalraRia.Wildblood.Transfers;
 
 namespace ZalraRia.Wildblood.Adopted.Runtime;
@@ -44,8 +45,8 @@ internal static class ThievingStatus
 
     private static long Send(string method, TheftRequest request)
     {
-        ZDO? z = ZDOMan.instance?.GetZDO(new ZDOID(request.SourceUser, request.SourceId));
-        long owner = z?.GetOwner() ?? 0;
+        ZDO? zdo = ZDOMan.instance?.GetZDO(new ZDOID(request.SourceUser, request.SourceId));
+        long owner = zdo?.GetOwner() ?? 0;
         var bus = ZRoutedRpc.instance;
         // Zero means the ZDO is absent locally or has no owner. Callers read a 0 return as nothing
         // sent.
@@ -69,26 +70,26 @@ internal static class ThievingStatus
             sender == 0 || pkg is null || pkg.Size() > 512) return;
         // Only the local owner of the addressed ZDO answers; unknown or migrated ZDOs mean unknown.
         var id = new ZDOID(pkg.ReadLong(), pkg.ReadUInt());
-        TheftStatusQuery q = TheftWire.DecodeStatus(pkg.ReadByteArray());
+        TheftStatusQuery query = TheftWire.DecodeStatus(pkg.ReadByteArray());
         // Trailing bytes mean a malformed or foreign payload, so it is rejected rather than acted
         // on after a partial read.
         if (pkg.GetPos() != pkg.Size()) return;
-        ZDO? z = ZDOMan.instance?.GetZDO(id);
-        if (z is null || !z.IsOwner()) return;
+        ZDO? zdo = ZDOMan.instance?.GetZDO(id);
+        if (zdo is null || !zdo.IsOwner()) return;
         TheftOutcomeArchive current;
-        try { current = TheftOutcomeArchive.Decode(z.GetByteArray("wildblood.stolen.outcomes".GetStableHashCode(), null)); }
+        try { current = TheftOutcomeArchive.Decode(zdo.GetByteArray(TraitKeys.TheftOutcomes.GetStableHashCode(), null)); }
         catch (InvalidDataException) { return; }
         if (ack)
         {
-            if (current.Acknowledge(q.Root, q.Fingerprint)) z.Set("wildblood.stolen.outcomes", current.Encode());
+            if (current.Acknowledge(query.Root, query.Fingerprint)) zdo.Set(TraitKeys.TheftOutcomes, current.Encode());
             return;
         }
-        var pouch = PouchStore.Load(z);
+        var pouch = PouchStore.Load(zdo);
         TheftStatusAnswer answer = TheftOwnerStatus.Decide(current,
-            (r, f) => PouchStore.HoldsExact(pouch, r, f), q.Root, q.Fingerprint,
+            (r, f) => PouchStore.HoldsExact(pouch, r, f), query.Root, query.Fingerprint,
             out bool changed);
         // Write back only when Decide changed the archive, which avoids an unneeded ZDO update.
-        if (changed) z.Set("wildblood.stolen.outcomes", current.Encode());
-        StealEscrow.AnswerV2(sender, q.Root, q.Fingerprint, answer);
+        if (changed) zdo.Set(TraitKeys.TheftOutcomes, current.Encode());
+        StealEscrow.AnswerV2(sender, query.Root, query.Fingerprint, answer);
     }
 }
