@@ -52,7 +52,7 @@ namespace ZalraRia.Wildblood.Adopted.Adapters {
             // && binds tighter than ||, so a tethered creature counts only while its tether pair
             // is standing.
             bool phantom = rule?.Worthless == true || traits.PhantomCopy || traits.Decoy
-                || traits.HasAspect(Bosses.Aspect.Tethered) && Aspects.TetherPair.Standing(TraitKeys.Id(zdo, "wildblood.tether"));
+                || traits.HasAspect(Bosses.Aspect.Tethered) && Aspects.TetherPair.Standing(AspectStore.GetTether(zdo));
             // Elite if it has any trait or a mini-boss rule; a negative tier is reported as 0.
             return Tuple.Create(level, traits.Any || rule?.MiniBoss == true, NativeCreatureRules.IsBoss(creature), phantom, Math.Max(0, traits.Tier));
         }

@@ -15,11 +15,11 @@ using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
 namespace ZalraRia.Wildblood.Adopted.Adapters
 {
     /// <summary>
-    /// Cross-plugin wire (Crucible CS-17) for Native Creatures' genetic traits. Crucible
+    /// Cross-plugin wire for Native Creatures' genetic traits. Crucible
     /// resolves at zero and defers; the tuple field order is ABI. NC never stores the
     /// blob — it carries it egg-to-offspring and hands it back; read/write live here, on
     /// the behavior or on the prefab item. Weak-typed for the same reason as the stars
-    /// adapter. Version first (review finding: ship versioned from day one).
+    /// adapter. Version first.
     /// </summary>
     public static class NativeTraitsCapability
     {
@@ -125,12 +125,12 @@ namespace ZalraRia.Wildblood.Adopted.Adapters
                 {
                     // The current key wins; only when it is missing or fails to decode are the
                     // legacy egg keys tried.
-                    if (item.m_customData.TryGetValue("wildblood.traits", out var live) &&
+                    if (item.m_customData.TryGetValue(TraitKeys.Blob, out var live) &&
                         TraitBlob.TryDecode(live, out var decoded)) return TraitBlob.Encode(decoded);
                     // An egg in the legacy format still counts: without this
                     // read the by-design first-meeting roll would silently ignore it.
-                    if ((item.m_customData.TryGetValue("wildblood.egg", out var carried) ||
-                        item.m_customData.TryGetValue(TraitKeys.Legacy("wildblood.egg"), out carried)) &&
+                    if ((item.m_customData.TryGetValue(TraitKeys.EggTraits, out var carried) ||
+                        item.m_customData.TryGetValue(TraitKeys.Legacy(TraitKeys.EggTraits), out carried)) &&
                         TryLegacyEgg(carried, out var migrated)) return migrated;
                 }
                 // Empty string means no traits and is also what every failure returns, so callers

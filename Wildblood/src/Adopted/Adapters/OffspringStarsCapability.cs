@@ -11,7 +11,7 @@ using WildbloodPlugin = ZalraRia.Wildblood.Runtime.Plugin;
 namespace ZalraRia.Wildblood.Adopted.Adapters
 {
     /// <summary>
-    /// The owner side of the Crucible CS-17 offspring-stars wire. The importer never
+    /// The owner side of the Crucible offspring-stars wire. The importer never
     /// writes another mod's instance on Wildblood's behalf, so it asks instead: the
     /// breeding reflector resolves this at zero, and only a confirmed <c>true</c>
     /// switches inheritance on — a standalone import never sets it, so a fresh birth

@@ -60,12 +60,12 @@ internal static class Lineage
 			{
 				var data = call.Egg.m_itemData.m_customData;
 				// An egg that already carries trait data keeps it.
-				if (data.ContainsKey("wildblood.traits")
-						|| data.ContainsKey("wildblood.egg")
-						|| data.ContainsKey(TraitKeys.Legacy("wildblood.egg")))
+				if (data.ContainsKey(TraitKeys.Blob)
+						|| data.ContainsKey(TraitKeys.EggTraits)
+						|| data.ContainsKey(TraitKeys.Legacy(TraitKeys.EggTraits)))
 					return;
 				string state = call.Source(call.Egg.m_itemData.m_quality);
-				data["wildblood.traits"] = NativeTraitsCapability.EggDecode(NativeTraitsCapability.EggEncode(state));
+				data[TraitKeys.Blob] = NativeTraitsCapability.EggDecode(NativeTraitsCapability.EggEncode(state));
 				call.Egg.Save();
 			}
 		}

@@ -20,7 +20,7 @@ public sealed class HowlBehaviour : MonoBehaviour
     public const string Rpc = "wildblood_howl";
     private const float CheckEvery = 0.5f;
     private const int MostCalled = 16;
-    private static readonly int HowledHash = "wildblood.howled".GetStableHashCode();
+    private static readonly int HowledHash = TraitKeys.Howled.GetStableHashCode();
     private static readonly string[] HowlWords = { "howl", "wolf", "screech", "roar" };
 
     private readonly List<Character> _called = new List<Character>();
@@ -76,7 +76,7 @@ public sealed class HowlBehaviour : MonoBehaviour
         if (_ai.GetTargetCreature() is not Player target || target.IsDead()) return;
 
         // Set before the scan so a later check cannot start a second howl.
-        zdo.Set("wildblood.howled", true);
+        zdo.Set(TraitKeys.Howled, true);
         Howl(controller, target);
     }
 

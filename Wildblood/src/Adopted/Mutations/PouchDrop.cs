@@ -3,6 +3,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
   using System.Collections.Generic;
   using System.Linq;
   using System.Runtime.CompilerServices;
+  using ZalraRia.Wildblood.Adopted.Traits;
   using ZalraRia.Wildblood.Adopted.Util;
   using ZalraRia.Wildblood.Transfers;
   using Jotunn.Extensions;
@@ -109,7 +110,7 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
         return _ => false;
       }
       try {
-        return new HashSet<string>(PouchDropMarker.Decode(live.GetByteArray("wildblood.stolen.drops".GetStableHashCode())), StringComparer.Ordinal).Contains;
+        return new HashSet<string>(PouchDropMarker.Decode(live.GetByteArray(TraitKeys.PouchDrops.GetStableHashCode())), StringComparer.Ordinal).Contains;
       } catch (System.IO.InvalidDataException) {
         Log.Warn("Thieving drop marker unreadable; every entry treated as already decided.");
         // An unreadable marker reads every key as marked, so no unreceipted drop happens for it.
@@ -122,8 +123,8 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
         return;
       }
       // At most 64 distinct keys are stored. Keys beyond that are not marked.
-      List<string> bounded = keys.Distinct().Take(64).ToList();
-      live.Set("wildblood.stolen.drops", PouchDropMarker.Encode(bounded));
+      List<string> bounded = keys.Distinct().Take(PouchDropMarker.MaxKeys).ToList();
+      live.Set(TraitKeys.PouchDrops, PouchDropMarker.Encode(bounded));
     }
   }
 }

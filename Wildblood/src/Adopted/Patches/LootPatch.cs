@@ -86,8 +86,8 @@ namespace ZalraRia.Wildblood.Adopted.Patches
 				// The stars are re-judged here against the native level.
 				elite.RefreshLootIdentity(nativeLevel);
 
-				// With loot mode 0 nothing is held and the native roll sees the real level.
-				if (RuleState.Active.Loot.Mode == 0)
+				// With loot mode Vanilla nothing is held and the native roll sees the real level.
+				if (RuleState.Active.Loot.Mode == Wildblood.Loot.LootMode.Vanilla)
 					return;
 			}
 			else if (elite.KeepsNativeLevel || RuleState.Active.KeepsLevel(elite.Traits.Stars, character.IsBoss()))

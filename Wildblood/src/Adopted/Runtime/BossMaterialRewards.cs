@@ -37,7 +37,7 @@ namespace ZalraRia.Wildblood.Adopted.Runtime {
             plan = new Context {
                 Creature = creature,
                 Prefab = prefab,
-                Amount = material.Roll(Math.Max(0, controller.Traits.Stars), global::Player.GetPlayersInRangeXZ(creature.transform.position, 100f), factor, UnityEngine.Random.Range)
+                Amount = material.Roll(Math.Max(0, controller.Traits.Stars), global::Player.GetPlayersInRangeXZ(creature.transform.position, BossTrophies.PlayerRange), factor, UnityEngine.Random.Range)
             };
             plans.Add(creature, plan);
             active.Add(creature, plan);

@@ -22,7 +22,7 @@ internal static class TheftInventoryGuards
     /// <summary>
     /// At most 256 removals are kept; further ones run at once.
     /// </summary>
-    private readonly static DeferredWrites<Inventory, (MethodBase target, object[] arguments)> deferredRemovals = new(256);
+    private readonly static DeferredWrites<Inventory, (MethodBase target, object[] arguments)> deferredRemovals = new(TheftHoldRules.MaxDeferred);
     private static bool replaying;
     private static bool warnedDeferLimit;
     private readonly static Dictionary<Inventory, int> inventoryLoads = new Dictionary<Inventory, int>();

@@ -12,7 +12,7 @@ internal static class StarCorpse
         // shows nothing.
         if (stars <= 0 || view == null || !view.IsValid() || !view.IsOwner()) return;
         ZalraRia.Wildblood.Adopted.Traits.TraitKeys.MigrateAuxiliary(view.GetZDO());
-        view.GetZDO().Set("wildblood.corpse_stars", stars);
+        view.GetZDO().Set(ZalraRia.Wildblood.Adopted.Traits.TraitKeys.CorpseStars, stars);
         Show(ragdoll, stars);
     }
 
@@ -23,7 +23,7 @@ internal static class StarCorpse
     {
         ZNetView view = ragdoll.GetComponent<ZNetView>();
         if (view != null && view.IsValid()) ZalraRia.Wildblood.Adopted.Traits.TraitKeys.MigrateAuxiliary(view.GetZDO());
-        int stars = view != null && view.IsValid() ? ZalraRia.Wildblood.Adopted.Traits.TraitKeys.Int(view.GetZDO(), "wildblood.corpse_stars", 0) : 0;
+        int stars = view != null && view.IsValid() ? ZalraRia.Wildblood.Adopted.Traits.TraitKeys.Int(view.GetZDO(), ZalraRia.Wildblood.Adopted.Traits.TraitKeys.CorpseStars, 0) : 0;
         if (stars > 0) Show(ragdoll, stars);
     }
 
