@@ -33,9 +33,9 @@ namespace ZalraRia.Wildblood.Adopted.Mutations
 
         public static void Burst(ZDOID id)
         {
-            GameObject copy = id != ZDOID.None && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
-            Ragdoll ragdoll = copy != null ? copy.GetComponent<Ragdoll>() : null;
-            ZNetView view = copy != null ? copy.GetComponent<ZNetView>() : null;
+            GameObject instance = id != ZDOID.None && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
+            Ragdoll ragdoll = instance != null ? instance.GetComponent<Ragdoll>() : null;
+            ZNetView view = instance != null ? instance.GetComponent<ZNetView>() : null;
             // Only the owner removes the ragdoll; other peers and unknown ids do nothing.
             if (ragdoll == null || view == null || !view.IsOwner())
             {

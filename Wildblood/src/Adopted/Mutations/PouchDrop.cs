@@ -99,10 +99,10 @@ namespace ZalraRia.Wildblood.Adopted.Mutations {
     }
 
     private static ItemDrop Drop(PouchStore.Entry entry, Vector3 pos) {
-      Vector3 offset = pos + UnityEngine.Random.insideUnitSphere * Spread;
+      Vector3 spot = pos + UnityEngine.Random.insideUnitSphere * Spread;
       // Scattered up to 0.5 away, but only horizontally, at the death height.
-      offset.y = pos.y;
-      return ItemDrop.DropItem(entry.Item, entry.Item.m_stack, offset, Quaternion.identity);
+      spot.y = pos.y;
+      return ItemDrop.DropItem(entry.Item, entry.Item.m_stack, spot, Quaternion.identity);
     }
 
     private static Func<string, bool> ReadMarker(ZDO live) {

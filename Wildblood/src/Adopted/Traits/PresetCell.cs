@@ -29,10 +29,10 @@ public readonly struct PresetCell
     public static PresetCell For(Difficulty difficulty, int tier, int rank)
     {
         // The Extreme caps are read by tier, so the tier stays within their table.
-        int t = Math.Max(0, Math.Min(8, tier));
+        int clampedTier = Math.Max(0, Math.Min(8, tier));
         int row = Math.Max(-1, Math.Min(7, rank)) + 1;
-        int cap = PresetCaps.Cap(difficulty, t, rank);
-        float lean = PresetCaps.Lean(difficulty, t, rank);
+        int cap = PresetCaps.Cap(difficulty, clampedTier, rank);
+        float lean = PresetCaps.Lean(difficulty, clampedTier, rank);
         float[] source = PresetTables.StarRows[row];
         var weights = new float[Math.Max(source.Length, cap + 1)];
         for (int stars = 0; stars < weights.Length; stars++)
