@@ -45,10 +45,10 @@ static class GenerateDropListPatch {
               d.m_onePerPlayer, d.m_levelMultiplier)).ToList();
 
       // Map result names back to their prefabs; a repeated name keeps the last one.
-      var natural = new Dictionary<string, GameObject>(StringComparer.Ordinal);
+      var prefabsByName = new Dictionary<string, GameObject>(StringComparer.Ordinal);
       // Duplicate names map to the last prefab seen.
       foreach (KeyValuePair<GameObject, int> drop in __result)
-        if (drop.Key != null) natural[drop.Key.name] = drop.Key;
+        if (drop.Key != null) prefabsByName[drop.Key.name] = drop.Key;
       IEnumerable<Drop> input = __result.Where(p => p.Key != null)
         .Select(p => new Drop(p.Key.name, p.Value));
 
@@ -64,7 +64,7 @@ static class GenerateDropListPatch {
       __result.Clear();
       // Engine results resolve through the name map; unknown names are dropped.
       foreach (Drop d in output)
-        if (natural.TryGetValue(d.Item, out GameObject prefab))
+        if (prefabsByName.TryGetValue(d.Item, out GameObject prefab))
           __result.Add(new KeyValuePair<GameObject, int>(prefab, d.Amount));
     } catch (Exception exception) {
       // Any exception is logged with its type and message, and the drop is not interrupted.

@@ -1095,7 +1095,7 @@ namespace ZalraRia.Wildblood.Runtime
                         AspectStore.SetPhantomOf(child, parent.m_uid);
                     }
                 }
-                if (child.GetString("wildblood.summon.identity", "").Length != 0)
+                if (child.GetString(NativeSummonIdentity.Key, "").Length != 0)
                 {
                     string twin = child.GetString(TwinIdentityKey, "");
                     string tether = child.GetString(TetherIdentityKey, "");

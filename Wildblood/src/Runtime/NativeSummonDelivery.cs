@@ -69,7 +69,7 @@ namespace ZalraRia.Wildblood.Runtime
                 && parts[2] == item.ToString(CultureInfo.InvariantCulture);
         }
         private static bool Finite(Vector3 value) => !float.IsNaN(value.sqrMagnitude) && !float.IsInfinity(value.sqrMagnitude);
-        private static string Token(ItemDrop drop) => drop && drop.m_nview && drop.m_nview.IsValid() ? drop.m_nview.GetZDO().GetString("wildblood.summon.refund", "") : "";
+        private static string Token(ItemDrop drop) => drop && drop.m_nview && drop.m_nview.IsValid() ? drop.m_nview.GetZDO().GetString(NativeBossAbandon.RefundKey, "") : "";
         /// <summary>
         /// Builds the item from the drop's prefab and its saved ZDO data, and throws unless it
         /// matches a fresh copy of the prefab definition in everything but the count, with the
@@ -200,7 +200,7 @@ namespace ZalraRia.Wildblood.Runtime
             nextServer = Time.unscaledTime + 1f;
             foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.ToArray())
             {
-                string token = zdo.GetString("wildblood.summon.refund", "");
+                string token = zdo.GetString(NativeBossAbandon.RefundKey, "");
                 if (token.Length != 0 && claims.TryGetValue(token, out Claim claim)
                     && claim.State == InventoryDecision.Committed) Destroy(zdo);
             }
@@ -331,7 +331,7 @@ namespace ZalraRia.Wildblood.Runtime
                         return;
                     }
                     ZDO drop = ZDOMan.instance.GetZDO(id);
-                    if (claims.Count >= MaximumClaims || drop == null || drop.GetString("wildblood.summon.refund", "") != token
+                    if (claims.Count >= MaximumClaims || drop == null || drop.GetString(NativeBossAbandon.RefundKey, "") != token
                         || !Near(player, drop.GetPosition()) || !NativeSummonStore.RefundClaimReady(token)) { Notice(sender); return; }
                     ItemDrop.ItemData item = ReadOffering(drop, out string prefab);
                     // The claim is put through a round trip of Encode and Decode so the stored
@@ -406,7 +406,7 @@ namespace ZalraRia.Wildblood.Runtime
         }
         private static void DestroyCopies(string token)
         {
-            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetString("wildblood.summon.refund", "") == token).ToArray()) Destroy(zdo);
+            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetString(NativeBossAbandon.RefundKey, "") == token).ToArray()) Destroy(zdo);
         }
         private static void Destroy(ZDO zdo)
         {

@@ -74,7 +74,7 @@ namespace ZalraRia.Wildblood.Runtime
                 savedReceipt = altar.GetString(ReceiptKey);
                 participant = new DurableInventoryParticipant(journal, this,
                     () => Time.realtimeSinceStartupAsDouble);
-                var raw = altar.GetByteArray("wildblood.summon.image");
+                var raw = altar.GetByteArray(NativeBossAbandon.ImageKey);
                 if (raw != null && raw.Length > 0) State = SummonLedgerSnapshot.Decode(raw);
                 saveStores.Add(identity, this);
                 // Recover runs last, after the store is registered, so saved receipts can reach
@@ -103,7 +103,7 @@ namespace ZalraRia.Wildblood.Runtime
         public byte[] Capture(string source)
         {
             if (!IsBound(source)) throw new InvalidOperationException("Summon altar unavailable.");
-            return altar.GetByteArray("wildblood.summon.image") ?? Array.Empty<byte>();
+            return altar.GetByteArray(NativeBossAbandon.ImageKey) ?? Array.Empty<byte>();
         }
 
         public bool ReceiptConfirmed(string source)
@@ -154,7 +154,7 @@ namespace ZalraRia.Wildblood.Runtime
             var records = journal.Snapshot()
                 .Where(r => r.State == InventoryDecision.Prepared || r.State == InventoryDecision.Committed)
                 .ToArray();
-            var current = altar.GetByteArray("wildblood.summon.image") ?? Array.Empty<byte>();
+            var current = altar.GetByteArray(NativeBossAbandon.ImageKey) ?? Array.Empty<byte>();
             // Replay starts after the last record whose After image matches the altar, so
             // decisions already in the world are not applied twice. With no match it starts at the
             // first record, and each later record must then begin from the current image.
@@ -172,7 +172,7 @@ namespace ZalraRia.Wildblood.Runtime
                 var decision = participant.Commit(record.Id);
                 // The image is read again after each commit so the next record is compared against
                 // what the commit actually wrote.
-                current = altar.GetByteArray("wildblood.summon.image") ?? Array.Empty<byte>();
+                current = altar.GetByteArray(NativeBossAbandon.ImageKey) ?? Array.Empty<byte>();
                 if (!current.SequenceEqual(record.After))
                     throw new IOException("Summon decision still requires world recovery: " + decision);
             }
@@ -202,13 +202,13 @@ namespace ZalraRia.Wildblood.Runtime
             if (snapshot.Stage == SummonStage.RefundDelivered) Deliver(snapshot);
             // The image is written after delivery so a crash during delivery leaves the Before
             // image, and recovery replays the delivery.
-            altar.Set("wildblood.summon.image", image);
+            altar.Set(NativeBossAbandon.ImageKey, image);
         }
 
         private void Deliver(SummonLedgerSnapshot snapshot)
         {
             var existing = ZDOMan.instance.m_objectsByID.Values
-                .Where(z => z.GetString("wildblood.summon.refund").StartsWith(snapshot.RefundId + ":", StringComparison.Ordinal))
+                .Where(z => z.GetString(NativeBossAbandon.RefundKey).StartsWith(snapshot.RefundId + ":", StringComparison.Ordinal))
                 .ToArray();
             // Offerings of the same prefab are merged and sorted by ordinal name so the stack
             // split and token numbering are the same on every replay.
@@ -232,7 +232,7 @@ namespace ZalraRia.Wildblood.Runtime
                 var canRelateRecords = uid != ZDOID.None && NativeSummonIdentity.Fresh(bossId);
                 DestroyBoss(boss);
                 foreach (var zdo in ZDOMan.instance.m_objectsByID.Values.ToArray())
-                    if (zdo.GetString("wildblood.summon.phantom-parent") == bossId ||
+                    if (zdo.GetString(NativeBossAbandon.PhantomIdentityKey) == bossId ||
                         (canRelateRecords &&
                          (Adopted.Traits.AspectStore.GetPhantomOf(zdo) == uid ||
                           Adopted.Traits.AspectStore.GetEchoOf(zdo) == uid)))
@@ -255,14 +255,14 @@ namespace ZalraRia.Wildblood.Runtime
                     string token = snapshot.RefundId + ":" + (index++).ToString(CultureInfo.InvariantCulture);
                     // The stack is still counted and its index consumed even when skipped, which
                     // keeps later tokens aligned with the first delivery.
-                    if (existing.Any(z => z.GetString("wildblood.summon.refund") == token)) continue;
+                    if (existing.Any(z => z.GetString(NativeBossAbandon.RefundKey) == token)) continue;
                     var drop = UnityEngine.Object.Instantiate(prefab,
                         altar.GetPosition() + Vector3.up, Quaternion.identity).GetComponent<ItemDrop>();
                     var refund = drop.m_nview.GetZDO();
-                    refund.Set("wildblood.summon.refund", token);
+                    refund.Set(NativeBossAbandon.RefundKey, token);
                     // New refunds start held; only ReleaseCheckpointedDrops clears the flag, after
                     // a world save has recorded the receipt.
-                    refund.Set("wildblood.summon.hold", true);
+                    refund.Set(NativeBossAbandon.HoldKey, true);
                     drop.m_itemData.m_stack = amount;
                     drop.m_itemData.m_worldLevel = Game.m_worldLevel;
                     drop.m_autoPickup = drop.m_autoDestroy = false;
@@ -307,11 +307,11 @@ namespace ZalraRia.Wildblood.Runtime
             if (dropsReleased || State?.Stage != SummonStage.RefundDelivered || binding == null ||
                 savedReceipt != binding.Fingerprint) return;
             foreach (var zdo in ZDOMan.instance.m_objectsByID.Values)
-                if (zdo.GetString("wildblood.summon.refund").StartsWith(State.RefundId + ":", StringComparison.Ordinal) &&
-                    zdo.GetBool("wildblood.summon.hold"))
+                if (zdo.GetString(NativeBossAbandon.RefundKey).StartsWith(State.RefundId + ":", StringComparison.Ordinal) &&
+                    zdo.GetBool(NativeBossAbandon.HoldKey))
                 {
                     zdo.SetOwner(ZDOMan.GetSessionID());
-                    zdo.Set("wildblood.summon.hold", false);
+                    zdo.Set(NativeBossAbandon.HoldKey, false);
                     var drop = ZNetScene.instance.FindInstance(zdo)?.GetComponent<ItemDrop>();
                     if (drop) drop.m_autoPickup = drop.m_autoDestroy = true;
                 }
@@ -377,8 +377,8 @@ namespace ZalraRia.Wildblood.Runtime
         /// </summary>
         internal static bool Held(ItemDrop drop) => drop &&
             drop.m_nview && drop.m_nview.IsValid() &&
-            (drop.m_nview.GetZDO().GetBool("wildblood.summon.hold") ||
-             drop.m_nview.GetZDO().GetString("wildblood.summon.refund").Length > 0);
+            (drop.m_nview.GetZDO().GetBool(NativeBossAbandon.HoldKey) ||
+             drop.m_nview.GetZDO().GetString(NativeBossAbandon.RefundKey).Length > 0);
 
         [HarmonyPatch(typeof(ZDOMan), "PrepareSave")]
         internal static class CaptureSave
