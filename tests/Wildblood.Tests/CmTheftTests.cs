@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Wildblood.Host;
@@ -197,6 +198,23 @@ public class CmTheftTests
         Assert.Contains("Raid stopped: Stopped", host.Run("wait 21"));
         host.Run("pickup 10");
         Assert.Contains("Coins x50", host.Run("inventory"));
+
+        // The game stops after the chest prepared a stake and before the raid's authority took it:
+        // the chest's journal is kept as it was then, and once opened again the chest lets the stake
+        // go and takes a new raid.
+        host.Run("store Coins 50");
+        var admission = typeof(WildbloodPlugin).Assembly.GetType("ZalraRia.Wildblood.Runtime.NativeRaidAdmission")!;
+        MethodInfo Hidden(string name) => admission.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!;
+        Container chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Utils.GetPrefabName(c.gameObject) == "mw_raid_chest");
+        object[] owned = { chest, null };
+        object owner = Hidden("Owner").Invoke(null, owned)!;
+        object plan = Hidden("Plan").Invoke(null, new object[] { Player.m_localPlayer, chest, owned[1], 0, 50, Guid.NewGuid().ToString("N") })!;
+        owner.GetType().GetMethod("Prepare", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, new[] { plan });
+        string journal = Directory.GetFiles(host.Root, owned[1] + ".wal", SearchOption.AllDirectories).Single();
+        byte[] atStop = File.ReadAllBytes(journal);
+        Hidden("Close").Invoke(null, null);
+        File.WriteAllBytes(journal, atStop);
+        Assert.Matches("Raid [0-9a-f]{8} requested.", host.Run("wildblood_raid start 50"));
     }
 
     [Fact]

@@ -65,12 +65,15 @@ namespace ZalraRia.Wildblood.Runtime
                     foreach (InventoryDecisionRecord prepared in journal.Snapshot().Where(r =>
                         r.State == InventoryDecision.Prepared))
                     {
-                        // A prepared debit whose authority peer is still undecided or rolled back
-                        // is aborted locally. Any other peer outcome, including none found, goes
-                        // to Accept.
+                        // A prepared debit that the authority never took is aborted here, as the
+                        // participant's rollback does; one whose authority peer is still undecided
+                        // or rolled back is aborted on both sides. Any other peer outcome goes to
+                        // Accept.
                         InventoryDecisionRecord peer = authorityDecisions.Find(prepared.Id);
-                        if (peer != null && (peer.State == InventoryDecision.Prepared ||
-                                             peer.State == InventoryDecision.Aborted))
+                        if (peer == null)
+                            journal.Transition(prepared, InventoryDecision.Aborted);
+                        else if (peer.State == InventoryDecision.Prepared ||
+                                 peer.State == InventoryDecision.Aborted)
                             RaidStakeOwnerDecision.AbortUndecided(journal, authorityDecisions, world,
                                 token, prepared.Id, NativeTheftInventory.Bytes(chest.GetInventory()),
                                 ReceiptConfirmed(prepared.Source));
